@@ -20,6 +20,7 @@ namespace GALLANIX.WebServer.Services
         [System.Obsolete]
         void DebugLvl(string function, int DebugLvl, ulong JobId, string umessage, params object[] argList);
 
+        [OverloadResolutionPriority(1)]
         void Write(Severity severity, string message, [CallerMemberName] string __lM = "", [CallerLineNumber] int __lN = 0);
 
         void Write(Severity severity, System.Exception ex, [CallerMemberName] string __lM = "", [CallerLineNumber] int __lN = 0);
@@ -34,5 +35,13 @@ namespace GALLANIX.WebServer.Services
         /// </summary>
         bool IsLogVerboseEnough(Severity severity, string __lM = "");
         int CurrentLogLevel { get;  }
+    }
+
+    public interface ICVEntityCacheLoggerService : ICVManagedLoggerService
+    {
+    }
+
+    public interface ICVRequestResponseLogger : ICVManagedLoggerService
+    {
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO;
 using System.Runtime.CompilerServices;
-using GALLANIX.WebServer.Base;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -98,6 +98,7 @@ namespace GALLANIX.WebServer.Services
             return outcome;
         }
 
+        [OverloadResolutionPriority(1)]
         public void Write(Severity severity, string message, [CallerMemberName] string __lM = "",
             [CallerLineNumber] int __lN = 0)
         {
@@ -130,6 +131,25 @@ namespace GALLANIX.WebServer.Services
             }
 
             FileLogger.DebugLvl(__lM, desiredLogLevel, (ulong)Thread.CurrentThread.ManagedThreadId, CVAsyncConsts.LoggerRequestId.Value, message);
+        }
+
+        public void DebugLvl(string function, int DebugLvl, object xmlObj)
+        {
+            string text = xmlObj is CSMessageBase message
+                ? ServiceProvider.GetService<IXMLMessageHelperService>().ConvertToLoggableString(message, function)
+                : xmlObj?.ToString();
+            FileLogger.DebugLvl(function, DebugLvl, (ulong)Thread.CurrentThread.ManagedThreadId, CVAsyncConsts.LoggerRequestId.Value, text);
+        }
+
+        public void DebugLvl(string function, int DebugLvl, string umessage, params object[] argList)
+        {
+            this.DebugLvl(function, DebugLvl, (ulong)Thread.CurrentThread.ManagedThreadId, umessage, argList);
+        }
+
+        public void DebugLvl(string function, int DebugLvl, ulong JobId, string umessage, params object[] argList)
+        {
+            FileLogger.DebugLvl(function, DebugLvl, JobId, CVAsyncConsts.LoggerRequestId.Value,
+                argList == null || argList.Length == 0 ? umessage : string.Format(umessage, argList));
         }
 
         public void Write(Severity severity, Exception x, [CallerMemberName] string __lM = "",

@@ -1,22 +1,14 @@
 using System;
 using System.Net;
 using System.Runtime.CompilerServices;
-using CVEvExternal;
-using CVEventRetry;
 using System.Collections.Generic;
 using System.Security.Cryptography;
 using CvEntitiesMsg;
 using System.Net.Http;
 using static GALLANIX.WebServer.Handlers.HandlerAuth;
 using System.Net.Sockets;
-using EventLogWrapper;
 using Newtonsoft.Json;
-using Pluggable.Implementations;
-using PluginConnector;
 using Newtonsoft.Json.Linq;
-using Pluggable.Definitions;
-using Pluggable.Builders;
-using EdgeAnalytics.Commands;
 
 namespace GALLANIX.WebServer.Handlers
 {

@@ -1,0 +1,49 @@
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace GALLANIX.WebServer.Services.Tests
+{
+    /// <summary>
+    /// One registry folder for the whole test run (a copy of stubs/registry with the log folder
+    /// pointed at a temporary one) and the host built the way Program builds it.
+    /// </summary>
+    public static class Harness
+    {
+        public static string Registry { get; }
+        public static string LogFolder { get; }
+
+        static Harness()
+        {
+            string root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "registry")))
+                root = Path.GetDirectoryName(root);
+            Registry = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
+            LogFolder = Path.Combine(Registry, "logs");
+            foreach (var file in Directory.GetFiles(Path.Combine(root, "stubs", "registry"), "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(Registry, Path.GetRelativePath(Path.Combine(root, "stubs", "registry"), file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            SetValue(@"Galaxy\Instance001\EventManager", "dEVLOGDIR", LogFolder);
+            Environment.SetEnvironmentVariable(CvDotNetCoreStub.CvRegistry.RootVariable, Registry);
+        }
+
+        /// <summary>
+        /// Writes one registry value, replacing an earlier one of the same name.
+        /// </summary>
+        public static void SetValue(string key, string name, string value)
+        {
+            string folder = Path.Combine(Registry, key.Replace('\\', Path.DirectorySeparatorChar));
+            string file = Path.Combine(folder, CvDotNetCoreStub.CvRegistry.ValuesFile);
+            Directory.CreateDirectory(folder);
+            var lines = File.Exists(file) ? File.ReadAllLines(file).Where(l => !l.StartsWith(name + " ", StringComparison.OrdinalIgnoreCase)).ToList() : new List<string>();
+            lines.Add(name + " " + value);
+            File.WriteAllLines(file, lines);
+        }
+
+        public static IHost BuildHost(params string[] args) => Program.CreateHostBuilder(args).Build();
+
+        public static T Resolve<T>(this IHost host) => host.Services.GetRequiredService<T>();
+    }
+}
