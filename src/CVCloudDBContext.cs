@@ -1,6 +1,4 @@
 using AppMsg;
-using GALLANIX.WebConsole.Data;
-using GALLANIX.WebServer.Data;
 using Microsoft.Extensions.DependencyInjection;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;

@@ -1,7 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using System.Diagnostics;
-using GALLANIX.WebServer.Core;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

@@ -13,16 +13,11 @@ using Newtonsoft.Json;
 using XmlManagedMsg;
 using ApiMsg;
 using AppMsg;
-using Database;
 using DM2ContentIndexingMsg;
 using CvEntitiesMsg;
 using StorageProvisioningMsg;
-using CloudMsg;
 using IdaMsg;
 using EVGuiMsg;
-using DatabaseDefs.Messages;
-using CVMDSMessages;
-using CVGateway.Enum;
 
 namespace GALLANIX.WebServer.Services
 {

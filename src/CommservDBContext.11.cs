@@ -5,25 +5,12 @@ using System.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using EVEntities;
 using XmlManagedMsg;
 using EVGuiMsg;
 using WorkflowMsg;
-using CVStrUtil;
 using StorageProvisioningMsg;
 using MongoDB.Bson;
-using WFDefinition;
-using iDADataMart;
-using CvMediaMgrUtil;
-using SearchDataMgrMsg;
-using ProcessLauncher;
-using InstallMsg;
-using CVDStorageProvisioning;
-using CVExchangeEvents;
 using AppMsg;
-using CVStorageReplication;
-using CVWebUtility;
-using iDADataMart.Models.MongoCollections;
 using System.Data.Common;
 
 

@@ -1,9 +1,3 @@
-using AppMsg = GALLANIX.MessageDefinitions.App;
-using CvEntitiesMsg = GALLANIX.MessageDefinitions.Entities;
-using CvUsersMsg = GALLANIX.MessageDefinitions.Users;
-using App = GALLANIX.MessageDefinitions.App.Client;
-using CvMiscMsg = GALLANIX.MessageDefinitions.Misc;
-using XmlManagedMsg = GALLANIX.XmlManagedMsg;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -13,35 +7,11 @@ using System.Linq;
 using System.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System.Xml;
-using JobManagerMsg = GALLANIX.MessageDefinitions.JobManager;
-using IDAMsg = GALLANIX.MessageDefinitions.IDA;
-using GALLANIX.WebServer.Models;
-using CVXmlManagedMsgStandard;
-using IDAMgr = GALLANIX.MessageDefinitions.IDA.Manager;
-using IDAUpgrade = GALLANIX.MessageDefinitions.IDA.Upgrade;
-using MCC = GALLANIX.MessageDefinitions.MCC;
-using IntelliSnap = GALLANIX.MessageDefinitions.IntelliSnap;
-using GALLANIX.MessageDefinitions.App;
-using CVXmlManagedMsgWebReportStandard;
 using System.Net.Http;
 using System.Net.Mail;
-using CVXMLManagedMsgMM;
-using CVXmlManagedMsgTaskMgrStandard;
-using RestoreFSApiMsg = GALLANIX.MessageDefinitions.RestoreFSClone;
-using XmlManagedMsgCloudReplication = GALLANIX.XmlManagedMsg;
 
-using GALLANIX.MessageDefinitions;
-using CVWebLibStandard.API;
-using GALLANIX.MessageDefinitions.Entities;
-using LogMonitoringMsg = GALLANIX.MessageDefinitions.LogMonitoring;
 using Microsoft.Extensions.Configuration;
-using InstallMsg = GALLANIX.MessageDefinitions.Install;
 using System.Data.Common;
-using MasterConfigurationMsg = GALLANIX.MessageDefinitions.MasterConfiguration;
-using CVWebLibStandard.Interface;
-using DatabaseGovernanceMsg = GALLANIX.MessageDefinitions.DatabaseGovernance;
-using RecoveryValidatorMsg = GALLANIX.MessageDefinitions.RecoveryValidator;
-using TMMsgMsg = GALLANIX.MessageDefinitions.TMMsg;
 
 namespace GALLANIX.WebServer.Services
 {

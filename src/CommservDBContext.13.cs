@@ -5,7 +5,6 @@ using System.Data.SqlClient;
 using System.Text;
 using AppMgrCppSharp;
 using AppMsg;
-using GALLANIX.Diagnostics;
 using LogMonitoringMsg;
 using TMMsgMsg;
 using XmlManagedMsg;
@@ -615,7 +614,7 @@ namespace GALLANIX.WebServer.Services
             }
         }
 
-        GenericEntityResponse ICVMCCDbContext.UnLinkSubscriberOnCloudService(string reqXml, int userId, string subscriberCommcellGUID, out bool shouldDeleteApp)
+        AppMsg.GenericEntityResponse ICVMCCDbContext.UnLinkSubscriberOnCloudService(string reqXml, int userId, string subscriberCommcellGUID, out bool shouldDeleteApp)
         {
             SqlCommand command = new SqlCommand("MCC_UnLinkSubscriberCommcellFromCloudService");
             command.Parameters.AddWithValue("@xmlText ", reqXml);
@@ -648,7 +647,7 @@ namespace GALLANIX.WebServer.Services
             return entityResponse;
         }
 
-        GenericEntityResponse ICVMCCDbContext.LinkSubscriberOnCloudService(string reqXml, int userId, string subscriberCommcellGUID)
+        AppMsg.GenericEntityResponse ICVMCCDbContext.LinkSubscriberOnCloudService(string reqXml, int userId, string subscriberCommcellGUID)
         {
             SqlCommand command = new SqlCommand("MCC_LinkSubscriberCommcellToCloudService");
             command.Parameters.AddWithValue("@xmlText ", reqXml);

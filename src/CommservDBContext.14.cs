@@ -1,4 +1,4 @@
-using CvAppMsg;
+using AppMsg;
 using CvEntitiesMsg;
 using EVGuiMsg;
 using System;
@@ -71,7 +71,7 @@ namespace GALLANIX.WebServer.Services
             return XmlManagedMsg.XMLDecoder.ReadXml(pamameter.Value.ToString(), new MediaAgentMountPathInfo()) as MediaAgentMountPathInfo;
         }
 
-        public AppMsg.ProcessingInfoBase GetMediaAgents(int i_userId, int i_localeId, int i_extendedInfo, int i_excludeDeconfigured, int i_includeMAWithWebserverOnly, ref int o_errorCode, ref string o_errStr)
+        public ProcessingInfoBase GetMediaAgents(int i_userId, int i_localeId, int i_extendedInfo, int i_excludeDeconfigured, int i_includeMAWithWebserverOnly, ref int o_errorCode, ref string o_errStr)
         {
             SqlCommand command = new SqlCommand("AppGetMediaAgentList");
 

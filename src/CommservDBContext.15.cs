@@ -1,9 +1,6 @@
-using GALLANIX.WebServer.Models;
 using ApiMsg;
 using AppMsg;
 using CvEntitiesMsg;
-using CVWebServiceCore.Services;
-using CVWebservice.Models;
 using IdaMsg;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using TaskMgrMsg;
 using XmlManagedMsg;
 
 namespace GALLANIX.WebServer.Services

@@ -3,22 +3,6 @@ using System.Data;
 using System.Data.Common;
 using System.Data.SqlClient;
 using System.Web;
-using CVAppMgmtMsg;
-using CVAppMgmtService;
-using CVAppMgmtWrapperMsg;
-using CVCommonErrorcodes;
-using CVEntities;
-using CVEvent;
-using CVLicenseMsg;
-using CVLogUtil;
-using CVReplicationMsgs;
-using CVRestApi.Controller;
-using CVRestApi.DBClass;
-using CVRestApi.MSIMsg;
-using CVRestApi.UtilService;
-using CVSQLUtil;
-using CVUtilities;
-using CVWebLib;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -29,10 +13,7 @@ using Microsoft.Extensions.Options;
 using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using UMUsers;
 using XmlManagedMsg;
-using static GALLANIX.Entity.IDAEntities;
-using static CVEnums.IDAEnums;
 
 namespace GALLANIX.WebServer.Services
 {

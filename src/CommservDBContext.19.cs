@@ -8,9 +8,6 @@ using CvEntitiesMsg;
 using CVGuiMsg;
 using WebReportMsg;
 using XmlManagedMsg;
-using GALLANIX.WebServer.Services.BusinessLogic;
-using static GALLANIX.WebServer.Services.CVWebServices;
-using static GALLANIX.WebServer.Services.QSDKManager;
 
 namespace GALLANIX.WebServer.Services
 {

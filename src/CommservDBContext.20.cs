@@ -1,13 +1,5 @@
 using GALLANIX.WebServer.Handlers;
-using CvAppMsg;
-using CvCloudConnectorMsg;
-using CVDataCloudSearchMsg;
 using CvEntitiesMsg;
-using CVFunctional;
-using CVPatternMasker;
-using CVPowerMonitorMsg;
-using CVWebLib;
-using CVWebServices;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
@@ -21,8 +13,6 @@ using System.Net;
 using System.Text;
 using System.Web;
 using System.Xml;
-using XmlDataMsg;
-using XmlIDAMsg;
 using XmlManagedMsg;
 
 namespace GALLANIX.WebServer.Services
@@ -485,7 +475,7 @@ namespace GALLANIX.WebServer.Services
             capability = (sqlCommand.Parameters["@o_userCap"].Value == null || sqlCommand.Parameters["@o_userCap"].Value == DBNull.Value) ? 0 : Convert.ToInt64(sqlCommand.Parameters["@o_userCap"].Value);
         }
 
-        public bool RemoveSessions(XmlManagedMsg.ApiMsg.LogoffUsersRequest req)
+        public bool RemoveSessions(ApiMsg.LogoffUsersRequest req)
         {
             string cmdTxt = (new XMLEncoder()).encodeObject(req);
             SqlCommand cmd = new SqlCommand();

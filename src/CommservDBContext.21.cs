@@ -9,14 +9,8 @@ namespace GALLANIX.WebServer.Services
     using System.Data.SqlClient;
     using System.Text;
 
-    using ApiMsg = XmlManagedMsg.ApiMsg;
-    using AppMsg = XmlManagedMsg.AppMsg;
-    using CvEntitiesMsg = XmlManagedMsg.CvEntitiesMsg;
-    using DistributedStorageMsg = XmlManagedMsg.DistributedStorageMsg;
-    using EVGui = XmlManagedMsg.EVGuiMsg;
+    using EVGui = EVGuiMsg;
     using QCommonMsg = XmlManagedMsg.QCommonMsg;
-    using TM = XmlManagedMsg.TaskManagementMsg;
-    using TMMsgMsg = XmlManagedMsg.TMMsgMsg;
 
     public partial class CommservDBContext
     {

@@ -8,14 +8,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using System.Xml;
 
-using AppMsg = CVXmlManagedMsgStandard.CVAppMsg;
-using DM2Msg = CVXmlManagedMsgStandard.CVAppMsg;
-using EvMsg = CVXmlManagedMsgStandard.CVEvMsg;
-using MMMsg = CVXmlManagedMsgStandard.CVMediaAgentMgmtMsg;
-using WfMsg = CVXmlManagedMsgWorkflowStandard.CVWorkflowMsg;
-using MMRes = CVXmlManagedMsgStandard.CVMediaAgentManagementResourceStrings;
-using CvEntitiesMsg = CVXmlManagedMsgStandard.CVEntities;
-using TaskMgrNetInt = CVXmlManagedMsgTaskMgrStandard.CVTaskMgrNetIntMsg;
 
 namespace GALLANIX.WebServer.Services
 {

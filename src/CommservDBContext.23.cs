@@ -1,5 +1,4 @@
 using System;
-using CVWebService.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace GALLANIX.WebServer.Services

@@ -1,14 +1,10 @@
-using GALLANIX.WebServer.Extensions;
-using GALLANIX.WebServer.Repositories;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Xml.Linq;
-using GALLANIX.WebServer.LogHelper;
 using System.Data.SqlClient;
 using Microsoft.EntityFrameworkCore;
 using System.Data.Common;
-using GALLANIX.Common.Models;
 using MongoDB.Driver.Core.Operations;
 
 namespace GALLANIX.WebServer.Services

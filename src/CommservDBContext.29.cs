@@ -4,24 +4,12 @@ using System.Security.Policy;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
-using CVTMTaskManagerMsg;
-using AppMsg = CommServeAppMsg.AppMsg;
-using ApiMsg = CommServeAPIMsg.ApiMsg;
-using CommServeAppMsg;
 using System.Xml.Schema;
 using System.Diagnostics;
 using System.Text;
-using CVTMTaskManagerMsg.Entities;
 using System.Data.Common;
-using CVEdgePlanMsg = EdgePlanMsg.CVEdgePlanMsg;
-using CVIntelliSnapMsg = IntelliSnapMsg.CVIntelliSnapMsg;
-using CVCloudConnectorMsg = CloudConnectorMsg.CVCloudConnectorMsg;
-using CVXmlManagedMsg;
-using ArchiveIndexingMgmtMsg;
-using CVAlertMgmtMsg;
 using Microsoft.Extensions.Configuration;
 
-using CvWebApplication.Security;
 
 
 namespace GALLANIX.WebServer.Services

@@ -1,6 +1,4 @@
 using ApiMsg;
-using GALLANIX.WebServer.Interfaces;
-using GALLANIX.WebServer.Models;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -9,7 +7,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using static GALLANIX.WebServer.Services.Helper;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,4 +1,3 @@
-using GALLANIX.WebServer.Models;
 using Microsoft.EntityFrameworkCore;
 using MongoDB.Driver;
 using Newtonsoft.Json;

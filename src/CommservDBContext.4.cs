@@ -1,7 +1,6 @@
 using AppMsg;
 using CvEntitiesMsg;
 using CVGuiMsg;
-using EVDataAccess;
 using EVGuiMsg;
 using MongoDB.Bson.Serialization.Serializers;
 using System;
@@ -12,7 +11,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using CVInterfaces;
 using ApiMsg;
 using static EVGuiMsg.DT_node;
 using static AppMsg.GetDefaultDRSMListResp;
@@ -24,23 +22,11 @@ using static AppMsg.ApplicationAccessCheck;
 using static AppMsg.SetBrowseFooterInfoRequest;
 using static DM2ContentIndexingMsg.GetIndexingSettingsResp;
 using static DM2ContentIndexingMsg.VerifyIndexingLicenseResp;
-using CVXmlManagedMsgCore.XmlManagedMsgAuthCore;
-using CVXmlManagedMsgCore.XmlManagedMsgMediaManagementCore;
-using CVXmlManagedMsgCore.XmlManagedMsgMetallicCore;
-using CVXmlManagedMsgCore.XmlManagedMsgWorkflowWebMsgCore;
-using EVNetDataProcsCore;
-using EVEntityUtilsCore.EVEntityUtils.App;
 using static AppMsg.ClientDataMigrationJobResponse;
 using static DM2ContentIndexingMsg.IndexingGetJobReq;
 using static DM2ContentIndexingMsg.IndexingGetJobResp;
 using static DM2ContentIndexingMsg.IndexingV2GetJobListReq;
 using static DM2ContentIndexingMsg.IndexingV2GetJobListResp;
-using static ConfigMsg.CVConfiguration;
-using CVIdMSPAppsLib;
-using static QAMgmtAgentMsg.QAMgmtAction;
-using static QAMgmtAgentMsg.QAMgmtStatus;
-using BrowseMsg;
-using CVXmlManagedMsgCore.XmlManagedMsgMediaManagementCore.Discussions;
 
 namespace GALLANIX.WebServer.Services
 {

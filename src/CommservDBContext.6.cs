@@ -4,8 +4,6 @@ using System.Data.Common;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Linq;
-using GALLANIX.WebServer.Controllers;
-using GALLANIX.WebServer.Helpers;
 
 namespace GALLANIX.WebServer.Services
 {

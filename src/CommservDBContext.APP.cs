@@ -662,7 +662,7 @@ namespace GALLANIX.WebServer.Services
         /// <param name="localeId">Defaulfs to 1, not used</param>
         /// <param name="request">Update plan request</param>
         /// <returns>Response object</returns>
-        public GenericResp AppPlanUpdateV2(int userId, int localeId, UpdatePlanReq request)
+        public ApiMsg.GenericResp AppPlanUpdateV2(int userId, int localeId, UpdatePlanReq request)
         {
             SqlCommand sqlCommand = new SqlCommand("AppPlanUpdateV2");
 

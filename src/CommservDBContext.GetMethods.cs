@@ -2,23 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
-using AgentGroupCppSharp;
 using ApiMsg;
 using AppMsg;
 using AppMgrCppSharp;
-using CloudUtilsCppSharp;
-using CommonCppSharp;
 using CommonMsg;
-using CVAppMgrCppSharp;
 using CvEntitiesMsg;
-using CVEvExternalCppSharp;
-using CVEvWFCppSharp;
-using CvOffice365APIMsg;
-using CVUploadVMDK;
-using CVVMBackup;
-using JMExtern.JMCppSharp;
-using LogManCppSharp;
-using RequestType = JMExtern.JMCppSharp.RequestType;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 
 namespace GALLANIX.WebServer.Services
 {
-	using GALLANIX.CVNum;
 	using CvEntitiesMsg;
 	public partial class CommservDBContext
 	{

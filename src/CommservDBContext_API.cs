@@ -3,9 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using ApiMsg = XmlManagedMsg.Api;
-using AppMsg = XmlManagedMsg.AppServices;
-using CvEntitiesMsg = XmlManagedMsg.VCenter;
 using UnmanagedMethodWrapper = AppMgrCppSharp.QSDKApiCppSharp;
 using XmlManagedMsg;
 

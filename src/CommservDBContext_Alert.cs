@@ -3,11 +3,9 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 using System.Xml;
-using CVEntitiesMsg;
 using System.Data.SqlClient;
 using XmlManagedMsg;
 using System.Linq;
-using CVManagedMsgBase;
 using CVGuiMsg;
 using System.Text.RegularExpressions;
 

@@ -3,24 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using CVAppMgrCppSharp;
-using GALLANIX.WebServer.Utils;
 using System.Xml;
 using XmlManagedMsg;
-using AppMsg = AppMsgMsg;
-using ApiMsg = APIMsgMsg;
-using CvEntitiesMsg = CvEntitiesMsgMsg;
-using BlockReplicationMsg = BlockReplicationMsgMsg;
-using TMMsgMsg = TMMsgMsgMsg;
-using TMConstants = CVTaskMgrCppSharp.TM_Constants;
 using System.Text;
-using CVRegionCppSharp;
-using WebReportMsg = WebReportMsgMsg;
 using System.Net.Mail;
-using AppApiCppSharp;
-using App = CVAppMgrCppSharp.App;
-using APIMsgMsg;
-using CVTaskMgrCppSharp;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -4,14 +4,9 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Xml.XPath;
 using System.Xml.Serialization;
-using AsyncOperations;
-using CommonUtility;
 using Microsoft.Win32;
-using networkbrowseMsg;
 using AppMsg;
 using CvEntitiesMsg;
-using CVXmlManagedMsg;
-using ExceptionManagement;
 
 namespace GALLANIX.WebServer.Services
 {

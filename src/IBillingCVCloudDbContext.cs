@@ -1,8 +1,4 @@
 using System.Data;
-using CommonUtility;
-using CSFund.IDABase;
-using CVDbXmlWrapperStandard;
-using CVXmlManagedMsgStandard;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using CVXmlManagedMsgStandard;
 using CvEntitiesMsg;
 using AppMsg;
 using databrowseMsg;
-using CommonUtility;
 using System.Xml.Linq;
 
 

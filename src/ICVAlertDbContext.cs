@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using CVXmlManagedMsgStandard;
 using CvEntitiesMsg;
 using AppMsg;
 using CVGuiMsg;
-using CommonUtility;
 
 
 namespace GALLANIX.WebServer.Services

@@ -1,7 +1,5 @@
 using System.Data.SqlClient;
 using AppMsg;
-using CVXmlManagedMsgStandard;
-using CommonUtility;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using CVXmlManagedMsgStandard;
 using CvEntitiesMsg;
 using AppMsg;
-using CommonUtility;
-using CVApiMsgStandard;
 
 namespace GALLANIX.WebServer.Services
 {

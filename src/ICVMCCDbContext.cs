@@ -1,8 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AppMsg = GalaxyMsg;
-using EVGuiMsg = GalaxyMsg;
-using ApiMsg = GalaxyMsg;
 
 namespace GALLANIX.WebServer.Services
 {

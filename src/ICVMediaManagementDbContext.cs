@@ -1,9 +1,4 @@
 using System;
-using AppMsg = GalaxyMsg;
-using DM2ContentIndexingMsg = GalaxyMsg;
-using EVGuiMsg = GalaxyMsg;
-using ApiMsg = GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,16 +1,6 @@
 using System;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using ADHelper;
-using CVPasswordGenerator;
-using QList = CVCppSharpWrapper.QList;
-using CVDBCliSharp;
-using CVAppMgrWrapperDB;
-using CVCPPProfileSharp;
-using CVAppMgrApp;
-using CVDMBridge;
 
 
 namespace GALLANIX.WebServer.Services

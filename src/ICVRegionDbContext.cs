@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using ApiMsg = GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
 
 namespace GALLANIX.WebServer.Services
 {

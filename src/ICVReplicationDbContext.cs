@@ -1,13 +1,6 @@
+using AppMsg;
 using System;
 using System.Collections.Generic;
-using GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using TM = CVXmlManagedMsg.Msgs.TaskMgrMsg.TaskMgrMsg_TaskRequest;
-using TMMsgMsg = GalaxyMsg;
-using BlrMsg = GalaxyMsg;
-using BlockReplicationMsg = GalaxyMsg;
-using EVGuiMsg = GalaxyMsg;
-using ApiMsg = GalaxyMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,7 +1,5 @@
+using AppMsg;
 using System.Collections.Generic;
-using GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using WebReportMsg = GalaxyMsg;
 namespace GALLANIX.WebServer.Services
 {
     /// <summary>

@@ -1,9 +1,4 @@
 using System;
-using GalaxyMsg;
-using UMMsg = CVXmlManagedMsg.Msgs.UMMsg;
-using CVGuiMsg = GalaxyMsg;
-using WebReportMsg = GalaxyMsg;
-using AppMsg = GalaxyMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,4 +1,3 @@
-using WebReportMsg = GalaxyMsg;
 namespace GALLANIX.WebServer.Services
 {
     /// <summary>

@@ -1,18 +1,8 @@
 using System;
 using System.Xml;
-using AppMsg = GalaxyMsg;
 using System.Data.SqlClient;
 using System.Collections.Generic;
 using System.Xml.Linq;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using TM = CVXmlManagedMsg.Msgs.TaskMgrMsg.TaskMgrMsg_TaskRequest;
-using TMMsgMsg = GalaxyMsg;
-using ApiMsg = GalaxyMsg;
-using TaskManagerMessage= GalaxyMsg;
-using TaskMgrCPPSDK;
-using TaskMgrCPPSDKWrapper;
-using TaskMgrConstants;
-using CommservDB2.Microsoft;
 
 
 namespace GALLANIX.WebServer.Services

@@ -1,6 +1,3 @@
-using AppMsg = GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using TMMsgMsg = GalaxyMsg;
 
 namespace GALLANIX.WebServer.Services
 {

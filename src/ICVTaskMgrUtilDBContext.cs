@@ -1,10 +1,5 @@
 using System;
 using System.Collections.Generic;
-using AppMsg = GalaxyMsg;
-using TmMsg = GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using TMMsgMsg = GalaxyMsg;
-using CVXmlManagedMsg.Msgs.TaskMgrMsg;
 
 namespace GALLANIX.WebServer.Services
 {

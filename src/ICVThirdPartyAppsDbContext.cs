@@ -2,15 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Data.SqlClient;
-using GalaxyMsg;
-using CvEntitiesMsg = CVXmlManagedMsg.Msgs.CvEntitiesMsg;
-using QList = CVCppSharpWrapper.QList;
-using CVAppMgrWrapperDB;
-using CVCPPProfileSharp;
-using CVAppMgrApp;
-using CVDotNetStubWrapperDB;
-using EVGuiMsg = GalaxyMsg;
-using AppMsg = GalaxyMsg;
 
 namespace GALLANIX.WebServer.Services
 {

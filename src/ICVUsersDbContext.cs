@@ -1,8 +1,8 @@
+using System;
 using System.Collections.Generic;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.CvEntitiesMsg;
-using static GALLANIX.WebServer.Services.CVEntity;
-using static GALLANIX.WebServer.Services.DM2ContentIndexingMsg;
+using AppMsg;
+using CvEntitiesMsg;
+using DM2ContentIndexingMsg;
 namespace GALLANIX.WebServer.Services
 {
     /// <summary>

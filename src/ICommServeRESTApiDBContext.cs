@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Pinvoke = CVAppMgrCppSharp;
-using TaskMgmt = CVXmlManagedMsgTaskMgrStandard;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.ApiMsg;
-using unitySearch = GALLANIX.WebServer.Services.UnifiedSearchMsg;
-using DBObject = CVXmlManagedMsgBaseStandard.DBObjectPSM;
-using static GALLANIX.WebServer.Services.CVGuiMsg;
-using Base = CVXmlManagedMsgBaseStandard;
-using static GALLANIX.WebServer.Services.DM2ContentIndexingMsg;
-using static GALLANIX.WebServer.Services.EVGuiMsg;
-using static GALLANIX.WebServer.Services.CVModelsMsg;
+using AppMsg;
+using ApiMsg;
+using CVGuiMsg;
+using Base = XmlManagedMsg;
+using DM2ContentIndexingMsg;
+using EVGuiMsg;
 
 namespace GALLANIX.WebServer.Services
 {
@@ -69,7 +64,7 @@ namespace GALLANIX.WebServer.Services
         /// flag defaults to 0, and both URLs pass through ref arguments in either direction.
         /// </summary>
         int GetLongUrl(int userId, ref string shortUrl, ref string longUrl, int flag = 0);
-        GenericResp SetEULAFlag(SetEULAFlagRequest req);
+        AppMsg.GenericResp SetEULAFlag(SetEULAFlagRequest req);
         string GetEmailServerDetails();
         /// <summary>
         /// Navigation settings come back through respObject, with errors reported in errorCode and
@@ -134,7 +129,7 @@ namespace GALLANIX.WebServer.Services
         int getShortUrl(string url, int userId, ref string shortUrl, AppMsg.UrlConvertionFlag flag = AppMsg.UrlConvertionFlag.None);
         GenericEntityResponse SetSmartMAStateDetails(int userId, int localeId, SetSmartMAStateManagementReq request);
         SmartMAStateManagementResp GetSmartMAStateDetails(int userId);
-        GenericResp AppUpdateAutomationResults(UpdateAutomationResults request);
+        AppMsg.GenericResp AppUpdateAutomationResults(UpdateAutomationResults request);
         EntityDetails GetNameIdEntity(int entityType, int userId, string whereClause = "");
         CvEntitiesMsg.CommCellEntity getCommcellEntity();
         string GetMetallicLicenseKey();

@@ -1,19 +1,14 @@
 using System.Collections.Generic;
 using System.Data;
-using static GALLANIX.WebServer.Services.ApiMsg;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.CvEntitiesMsg;
-using static GALLANIX.WebServer.Services.CVGuiMsg;
-using static GALLANIX.WebServer.Services.DM2ContentIndexingMsg;
-using static GALLANIX.WebServer.Services.EVGuiMsg;
-using static GALLANIX.WebServer.Services.IdaMsg;
-using static GALLANIX.WebServer.Services.LogMonitoringMsg;
-using static GALLANIX.WebServer.Services.WorkflowMsg;
-using unity = GALLANIX.WebServer.Services.UnifiedSearchMsg;
-using DBObject = CVXmlManagedMsgBaseStandard.DBObjectPSM;
-using Base = CVXmlManagedMsgBaseStandard;
-using TaskMgmt = CVXmlManagedMsgTaskMgrStandard;
-using Workflow = CVXmlManagedMsgWorkflowStandard;
+using ApiMsg;
+using AppMsg;
+using CvEntitiesMsg;
+using CVGuiMsg;
+using DM2ContentIndexingMsg;
+using EVGuiMsg;
+using IdaMsg;
+using LogMonitoringMsg;
+using WorkflowMsg;
 
 namespace GALLANIX.WebServer.Services
 {

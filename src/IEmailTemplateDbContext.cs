@@ -1,6 +1,6 @@
 using System;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.ApiMsg;
+using AppMsg;
+using ApiMsg;
 
 namespace GALLANIX.WebServer.Services
 {
@@ -13,9 +13,9 @@ namespace GALLANIX.WebServer.Services
         /// Templates, type, company and locale filters are nullable, and listIds is given as a
         /// single string.
         /// </summary>
-        string GetEmailTemplates(int userId, int localeId, string listIds, Nullable<int> templateTypeId, Nullable<int> ownerCompanyId, ListPropertyLevels listPropertyLevel, Nullable<int> filterLocaleId);
+        string GetEmailTemplates(int userId, int localeId, string listIds, Nullable<int> templateTypeId, Nullable<int> ownerCompanyId, AppMsg.ListPropertyLevels listPropertyLevel, Nullable<int> filterLocaleId);
         string GetEmailTemplateTokens(int userId, int localeId, Nullable<int> templateTypeId);
-        string GetEmailTemplateTypes(int userId, int localeId, string listIds, ListPropertyLevels listPropertyLevel, Nullable<int> filterLocaleId);
+        string GetEmailTemplateTypes(int userId, int localeId, string listIds, AppMsg.ListPropertyLevels listPropertyLevel, Nullable<int> filterLocaleId);
         /// <summary>
         /// Each call here returns its response as a serialized string.
         /// </summary>

@@ -1,7 +1,7 @@
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.CVGuiMsg;
-using static GALLANIX.WebServer.Services.ApiMsg;
-using static GALLANIX.WebServer.Services.IdaMsg;
+using AppMsg;
+using CVGuiMsg;
+using ApiMsg;
+using IdaMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,13 +1,13 @@
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.ApiMsg;
-using static GALLANIX.WebServer.Services.EVGuiMsg;
-using static GALLANIX.WebServer.Services.CVGuiMsg;
-using static GALLANIX.WebServer.Services.IdaMsg;
-using static GALLANIX.WebServer.Services.StorageProvisioningMsg;
-using static GALLANIX.WebServer.Services.WorkflowMsg;
+using AppMsg;
+using ApiMsg;
+using EVGuiMsg;
+using CVGuiMsg;
+using IdaMsg;
+using StorageProvisioningMsg;
+using WorkflowMsg;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using static GALLANIX.WebServer.Services.DM2ContentIndexingMsg;
+using DM2ContentIndexingMsg;
 namespace GALLANIX.WebServer.Services
 {
     /// <summary>

@@ -1,9 +1,8 @@
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.JobManagerMsg;
-using static GALLANIX.WebServer.Services.TMMsgMsg;
-using static GALLANIX.WebServer.Services.JobStatus;
+using AppMsg;
+using JobManagerMsg;
+using TMMsgMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,4 +1,4 @@
-using static GALLANIX.WebServer.Services.AppMsg;
+using AppMsg;
 
 
 namespace GALLANIX.WebServer.Services

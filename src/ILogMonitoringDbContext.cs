@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.LogMonitoringMsg;
-using static GALLANIX.WebServer.Services.TMMsgMsg;
+using AppMsg;
+using LogMonitoringMsg;
+using TMMsgMsg;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,6 +1,6 @@
 using GALLANIX.WebServer.Services;
-using static GALLANIX.WebServer.Services.AppMsg;
-using static GALLANIX.WebServer.Services.IdaMsg;
+using AppMsg;
+using IdaMsg;
 
 namespace GALLANIX.WebServer.Services
 {

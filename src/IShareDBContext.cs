@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Xml.Linq;
 using ApiMsg;
 using AppMsg;
-using GALLANIX.WebServer.Response;
 using CvEntitiesMsg;
 
 namespace GALLANIX.WebServer.Services

@@ -1,5 +1,4 @@
 using StorageProvisioningMsg;
-using GALLANIX.WebServer.Auth;
 
 namespace GALLANIX.WebServer.Services
 {

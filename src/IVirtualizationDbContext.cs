@@ -31,7 +31,7 @@ namespace GALLANIX.WebServer.Services
 
         GetBlockReplicationBootInfoResp GetContinuousReplicationMonitorBootInfo(GetBlockReplicationBootInfoReq request);
 
-        GenericResp UpdateContinuousReplicationMonitorBootInfo(SetBlockReplicationBootInfoReq request);
+        AppMsg.GenericResp UpdateContinuousReplicationMonitorBootInfo(SetBlockReplicationBootInfoReq request);
         
         public GetVMInfoResp GetVMInfo(GetVMInfoReq request);
 
@@ -51,6 +51,6 @@ namespace GALLANIX.WebServer.Services
 
         (CVGuiMsg.GenericResp, bool) SetElteraImpersonationCredentials(string login, string password);
 
-        GenericResp DeleteReplicationGroup(int replicationGroupId, int userId, int localeId);
+        AppMsg.GenericResp DeleteReplicationGroup(int replicationGroupId, int userId, int localeId);
     }
 }

@@ -1,7 +1,6 @@
 using System.Data.SqlClient;
 using CvEntitiesMsg;
 using WorkflowMsg;
-using GALLANIX.WebServer.Database;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,7 +1,3 @@
-using GALLANIX.WebServer.Util;
-using GALLANIX.WebServer.Util.Logger;
-using CVComponent;
-using CVMessageProto.SDK;
 using Newtonsoft.Json;
 using System;
 using System.Data;

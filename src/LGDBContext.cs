@@ -1,11 +1,9 @@
 using AppMgrCppSharp;
-using GALLANIX.XmlManagedMsg;
 using Microsoft.Extensions.DependencyInjection;
 using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Text;
-using WebReportMsg = GALLANIX.XmlManagedMsg.Report.WebReport;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -1,4 +1,4 @@
-using CVPatchStatus.Models.Status;
+using static CVPatchStatus.Models.Status;
 
 namespace CVPatchStatus.Services
 {

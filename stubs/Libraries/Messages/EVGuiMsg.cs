@@ -1,0 +1,45 @@
+// Stand-in for the maker's EVGuiMsg message family.
+using XmlManagedMsg;
+
+namespace EVGuiMsg
+{
+    public class BLREligibleClientsResp : ProcessingInfoBase
+    {
+    }
+
+    public class CN2GetRegCommcellsResp : ProcessingInfoBase
+    {
+    }
+
+    public class DT_node : ProcessingInfoBase
+    {
+    }
+
+    public class GenericResp : ProcessingInfoBase
+    {
+    }
+
+    public class GetVirtualMachineDestinationsReq : ProcessingInfoBase
+    {
+    }
+
+    public class IdName : ProcessingInfoBase
+    {
+    }
+
+    public class MediaAgentMountPathInfo : ProcessingInfoBase
+    {
+    }
+
+    public class RegistrationInformation : ProcessingInfoBase
+    {
+    }
+
+    public class UMDSProviderListReq : ProcessingInfoBase
+    {
+    }
+
+    public class UMDSProviderListResp : ProcessingInfoBase
+    {
+    }
+}

@@ -1,0 +1,109 @@
+// Stand-in for the maker's WebReportMsg message family.
+using XmlManagedMsg;
+
+namespace WebReportMsg
+{
+    public class BillingGroup : ProcessingInfoBase
+    {
+    }
+
+    public class CCClient : ProcessingInfoBase
+    {
+    }
+
+    public class CheckCloudUserCapabilityReq : ProcessingInfoBase
+    {
+    }
+
+    public class CheckCloudUserCapabilityResp : ProcessingInfoBase
+    {
+    }
+
+    public class CloudMetricsUserReq : ProcessingInfoBase
+    {
+    }
+
+    public class CloudMetricsUserResp : ProcessingInfoBase
+    {
+    }
+
+    public class CloudUserCapabilityOperationReq : ProcessingInfoBase
+    {
+    }
+
+    public class CommCell : ProcessingInfoBase
+    {
+    }
+
+    public class Contract : ProcessingInfoBase
+    {
+    }
+
+    public class GetCommCellSKUsReq : ProcessingInfoBase
+    {
+    }
+
+    public class GetCommCellSKUsResp : ProcessingInfoBase
+    {
+    }
+
+    public class GetCommCellSiteReq : ProcessingInfoBase
+    {
+    }
+
+    public class GetCommCellSiteResp : ProcessingInfoBase
+    {
+    }
+
+    public class GetCustomerUserGroupsInfoReq : ProcessingInfoBase
+    {
+    }
+
+    public class GetCustomerUserGroupsInfoResp : ProcessingInfoBase
+    {
+    }
+
+    public class GetProxyClientsAssociationResp : ProcessingInfoBase
+    {
+    }
+
+    public class GetTilesReq : ProcessingInfoBase
+    {
+    }
+
+    public class GetTilesResp : ProcessingInfoBase
+    {
+    }
+
+    public class ProfileReq : ProcessingInfoBase
+    {
+    }
+
+    public class ProfileResp : ProcessingInfoBase
+    {
+    }
+
+    public class ReportConfigReq : ProcessingInfoBase
+    {
+    }
+
+    public class SLAReportReq : ProcessingInfoBase
+    {
+    }
+
+    public class SLAReportResp : ProcessingInfoBase
+    {
+    }
+
+    public class StoreItemResp : ProcessingInfoBase
+    {
+    }
+
+    public class TagViewEditReq : ProcessingInfoBase
+    {
+    }
+
+    public class TagViewEditResp : ProcessingInfoBase
+    {
+    }
+}
