@@ -1,3 +1,4 @@
+using ArchiveIndexingMgmtMsg;
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Policy;
@@ -404,7 +405,7 @@ namespace GALLANIX.WebServer.Services
             }
             else
             {
-                throw new Exceptions.CVDBException(Exceptions.CVDBException.DBErrorType.NotFound, "No client details found for a Instance");
+                throw new CVDBException(CVDBException.DBErrorType.NotFound, "No client details found for a Instance");
             }
             return clientInfo;
         }

@@ -434,7 +434,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("@userId", userId));
             cmd.Parameters.Add(new SqlParameter("@localeId", localeId));
             cmd.Parameters.Add(new SqlParameter("@repGroupId", repGroupId));
-            return ExecuteScalar<GetReplicationGroupResp>(cmd);
+            return ExecuteScalar<ApiMsg.GetReplicationGroupResp>(cmd);
         }
         
         public bool replicationGroupSecurityCheck(int userId)

@@ -385,4 +385,7 @@ namespace ApiMsg
     public class UsageOperationResp : ProcessingInfoBase
     {
     }
+    public class UsageQuota : ProcessingInfoBase
+    {
+    }
 }

@@ -888,4 +888,35 @@ namespace AppMsg
     public class VmStatusEnum : ProcessingInfoBase
     {
     }
+    public class ADSIDInfo : ProcessingInfoBase
+    {
+    }
+
+    public class CVConstants : ProcessingInfoBase
+    {
+    }
+
+    public class DataSourceAppType : ProcessingInfoBase
+    {
+    }
+
+    public class GetLatestSPFilesInfoRequest : ProcessingInfoBase
+    {
+    }
+
+    public class PackageInfo_simPackageId : ProcessingInfoBase
+    {
+    }
+
+    public class PseudoClientsInfo : ProcessingInfoBase
+    {
+    }
+
+    public class VirtualServerInstance : ProcessingInfoBase
+    {
+    }
+
+    public class VirtualServerPseudoClientProperties : ProcessingInfoBase
+    {
+    }
 }

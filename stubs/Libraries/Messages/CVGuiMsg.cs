@@ -82,4 +82,7 @@ namespace CVGuiMsg
     public class SmartMAStateManagementResp : ProcessingInfoBase
     {
     }
+    public class SNMPNotificationType : ProcessingInfoBase
+    {
+    }
 }

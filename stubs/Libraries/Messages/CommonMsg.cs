@@ -18,4 +18,11 @@ namespace CommonMsg
     public class VSVendor : ProcessingInfoBase
     {
     }
+    public class COMMONErrorCode : ProcessingInfoBase
+    {
+    }
+
+    public class ErrorCode : ProcessingInfoBase
+    {
+    }
 }

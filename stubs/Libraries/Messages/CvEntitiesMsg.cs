@@ -97,4 +97,7 @@ namespace CvEntitiesMsg
     public class WorkflowEntity : ProcessingInfoBase
     {
     }
+    public class MonitoringPolicyEntity : ProcessingInfoBase
+    {
+    }
 }

@@ -86,4 +86,11 @@ namespace DM2ContentIndexingMsg
     public class WARegisteredSitesResp : ProcessingInfoBase
     {
     }
+    public class CloudAppsConstants : ProcessingInfoBase
+    {
+    }
+
+    public class NASClientsResp : ProcessingInfoBase
+    {
+    }
 }

@@ -50,4 +50,31 @@ namespace LogMonitoringMsg
     public class SharedEntityOpResponse : ProcessingInfoBase
     {
     }
+    public class AdminOption : ProcessingInfoBase
+    {
+    }
+
+    public class DataCapturingOptions : ProcessingInfoBase
+    {
+    }
+
+    public class JobOption : ProcessingInfoBase
+    {
+    }
+
+    public class LogMonitoringSearchOption : ProcessingInfoBase
+    {
+    }
+
+    public class MonitorPolicyStatus : ProcessingInfoBase
+    {
+    }
+
+    public class SearchInfoOption : ProcessingInfoBase
+    {
+    }
+
+    public class SyslogProtocolType : ProcessingInfoBase
+    {
+    }
 }

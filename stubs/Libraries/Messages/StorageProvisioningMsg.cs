@@ -30,4 +30,7 @@ namespace StorageProvisioningMsg
     public class MMSProvStoragePoolInfo : ProcessingInfoBase
     {
     }
+    public class MMSProvFeatureIds : ProcessingInfoBase
+    {
+    }
 }

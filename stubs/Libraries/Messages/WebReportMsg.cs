@@ -106,4 +106,15 @@ namespace WebReportMsg
     public class TagViewEditResp : ProcessingInfoBase
     {
     }
+    public class CVReportSearchMetadata : ProcessingInfoBase
+    {
+    }
+
+    public class CVReportSearchMsg : ProcessingInfoBase
+    {
+    }
+
+    public class CVReportSearchMsgType : ProcessingInfoBase
+    {
+    }
 }

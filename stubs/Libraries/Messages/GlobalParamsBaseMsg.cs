@@ -1,0 +1,9 @@
+// Stand-in for the maker's GlobalParamsBaseMsg message family.
+using XmlManagedMsg;
+
+namespace GlobalParamsBaseMsg
+{
+    public enum ResultCode
+    {
+    }
+}
