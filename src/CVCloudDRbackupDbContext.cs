@@ -112,7 +112,7 @@ namespace GALLANIX.WebServer.Services
                     // These flags describe the caller rather than a set, so each row overwrites
                     // them. They are only meaningful when at least one row is returned, and they
                     // stay false on an empty result.
-                    backupFile.caltanoEmployee = dr.Field<bool>("IsCVEmployee");
+                    backupFile.cvltEmployee = dr.Field<bool>("IsCVEmployee");
                     backupFile.isApprover = dr.Field<bool>("isApprover");
                     set.setId = dr.Field<int>("SetId");
                     string companyName = dr.Field<string>("company");

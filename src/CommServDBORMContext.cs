@@ -33,7 +33,7 @@ namespace GALLANIX.WebServer.Services
                 {
                     var sw = new Stopwatch();
                     sw.Start();
-                    result = Database.ExecuteSqlCommand(statement, args);
+                    result = Database.ExecuteSqlRaw(statement, args);
                     sw.Stop();
 
                     // Clearing the last error here keeps an earlier failed attempt from being

@@ -606,7 +606,7 @@ namespace GALLANIX.WebServer.Services
             {
                 // On an exception, an error response with code 1 is returned instead of throwing,
                 // so callers check errorCode.
-                GenericEntityResponse entityResponse = new GenericEntityResponse();
+                AppMsg.GenericEntityResponse entityResponse = new AppMsg.GenericEntityResponse();
                 entityResponse.errorCode = 1;
                 entityResponse.errorString = "Error while updating properties.";
                 Logger.Write(Severity.Error, "Error while updating properties." + exc.ToString());
@@ -621,7 +621,7 @@ namespace GALLANIX.WebServer.Services
             command.Parameters.AddWithValue("@i_userId ", userId);
             command.Parameters.AddWithValue("@subscriberCommcellGUID ", subscriberCommcellGUID);
             command.CommandType = CommandType.StoredProcedure;
-            GenericEntityResponse entityResponse = new GenericEntityResponse();
+            AppMsg.GenericEntityResponse entityResponse = new AppMsg.GenericEntityResponse();
             // Stays false unless the procedure returns a row that says otherwise.
             shouldDeleteApp = false;
             try
@@ -638,7 +638,7 @@ namespace GALLANIX.WebServer.Services
             }
             catch (Exception exc)
             {
-                entityResponse = new GenericEntityResponse();
+                entityResponse = new AppMsg.GenericEntityResponse();
                 entityResponse.errorCode = 1;
                 entityResponse.errorString = "Error while updating properties.";
                 Logger.Write(Severity.Error, "Error while executing UnLinkSubscriberOnCloudService." + exc.ToString());
@@ -656,13 +656,13 @@ namespace GALLANIX.WebServer.Services
             command.CommandType = CommandType.StoredProcedure;
             try
             {
-                return this.ExecuteScalar<GenericEntityResponse>(command);
+                return this.ExecuteScalar<AppMsg.GenericEntityResponse>(command);
             }
             catch (Exception exc)
             {
                 // Failures are reported as errorCode 1 instead of an exception, matching
                 // UnLinkSubscriberOnCloudService.
-                GenericEntityResponse entityResponse = new GenericEntityResponse();
+                AppMsg.GenericEntityResponse entityResponse = new AppMsg.GenericEntityResponse();
                 entityResponse.errorCode = 1;
                 entityResponse.errorString = "Error while updating properties.";
                 Logger.Write(Severity.Error, "Error while executing LinkSubscriberOnCloudService." + exc.ToString());

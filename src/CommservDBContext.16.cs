@@ -40,7 +40,7 @@ namespace GALLANIX.WebServer.Services
             // parameter.
             parameter = new SqlParameter("@rv_planRuleId", SqlDbType.Int) { Direction = ParameterDirection.ReturnValue };
             sqlCmd1.Parameters.Add(parameter);
-            ExecuteStoredProcedure(sqlCmd: sqlCmd1);
+            ExecuteStoredProcedure(sqlCmd1);
 
             return (Convert.ToInt32(parameter.Value), XMLDecoder.ReadXml(parameter1.Value.ToString(), new ApiMsg.GenericResp()) as AppMsg.GenericResp);
         }
@@ -71,7 +71,7 @@ namespace GALLANIX.WebServer.Services
                 var unique1 = new SqlParameter("@o_uniqueEntityName", System.Data.SqlDbType.NVarChar, 1024)
                 { Value = String.Empty, Direction = System.Data.ParameterDirection.Output };
                 sqlCmd.Parameters.Add(unique1);
-                ExecuteStoredProcedure(sqlCmd: sqlCmd);
+                ExecuteStoredProcedure(sqlCmd);
                 // With a non-blank src, the procedure's output replaces the GUID fallback
                 // completely.
                 unique = unique1.Value.ToString();
@@ -95,7 +95,7 @@ namespace GALLANIX.WebServer.Services
             parameter.Value = 0;
             parameter.Direction = ParameterDirection.ReturnValue;
             cmd.Parameters.Add(parameter);
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
             return Convert.ToInt32(parameter.Value);
         }
 
@@ -157,7 +157,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("i_localeId", SqlDbType.Int) { Direction = ParameterDirection.Input, Value = localeId });
             var xmlParam = new SqlParameter("x_xmlData", SqlDbType.Xml) { Direction = ParameterDirection.InputOutput, Value = xml };
             cmd.Parameters.Add(xmlParam);
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
             return XMLDecoder.ReadXml(xmlParam.Value.ToString(), new ApiMsg.GenericResp()) as ApiMsg.GenericResp;
         }
 
@@ -289,7 +289,7 @@ namespace GALLANIX.WebServer.Services
             var rsErrString = new SqlParameter("@o_errString", SqlDbType.NVarChar, 1024)
             { Value = string.Empty, Direction = ParameterDirection.Output };
             cmd.Parameters.Add(rsErrString);
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
 
             planId = CVWebUtil.ConvertToType<int>(rsPlanId.Value.ToString());
             errCode = CVWebUtil.ConvertToType<int>(rsErrCode.Value.ToString());
@@ -318,7 +318,7 @@ namespace GALLANIX.WebServer.Services
             var rsErrString = new SqlParameter("@o_errString", SqlDbType.NVarChar, 1024)
             { Value = string.Empty, Direction = ParameterDirection.Output };
             cmd.Parameters.Add(rsErrString);
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
 
             xmlResp = rsXml.Value.ToString();
             errCode = CVWebUtil.ConvertToType<int>(rsErrCode.Value.ToString());
@@ -361,7 +361,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = i_userId, Direction = ParameterDirection.Input });
             var rsXml = new SqlParameter("@o_xmlClients", SqlDbType.Xml) { Value = 0, Direction = ParameterDirection.Output };
             cmd.Parameters.Add(rsXml);
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
             // The client XML is converted through IXMLMessageHelperService. The procedure name and
             // 1542 are passed along as arguments to ConvertToObject.
             return Provider.GetService<IXMLMessageHelperService>().ConvertToObject(rsXml.Value.ToString(), out var _, true, "AppPlanGetClientsAssociated", 1542);
@@ -392,7 +392,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = userId, Direction = ParameterDirection.Input });
 
             var usersCount = cmd.Parameters.Add(new SqlParameter("@o_usersCount", System.Data.SqlDbType.Int) { Value = 0, Direction = ParameterDirection.Output });
-            ExecuteStoredProcedure(sqlCmd: cmd);
+            ExecuteStoredProcedure(cmd);
 
             // The count arrives as an Output parameter and is parsed from its text form.
             return CVWebUtil.ConvertToType<int>(usersCount.Value.ToString());

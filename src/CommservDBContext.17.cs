@@ -141,7 +141,7 @@ namespace GALLANIX.WebServer.Services
         Direction = ParameterDirection.Output
       };
       command.Parameters.Add(value: (object) sqlParameter5);
-      this.ExecuteStoredProcedure(command: command);
+      this.ExecuteStoredProcedure(command);
       // Output values are read only after the call has run. Each is parsed from its string form,
       // so a DBNull value becomes an empty string before conversion.
       planId = CVWebUtil.ConvertToType<int>(value: sqlParameter1.Value.ToString());
@@ -156,13 +156,13 @@ namespace GALLANIX.WebServer.Services
 
     public void UpdatePlanEdgeDriveAssociationForPlansUsers(int planId)
     {
-      Logger.Write(severity: Severity.Flow, message: string.Format(format: "[{0}]: associating plan users with plan's edge drive.", arg0: (object) planId), method: nameof (UpdatePlanEdgeDriveAssociationForPlansUsers), lineNumber: 1713);
+      Logger.Write(severity: Severity.Flow, message: string.Format(format: "[{0}]: associating plan users with plan's edge drive.", arg0: (object) planId), __lM: nameof (UpdatePlanEdgeDriveAssociationForPlansUsers), __lN: 1713);
       // The whole batch runs only when the plan has a nonzero edge drive stored in APP_PlanProp;
       // with none, @edgeDriveId is 0 and nothing is inserted. Each MERGE only inserts, never
       // updates or deletes, so running this again adds only missing rows and leaves existing
       // associations as they are.
       string sql = "\r\n\r\n                DECLARE @edgeDriveId INT = ISNULL((SELECT CAST(attrVal AS INT) FROM APP_PlanProp WHERE componentNameId = @planId AND attrName = 'Assgined Edge Drive'), 0)\r\n\r\n                IF @edgeDriveId != 0 BEGIN\r\n\r\n                    MERGE   App_EdgeDriveAssociation AS TGT\r\n                    USING   (SELECT componentNameId FROM UMUsersProp WHERE attrName = 'Associated plan' AND attrVal = '1') AS SRC\r\n                    ON      TGT.clientId = @edgeDriveId AND TGT.entityType = 13 AND TGT.entityId = SRC.componentNameId AND assocType = 0  \r\n                    WHEN    NOT MATCHED THEN \r\n                                INSERT (clientId, entityType, entityId, assocType) VALUES (@edgeDriveId, 13, SRC.componentNameId, 0);\r\n\r\n                    MERGE   App_EdgeDriveAssociation AS TGT\r\n                    USING   (SELECT CAST(attrVal AS INT) AS groupId FROM APP_PlanProp WHERE attrName = 'Associated internal user group' AND componentNameId = @planId) AS SRC\r\n                    ON      TGT.clientId = @edgeDriveId AND TGT.entityType = 15 AND TGT.entityId = SRC.groupId AND assocType = 0 AND EXISTS(SELECT 1 FROM UMGroupsProp WHERE attrName = 'Associated plan' AND attrVal = @planId)\r\n                    WHEN    NOT MATCHED THEN \r\n                                INSERT (clientId, entityType, entityId, assocType) VALUES(@edgeDriveId, 15, SRC.groupId, 0);\r\n\r\n                    MERGE   App_EdgeDriveAssociation AS TGT\r\n                    USING   (SELECT CAST(attrVal AS INT) AS groupId FROM APP_PlanProp WHERE attrName = 'Associated external user group' AND componentNameId = @planId) AS SRC\r\n                    ON      TGT.clientId = @edgeDriveId AND TGT.entityType = 62 AND TGT.entityId = SRC.groupId AND assocType = 0 AND EXISTS(SELECT 1 FROM UMGroupsProp WHERE attrName = 'Associated plan' AND attrVal = @planId)\r\n                    WHEN    NOT MATCHED THEN \r\n                            INSERT (clientId, entityType, entityId, assocType) VALUES(@edgeDriveId, 62, SRC.groupId, 0);\r\n\r\n                END";
-      this.ExecuteCommand(sql: sql, parameters: (@"@planId", (object) planId));
+      this.ExecuteCommand(sql, (@"@planId", (object) planId));
     }
 
     public void AssociateClientsWithPlan(
@@ -182,15 +182,15 @@ namespace GALLANIX.WebServer.Services
           builder.Append(value: (object) client.clientId);
         }
         string qqListIds = builder.ToString();
-        Logger.Write(severity: Severity.Flow, message: string.Format(format: "[{0}]: associating {1} clients with plan {2}.", arg0: (object) planId, arg1: (object) clients.Count, arg2: (object) planId), method: nameof (AssociateClientsWithPlan), lineNumber: 1764);
+        Logger.Write(severity: Severity.Flow, message: string.Format(format: "[{0}]: associating {1} clients with plan {2}.", arg0: (object) planId, arg1: (object) clients.Count, arg2: (object) planId), __lM: nameof (AssociateClientsWithPlan), __lN: 1764);
         // The id list is formatted into the SQL text five times: once in the IN clause and four
         // times as the string argument to dbo.SplitIDString. All five must stay the same list, or
         // the UPDATE and the inserts would touch different clients.
         string sql = string.Format(format: "DECLARE @currentTime INT = dbo.GetUnixTime(GETUTCDATE())\r\n                                      \r\n                                      UPDATE APP_ClientProp SET modified = @currentTime WHERE attrName = 'Associated plan' AND componentNameId IN ({0})\r\n                                     \r\n                                      INSERT INTO APP_ClientProp (componentNameId, attrName, attrType, attrVal, created, modified, ccpId)     \r\n                                          SELECT _ID, 'Associated plan', 7, '{1}', @currentTime, 0, 0 FROM dbo.SplitIDString('{2}');\r\n                                     \r\n                                      MERGE   APP_ClientProp AS TGT\r\n                                      USING   (SELECT _ID FROM  dbo.SplitIDString('{3}')) AS SRC\r\n                                      ON      TGT.componentNameId = _ID AND attrName = 'Need Activation' AND attrType = 10 AND modified = 0\r\n                                      WHEN    NOT MATCHED THEN \r\n                                                  INSERT (componentNameId, attrName, attrType, attrVal, created, modified, ccpId) VALUES (_ID, 'Need Activation', 10, '0', @currentTime, 0, 0);\r\n                                     \r\n                                      MERGE   APP_ClientProp AS TGT\r\n                                      USING   (SELECT _ID FROM  dbo.SplitIDString('{4}')) AS SRC\r\n                                      ON      TGT.componentNameId = _ID AND attrName = 'Activated Mode' AND attrType = 10 AND modified = 0\r\n                                      WHEN    NOT MATCHED THEN \r\n                                                  INSERT (componentNameId, attrName, attrType, attrVal, created, modified, ccpId) VALUES (_ID, 'Activated Mode', 10, '1', @currentTime, 0, 0);", (object) qqListIds, (object) planId, (object) qqListIds, (object) qqListIds, (object) qqListIds);
-        this.ExecuteCommand(sql: sql);
+        this.ExecuteCommand(sql);
       }
       else
-        Logger.Write(severity: Severity.Info, message: string.Format(format: "[{0}]: clients to plan association skipped : no clients to be associated with plan found.", arg0: (object) planId), method: nameof (AssociateClientsWithPlan), lineNumber: 1789);
+        Logger.Write(severity: Severity.Info, message: string.Format(format: "[{0}]: clients to plan association skipped : no clients to be associated with plan found.", arg0: (object) planId), __lM: nameof (AssociateClientsWithPlan), __lN: 1789);
     }
 
     public ICollection<int> GetAssociatedStoragePolicyIds(
@@ -219,7 +219,7 @@ namespace GALLANIX.WebServer.Services
           // subclientStatus count. DISTINCT makes several backup sets that share a policy yield a
           // single id.
           string sql = "SELECT  DISTINCT CAST(APP." + (primary ? "dataArchGrpID" : "logArchGrpID") + " AS INT)\r\n                                          FROM    APP_BackupSetName BS WITH(NOLOCK) INNER JOIN APP_Application APP WITH(NOLOCK) ON BS.id = APP.backupSet\r\n                                          WHERE   BS.id IN (" + builder.ToString() + ") AND APP.appTypeId = 1030 AND (APP.subclientStatus & 8) != 0";
-          DataTable dataTable = this.ExecuteSelect(sql: sql);
+          DataTable dataTable = this.ExecuteSelect(sql);
           for (int index = 0; index < (dataTable.Rows?.Count ?? 0); ++index)
             intList.Add(item: (int) dataTable.Rows[index][0]);
         }
@@ -255,7 +255,7 @@ namespace GALLANIX.WebServer.Services
           // with status bit 4096 set and specialClientFlags 0, and collects those clients' owners
           // into @t.
           string sql = "\r\n                        DECLARE @t AS TABLE(userId INT, userGroupId INT, externalGroupId INT)\r\n                        INSERT INTO @t\r\n                        SELECT userId, userGroupId, externalGroupId FROM dbo.sec_getClientOwners(0) WHERE clientId IN \r\n                        (\r\n                        SELECT\tCL.id\r\n                        FROM\tAPP_Client CL WITH(NOLOCK) INNER JOIN APP_Application SC WITH(NOLOCK) ON CL.id = SC.clientId\t\t \r\n                        WHERE\tCL.status & 4096 > 0 AND CL.specialClientFlags = 0 AND SC.id IN (\r\n                                    SELECT  SCP.componentNameId \r\n                                    FROM    APP_Application SC2 WITH(NOLOCK)\r\n                                            INNER JOIN APP_SubClientProp SCP WITH(NOLOCK) ON SC2.id = SCP.componentNameId AND SCP.attrName = 'associated subclient policy' AND SCP.modified = 0 and SCP.attrVal IN\r\n                                            (\r\n\t\t\t\t\t\t                        SELECT CAST(id AS VARCHAR) FROM APP_Application WHERE appTypeId = 1030 AND backupSet IN (" + builder.ToString() + ")\r\n                                            )\r\n\t\t                        )\r\n                        )\r\n\r\n                        SELECT DISTINCT 13 [EntityType], CO.userId\t\t\t[EntityId]                    \r\n                        FROM  @t CO WHERE EXISTS (SELECT 1 FROM UMUsers WHERE id =  CO.userId) \r\n                        UNION \r\n                        SELECT DISTINCT 15 [EntityType], CO.userGroupId\t    [EntityId]\r\n                        FROM  @t CO WHERE EXISTS (SELECT 1 FROM UMGroups WHERE id =  CO.userGroupId)                       \r\n                        UNION \r\n                        SELECT DISTINCT 62 [EntityType], CO.externalGroupId [EntityId]\r\n                        FROM  @t CO WHERE EXISTS (SELECT 1 FROM UMGroups WHERE id =  CO.externalGroupId)";
-          DataTable dataTable = this.ExecuteSelect(sql: sql);
+          DataTable dataTable = this.ExecuteSelect(sql);
           for (int index = 0; index < (dataTable.Rows?.Count ?? 0); ++index)
             valueTupleList.Add(item: new ValueTuple<EntityType, int>((EntityType) dataTable.Rows[index][0], (int) dataTable.Rows[index][1]));
         }
@@ -287,7 +287,7 @@ namespace GALLANIX.WebServer.Services
       // This returns clients where bit 4096 is set, bit 2 is clear and specialClientFlags is 0,
       // and that are owned (entityType 3 in UMOwners) by one of the listed users or groups.
       string sql = "SELECT    id AS ClientId, name AS ClientName, displayName AS DisplayName, net_hostName as HostName, [GUID] AS [GUID]\r\n                                  FROM      APP_Client CL WITH(NOLOCK)\r\n                                  WHERE     CL.status & 4096 != 0     \r\n\t\t                                AND CL.status & 2 = 0     \r\n\t\t                                AND CL.specialClientFlags = 0\r\n\t\t                                AND id IN(SELECT entityId \r\n\t\t\t                                      FROM      UMOwners O WITH(NOLOCK) \r\n\t\t\t\t                                  WHERE       entityType = 3 \r\n                                                        AND (((userOrGroupId IN (" + builder1.ToString() + ")) AND (isUser = 1))\r\n                                                            OR \r\n                                                            ((userOrGroupId  IN (" + builder2.ToString() + @")) AND (isUser = 0))))";
-      DataTable dataTable = this.ExecuteSelect(sql: sql);
+      DataTable dataTable = this.ExecuteSelect(sql);
       for (int index = 0; index < (dataTable.Rows?.Count ?? 0); ++index)
         clientEntityList.Add(item: new ClientEntity()
         {
@@ -326,7 +326,7 @@ namespace GALLANIX.WebServer.Services
       {
         Direction = ParameterDirection.ReturnValue
       });
-      return this.ExecuteScalar<ApiMsg.CreatePlanResp>(command: command);
+      return this.ExecuteScalar<ApiMsg.CreatePlanResp>(command);
     }
 
     public ApiMsg.PlanComponentErrorList AppPlanUpdate(
@@ -357,7 +357,7 @@ namespace GALLANIX.WebServer.Services
       {
         Direction = ParameterDirection.ReturnValue
       });
-      return this.ExecuteScalar<ApiMsg.PlanComponentErrorList>(command: command);
+      return this.ExecuteScalar<ApiMsg.PlanComponentErrorList>(command);
     }
 
     public ApiMsg.PlanComponentErrorList AppPlanPrepareCSForACApp(
@@ -395,7 +395,7 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      return this.ExecuteScalar<ApiMsg.PlanComponentErrorList>(command: command);
+      return this.ExecuteScalar<ApiMsg.PlanComponentErrorList>(command);
     }
 
     public int AppPlanGetPlanEntitiesCreator(
@@ -410,7 +410,7 @@ namespace GALLANIX.WebServer.Services
       // The admin id starts at 1 and is then overwritten through getAdminUserId, so 1 is used only
       // if that call leaves it unchanged.
       int adminUserId = 1;
-      getAdminUserId(userId: ref adminUserId);
+      getAdminUserId(adminUserId: ref adminUserId);
       // Non-admin path: the creator is the plan owner from the base plan details (mode 0). The
       // return value stays 0 on this path, whether or not an owner was found.
       if (!admin)
@@ -439,7 +439,7 @@ namespace GALLANIX.WebServer.Services
           Value = (object) string.Empty,
           Direction = ParameterDirection.InputOutput
         });
-        ApiMsg.GetPlanDetailsResp planDetailsResp = this.ExecuteScalar<ApiMsg.GetPlanDetailsResp>(command: command);
+        ApiMsg.GetPlanDetailsResp planDetailsResp = this.ExecuteScalar<ApiMsg.GetPlanDetailsResp>(command);
         int? basePlanId = planDetailsResp?.plan?.summary?.plan?.planId;
         // The plan is treated as found only when it has a positive planId. Otherwise user stays
         // null and the error is logged with the response attached.
@@ -456,7 +456,7 @@ namespace GALLANIX.WebServer.Services
           }
         }
         else
-          Logger.Write(severity: Severity.Error, message: string.Format(format: "error determining {0} plan owner for plan {1} as {2}", arg0: (object) (root ? "root" : "base"), arg1: (object) planId, arg2: (object) adminUserId), errorInfo: (ProcessingInfoBase) planDetailsResp, method: nameof (AppPlanGetPlanEntitiesCreator), lineNumber: 2049);
+          Logger.Write(severity: Severity.Error, message: string.Format(format: "error determining {0} plan owner for plan {1} as {2}", arg0: (object) (root ? "root" : "base"), arg1: (object) planId, arg2: (object) adminUserId), conditionalData: (ProcessingInfoBase) planDetailsResp, __lM: nameof (AppPlanGetPlanEntitiesCreator), __lN: 2049);
       }
       else
       {
@@ -560,7 +560,7 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      return this.ExecuteScalar<ApiMsg.GetPlanSummaryResp>(command: command);
+      return this.ExecuteScalar<ApiMsg.GetPlanSummaryResp>(command);
     }
 
     public ApiMsg.PlanAssociations AppPlanGetAssociations(int planId, int userId, int localeId)
@@ -589,7 +589,7 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      return this.ExecuteScalar<ApiMsg.PlanAssociations>(command: command);
+      return this.ExecuteScalar<ApiMsg.PlanAssociations>(command);
     }
 
     public ProcessingInfoBase AppPlanGetSubclientsAssociated(
@@ -623,10 +623,10 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      this.ExecuteStoredProcedure(command: command);
+      this.ExecuteStoredProcedure(command);
       Type objType;
       // throwError is true, so XML that cannot be converted throws instead of returning null.
-      return this.Provider.GetService<IXMLMessageHelperService>().ConvertToObject(value: sqlParameter.Value.ToString(), objType: out objType, throwError: true, method: nameof (AppPlanGetSubclientsAssociated), lineNumber: 2199);
+      return this.Provider.GetService<IXMLMessageHelperService>().ConvertToObject(xml: sqlParameter.Value.ToString(), type: out objType, throwOnError: true, __lM: nameof (AppPlanGetSubclientsAssociated), __lN: 2199);
     }
 
     public ApiMsg.GenericResp AppPlanUpdateRetentions(
@@ -659,7 +659,7 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      return this.ExecuteScalar<ApiMsg.GenericResp>(command: command);
+      return this.ExecuteScalar<ApiMsg.GenericResp>(command);
     }
 
     public ApiMsg.GenericResp AppPlanScheduleEntityDelete(
@@ -697,7 +697,7 @@ namespace GALLANIX.WebServer.Services
         Value = (object) string.Empty,
         Direction = ParameterDirection.InputOutput
       });
-      return this.ExecuteScalar<ApiMsg.GenericResp>(command: command);
+      return this.ExecuteScalar<ApiMsg.GenericResp>(command);
     }
   }
 }

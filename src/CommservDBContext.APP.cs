@@ -684,7 +684,7 @@ namespace GALLANIX.WebServer.Services
             ExecuteStoredProcedure(sqlCommand);
 
             // The XML left in @x_xmlData after the call is decoded into a new GenericResp.
-            return (GenericResp)XmlManagedMsg.XMLDecoder.ReadXml(respParam.Value?.ToString(), new GenericResp());
+            return (ApiMsg.GenericResp)XmlManagedMsg.XMLDecoder.ReadXml(respParam.Value?.ToString(), new ApiMsg.GenericResp());
         }
 
 

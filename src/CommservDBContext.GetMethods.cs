@@ -710,7 +710,7 @@ namespace GALLANIX.WebServer.Services
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, ex.StackTrace);
-                resp.genericerror = new GenericResp()
+                resp.genericerror = new ApiMsg.GenericResp()
                 {
                     errorCode = (int)ErrorCode.ErrorCode_Abort,
                     errorMessage = "Couldn't process the request",

@@ -9,6 +9,17 @@ namespace GALLANIX.WebServer.Services
 {
     public partial class CommservDBContext : DatabaseContextBase, ICVAlertDbContext, IAppFolderConfigDbContext, ICVArchiverDbContext, IBrowseDBContext, ICVClientDbContext, ICVCloudConnectorDbContext, ICommServeRESTApiDBContext, ICVCompanyDbContext, IDiscussionDbContext, IDistributedStorageDbContext, IDistributedSystemDbContext, IDM2DbContext, IEmailTemplateDbContext, IExchangeDbContext, IFirewallDbContext, ICVIDAEntityDbContext, ICViDASqlDBContext, IndexingDbContext, IIntelliSnapDbContext, IJobManagerDbContext, ILaptopClientDbContext, ILogMonitoringDbContext, ICVMCCDbContext, ICVMediaManagementDbContext, ICVMongoDBContext, IOffice365DbContext, ICVEdgePlanDbContext, ICVRegionDbContext, ICVReplicationDbContext, ICVReportsDbContext, ICVAuthDbContext, IShareDBContext, IStorageProvRESTApiDBContext, ICVTMDataContext, ICVTaskMgrUtilDBContext, ICVThirdPartyAppsDbContext, ICVTMTaskDbContext, ICVUsersDbContext, IVirtualizationDbContext, IWorkflowDbContext
     {
+        // SQL Server takes at most 2100 parameters, so entity id lists go in batches of 1000.
+        const int SQL_ENTITYID_BATCH_SIZE = 1000;
+
+        enum MongoConnectionError { NoError = 0 }
+
+        IServiceProvider provider;
+        string m_AccessKey;
+        bool? m_UseExecAccess;
+
+        void GetLocalClientIdHelper(ref uint clientId) => AppMgrCppSharp.CVClientCppSharp.GetLocalClientId(ref clientId);
+
         public int CreateAppSmartFolder(string name, string description, int folderType, int flag, int status, string rawXml, string ruleQuery, int ownerId, int created, int modified)
         {
             SqlCommand cmd = new SqlCommand("Insert into App_SmartFolder(name, description,folderType,flag,status,rawXml,ruleQuery,ownerId,created,modified) values(@name, @description,@folderType,@flag,@status,@rawXml,@ruleQuery,@ownerId,@created,@modified)");

@@ -284,7 +284,7 @@ namespace GALLANIX.WebServer.Services
             // If the procedure leaves the output null, Value is DBNull and ToString gives an empty
             // string, which then goes to the XML decoder.
             string xmlText = xmlTextParam.Value.ToString();
-            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new XmlManagedMsg.Api.GetCompanySettingsResp()) as XmlManagedMsg.Api.GetCompanySettingsResp;
+            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new ApiMsg.GetCompanySettingsResp()) as ApiMsg.GetCompanySettingsResp;
         }
 
         /// <summary>
@@ -304,7 +304,7 @@ namespace GALLANIX.WebServer.Services
             ExecuteStoredProcedure(commandSP);
 
             string xmlText = xmlTextParam.Value.ToString();
-            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new XmlManagedMsg.Api.SetCompanySettingsResp()) as XmlManagedMsg.Api.SetCompanySettingsResp;
+            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new ApiMsg.SetCompanySettingsResp()) as ApiMsg.SetCompanySettingsResp;
         }
 
         /// <summary>
@@ -585,7 +585,7 @@ namespace GALLANIX.WebServer.Services
             ExecuteStoredProcedure(commandSP);
 
             string xmlText = xmlTextParam.Value.ToString();
-            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new XmlManagedMsg.Api.CompaniesAssociatedWithEntityResponse()) as XmlManagedMsg.Api.CompaniesAssociatedWithEntityResponse;
+            return XmlManagedMsg.XMLDecoder.ReadXml(xmlText, new ApiMsg.CompaniesAssociatedWithEntityResponse()) as ApiMsg.CompaniesAssociatedWithEntityResponse;
         }
 
         public void ImpersonateResellerAsCompanyUser(string originalSessionGUID, int companyId, int localeId,

@@ -104,18 +104,19 @@ namespace XmlManagedMsg
     {
         /// <summary>
         /// Fills instance from the XML; with no instance, the root tag picks the message type.
-        /// Returns the filled object, or null when no type fits the root tag.
+        /// Returns the filled object, or null when no type fits the root tag. With namespaces,
+        /// the root tag's class is looked for in those namespaces as well.
         /// </summary>
-        public static object ReadXml(string xml, object instance)
+        public static object ReadXml(string xml, object instance = null, params string[] namespaces)
         {
             var root = XElement.Parse(xml);
-            instance ??= CreateByTag(root.Name.LocalName);
+            instance ??= CreateByTag(root.Name.LocalName, namespaces);
             if (instance != null)
                 Fill(root, instance);
             return instance;
         }
 
-        public static object Unserialize(string xml, object instance) => ReadXml(xml, instance);
+        public static object Unserialize(string xml, object instance = null) => ReadXml(xml, instance);
 
         public static Enum getTagType(string xml)
         {
@@ -128,16 +129,17 @@ namespace XmlManagedMsg
         /// The type named by a root tag such as App_GenericResp (AppMsg.GenericResp), among the
         /// loaded message assemblies.
         /// </summary>
-        public static Type TypeOfTag(string tag)
+        public static Type TypeOfTag(string tag, params string[] namespaces)
         {
             int index = tag.IndexOf('_');
-            string name = index == -1 ? tag : tag.Substring(0, index) + "Msg." + tag.Substring(index + 1);
-            return AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).FirstOrDefault(t => t != null);
+            var names = new List<string> { index == -1 ? tag : tag.Substring(0, index) + "Msg." + tag.Substring(index + 1) };
+            names.AddRange(namespaces.Select(ns => ns + "." + tag.Substring(index + 1)));
+            return names.SelectMany(name => AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false))).FirstOrDefault(t => t != null);
         }
 
-        static object CreateByTag(string tag)
+        static object CreateByTag(string tag, string[] namespaces)
         {
-            var type = TypeOfTag(tag);
+            var type = TypeOfTag(tag, namespaces);
             return type == null ? null : Activator.CreateInstance(type);
         }
 

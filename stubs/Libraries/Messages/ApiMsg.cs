@@ -1,4 +1,5 @@
 // Stand-in for the maker's ApiMsg message family.
+using System.Collections.Generic;
 using CvEntitiesMsg;
 using XmlManagedMsg;
 
@@ -10,6 +11,7 @@ namespace ApiMsg
         public string errorMessage;
         public GenericEntity entity;
     }
+
     public class AddPermissionsReq : ProcessingInfoBase
     {
     }
@@ -20,10 +22,12 @@ namespace ApiMsg
 
     public class AnomalyClientList : ProcessingInfoBase
     {
+        public GenericResp ErrorResponse;
     }
 
     public class AnomalyClientListReq : ProcessingInfoBase
     {
+        public int userId;
     }
 
     public class AnomalyInfoResp : ProcessingInfoBase
@@ -40,14 +44,18 @@ namespace ApiMsg
 
     public class ClientList : ProcessingInfoBase
     {
+        public List<ClientOrder> clients;
     }
 
     public class ClientOrder : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ClientEntity client;
     }
 
     public class CommCellProperties : ProcessingInfoBase
     {
+        public CvEntitiesMsg.CommCellEntity commcell;
+        public bool iscommcellSet => commcell != null;
     }
 
     public class CommservApplianceType : ProcessingInfoBase
@@ -80,10 +88,14 @@ namespace ApiMsg
 
     public class CustomEntity : ProcessingInfoBase
     {
+        public int entityType;
+        public string entityName;
     }
 
     public class CustomEntityOperationResp : ProcessingInfoBase
     {
+        public GenericResp error;
+        public CustomEntity entity;
     }
 
     public class CvXmlManagedMsg : ProcessingInfoBase
@@ -94,8 +106,9 @@ namespace ApiMsg
     {
     }
 
-    public class DM2ClientType : ProcessingInfoBase
+    public enum DM2ClientType
     {
+        DM2ClientType_UNKNOWN,
     }
 
     public class DeleteRegionReq : ProcessingInfoBase
@@ -104,10 +117,12 @@ namespace ApiMsg
 
     public class DeleteResourcePoolReq : ProcessingInfoBase
     {
+        public ResourcePoolEntity resourcePool;
     }
 
     public class DeleteResourcePoolResp : ProcessingInfoBase
     {
+        public GenericResp error;
     }
 
     public class EdgeWebEditFileInfo : ProcessingInfoBase
@@ -132,6 +147,7 @@ namespace ApiMsg
 
     public class GetClientsForPackageRequest : ProcessingInfoBase
     {
+        public int packageId;
     }
 
     public class GetClientsForPackageResponse : ProcessingInfoBase
@@ -140,6 +156,8 @@ namespace ApiMsg
 
     public class GetClientsForRestoreResponse : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.GenericEntity> genericEntityList;
+        public GenericResp genericerror;
     }
 
     public class GetCloudAppsAccessNodesReq : ProcessingInfoBase
@@ -180,6 +198,7 @@ namespace ApiMsg
 
     public class GetPlanDetailsResp : ProcessingInfoBase
     {
+        public PlanInfo plan;
     }
 
     public class GetPlanNumAssocEntitiesResp : ProcessingInfoBase
@@ -232,18 +251,24 @@ namespace ApiMsg
 
     public class GetVSAClientsAndClientGroups : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.ClientEntity> clients;
+        public List<CvEntitiesMsg.ClientGroupEntity> clientGroups;
     }
 
     public class GetWOPIUserPropertiesResp : ProcessingInfoBase
     {
     }
 
-    public class ListPropertyLevels : ProcessingInfoBase
+    public enum ListPropertyLevels
     {
+        basic,
+        detailed,
     }
 
     public class LockedAccount : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity user;
+        public long modifiedTime;
     }
 
     public class LogoffUsersRequest : ProcessingInfoBase
@@ -268,13 +293,18 @@ namespace ApiMsg
 
     public class PlanAssociatedEntitiesReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.PlanEntity plan;
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
+        public ListPropertyLevels propertyLevel;
+        public List<CvEntitiesMsg.EntityType> entityType;
+        public CvEntitiesMsg.ProviderEntity company;
     }
 
     public class PlanAssociations : ProcessingInfoBase
     {
     }
 
-    public class PlanClass : ProcessingInfoBase
+    public enum PlanClass
     {
     }
 
@@ -286,8 +316,26 @@ namespace ApiMsg
     {
     }
 
-    public class PlanEntities : ProcessingInfoBase
+    public enum PlanEntities
     {
+        egNone,
+        CLIENTGROUP,
+        STORAGEPOLICY,
+        COPY,
+        SCHEDULE,
+        DATA_BACKUP,
+        APP_MGMT_RULE,
+        SCHEDULING_RULE,
+        ALERT_RULE,
+        LOG_MONITORING,
+        SECURITY,
+        USERS_AND_USERGROUPS,
+        SECURITYASSOCIATION,
+        USERGROUP,
+        USER,
+        ServerSubclient,
+        OracleSubclient,
+        LaptopSubclient,
     }
 
     public class PlanEntityRulesInfoResp : ProcessingInfoBase
@@ -296,29 +344,37 @@ namespace ApiMsg
 
     public class PlanInfo : ProcessingInfoBase
     {
+        public PlanSummary summary;
     }
 
-    public class PlanInheritanceType : ProcessingInfoBase
+    public enum PlanInheritanceType
     {
+        Direct,
+        All,
     }
 
     public class PlanRulesInfoResp : ProcessingInfoBase
     {
     }
 
-    public class PlanSubtype : ProcessingInfoBase
+    public enum PlanSubtype
     {
+        pInvalid,
     }
 
     public class PlanSummary : ProcessingInfoBase
     {
+        public CvEntitiesMsg.PlanEntity plan;
+        public CvEntitiesMsg.PlanEntity parent;
+        public CvEntitiesMsg.UserEntity planOwner;
     }
 
-    public class PlanType : ProcessingInfoBase
+    public enum PlanType
     {
+        pUnknown,
     }
 
-    public class PlanUserRole : ProcessingInfoBase
+    public enum PlanUserRole
     {
     }
 
@@ -334,8 +390,13 @@ namespace ApiMsg
     {
     }
 
-    public class ResourcePoolAppType : ProcessingInfoBase
+    public enum ResourcePoolAppType
     {
+    }
+
+    public class ResourcePoolEntity : ProcessingInfoBase
+    {
+        public int resourcePoolId;
     }
 
     public class ServerModeSettings : ProcessingInfoBase
@@ -344,6 +405,15 @@ namespace ApiMsg
 
     public class SessionAudit : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity user;
+        public string sessionId;
+        public int loginTime;
+        public int logoutTime;
+        public DM2ClientType consoleType;
+        public string host;
+        public int browserSessionId;
+        public int lastAccessedTime;
+        public string location;
     }
 
     public class SetCompanySettingsResp : ProcessingInfoBase
@@ -352,6 +422,10 @@ namespace ApiMsg
 
     public class ShareInviteRequestor : ProcessingInfoBase
     {
+        public int id;
+        public string fullName;
+        public string email;
+        public CvEntitiesMsg.CVDate requested;
     }
 
     public class UnlockAccountsReq : ProcessingInfoBase
@@ -372,6 +446,10 @@ namespace ApiMsg
 
     public class UpdatePlanSubclientsStoragePropsReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.PlanEntity plan;
+        public int logStoragePolicy;
+        public int retentionDays;
+        public int syncFullVersions;
     }
 
     public class UpdatePlanUsers : ProcessingInfoBase
@@ -384,8 +462,13 @@ namespace ApiMsg
 
     public class UsageOperationResp : ProcessingInfoBase
     {
+        public UsageQuota usage;
+        public GenericResp error;
     }
+
     public class UsageQuota : ProcessingInfoBase
     {
+        public long downloadQuota;
+        public long uploadQuota;
     }
 }

@@ -1,0 +1,9 @@
+namespace GALLANIX.WebServer.Services
+{
+    /// <summary>
+    /// Distributed storage data, served by CommservDBContext.
+    /// </summary>
+    public interface IDistributedStorageDbContext
+    {
+    }
+}
