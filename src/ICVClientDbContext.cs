@@ -151,7 +151,7 @@ namespace GALLANIX.WebServer.Services
         /// Each tuple pairs an int with a name and a visibility flag; clientNames arrives as one
         /// delimited string, not a list.
         /// </summary>
-        List<ValueTuple<int, string, bool>> GetClientVisibility(string clientNames, int UserId);
+        List<(int clientId, string clientName, bool hasPermission)> GetClientVisibility(string clientNames, int UserId);
 
         /// <summary>
         /// clientIds is one string, so the caller must format the ids itself; each tuple holds two

@@ -56,7 +56,7 @@ namespace GALLANIX.WebServer.Services
                                         out int errorCode,
                                         out string errorString);
         ApiMsg.GetOrganizationPropertiesResponse GetCompanyClients(ApiMsg.GetOrganizationPropertiesRequest request);
-        ValueTuple<int, ApiMsg.GetClientsApplicableForMigrationRespV2> CheckClientsApplicableForMigration(string inputRequest);
+        (int errorCode, ApiMsg.GetClientsApplicableForMigrationRespV2 configDetails) CheckClientsApplicableForMigration(string inputRequest);
         ProcessingInfoBase GetEntitiesAssociatedWithCompany(string inputRequest);
         /// <summary>
         /// companyEntityReq is optional; null means no extra filtering request is given.

@@ -59,7 +59,7 @@ namespace GALLANIX.WebServer.Services
         /// </summary>
         ValueTuple<int, int, bool, ApiMsg.PlanEntities, string> AppPlanGetEntityValueInfo(int planId, string attrbuteName, bool directAssoc = false);
         ValueTuple<int, int, bool, string, string> AppPlanGetEntityValueInfo(int planId, ApiMsg.PlanEntities entityId, bool directAssoc = false);
-        ValueTuple<int, string> GetIndexServerInfo(int userId, int cloudId = 0, int indexServerNode = 0);
+        (int clientId, string engineName) GetIndexServerInfo(int userId, int cloudId = 0, int indexServerNode = 0);
         /// <summary>
         /// retention and versions are nullable, so leaving one null leaves that property unset.
         /// </summary>
@@ -175,7 +175,7 @@ namespace GALLANIX.WebServer.Services
         /// <summary>
         /// The tuple pairs a schedule-related int with a bool flag for the backup copy.
         /// </summary>
-        ValueTuple<int, bool> archGetBackupCopyScheduleInfo(int storagePolicyId);
+        (int taskId, bool enabled) archGetBackupCopyScheduleInfo(int storagePolicyId);
         ICollection<int> GetPlanAssociatedSubclientForFS(int planId);
         IList<ApiMsg.PlanSummary> GetDerivedPlansList(int planId, bool direct, int userId, int localeId);
         IList<CvEntitiesMsg.SubClientEntity> GetPlansSubclients(int planId, ApiMsg.PlanEntities idaType, int userId, int localeId);

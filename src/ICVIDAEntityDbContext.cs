@@ -51,11 +51,11 @@ namespace GALLANIX.WebServer.Services
         /// pagingInfo holds two paging ints; the bool in the result tuple goes alongside the
         /// response.
         /// </summary>
-        ValueTuple<AppMsg.VMStatusInfoResp, bool> GetVMStatusInfo(long fromDate, long toDate, AppMsg.VmStatusEnum status, string orderByClause, Tuple<int, int> pagingInfo, int filterProviderId, int userId, int localteId);
+        (AppMsg.VMStatusInfoResp resp, bool success) GetVMStatusInfo(long fromDate, long toDate, AppMsg.VmStatusEnum status, string orderByClause, Tuple<int, int> pagingInfo, int filterProviderId, int userId, int localteId);
 
-        ValueTuple<AppMsg.VMStatusInfoResp, bool> GetVMStatusInfo(string guid, int userId, int localeId);
-        ValueTuple<AppMsg.VMStatusInfoResp, bool> GetVMStatusInfo(AppMsg.VMStatusInfoReq vmStatusInfoReq);
-        ValueTuple<AppMsg.VMStatusInfoResp, bool> GetVMStatusInfoForUser(AppMsg.VMStatusInfoReq vmStatusInfoReq);
+        (AppMsg.VMStatusInfoResp resp, bool success) GetVMStatusInfo(string guid, int userId, int localeId);
+        (AppMsg.VMStatusInfoResp resp, bool success) GetVMStatusInfo(AppMsg.VMStatusInfoReq vmStatusInfoReq);
+        (AppMsg.VMStatusInfoResp resp, bool success) GetVMStatusInfoForUser(AppMsg.VMStatusInfoReq vmStatusInfoReq);
 
         TMMsgMsg.GetClientsForPackage GetVSAClientsList(CommonMsg.VSVendor filter, TMMsgMsg.InstallOSType platform, int userId, int localeId);
 
@@ -134,8 +134,8 @@ namespace GALLANIX.WebServer.Services
         Tuple<int, string> LockClient(int i_userId, int i_entityId, int i_value, int i_type, int i_localeId);
         int AppIsEntityApplicableForIndexingSetup(int userId, int localeId, int subclientId, int backupsetId, ProcessingInfoBase xmlRequest, out int isOperationApplicable, out int apptype, out int clientId, out int planId, out int errCode, out string errString);
         string UpdateVMWareHostValue(int clientId, string newName, int userId, int localeId);
-        ValueTuple<int, string> AppWebEditPendingFileSet(ApiMsg.EdgeWebEditFileInfo req);
-        ValueTuple<ApiMsg.EdgeWebEditFileInfo, int, string> AppWebEditPendingFileGet(int userId);
+        (int errorCode, string errString) AppWebEditPendingFileSet(ApiMsg.EdgeWebEditFileInfo req);
+        (ApiMsg.EdgeWebEditFileInfo, int errorCode, string errString) AppWebEditPendingFileGet(int userId);
         AppMsg.LapTopClientLstResp GetFLAClientList(AppMsg.LapTopClientListReq req);
         AppMsg.AppGetADClientsResp AppGetADClients(int userId, int apptypeId);
         AppMsg.GetAzureADMemberServersResponse AppGetAzureADMemberServers(int userId);

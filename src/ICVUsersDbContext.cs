@@ -59,7 +59,7 @@ namespace GALLANIX.WebServer.Services
         int GetUserByUserNameOrEmail(string login, ref Umusers uInfo);
         bool GetTFAStatusForUser(int userId);
         bool GetTFAStatusForNewUser(String userName, String groupList, int providerId, string domain);
-        (int, string) getUserGroupForUser(int userId);
+        (int groupId, string groupName) getUserGroupForUser(int userId);
         List<UserSubclients> getSubclientEntitiesForUser(int userId, CvEntitiesMsg.EntityType entityType);
         List<int> GetTenantUsers(int dsProviderId);
         bool GetEULAFlag(int userId, out int eulaFlag);

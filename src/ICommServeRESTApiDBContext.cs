@@ -52,7 +52,7 @@ namespace GALLANIX.WebServer.Services
         /// <summary>
         /// Returns one name and value pair for each parameter found in listParamNames.
         /// </summary>
-        List<(string ParamName, string ParamVal)> GetGlobalParams(List<string> listParamNames);
+        List<(string paramName, string paramValue)> GetGlobalParams(List<string> listParamNames);
         LicenseAndRegistrationInfo GetLicenseAndRegistrationInfo(int userId);
         /// <summary>
         /// The latitude and longitude bounds are whole numbers, and strIndex and strRows page the

@@ -48,7 +48,7 @@ namespace GALLANIX.WebServer.Services
         reIndexTimeRangeResp LMGetUnloadedCoresTimeInterval(int userId, GetReIndexTimeRangeReq request);
         GetCloudClientInfoListResp GetLMCloudClientList(GetCloudClientInfoListReq request);
         (List<SyslogPolicyEntity> syslogPolicyEntityList, string thresholdField) GetSyslogStatus();
-        (List<MonitoringPolicy> listMonitoringPolicy_UpdateToTM, string xml, int monitoringAppType) SetSyslogStatus(SyslogStatus request);
+        (List<MonitoringPolicy> syslogPolicyToBeUpdated, string errorMessage, int statusCode) SetSyslogStatus(SyslogStatus request);
         LogMonitoringJobInfoList GetLmReIndexJobList(int userId, GetLMReIndexJobInfoListReq request);
         CreateTaskResp ReIndexDumpedData(int userId, GetReIndexTimeRangeReq request);
         List<String> getWebServerList();

@@ -1,4 +1,5 @@
 // Stand-in for the maker's CVGuiMsg message family.
+using System.Collections.Generic;
 using XmlManagedMsg;
 
 namespace CVGuiMsg
@@ -19,12 +20,23 @@ namespace CVGuiMsg
     {
     }
 
+    public class AlertMsgForLocale : ProcessingInfoBase
+    {
+        public string notifMessage;
+        public string notifMessageHtml;
+    }
+
     public class AlertMsgsForLocaleReq : ProcessingInfoBase
     {
+        public List<int> alertCriteria;
+        public int alertTypeId;
+        public Locale locale;
+        public int queryId;
     }
 
     public class AlertMsgsForLocaleResp : ProcessingInfoBase
     {
+        public List<AlertMsgForLocale> msgs;
     }
 
     public class AlertRuleAdvancedDetailResp : ProcessingInfoBase
@@ -41,6 +53,7 @@ namespace CVGuiMsg
 
     public class CVReportSearchMsgList : ProcessingInfoBase
     {
+        public List<WebReportMsg.CVReportSearchMsg> dataSourceList;
     }
 
     public class CommCellTreeNode : ProcessingInfoBase
@@ -49,6 +62,8 @@ namespace CVGuiMsg
 
     public class GenericResp : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorMessage;
     }
 
     public class GetSubscriptionbasedAlertsReq : ProcessingInfoBase
@@ -61,6 +76,7 @@ namespace CVGuiMsg
 
     public class Locale : ProcessingInfoBase
     {
+        public uint localeID;
     }
 
     public class SLA_Entity : ProcessingInfoBase
@@ -82,7 +98,9 @@ namespace CVGuiMsg
     public class SmartMAStateManagementResp : ProcessingInfoBase
     {
     }
-    public class SNMPNotificationType : ProcessingInfoBase
+    public enum SNMPNotificationType
     {
+        Disable_NotificationType,
+        Enable_NotificationType
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the maker's DM2ContentIndexingMsg message family.
+using System.Collections.Generic;
 using XmlManagedMsg;
 
 namespace DM2ContentIndexingMsg
@@ -17,14 +18,27 @@ namespace DM2ContentIndexingMsg
 
     public class CheckCredentialReq : ProcessingInfoBase
     {
+        public string username;
     }
 
     public class CheckCredentialResp : ProcessingInfoBase
     {
+        public List<Error> errList;
+        public string token;
+        public string userName;
     }
 
     public class Error : ProcessingInfoBase
     {
+        public string errLogMessage;
+        public int errorCode;
+
+        public enum ErrorCode
+        {
+            ErrHSM_INVALID_INPUT_DATA,
+            ErrHSM_INVALID_POLICY_ID,
+            ErrHSM_NO_ERROR
+        }
     }
 
     public class GResultItem : ProcessingInfoBase
@@ -63,8 +77,9 @@ namespace DM2ContentIndexingMsg
     {
     }
 
-    public class ProviderServiceType : ProcessingInfoBase
+    public enum ProviderServiceType
     {
+        kInternal
     }
 
     public class RetentionJobErrorLevel : ProcessingInfoBase
@@ -73,6 +88,8 @@ namespace DM2ContentIndexingMsg
 
     public class SetEULAFlagRequest : ProcessingInfoBase
     {
+        public bool EULAflag;
+        public int userId;
     }
 
     public class VerifyIndexingLicenseResp : ProcessingInfoBase
@@ -81,13 +98,21 @@ namespace DM2ContentIndexingMsg
 
     public class WARegisterSiteData : ProcessingInfoBase
     {
+        public string siteData;
+        public int userPermission;
     }
 
     public class WARegisteredSitesResp : ProcessingInfoBase
     {
+        public Error errorObject;
+        public List<WARegisterSiteData> listOfSites;
     }
-    public class CloudAppsConstants : ProcessingInfoBase
+    public static class CloudAppsConstants
     {
+        public enum CloudAppType
+        {
+            CLOUD_APPS
+        }
     }
 
     public class NASClientsResp : ProcessingInfoBase

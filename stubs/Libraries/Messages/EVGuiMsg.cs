@@ -21,6 +21,8 @@ namespace EVGuiMsg
 
     public class GetVirtualMachineDestinationsReq : ProcessingInfoBase
     {
+        public string esxServerName;
+        public CvEntitiesMsg.GenericEntity instanceEntity;
     }
 
     public class IdName : ProcessingInfoBase
@@ -33,6 +35,10 @@ namespace EVGuiMsg
 
     public class RegistrationInformation : ProcessingInfoBase
     {
+        public string ccguid;
+        public uint ccinstalltime;
+        public uint majorbrandid;
+        public uint minibrandid;
     }
 
     public class UMDSProviderListReq : ProcessingInfoBase

@@ -5,5 +5,8 @@ namespace GlobalBaseMsg
 {
     public enum MonitoringPolicyStatus
     {
+        deleted,
+        manuallyStopped,
+        notConfigured
     }
 }

@@ -5,5 +5,6 @@ namespace GlobalParamsBaseMsg
 {
     public enum ResultCode
     {
+        eClmSuccess
     }
 }

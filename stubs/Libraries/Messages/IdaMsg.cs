@@ -17,10 +17,13 @@ namespace IdaMsg
 
     public class EmailDiscoverReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.GenericEntity entity;
     }
 
     public class GenericResp : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorMessage;
     }
 
     public class GetCloudAppAssociationsResp : ProcessingInfoBase
@@ -33,6 +36,7 @@ namespace IdaMsg
 
     public class GetExchangeCloudAppUserRequest : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetExchangeCloudAppUserResponse : ProcessingInfoBase
@@ -41,6 +45,7 @@ namespace IdaMsg
 
     public class GetOffice365OneDriveV2PseudoClientsReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetOffice365OneDriveV2PseudoClientsResp : ProcessingInfoBase
@@ -49,6 +54,7 @@ namespace IdaMsg
 
     public class GetOneDriveAllUsersReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetOneDriveAllUsersResp : ProcessingInfoBase
@@ -57,6 +63,7 @@ namespace IdaMsg
 
     public class GetVMInfoReq : ProcessingInfoBase
     {
+        public VMEntity vmEntity;
     }
 
     public class GetVMInfoResp : ProcessingInfoBase
@@ -69,6 +76,7 @@ namespace IdaMsg
 
     public class GetVMPolicyResp : ProcessingInfoBase
     {
+        public GenericResp errorResp;
     }
 
     public class GetVirtualMachinesReq : ProcessingInfoBase
@@ -77,5 +85,12 @@ namespace IdaMsg
 
     public class GetVirtualMachinesResp : ProcessingInfoBase
     {
+        public GenericResp error;
+    }
+
+    public class VMEntity : ProcessingInfoBase
+    {
+        public string vmGUID;
+        public string vmName;
     }
 }

@@ -5,6 +5,9 @@ namespace JobManagerMsg
 {
     public class JobDetailRequest : ProcessingInfoBase
     {
+        public long jobId;
+        public bool selectOutput;
+        public bool showAttempt;
     }
 
     public class JobDetailResponse : ProcessingInfoBase

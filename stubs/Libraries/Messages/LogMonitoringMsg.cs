@@ -43,8 +43,9 @@ namespace LogMonitoringMsg
     {
     }
 
-    public class InfoLevel : ProcessingInfoBase
+    public enum InfoLevel
     {
+        LevelBasic
     }
 
     public class SharedEntityOpResponse : ProcessingInfoBase
@@ -52,29 +53,43 @@ namespace LogMonitoringMsg
     }
     public class AdminOption : ProcessingInfoBase
     {
+        public LogMonitoringSearchOption logMonitoringSearchOption;
     }
 
     public class DataCapturingOptions : ProcessingInfoBase
     {
+        public bool doNotMonitorOldData;
     }
 
     public class JobOption : ProcessingInfoBase
     {
+        public AdminOption adminOpts;
     }
 
     public class LogMonitoringSearchOption : ProcessingInfoBase
     {
+        public SearchInfoOption search;
     }
 
-    public class MonitorPolicyStatus : ProcessingInfoBase
+    public enum MonitorPolicyStatus
     {
+        MP_STATUS_DELETED,
+        MP_STATUS_DISABLED
     }
 
     public class SearchInfoOption : ProcessingInfoBase
     {
+        public TMMsgMsg.MonitoringApplicationType appType;
+        public CvEntitiesMsg.UserEntity creator;
+        public bool isPrivate;
+        public ulong searchId;
+        public string searchName;
+        public int status;
+        public string urlInfo;
     }
 
-    public class SyslogProtocolType : ProcessingInfoBase
+    public enum SyslogProtocolType
     {
+        tlsSyslog
     }
 }

@@ -5,6 +5,7 @@ namespace StorageProvisioningMsg
 {
     public class MMSProvAllocationPolicy : ProcessingInfoBase
     {
+        public int policyId;
     }
 
     public class MMSProvAllocationPolicyType : ProcessingInfoBase
@@ -32,5 +33,7 @@ namespace StorageProvisioningMsg
     }
     public class MMSProvFeatureIds : ProcessingInfoBase
     {
+        public int featureId;
+        public string featureName;
     }
 }

@@ -1,4 +1,5 @@
 // Stand-in for the maker's TMMsgMsg message family.
+using System.Collections.Generic;
 using XmlManagedMsg;
 
 namespace TMMsgMsg
@@ -21,10 +22,13 @@ namespace TMMsgMsg
 
     public class GetClientsForPackage : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.ClientEntity> clients;
+        public CvEntitiesMsg.PackageEntity packageInfo;
     }
 
     public class GetCloudClientInfoListReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity userEntity;
     }
 
     public class GetDisplayNameForFieldNamesReq : ProcessingInfoBase
@@ -61,6 +65,11 @@ namespace TMMsgMsg
 
     public class GetSearchListReq : ProcessingInfoBase
     {
+        public MonitoringApplicationType appType;
+        public bool includeMySearchesOnly;
+        public LogMonitoringMsg.InfoLevel infoLevel;
+        public PageInfo pageInfo;
+        public int status;
     }
 
     public class GetSharedListReq : ProcessingInfoBase
@@ -77,10 +86,17 @@ namespace TMMsgMsg
 
     public class GetTaskListResp : ProcessingInfoBase
     {
+        public List<TaskInfo> taskDetail;
     }
 
-    public class InstallOSType : ProcessingInfoBase
+    public enum InstallOSType
     {
+        eAll,
+        eUnix,
+        eWindows,
+        ALL,
+        UNIX,
+        WINDOWS
     }
 
     public class LMTemplateOperationReq : ProcessingInfoBase
@@ -95,15 +111,22 @@ namespace TMMsgMsg
     {
     }
 
-    public class MonitoringApplicationType : ProcessingInfoBase
+    public enum MonitoringApplicationType
     {
+        MONITOR_APP_UNKNOWN,
+        MONITOR_APP_LOGVIEWER
     }
 
     public class MonitoringPolicyEntityListResp : ProcessingInfoBase
     {
     }
 
-    public class MonitoringType : ProcessingInfoBase
+    public enum MonitoringType
+    {
+        enableSyslog
+    }
+
+    public class PageInfo : ProcessingInfoBase
     {
     }
 
@@ -111,16 +134,25 @@ namespace TMMsgMsg
     {
     }
 
-    public class ReplicationType : ProcessingInfoBase
+    public enum ReplicationType
     {
+        BLOCK_LEVEL,
+        PERIODIC_REPLICATION
     }
 
     public class SearchInfo : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity creator;
+        public bool isPrivate;
+        public ulong searchId;
+        public string searchName;
+        public int status;
+        public string urlInfo;
     }
 
     public class SearchListResp : ProcessingInfoBase
     {
+        public List<SearchInfo> searchInfoList;
     }
 
     public class SearchOperationReq : ProcessingInfoBase
@@ -131,12 +163,21 @@ namespace TMMsgMsg
     {
     }
 
+    public class SubTaskInfo : ProcessingInfoBase
+    {
+        public LogMonitoringMsg.JobOption options;
+    }
+
     public class SyslogPolicyEntity : ProcessingInfoBase
     {
+        public bool enabled;
+        public bool isenabledSet;
+        public string name;
     }
 
     public class TaskInfo : ProcessingInfoBase
     {
+        public List<SubTaskInfo> subTasks;
     }
 
     public class TaskOperationReq : ProcessingInfoBase

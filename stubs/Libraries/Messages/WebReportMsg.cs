@@ -1,4 +1,5 @@
 // Stand-in for the maker's WebReportMsg message family.
+using System.Collections.Generic;
 using XmlManagedMsg;
 
 namespace WebReportMsg
@@ -21,6 +22,7 @@ namespace WebReportMsg
 
     public class CloudMetricsUserReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity user;
     }
 
     public class CloudMetricsUserResp : ProcessingInfoBase
@@ -108,13 +110,25 @@ namespace WebReportMsg
     }
     public class CVReportSearchMetadata : ProcessingInfoBase
     {
+        public List<string> columnList;
+        public string description;
+        public string handlerName;
+        public string hyperLink;
+        public string reportName;
+        public string tableName;
     }
 
     public class CVReportSearchMsg : ProcessingInfoBase
     {
+        public string dataSourceName;
+        public int datasourceId;
+        public int federationId;
+        public CVReportSearchMetadata metaData;
+        public int reportId;
+        public CVReportSearchMsgType type;
     }
 
-    public class CVReportSearchMsgType : ProcessingInfoBase
+    public enum CVReportSearchMsgType
     {
     }
 }

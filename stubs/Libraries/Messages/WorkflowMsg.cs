@@ -9,6 +9,9 @@ namespace WorkflowMsg
 
     public class GetClientForWorkflowReq : ProcessingInfoBase
     {
+        public bool alwaysReturnEngine;
+        public CvEntitiesMsg.ClientEntity defaultClient;
+        public CvEntitiesMsg.WorkflowEntity workflow;
     }
 
     public class GetClientForWorkflowResp : ProcessingInfoBase
