@@ -2,6 +2,8 @@ using System.Net;
 
 namespace GALLANIX.WebServer.Services
 {
+    // The copies built are those of GeoCoordinates.cs and GeoLocationMethod.cs.
+#if false
     /// <summary>
     /// Holds a latitude and longitude pair as single-precision floats.
     /// </summary>
@@ -31,6 +33,7 @@ namespace GALLANIX.WebServer.Services
         MaxMindDB
     }
 
+#endif
     /// <summary>
     /// Looks up coordinates and addresses from IP addresses. Each overload comes in two forms: one
     /// picks a service itself and one uses the service passed in.

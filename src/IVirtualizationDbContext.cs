@@ -3,7 +3,6 @@ using BlockReplicationMsg;
 using CvEntitiesMsg;
 using IdaMsg;
 using System.Collections.Generic;
-using VSInstanceProperty = CvEntitiesMsg.VSInstanceProperty;
 
 namespace GALLANIX.WebServer.Services
 {

@@ -20,6 +20,7 @@ namespace XmlManagedMsg
 
     public class ProcessingInfoBase : CSMessageBase
     {
+        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     /// <summary>

@@ -294,7 +294,6 @@ namespace ApiMsg
     public class PlanAssociatedEntitiesReq : ProcessingInfoBase
     {
         public CvEntitiesMsg.PlanEntity plan;
-        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
         public ListPropertyLevels propertyLevel;
         public List<CvEntitiesMsg.EntityType> entityType;
         public CvEntitiesMsg.ProviderEntity company;

@@ -1,10 +1,18 @@
 // Stand-in for the maker's AppMsg message family.
+using System;
+using System.Collections.Generic;
 using XmlManagedMsg;
 
 namespace AppMsg
 {
+    public class ADSIDInfo : ProcessingInfoBase
+    {
+    }
+
     public class AddRegionMappingResp : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorMessage;
     }
 
     public class AdminConsoleExchangeClientsResp : ProcessingInfoBase
@@ -33,6 +41,12 @@ namespace AppMsg
 
     public class ArchGetCopyAppRegion : ProcessingInfoBase
     {
+        public int destRegionId;
+        public string destRegionName;
+        public string destRegionCode;
+        public int srcRegionId;
+        public string srcRegionName;
+        public string srcRegionCode;
     }
 
     public class ArchViewCloudSnapRegionsResp : ProcessingInfoBase
@@ -45,14 +59,19 @@ namespace AppMsg
 
     public class Associations : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.GenericEntity> entity;
     }
 
     public class BacklistClientsRequest : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.ClientEntity> clients;
+        public BlackListOperation operation;
+        public CvEntitiesMsg.SubClientEntity subclient;
     }
 
     public class BacklistClientsResponse : ProcessingInfoBase
     {
+        public GenericResp status;
     }
 
     public class BigDataAppInstanceDetailsResponse : ProcessingInfoBase
@@ -67,12 +86,22 @@ namespace AppMsg
     {
     }
 
+    public static class CVConstants
+    {
+        public const string GetLatestSPFilesSP = "GetLatestSPFilesSP";
+        public const string GetSPUpdateListSP = "GetSPUpdateListSP";
+    }
+
     public class CapabilityMask : ProcessingInfoBase
     {
+        public long value;
     }
 
     public class Client : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ClientEntity clientEntity;
+        public int cvdPort;
+        public int evmgrcPort;
     }
 
     public class ClientDataMigrationJobResponse : ProcessingInfoBase
@@ -81,10 +110,26 @@ namespace AppMsg
 
     public class ClientMonitoringOperation : ProcessingInfoBase
     {
+        public ClientMontioringProp Cmonitorprop;
+        public CvEntitiesMsg.ClientEntity client;
     }
 
     public class ClientMontioringProp : ProcessingInfoBase
     {
+        public int enabled;
+        public CvEntitiesMsg.MonitoringPolicyEntity monitoringPolicy;
+    }
+
+    public class ClientProperties : ProcessingInfoBase
+    {
+        public Client client;
+        public ClientProps clientProps;
+        public PseudoClientsInfo pseudoClientInfo;
+    }
+
+    public class ClientProps : ProcessingInfoBase
+    {
+        public CvEntitiesMsg.StoragePolicyEntity dataBackupStoragePolicy;
     }
 
     public class ClientThirdPartyAppProp : ProcessingInfoBase
@@ -95,8 +140,14 @@ namespace AppMsg
     {
     }
 
-    public class CloudAppsInstanceType : ProcessingInfoBase
+    public enum CloudAppsInstanceType
     {
+        kNone,
+        kAzureSQLInstance,
+        kAmazonSQLInstance,
+        kGoogleSQLInstance,
+        kCosmosInstance,
+        kCosmosMongoDBInstance,
     }
 
     public class CloudAuthorization : ProcessingInfoBase
@@ -115,12 +166,23 @@ namespace AppMsg
     {
     }
 
-    public class CommcellTypeInMultiCommcell : ProcessingInfoBase
+    public enum CommcellTypeInMultiCommcell
     {
     }
 
     public class CommservEvent : ProcessingInfoBase
     {
+        public int acknowledge;
+        public CvEntitiesMsg.ClientEntity clientEntity;
+        public string description;
+        public string eventCode;
+        public string eventCodeString;
+        public int id;
+        public long jobId;
+        public int severity;
+        public string subsystem;
+        public long timeSource;
+        public int type;
     }
 
     public class CompanyEntityReq : ProcessingInfoBase
@@ -131,24 +193,35 @@ namespace AppMsg
     {
     }
 
+    public class ConsoleSettings : ProcessingInfoBase
+    {
+    }
+
     public class ConsoleSettingsListResp : ProcessingInfoBase
     {
+        public ConsoleSettings consoleSettings;
     }
 
     public class CreateSubClientRequest : ProcessingInfoBase
     {
+        public SubClientProperties subClientProperties;
     }
 
     public class CreateTaskResp : ProcessingInfoBase
     {
     }
 
-    public class CredentialType : ProcessingInfoBase
+    public enum CredentialType
     {
+        SalesforceConnectedApp,
     }
 
     public class CustomProviderAttribute : ProcessingInfoBase
     {
+        public int attrId;
+        public int attrTypeFlags;
+        public string attributeName;
+        public string customAttributeString;
     }
 
     public class DM2_ClientSDK : ProcessingInfoBase
@@ -157,6 +230,13 @@ namespace AppMsg
 
     public class DataAccessNodes : ProcessingInfoBase
     {
+    }
+
+    public enum DataSourceAppType
+    {
+        Namespace_Id,
+        VirtualServer_Id,
+        DepartmentDocs,
     }
 
     public class DeleteVSAReplicationReq : ProcessingInfoBase
@@ -181,6 +261,13 @@ namespace AppMsg
 
     public class FavoriteItem : ProcessingInfoBase
     {
+        public int clientId;
+        public string displayName;
+        public int isFolder;
+        public int isLiveBrowse;
+        public long modificationTime;
+        public string Path;
+        public int subclientId;
     }
 
     public class FileResourceResponse : ProcessingInfoBase
@@ -201,10 +288,14 @@ namespace AppMsg
 
     public class GenericEntityResponse : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorString;
     }
 
     public class GenericResp : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorMessage;
     }
 
     public class GeoLocationsResponse : ProcessingInfoBase
@@ -265,10 +356,12 @@ namespace AppMsg
 
     public class GetClientPropertiesRequest : ProcessingInfoBase
     {
+        public Associations association;
     }
 
     public class GetClientPropertiesResponse : ProcessingInfoBase
     {
+        public List<ClientProperties> clientProperties;
     }
 
     public class GetClientsForIPAddressRequest : ProcessingInfoBase
@@ -289,6 +382,7 @@ namespace AppMsg
 
     public class GetCommservEventsResp : ProcessingInfoBase
     {
+        public List<CommservEvent> commservEvents;
     }
 
     public class GetComplianceSearchUrlsResp : ProcessingInfoBase
@@ -345,6 +439,7 @@ namespace AppMsg
 
     public class GetFBRMAList : ProcessingInfoBase
     {
+        public OSType osType;
     }
 
     public class GetIndexingTagRes : ProcessingInfoBase
@@ -365,6 +460,14 @@ namespace AppMsg
 
     public class GetLandingPageResponse : ProcessingInfoBase
     {
+    }
+
+    public class GetLatestSPFilesInfoRequest : ProcessingInfoBase
+    {
+        public enum OSType
+        {
+            Windows,
+        }
     }
 
     public class GetMonitoredNodesFailoverReq : ProcessingInfoBase
@@ -461,6 +564,19 @@ namespace AppMsg
 
     public class GetUpdatesListRequest : ProcessingInfoBase
     {
+        public int currSP;
+        public int desiredSP;
+        public bool isFileServer;
+        public int licenseMode;
+        public int macID;
+        public OSType osType;
+        public int withLatest;
+
+        public enum OSType
+        {
+            Windows,
+            Unix,
+        }
     }
 
     public class GetUpdatesListResponse : ProcessingInfoBase
@@ -469,6 +585,8 @@ namespace AppMsg
 
     public class GetUserPreferenceResponse : ProcessingInfoBase
     {
+        public ConsoleSettings consoleSettings;
+        public NameValueMap nameValueMap;
     }
 
     public class GetUserPropertiesRequest : ProcessingInfoBase
@@ -497,6 +615,9 @@ namespace AppMsg
 
     public class GetVSMemberServersRequest : ProcessingInfoBase
     {
+        public CvEntitiesMsg.GenericEntity entity;
+        public bool expandClientGroup;
+        public int jobId;
     }
 
     public class GetVSMemberServersResponse : ProcessingInfoBase
@@ -545,6 +666,8 @@ namespace AppMsg
 
     public class IdName : ProcessingInfoBase
     {
+        public uint id;
+        public string name;
     }
 
     public class IndexingTagReq : ProcessingInfoBase
@@ -565,14 +688,22 @@ namespace AppMsg
 
     public class LapTopClientListFilter : ProcessingInfoBase
     {
+        public bool getAllProperties;
+        public bool getContent;
+        public bool getFsLikeClients;
+        public bool getSchedules;
     }
 
     public class LapTopClientListReq : ProcessingInfoBase
     {
+        public CvEntitiesMsg.ClientEntity client;
+        public LapTopClientListFilter filter;
+        public CvEntitiesMsg.UserEntity user;
     }
 
     public class LapTopClientLstResp : ProcessingInfoBase
     {
+        public GenericResp error;
     }
 
     public class LapTopSetClientPropsReq : ProcessingInfoBase
@@ -585,6 +716,7 @@ namespace AppMsg
 
     public class LaptopActivatedByUserOrUserGroupResp : ProcessingInfoBase
     {
+        public GenericResp error;
     }
 
     public class LicenseAndRegistrationInfo : ProcessingInfoBase
@@ -597,23 +729,32 @@ namespace AppMsg
         UPSERTOPERATION,
     }
 
+    [Flags]
     public enum ListPropertyLevels
     {
-        LIST_LEVEL_MINIMUM,
-        LocalOnly,
-        GlobalGroupId,
+        LIST_LEVEL_MINIMUM = 1,
+        LocalOnly = 2,
+        GlobalGroupId = 4,
+        LIST_PROPERTY_USERGUID = 8,
+        LIST_PROPERTY_USERNAME = 16,
     }
 
     public class ListRegionMappingReq : ProcessingInfoBase
     {
+        public int appId;
+        public int copyId;
+        public int srcRegionId;
     }
 
     public class ListRegionMappingResp : ProcessingInfoBase
     {
+        public List<ArchGetCopyAppRegion> regionMap;
+        public int status;
     }
 
     public class LiveFeedDescriptionRequest : ProcessingInfoBase
     {
+        public ulong liveFeedId;
     }
 
     public class LiveSyncReplicationReq : ProcessingInfoBase
@@ -638,6 +779,7 @@ namespace AppMsg
 
     public class MMSProvFeatureList : ProcessingInfoBase
     {
+        public List<StorageProvisioningMsg.MMSProvFeatureIds> featureList;
     }
 
     public class MMSProvGUIResponseLunsTable : ProcessingInfoBase
@@ -654,6 +796,7 @@ namespace AppMsg
 
     public class MSPLicenseInfo : ProcessingInfoBase
     {
+        public bool isLicensed;
     }
 
     public class MemberServers : ProcessingInfoBase
@@ -662,6 +805,12 @@ namespace AppMsg
 
     public class MonitoringPolicy : ProcessingInfoBase
     {
+        public LogMonitoringMsg.DataCapturingOptions dataCapturingOptions;
+        public string description;
+        public bool disabled;
+        public string monitoringPolicyName;
+        public ulong monitoringPolicyid;
+        public List<TMMsgMsg.MonitoringType> monitoringTypes;
     }
 
     public class NASClientSnapsResp : ProcessingInfoBase
@@ -670,6 +819,7 @@ namespace AppMsg
 
     public class NASGenericReq : ProcessingInfoBase
     {
+        public List<int> listOfIds;
     }
 
     public class NFSIndexServerResponse : ProcessingInfoBase
@@ -720,8 +870,19 @@ namespace AppMsg
     {
     }
 
+    public static class PackageInfo_simPackageId
+    {
+        public const int k_simPackageId_Oracle_Cloud_Linux_Proxy = 730;
+        public const int k_simPackageId_Oracle_Cloud_Windows_Proxy = 1140;
+    }
+
     public class PermissionList : ProcessingInfoBase
     {
+    }
+
+    public class PseudoClientsInfo : ProcessingInfoBase
+    {
+        public VirtualServerPseudoClientProperties virtualServerClientProperties;
     }
 
     public class RedirectRules : ProcessingInfoBase
@@ -738,6 +899,11 @@ namespace AppMsg
 
     public class SPVersionInfo : ProcessingInfoBase
     {
+        public int SP;
+        public string SPVersionInfoText;
+        public int hotfix;
+        public int release;
+        public int transactionID;
     }
 
     public class SecurityAssociationForEntityList : ProcessingInfoBase
@@ -750,6 +916,12 @@ namespace AppMsg
 
     public class SessionDetail : ProcessingInfoBase
     {
+        public string guid;
+        public string hostName;
+        public int lastAccesstime;
+        public string location;
+        public int timeout;
+        public CvEntitiesMsg.UserEntity user;
     }
 
     public class SetBrowseFooterInfoRequest : ProcessingInfoBase
@@ -758,6 +930,7 @@ namespace AppMsg
 
     public class SetClientThirdPartyAppPropReq : ProcessingInfoBase
     {
+        public List<ClientThirdPartyAppProp> clientThirdPartyApps;
     }
 
     public class SetClientThirdPartyAppPropResp : ProcessingInfoBase
@@ -794,14 +967,18 @@ namespace AppMsg
 
     public class ShareBrowseInfo : ProcessingInfoBase
     {
+        public CommonMsg.UserPassword password;
     }
 
-    public class SharePermission : ProcessingInfoBase
+    public enum SharePermission
     {
+        ALLOW_VIEW_AND_DOWNLOAD,
     }
 
-    public class ShareUserType : ProcessingInfoBase
+    public enum ShareUserType
     {
+        USER_OR_GROUP_NOT_APPLICABLE,
+        USR_EMAIL,
     }
 
     public class SnapCloneOperationRequest : ProcessingInfoBase
@@ -822,14 +999,41 @@ namespace AppMsg
 
     public class SubClientPolicy : ProcessingInfoBase
     {
+        public SubClientProperties subClientPolicy;
+    }
+
+    public class SubClientProperties : ProcessingInfoBase
+    {
+        public CvEntitiesMsg.BackupSetEntity backupSetEntity;
+        public CvEntitiesMsg.SubClientEntity subClientEntity;
     }
 
     public class SyslogStatus : ProcessingInfoBase
     {
+        private bool enabledValue;
+        private bool enabledWasSet;
+        private int portValue;
+        private bool portWasSet;
+        private LogMonitoringMsg.SyslogProtocolType protocolTypeValue;
+        private bool protocolTypeWasSet;
+        public string caFileContent;
+        public string caFileName;
+        public string hostname;
+        public List<TMMsgMsg.SyslogPolicyEntity> syslogPolicy;
+        public bool enabled { get => enabledValue; set { enabledValue = value; enabledWasSet = true; } }
+        public int port { get => portValue; set { portValue = value; portWasSet = true; } }
+        public LogMonitoringMsg.SyslogProtocolType protocolType { get => protocolTypeValue; set { protocolTypeValue = value; protocolTypeWasSet = true; } }
+        public bool iscaFileContentSet => caFileContent != null;
+        public bool iscaFileNameSet => caFileName != null;
+        public bool isenabledSet => enabledWasSet;
+        public bool isportSet => portWasSet;
+        public bool isprotocolTypeSet => protocolTypeWasSet;
+        public bool issyslogPolicySet => syslogPolicy != null;
     }
 
     public class UMDSProviderAttributeMap : ProcessingInfoBase
     {
+        public List<CustomProviderAttribute> attributeMap;
     }
 
     public class UpdateAutomationResults : ProcessingInfoBase
@@ -838,6 +1042,8 @@ namespace AppMsg
 
     public class UpdateClientAssociationToSnapPlan : ProcessingInfoBase
     {
+        public List<int> appIds;
+        public bool includeAllAppTypes;
     }
 
     public class UpdateInstancePropertiesRequest : ProcessingInfoBase
@@ -855,26 +1061,45 @@ namespace AppMsg
 
     public class UserInfo : ProcessingInfoBase
     {
+        public CvEntitiesMsg.UserEntity userEntity;
     }
 
     public class UserLookupRequest : ProcessingInfoBase
     {
+        public string email;
+        public ListPropertyLevels level;
+        public string userGUID;
+        public int userId;
+        public string userName;
     }
 
     public class UserLookupResponse : ProcessingInfoBase
     {
+        public List<UserInfo> users;
     }
 
     public class UserStoragePolicyMsg : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.StoragePolicyEntity> policies;
     }
 
     public class VMStatusInfoReq : ProcessingInfoBase
     {
+        public int fromDate;
+        public CvEntitiesMsg.LocaleEntity locale;
+        public string order;
+        public int pageNo;
+        public int pageSize;
+        public CvEntitiesMsg.ProviderEntity provider;
+        public int toDate;
+        public int userId;
+        public VmStatusEnum vmStatus;
     }
 
     public class VMStatusInfoResp : ProcessingInfoBase
     {
+        public int errorCode;
+        public string errorMessage;
     }
 
     public class VSABackUpVMListResponse : ProcessingInfoBase
@@ -883,40 +1108,20 @@ namespace AppMsg
 
     public class VSAReplicationResp : ProcessingInfoBase
     {
-    }
-
-    public class VmStatusEnum : ProcessingInfoBase
-    {
-    }
-    public class ADSIDInfo : ProcessingInfoBase
-    {
-    }
-
-    public class CVConstants : ProcessingInfoBase
-    {
-    }
-
-    public class DataSourceAppType : ProcessingInfoBase
-    {
-    }
-
-    public class GetLatestSPFilesInfoRequest : ProcessingInfoBase
-    {
-    }
-
-    public class PackageInfo_simPackageId : ProcessingInfoBase
-    {
-    }
-
-    public class PseudoClientsInfo : ProcessingInfoBase
-    {
+        public GenericResp resp;
     }
 
     public class VirtualServerInstance : ProcessingInfoBase
     {
+        public CommonMsg.VSVendor vsInstanceType;
     }
 
     public class VirtualServerPseudoClientProperties : ProcessingInfoBase
+    {
+        public VirtualServerInstance virtualServerInstanceInfo;
+    }
+
+    public class VmStatusEnum : ProcessingInfoBase
     {
     }
 }

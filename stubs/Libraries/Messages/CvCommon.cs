@@ -5,5 +5,7 @@ namespace CvCommon
 {
     public enum PackageId
     {
+        PackageIdMongoDB,
+        PackageIdMongoDBLite
     }
 }

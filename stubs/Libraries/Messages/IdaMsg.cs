@@ -36,7 +36,6 @@ namespace IdaMsg
 
     public class GetExchangeCloudAppUserRequest : ProcessingInfoBase
     {
-        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetExchangeCloudAppUserResponse : ProcessingInfoBase
@@ -45,7 +44,6 @@ namespace IdaMsg
 
     public class GetOffice365OneDriveV2PseudoClientsReq : ProcessingInfoBase
     {
-        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetOffice365OneDriveV2PseudoClientsResp : ProcessingInfoBase
@@ -54,7 +52,6 @@ namespace IdaMsg
 
     public class GetOneDriveAllUsersReq : ProcessingInfoBase
     {
-        public CvEntitiesMsg.ProcessingInstructionInfo processinginstructioninfo;
     }
 
     public class GetOneDriveAllUsersResp : ProcessingInfoBase
