@@ -307,6 +307,11 @@ namespace GALLANIX.WebServer.Services {
         {
             return services.AddSingleton<IDistributedSystemDbContext, CommservDBContext>();
         }
+
+        public static IServiceCollection AddIndexingDbContext(this IServiceCollection services)
+        {
+            return services.AddSingleton<IndexingDbContext, CommservDBContext>();
+        }
         /// <summary>
         /// Must run before the status provider is resolved, since StatusProviderImpl's dependencies
         /// are registered here together.

@@ -58,14 +58,14 @@ namespace GALLANIX.WebServer.Services
 
             // The back end may reply with either a UserLookupResponse or a GenericResp; a
             // GenericResp is treated as an error.
-            var (code, respInfo) = Processor.HandleMessage(request, typeof(AppMsg.UserLookupResponse), typeof(AppMsg.GenericResp), isWebServerMessage: false);
+            var (code, respInfo) = Processor.HandleMessage(request, typeof(AppMsg.UserLookupResponse), typeof(AppMsg.GenericResp));
 
             //if any other reply was received, consider that an error
             if (respInfo is AppMsg.GenericResp error)
             {
                 Logger.Write(Severity.Error, $"received error. GenericResp is [{XMLEncoder.encodeForLogging(respInfo)}]");
                 // raise an exception and let the infra treat it accordingly
-                throw new HandlerException(HttpStatusCode.BadRequest, error.errorMessage);
+                throw new HandlerException(HttpStatusCode.BadRequest, error.errorMessage, null);
             }
 
             // Any reply that is neither expected type becomes null.
@@ -168,7 +168,7 @@ namespace GALLANIX.WebServer.Services
             {
                 request.email = email;
             }
-            var (code, respInfo) = Processor.HandleMessage(request, typeof(AppMsg.UserLookupResponse), typeof(AppMsg.GenericResp), isWebServerMessage: false);
+            var (code, respInfo) = Processor.HandleMessage(request, typeof(AppMsg.UserLookupResponse), typeof(AppMsg.GenericResp));
             //if any other reply was received, consider that an error
             if (respInfo is AppMsg.GenericResp)
             {

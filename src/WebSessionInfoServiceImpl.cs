@@ -5,11 +5,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Web;
 using System.Diagnostics;
-using CVDotNetStandardStub.CVCertificates;
 using EvExternalCppSharp;
 using AppMgrCppSharp;
 using CVWebLibStandard;
-using DM2_ClientSDK.ApiMsgExtensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.Extensions.DependencyInjection;
@@ -17,6 +15,7 @@ using Microsoft.Extensions.Primitives;
 using System.Threading;
 using ApiMsg;
 using AppMsg;
+using GALLANIX.WebServer.Request;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -226,11 +225,12 @@ namespace GALLANIX.WebServer.Services
                     userGUID = sessionDetails.UserGuid;
                     userId = sessionDetails.UserId;
                     userName = sessionDetails.UserName;
+                    success = true;
                 }
                 else if (SAMLTokenHelper.GetUserId(Token, out userId, out string samlSessionId, out int expiryStamp))
                 {
 
-                    UserEntity user = this.UserService.LookupUserInfo(userId, "", "", "", ListPropertyLevels.LIST_PROPERTY_USERGUID | ListPropertyLevels.LIST_PROPERTY_USERNAME, false)?.users?[0].userEntity;
+                    UserEntity user = this.UserService.LookupUserInfo(userId, "", "", "", AppMsg.ListPropertyLevels.LIST_PROPERTY_USERGUID | AppMsg.ListPropertyLevels.LIST_PROPERTY_USERNAME, false)?.users?[0].userEntity;
                     if (user != null)
                     {
                         userName = user.userName;
@@ -438,7 +438,7 @@ namespace GALLANIX.WebServer.Services
         {
             string localCsName = string.Empty;
             string localCsHostName = string.Empty;
-            this.GetLocalCsInfo(ref localCsHostName, ref localCsName);
+            this.GetLocalCsInfo(ref localCsName, ref localCsHostName);
             if (string.IsNullOrEmpty(csName) ||
                 string.Equals(csName, localCsName, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(csClientName, localCsHostName, StringComparison.OrdinalIgnoreCase))

@@ -1,5 +1,4 @@
 using CvEntitiesMsg;
-using CVDotNetStandardStub;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,7 +1,8 @@
 // Stand-in for the maker's web utility library (CVWebUtility): string conversions used on
-// stored-procedure outputs.
+// stored-procedure outputs, and the test for entities addressed by name ("byName(...)").
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace CVWebUtility
 {
@@ -22,5 +23,17 @@ namespace CVWebUtility
                 return (T)(object)(flag != 0);
             return (T)Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
+
+        /// <summary>
+        /// True when a path segment addresses an entity by name, as in /Client/byName(clientName='x').
+        /// </summary>
+        public static bool IsAPIForByName(string requestUri) =>
+            (requestUri ?? string.Empty).Split('/').Any(segment => segment.StartsWith("byName(", StringComparison.OrdinalIgnoreCase));
+
+        /// <summary>
+        /// True when a query parameter's value addresses an entity by name, as in ?clientId=byName(clientName='x').
+        /// </summary>
+        public static bool IsAPIQueryParameterForByName(string queryString) =>
+            (queryString ?? string.Empty).TrimStart('?').Split('&').Any(pair => pair.Substring(pair.IndexOf('=') + 1).StartsWith("byName(", StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -162,10 +162,13 @@ namespace ApiMsg
 
     public class GetCloudAppsAccessNodesReq : ProcessingInfoBase
     {
+        public AppMsg.CloudAppsInstanceType instanceType;
+        public int osFlag;
     }
 
     public class GetCloudAppsAccessNodesResp : ProcessingInfoBase
     {
+        public List<CvEntitiesMsg.ClientEntity> accessNodes;
     }
 
     public class GetCompanySettingsResp : ProcessingInfoBase
@@ -273,10 +276,14 @@ namespace ApiMsg
 
     public class LogoffUsersRequest : ProcessingInfoBase
     {
+        public int userId;
+        public List<string> sessionIds;
+        public List<string> keepSessionIds;
     }
 
     public class LogoffUsersResponse : ProcessingInfoBase
     {
+        public int errorCode;
     }
 
     public class MQConnectionInfo : ProcessingInfoBase

@@ -312,6 +312,8 @@ namespace AppMsg
 
     public class GetAdvancedPatchingOptionsResponse : ProcessingInfoBase
     {
+        public int clientId;
+        public int patchingOptions;
     }
 
     public class GetAgentsListReq : ProcessingInfoBase
@@ -528,10 +530,13 @@ namespace AppMsg
 
     public class GetSalesforcePropertiesRequest : ProcessingInfoBase
     {
+        public int clientId;
     }
 
     public class GetSalesforcePropertiesResponse : ProcessingInfoBase
     {
+        public int instanceId;
+        public List<NameValueMap> properties;
     }
 
     public class GetSourceBackupContentResp : ProcessingInfoBase
@@ -626,6 +631,8 @@ namespace AppMsg
 
     public class GetVersionInfoResponse : ProcessingInfoBase
     {
+        public SPVersionInfo commcellVersion;
+        public SPVersionInfo webServerVersion;
     }
 
     public class GetVolumesOfSnapBackupReq : ProcessingInfoBase
@@ -828,6 +835,8 @@ namespace AppMsg
 
     public class NameValueMap : ProcessingInfoBase
     {
+        public string name;
+        public string value;
     }
 
     public class NameValueMaps : ProcessingInfoBase

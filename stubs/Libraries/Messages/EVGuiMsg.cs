@@ -27,6 +27,7 @@ namespace EVGuiMsg
 
     public class IdName : ProcessingInfoBase
     {
+        public uint id;
     }
 
     public class MediaAgentMountPathInfo : ProcessingInfoBase
