@@ -1,4 +1,8 @@
+using System.Net;
+using GALLANIX.WebServer.Services.Tests;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GALLANIX.WebServer.Services.Tests
 {
@@ -46,6 +50,77 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.Equal("Jane Doe", name);
             Assert.False(cache.TryGet(key + "-gone", out string _));
             Assert.False(cache.TryGet("never-set", out int _));
+        }
+
+        [Fact]
+        public void J04_XML_messages_convert_to_XML_and_back_by_their_root_tag()
+        {
+            using var host = Harness.BuildHost();
+            var xml = host.Resolve<IXMLMessageHelperService>();
+            var response = new AppMsg.UserLookupResponse { users = new List<AppMsg.UserInfo> {
+                new AppMsg.UserInfo { userEntity = new CvEntitiesMsg.UserEntity { userId = 7, userName = "jdoe", userGUID = "G-7" } },
+                new AppMsg.UserInfo { userEntity = new CvEntitiesMsg.UserEntity { userId = 8, userName = "asmith" } } } };
+
+            string text = xml.ConvertToString(response);
+            var back = xml.ConvertToObject(text, out Type type);
+
+            Assert.StartsWith("<App_UserLookupResponse", text);
+            Assert.Equal(typeof(AppMsg.UserLookupResponse), type);
+            var users = ((AppMsg.UserLookupResponse)back).users;
+            Assert.Equal(new[] { "jdoe", "asmith" }, users.Select(u => u.userEntity.userName));
+            Assert.Equal("G-7", users[0].userEntity.userGUID);
+        }
+
+        [Fact]
+        public void J04_XML_messages_of_unknown_or_other_type_or_malformed_take_the_error_path()
+        {
+            using var host = Harness.BuildHost();
+            var xml = host.Resolve<IXMLMessageHelperService>();
+            string generic = xml.ConvertToString(new AppMsg.GenericResp { errorCode = 5, errorMessage = "failed" });
+
+            var unknown = Assert.Throws<XMLMessageException>(() => xml.ConvertToObject("<Nowhere_Thing />", out Type _));
+            var mismatch = Assert.Throws<XMLMessageException>(() => xml.ConvertToObject<ApiMsg.GenericResp>(generic));
+
+            Assert.Equal(XMLMessageException.ErrorType.Deserialization, unknown.ErrType);
+            Assert.Equal(XMLMessageException.ErrorType.TypeMismatch, mismatch.ErrType);
+            Assert.Null(xml.ConvertToObject("<App_GenericResp errorCode=", new AppMsg.GenericResp(), throwOnError: false));
+            Assert.Equal(5, xml.ConvertToObject<AppMsg.GenericResp>(generic).errorCode);
+        }
+
+        [Fact]
+        public void J08_Web_session_answers_from_the_current_request()
+        {
+            using var host = Harness.BuildHost();
+            using var scope = host.Services.CreateScope();
+            var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            context.Request.Headers["Authtoken"] = "QSDK 3fa2c1";
+            context.Request.Headers["locale"] = "fr-FR,fr;q=0.9";
+            context.Request.Headers["LookupNames"] = "caf%C3%A9";
+            context.Request.Path = "/Client/byName(clientName='web01')";
+            context.Request.Method = "GET";
+            context.Connection.RemoteIpAddress = IPAddress.Parse("10.1.2.3");
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
+            var session = scope.ServiceProvider.GetRequiredService<IWebSessionInfoService>();
+
+            Assert.Equal("QSDK 3fa2c1", session.Token);
+            Assert.Equal("café", session.GetWebRequestHeaderValue("lookupnames"));
+            Assert.Equal("10.1.2.3", session.ClientIP);
+            Assert.True(session.IsEntityNameToIdFlagSet());
+            Assert.Equal((uint)new System.Globalization.CultureInfo("fr-FR").LCID, ((WebSessionInfoServiceImpl)session).LocaleId);
+        }
+
+        [Fact]
+        public void J12_The_start_registers_every_service_and_each_resolves()
+        {
+            IServiceCollection registered = null;
+            using var host = Program.CreateHostBuilder(new string[0]).ConfigureServices((_, services) => registered = services).Build();
+            using var scope = host.Services.CreateScope();
+
+            var ours = registered.Where(d => d.ServiceType.Namespace.StartsWith("GALLANIX") || d.ServiceType.Namespace.StartsWith("CVPatchStatus")).ToList();
+
+            Assert.Equal(60, ours.Count);
+            Assert.All(ours, d => Assert.NotNull(scope.ServiceProvider.GetRequiredService(d.ServiceType)));
+            Assert.Contains(registered, d => d.ServiceType == typeof(Microsoft.Extensions.Hosting.IHostedService) && d.ImplementationType == typeof(HostedServices.ApiLogMgr));
         }
     }
 }

@@ -287,7 +287,7 @@ namespace StandIns
                 if (current is BsonDocument d)
                 {
                     if (last) { d[part] = value; return; }
-                    if (!d.TryGetValue(part, out var next) || IsNullish(next) && false)
+                    if (!d.TryGetValue(part, out var next))
                     {
                         next = new BsonDocument();
                         d[part] = next;
@@ -324,7 +324,12 @@ namespace StandIns
                 else return false;
             }
             string lastPart = parts[^1];
-            if (current is BsonDocument pd) return pd.Remove(lastPart) is var _ && pd.Contains(lastPart) == false && RemovedFlag(pd, lastPart);
+            if (current is BsonDocument pd)
+            {
+                if (!pd.Contains(lastPart)) return false;
+                pd.Remove(lastPart);
+                return true;
+            }
             if (current is BsonArray pa && int.TryParse(lastPart, NumberStyles.None, CultureInfo.InvariantCulture, out int li) && li < pa.Count)
             {
                 pa[li] = BsonNull.Value;
@@ -332,9 +337,6 @@ namespace StandIns
             }
             return false;
         }
-
-        // BsonDocument.Remove does not say whether the name was present; UnsetPath asks first.
-        static bool RemovedFlag(BsonDocument d, string name) => true;
 
         // ---- numbers ------------------------------------------------------------------------
 
