@@ -146,6 +146,17 @@ namespace GALLANIX.WebServer.Services
         }
 
         /// <summary>
+        /// Addresses of the outside geolocation services
+        /// </summary>
+        public struct GeoLocation
+        {
+            public static string SkyhookUrl { get { return "GeoLocation:sSkyhookURL"; } }
+            public static string MaxMindUrl { get { return "GeoLocation:sMaxMindURL"; } }
+            public static string FreeGeoUrl { get { return "GeoLocation:sFreeGeoURL"; } }
+            public static string ReverseGeoUrl { get { return "GeoLocation:sReverseGeoURL"; } }
+        }
+
+        /// <summary>
         /// Registry values needed for DB connections
         /// </summary>
         public struct Database

@@ -6,6 +6,7 @@ using System.Text;
 using System.Xml;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
 
 namespace GALLANIX.WebServer.Services
 {
@@ -25,9 +26,11 @@ namespace GALLANIX.WebServer.Services
         private IHttpContextAccessor httpContextAccessor { get; }
         private ICVManagedLoggerService Logger { get; }
         private IApplicationCacheService ApplicationCache { get; }
+        private IConfiguration Configuration { get; }
 
-        public GeoLocationServiceImpl(IHttpContextAccessor contextAccessor, IApplicationCacheService cache, ICVManagedLoggerService logger)
+        public GeoLocationServiceImpl(IHttpContextAccessor contextAccessor, IApplicationCacheService cache, ICVManagedLoggerService logger, IConfiguration configuration)
         {
+            Configuration = configuration;
             httpContextAccessor = contextAccessor;
             ApplicationCache = cache;
             Logger = logger;
@@ -145,7 +148,7 @@ namespace GALLANIX.WebServer.Services
         protected GeoCoordinates GetCoordinatesFromIPSkyhook(HttpClient client, string address)
         {
             GeoCoordinates coord = null;
-            string url = "https://context.skyhookwireless.com/accelerator/ip?version=2.0&ip=" +
+            string url = (Configuration[ConfigurationKey.GeoLocation.SkyhookUrl] ?? "https://context.skyhookwireless.com/accelerator/ip") + "?version=2.0&ip=" +
                          address +
                          "&key=YOUR_SKYHOOK_API_KEY&user=geolookup@mail.example";
             try
@@ -186,7 +189,7 @@ namespace GALLANIX.WebServer.Services
         protected GeoCoordinates GetCoordinatesFromIPMaxMind(HttpClient client, string address)
         {
             GeoCoordinates coord = null;
-            string url = "https://geoip.vendor.example/getmyip/?ip=" + address;
+            string url = (Configuration[ConfigurationKey.GeoLocation.MaxMindUrl] ?? "https://geoip.vendor.example/getmyip/") + "?ip=" + address;
 
             try
             {
@@ -219,7 +222,7 @@ namespace GALLANIX.WebServer.Services
         protected GeoCoordinates GetCoordinatesFromIPFreeGeo(HttpClient client, string address)
         {
             GeoCoordinates coord = null;
-            string url = "http://freegeoip.net/json/" + address;
+            string url = (Configuration[ConfigurationKey.GeoLocation.FreeGeoUrl] ?? "http://freegeoip.net/json/") + address;
 
             try
             {
@@ -289,7 +292,7 @@ namespace GALLANIX.WebServer.Services
                     {
                         // The request body is sent as ASCII bytes; this works only while the
                         // template and the formatted numbers stay within ASCII.
-                        var response = client.PostAsync("https://api.skyhookwireless.com/wps2/reverse-geo",
+                        var response = client.PostAsync(Configuration[ConfigurationKey.GeoLocation.ReverseGeoUrl] ?? "https://api.skyhookwireless.com/wps2/reverse-geo",
                             new StreamContent(new System.IO.MemoryStream(Encoding.ASCII.GetBytes(rqs.ToString())))).Result;
                         if (response.IsSuccessStatusCode)
                         {

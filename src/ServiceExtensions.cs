@@ -318,6 +318,7 @@ namespace GALLANIX.WebServer.Services {
         /// </summary>
         public static IServiceCollection SetupCVPatchStatus(this IServiceCollection services, string instance)
         {
+            CVPatchStatus.Services.StatusProviderImpl.Initialize(instance);
             // Register if the underlying platform is Windows or Linux
             if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows))
             {

@@ -9,14 +9,17 @@ namespace GALLANIX.WebServer.Services.Tests
     /// </summary>
     public static class Harness
     {
+        public static string Root { get; }
         public static string Registry { get; }
         public static string LogFolder { get; }
+        public static StandIns.WebStandIn Web { get; }
 
         static Harness()
         {
             string root = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(root, "stubs", "registry")))
                 root = Path.GetDirectoryName(root);
+            Root = root;
             Registry = Path.Combine(Path.GetTempPath(), "backend-tests-" + Guid.NewGuid().ToString("N"));
             LogFolder = Path.Combine(Registry, "logs");
             foreach (var file in Directory.GetFiles(Path.Combine(root, "stubs", "registry"), "*", SearchOption.AllDirectories))
@@ -27,7 +30,16 @@ namespace GALLANIX.WebServer.Services.Tests
             }
             SetValue(@"Galaxy\Instance001\EventManager", "dEVLOGDIR", LogFolder);
             Environment.SetEnvironmentVariable(CvDotNetCoreStub.CvRegistry.RootVariable, Registry);
+
+            Web = StandIns.WebStandIn.Start(WebData);
+            string web = $"http://127.0.0.1:{Web.Port}";
+            SetValue(@"Galaxy\Instance001\GeoLocation", "sSkyhookURL", web + "/accelerator/ip");
+            SetValue(@"Galaxy\Instance001\GeoLocation", "sMaxMindURL", web + "/getmyip/");
+            SetValue(@"Galaxy\Instance001\GeoLocation", "sFreeGeoURL", web + "/json/");
+            SetValue(@"Galaxy\Instance001\GeoLocation", "sReverseGeoURL", web + "/wps2/reverse-geo");
         }
+
+        public static string WebData => Path.Combine(Root, "stubs", "Servers", "Web", "Data");
 
         /// <summary>
         /// Writes one registry value, replacing an earlier one of the same name.

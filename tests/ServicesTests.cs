@@ -122,5 +122,52 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.All(ours, d => Assert.NotNull(scope.ServiceProvider.GetRequiredService(d.ServiceType)));
             Assert.Contains(registered, d => d.ServiceType == typeof(Microsoft.Extensions.Hosting.IHostedService) && d.ImplementationType == typeof(HostedServices.ApiLogMgr));
         }
+
+        [Fact]
+        public void J09_Geolocation_falls_back_over_three_providers_and_finds_the_postal_address()
+        {
+            using var host = Harness.BuildHost();
+            using var scope = host.Services.CreateScope();
+            var geo = scope.ServiceProvider.GetRequiredService<IGeoLocationService>();
+
+            var skyhook = geo.GetCoordinatesFromIP("198.51.100.10");
+            var maxMind = geo.GetCoordinatesFromIP("198.51.100.20");
+            var freeGeo = geo.GetCoordinatesFromIP("198.51.100.30");
+            var unknown = geo.GetCoordinatesFromIP("203.0.113.99");
+
+            Assert.Equal((40.7128f, -74.006f), (skyhook.Latitude, skyhook.Longitude));
+            Assert.Equal((51.5072f, -0.1276f), (maxMind.Latitude, maxMind.Longitude));
+            Assert.Equal((48.8566f, 2.3522f), (freeGeo.Latitude, freeGeo.Longitude));
+            Assert.True(float.IsNaN(unknown.Latitude));
+            Assert.Equal("New York ,Manhattan ,NY 10007\r\nUnited States", geo.GetAddressFromCoordinates(skyhook));
+            Assert.Equal(string.Empty, geo.GetAddressFromCoordinates(GeoCoordinates.Undefined));
+        }
+
+        [Fact]
+        public void J11_Patch_status_comes_from_the_registry_and_the_peer_and_fails_without_the_peer()
+        {
+            Harness.SetValue(@"Galaxy\Instance001\InstalledPackages\726", "sInstallState", "Installed");
+            Harness.SetValue(@"Galaxy\Instance001\WebServer", "sWebServerHost", "127.0.0.1");
+            Harness.SetValue(@"Galaxy\Installer\Data", "bServicePackUpgrade", "0");
+            Harness.SetValue(@"Galaxy\Installer\Data", "szSourceDir", Harness.Registry);
+            Harness.SetValue(@"Galaxy\Installer\Data", "nOEMId", "1");
+            foreach (var (name, value) in new[] { ("sInstallUpdatePhase", "Copying"), ("sInstallUpdateStatus", "Running"),
+                ("sInstallUpdatePercentCompletion", "75"), ("sInstallUpdateTitle", "Updates"), ("sLocalizedWindowTitle", "Updating") })
+                Harness.SetValue(@"Galaxy\Instance001\UpdateJobInfo", name, value);
+            Directory.CreateDirectory(Path.Combine(Harness.Registry, "Galaxy", "Instance001", "Machines", "console01"));
+            using var host = Harness.BuildHost();
+            var status = host.Resolve<CVPatchStatus.Services.IStatusProvider>();
+
+            CVPatchStatus.Models.Status.ConsolidatedInformation consolidated;
+            using (StandIns.WebStandIn.Start(Harness.WebData, 8085))
+                consolidated = status.GetConsolidatedInformation();
+            var withoutPeer = status.GetConsolidatedInformation();
+
+            var local = consolidated.Info[0];
+            Assert.Equal(("console01", "AdminConsole", "Copying", "75"), (local.clientName, local.installedPackages, local.installPhase, local.installPercentage));
+            Assert.Equal("websrv01", consolidated.Info[1].clientName);
+            Assert.Equal("<svg id=\"adminlogo\"/>", consolidated.images.OEMAdminLogo);
+            Assert.Null(withoutPeer);
+        }
     }
 }

@@ -14,18 +14,19 @@ namespace CVPatchStatus.Services
         }
 
         /// <summary>
-        /// Here regBase is a file path and field is not used. The first line containing key wins;
-        /// every occurrence of key is removed and the rest trimmed. Example: "sCSHOSTNAME host1"
-        /// gives "host1".
+        /// The key regBase + field is a folder of the registry folder, its values lines of the file
+        /// in it. The first line containing key wins; every occurrence of key is removed and the
+        /// rest trimmed. Example: "sCSHOSTNAME host1" gives "host1".
         /// </summary>
         public bool GetRegValue(string regBase, string field, string key, out string value)
         {
-            if (!File.Exists(regBase))
+            string file = Path.Combine(Folder(regBase + field), CvDotNetCoreStub.CvRegistry.ValuesFile);
+            if (!File.Exists(file))
             {
                 value = null;
                 return false;
             }
-            var contents = File.ReadAllLines(regBase);
+            var contents = File.ReadAllLines(file);
             foreach (var line in contents)
             {
                 if (line.Contains(key))
@@ -40,7 +41,7 @@ namespace CVPatchStatus.Services
 
         public bool GetSubkey(string registryBase, string keyName, out string value)
         {
-            string regBase = registryBase + keyName;
+            string regBase = Folder(registryBase + keyName);
             var folderList = Directory.GetDirectories(regBase);
             if (folderList != null && folderList.Length > 0)
             {
@@ -52,6 +53,17 @@ namespace CVPatchStatus.Services
             }
             value = null;
             return false;
+        }
+
+        /// <summary>
+        /// The registry folder of a key path: from its Galaxy node on, below the registry root
+        /// ("SOFTWARE\Vendor\Galaxy\Instance001\CommServe" is &lt;root&gt;/Galaxy/Instance001/CommServe).
+        /// </summary>
+        static string Folder(string registryPath)
+        {
+            int galaxy = registryPath.IndexOf(@"Galaxy\", StringComparison.OrdinalIgnoreCase);
+            string relative = (galaxy == -1 ? registryPath : registryPath.Substring(galaxy)).TrimEnd('\\');
+            return Path.Combine(CvDotNetCoreStub.CvRegistry.Root, relative.Replace('\\', Path.DirectorySeparatorChar));
         }
     }
 }

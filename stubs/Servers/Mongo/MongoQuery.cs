@@ -78,9 +78,29 @@ namespace StandIns
             return AnyValue(values, v => SameBracket(v, target) && accept(MongoValues.Compare(v, target)));
         }
 
+        // Large plain $in lists (a delete by many _id values) are looked up by canonical key; the
+        // set (or null when the list holds regexes) is built once per list.
+        sealed class InSet { public HashSet<string> Keys; }
+
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<BsonArray, InSet> inSets =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<BsonArray, InSet>();
+
         static bool MatchIn(List<BsonValue> values, BsonValue arg, string op)
         {
             if (!(arg is BsonArray list)) throw MongoCommandError.BadValue(op + " needs an array");
+            if (list.Count > 16)
+            {
+                var set = inSets.GetValue(list, l => new InSet
+                {
+                    Keys = l.All(x => !(x is BsonRegularExpression) && !IsOperatorDocument(x))
+                        ? new HashSet<string>(l.Select(MongoValues.CanonicalKey), StringComparer.Ordinal) : null,
+                }).Keys;
+                if (set != null)
+                {
+                    if (values.Count == 0) return set.Contains(MongoValues.CanonicalKey(BsonNull.Value));
+                    return AnyValue(values, v => set.Contains(MongoValues.CanonicalKey(v)));
+                }
+            }
             foreach (var item in list)
             {
                 if (item is BsonRegularExpression re)
@@ -147,7 +167,7 @@ namespace StandIns
                         ok = values.Any(v => v is BsonArray a && a.Any(item => ElementMatches(item, em)));
                         break;
                     case "$type":
-                        ok = AnyValueOrArray(values, v => TypeMatches(v, arg));
+                        ok = AnyValue(values, v => TypeMatches(v, arg));
                         break;
                     case "$mod":
                         if (!(arg is BsonArray m) || m.Count != 2 || !MongoValues.IsNumber(m[0]) || !MongoValues.IsNumber(m[1]))
@@ -164,12 +184,12 @@ namespace StandIns
             return true;
         }
 
-        static bool AnyValueOrArray(List<BsonValue> values, Func<BsonValue, bool> test) => AnyValue(values, test);
+        static readonly HashSet<string> LogicalOperators = new HashSet<string>(StringComparer.Ordinal) { "$and", "$or", "$nor", "$expr" };
 
+        // $elemMatch: { $gt: 1 } tests array elements themselves; { a: 1 } or { $or: [...] } tests sub-documents.
         static bool ElementMatches(BsonValue item, BsonDocument spec)
         {
-            if (IsOperatorDocument(spec) && !spec.GetElement(0).Name.StartsWith("$and") && !spec.GetElement(0).Name.StartsWith("$or")
-                && !spec.GetElement(0).Name.StartsWith("$nor") && spec.GetElement(0).Name != "$expr")
+            if (IsOperatorDocument(spec) && !LogicalOperators.Contains(spec.GetElement(0).Name))
                 return MatchOperators(new List<BsonValue> { item }, spec, "");
             return item is BsonDocument d && Matches(d, spec);
         }
@@ -287,6 +307,7 @@ namespace StandIns
             readonly bool inclusion;
             readonly bool excludeId;
             readonly List<string> exclusions = new List<string>();
+            bool excludeIdFlag;
 
             public Projection(BsonDocument spec, bool aggregation)
             {
@@ -338,8 +359,6 @@ namespace StandIns
                 if (aggregation && mode == null && root.Order.Count == 0 && exclusions.Count == 0 && !excludeIdFlag)
                     throw new MongoCommandError(51272, "Location51272", "Invalid $project :: caused by :: projection specification must have at least one field");
             }
-
-            bool excludeIdFlag;
 
             public BsonDocument Apply(BsonDocument doc)
             {

@@ -41,8 +41,9 @@ namespace StandIns
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             _ = AcceptLoopAsync();
-            // MongoDB's TTL monitor wakes every 60 seconds and removes expired documents.
-            ttlMonitor = new Timer(_ => engine.RemoveExpiredDocuments(), null, TimeSpan.FromSeconds(60), TimeSpan.FromSeconds(60));
+            // MongoDB's TTL monitor removes expired documents every ttlMonitorSleepSecs (60) seconds;
+            // setParameter { ttlMonitorEnabled: false } turns it off, as on MongoDB.
+            ttlMonitor = new Timer(_ => { try { engine.TtlMonitorTick(); } catch (Exception) { } }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
         /// <summary>Starts a stand-in on the given loopback port; 0 picks a free one.</summary>
@@ -107,6 +108,7 @@ namespace StandIns
             catch (Exception) { }
             finally
             {
+                engine.ConnectionClosed(connectionId);
                 lock (clientsLock) clients.Remove(client);
                 try { client.Close(); } catch (Exception) { }
             }
@@ -153,13 +155,8 @@ namespace StandIns
                         int sectionEnd = pos + size;
                         pos += 4;
                         string identifier = ReadCString(body, ref pos);
-                        var docs = new BsonArray();
-                        while (pos < sectionEnd)
-                        {
-                            int docSize = BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(pos));
-                            docs.Add(ReadDocument(body, pos, docSize));
-                            pos += docSize;
-                        }
+                        var docs = ReadDocuments(body, pos, sectionEnd - pos);
+                        pos = sectionEnd;
                         sequences.Add(new KeyValuePair<string, BsonArray>(identifier, docs));
                     }
                     else throw new MongoCommandError(40432, "Location40432", "Unknown section kind " + kind);
@@ -238,6 +235,20 @@ namespace StandIns
             using var stream = new MemoryStream(buffer, offset, size, writable: false);
             using var reader = new BsonBinaryReader(stream);
             return BsonSerializer.Deserialize<BsonDocument>(reader);
+        }
+
+        // One reader for a whole document sequence: inserts of many documents parse quickly.
+        static BsonArray ReadDocuments(byte[] buffer, int offset, int size)
+        {
+            var docs = new BsonArray();
+            if (size < 0 || offset + size > buffer.Length)
+                throw new MongoCommandError(10334, "BSONObjectTooLarge", "Invalid document sequence size " + size);
+            using var stream = new MemoryStream(buffer, offset, size, writable: false);
+            using var reader = new BsonBinaryReader(stream);
+            var context = BsonDeserializationContext.CreateRoot(reader);
+            while (stream.Position < size)
+                docs.Add(MongoDB.Bson.Serialization.Serializers.BsonDocumentSerializer.Instance.Deserialize(context));
+            return docs;
         }
 
         static string ReadCString(byte[] buffer, ref int pos)

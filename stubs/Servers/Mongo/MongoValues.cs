@@ -175,7 +175,13 @@ namespace StandIns
                 case 1: case 2: case 14: break;
                 case 3:
                     if (IsIntegral(v)) sb.Append(v.ToInt64().ToString(CultureInfo.InvariantCulture));
-                    else if (v.BsonType == BsonType.Decimal128) sb.Append(ToDecimal(v).ToString(CultureInfo.InvariantCulture));
+                    else if (v.BsonType == BsonType.Decimal128)
+                    {
+                        decimal m;
+                        try { m = ToDecimal(v); } catch (OverflowException) { sb.Append(v.ToString()); break; }
+                        if (m == decimal.Truncate(m) && m >= long.MinValue && m <= long.MaxValue) sb.Append(((long)m).ToString(CultureInfo.InvariantCulture));
+                        else sb.Append(((double)m).ToString("R", CultureInfo.InvariantCulture));
+                    }
                     else
                     {
                         double d = v.AsDouble;
@@ -199,6 +205,8 @@ namespace StandIns
                     foreach (var e in v.AsBsonArray) { AppendKey(sb, e); sb.Append(','); }
                     sb.Append(']');
                     break;
+                case 8: sb.Append(v.AsObjectId.ToString()); break;
+                case 9: sb.Append(v.AsBoolean ? '1' : '0'); break;
                 case 10: sb.Append(v.AsBsonDateTime.MillisecondsSinceEpoch); break;
                 default: sb.Append(v.ToJson()); break;
             }

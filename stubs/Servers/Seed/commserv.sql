@@ -1,0 +1,80 @@
+-- Part of the SQL Server stand-in: seed of the commserv store (one in-memory SQLite database).
+-- Batches are separated by lines holding only GO. Tables and rows are SQLite SQL (declare columns with
+-- the T-SQL type the client expects: INT, BIGINT, BIT, FLOAT, DATETIME, NVARCHAR, XML, UNIQUEIDENTIFIER;
+-- add COLLATE NOCASE where SQL Server's case-insensitive comparison matters). Procedures are
+-- CREATE PROCEDURE name @p type [= default] [OUTPUT], … AS <SQLite statements, SET @out = …, RETURN n>.
+-- GUIDs are compared as text: write them upper-case, as the stand-in binds uniqueidentifier parameters.
+
+CREATE TABLE APP_Client (
+    id                  INT PRIMARY KEY,
+    name                NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    displayName         NVARCHAR(255),
+    net_hostname        NVARCHAR(255) COLLATE NOCASE,
+    GUID                UNIQUEIDENTIFIER,
+    status              INT NOT NULL DEFAULT 0,
+    specialClientFlags  INT NOT NULL DEFAULT 0,
+    jobResultDir        NVARCHAR(1024),
+    cvdPort             INT NOT NULL DEFAULT 8400,
+    evmgrcPort          INT NOT NULL DEFAULT 8403
+);
+
+INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status) VALUES
+    (2, 'commserve', 'CommServe', 'commserve.example.test', '5A1B2C3D-0000-4000-8000-000000000002', 4096),
+    (3, 'webserver', 'Web Server', 'webserver.example.test', '5A1B2C3D-0000-4000-8000-000000000003', 4096);
+
+CREATE TABLE APP_CommCell (
+    id          INT PRIMARY KEY,
+    clientId    INT NOT NULL,
+    csGUID      UNIQUEIDENTIFIER,
+    aliasName   NVARCHAR(255) COLLATE NOCASE,
+    number      INT NOT NULL DEFAULT 0
+);
+
+INSERT INTO APP_CommCell (id, clientId, csGUID, aliasName, number) VALUES
+    (2, 2, '7E0F2C3D-0000-4000-8000-000000000001', 'commserve', 1);
+
+CREATE TABLE UMUsers (
+    id              INT PRIMARY KEY,
+    login           NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    name            NVARCHAR(255),
+    email           NVARCHAR(255) COLLATE NOCASE,
+    userGuid        NVARCHAR(64) COLLATE NOCASE,
+    enabled         INT NOT NULL DEFAULT 1,
+    flags           INT NOT NULL DEFAULT 0,
+    umDSproviderId  INT NOT NULL DEFAULT 0,
+    credSetTime     DATETIME
+);
+
+INSERT INTO UMUsers (id, login, name, email, userGuid, enabled, flags, credSetTime) VALUES
+    (1, 'admin', 'Administrator', 'admin@example.test', 'A1E0B8F4-0000-4000-8000-000000000001', 1, 67, '2024-01-01 00:00:00'),
+    (2, 'operator', 'Operator', 'operator@example.test', 'A1E0B8F4-0000-4000-8000-000000000002', 1, 0, NULL);
+
+CREATE TABLE GXGlobalParam (
+    name        NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    value       NVARCHAR(4000),
+    modified    INT NOT NULL DEFAULT 0
+);
+
+INSERT INTO GXGlobalParam (name, value) VALUES
+    ('AdvanceReportSearchClient', '');
+GO
+
+-- The name of a client, as a result set and as an output parameter.
+CREATE PROCEDURE AppGetClientName
+    @clientId   INT,
+    @clientName NVARCHAR(255) = NULL OUTPUT
+AS
+    SELECT id AS clientId, name AS clientName FROM APP_Client WHERE id = @clientId;
+    SET @clientName = (SELECT name FROM APP_Client WHERE id = @clientId);
+    RETURN CASE WHEN @clientName IS NULL THEN 1 ELSE 0 END;
+GO
+
+-- A global parameter read from an XML request: <GetGlobalParamReq name="…"/>.
+CREATE PROCEDURE AppGetGlobalParam
+    @i_xml   XML,
+    @o_value NVARCHAR(MAX) OUTPUT
+AS
+    SET @o_value = (SELECT value FROM GXGlobalParam
+                    WHERE name = xml_value(@i_xml, '/GetGlobalParamReq/@name') AND modified = 0);
+    RETURN 0;
+GO

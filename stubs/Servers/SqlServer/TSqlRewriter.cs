@@ -1,0 +1,297 @@
+// Part of the SQL Server stand-in (TDS over SQLite): the small T-SQL → SQLite rewrite applied to one
+// statement before SQLite runs it. It covers what the data contexts send, nothing like full T-SQL:
+//   WITH (NOLOCK) / (NOLOCK) and other table hints   → removed
+//   TOP n / TOP (n)                                 → LIMIT n at the end of that SELECT
+//   ISNULL(…)                                       → IFNULL(…)
+//   GETUTCDATE() / GETDATE() / SYSUTCDATETIME() …   → strftime('%Y-%m-%d %H:%M:%f', 'now'[, 'localtime'])
+//   dbo.x / [dbo].x                                 → x
+//   NVARCHAR(MAX) / VARCHAR(MAX) / VARBINARY(MAX)   → NVARCHAR / VARCHAR / VARBINARY
+//   N'…'                                            → '…'
+//   SCOPE_IDENTITY() / @@IDENTITY                   → last_insert_rowid(); @@ROWCOUNT → changes()
+//   CONVERT(type, expr[, style]) / TRY_CONVERT      → CAST(expr AS type); CAST types mapped to SQLite's
+//   'a' + x (a string literal beside +)             → 'a' || x
+//   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
+//   (SELECT …) as a whole statement                 → SELECT …
+// Square brackets are left alone: SQLite accepts them.
+namespace StandIns.SqlServer
+{
+    internal static class TSqlRewriter
+    {
+        private static readonly HashSet<string> TableHints = new(StringComparer.OrdinalIgnoreCase)
+        {
+            "NOLOCK", "READUNCOMMITTED", "READCOMMITTED", "ROWLOCK", "PAGLOCK", "TABLOCK", "TABLOCKX",
+            "UPDLOCK", "XLOCK", "HOLDLOCK", "NOWAIT", "READPAST", "SERIALIZABLE", "REPEATABLEREAD",
+            "NOEXPAND", "FORCESEEK",
+        };
+
+        private const string UtcNow = "strftime('%Y-%m-%d %H:%M:%f', 'now')";
+        private const string LocalNow = "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";
+
+        /// <summary>Rewrites a statement, or (with <paramref name="isStatement"/> false) an expression.</summary>
+        public static string ToSqlite(IEnumerable<Token> statement, bool isStatement = true)
+        {
+            var t = statement.ToList();
+            if (isStatement) StripStatementParentheses(t);
+            RemoveTableHints(t);
+            RemoveSchemaPrefixes(t);
+            RemoveMaxLengths(t);
+            RewriteFunctions(t);
+            RewriteSystemVariables(t);
+            RewriteTop(t);
+            RewriteStringConcatenation(t);
+            AddMissingFromOrInto(t);
+            return string.Concat(t.Select(x => x.Kind == TokenKind.String && (x.Text[0] == 'N' || x.Text[0] == 'n') ? x.Text.Substring(1) : x.Text));
+        }
+
+        /// <summary>Maps a T-SQL type name to the type SQLite should CAST to.</summary>
+        public static string CastTypeFor(string tsqlType)
+        {
+            string baseName = tsqlType.Split('(')[0].Trim().Trim('[', ']').ToUpperInvariant();
+            switch (baseName)
+            {
+                case "INT": case "INTEGER": case "BIGINT": case "SMALLINT": case "TINYINT": case "BIT":
+                    return "INTEGER";
+                case "FLOAT": case "REAL": case "DECIMAL": case "NUMERIC": case "MONEY": case "SMALLMONEY":
+                    return "REAL";
+                case "VARBINARY": case "BINARY": case "IMAGE":
+                    return "BLOB";
+                default:
+                    return "TEXT"; // char types, xml, dates, uniqueidentifier, sysname …
+            }
+        }
+
+        // ---- helpers -------------------------------------------------------------------------
+
+        private static int NextSig(List<Token> t, int i)
+        {
+            for (int j = i + 1; j < t.Count; j++) if (!t[j].IsTrivia) return j;
+            return -1;
+        }
+
+        private static int PrevSig(List<Token> t, int i)
+        {
+            for (int j = i - 1; j >= 0; j--) if (!t[j].IsTrivia) return j;
+            return -1;
+        }
+
+        /// <summary>Index of the ')' matching the '(' at <paramref name="open"/>, or -1.</summary>
+        private static int MatchingParen(List<Token> t, int open)
+        {
+            int depth = 0;
+            for (int j = open; j < t.Count; j++)
+            {
+                if (t[j].IsSymbol("(")) depth++;
+                else if (t[j].IsSymbol(")") && --depth == 0) return j;
+            }
+            return -1;
+        }
+
+        private static Token Raw(string text) => new Token(TokenKind.Word, text);
+
+        // ---- steps ---------------------------------------------------------------------------
+
+        private static void StripStatementParentheses(List<Token> t)
+        {
+            int first = NextSig(t, -1);
+            if (first < 0 || !t[first].IsSymbol("(")) return;
+            int close = MatchingParen(t, first);
+            int inner = NextSig(t, first);
+            if (close < 0 || NextSig(t, close) >= 0 || inner < 0 || !t[inner].IsWord("SELECT")) return;
+            t.RemoveAt(close);
+            t.RemoveAt(first);
+        }
+
+        private static void RemoveTableHints(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].IsSymbol("(")) continue;
+                int close = MatchingParen(t, i);
+                if (close < 0) continue;
+                var inside = t.GetRange(i + 1, close - i - 1).Where(x => !x.IsTrivia).ToList();
+                bool onlyHints = inside.Count > 0 && inside.All(x => x.IsSymbol(",") || (x.Kind == TokenKind.Word && TableHints.Contains(x.Text)));
+                if (!onlyHints) continue;
+                int start = i;
+                int prev = PrevSig(t, i);
+                if (prev >= 0 && t[prev].IsWord("WITH")) start = prev;
+                t.RemoveRange(start, close - start + 1);
+                t.Insert(start, new Token(TokenKind.Space, " "));
+                i = start;
+            }
+        }
+
+        private static void RemoveSchemaPrefixes(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                bool isDbo = (t[i].Kind == TokenKind.Word || t[i].Kind == TokenKind.QuotedName) &&
+                             t[i].NameText.Equals("dbo", StringComparison.OrdinalIgnoreCase);
+                if (!isDbo) continue;
+                int prev = PrevSig(t, i), dot = NextSig(t, i);
+                if ((prev >= 0 && t[prev].IsSymbol(".")) || dot < 0 || !t[dot].IsSymbol(".")) continue;
+                t.RemoveRange(i, dot - i + 1);
+                i--;
+            }
+        }
+
+        /// <summary>NVARCHAR(MAX) and the like: SQLite wants a number or nothing in a type's parentheses.</summary>
+        private static void RemoveMaxLengths(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].IsWordIn("NVARCHAR", "VARCHAR", "VARBINARY")) continue;
+                int open = NextSig(t, i);
+                if (open < 0 || !t[open].IsSymbol("(")) continue;
+                int max = NextSig(t, open);
+                if (max < 0 || !t[max].IsWord("MAX")) continue;
+                int close = NextSig(t, max);
+                if (close < 0 || !t[close].IsSymbol(")")) continue;
+                t.RemoveRange(open, close - open + 1);
+            }
+        }
+
+        private static void RewriteFunctions(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Kind != TokenKind.Word) continue;
+                int open = NextSig(t, i);
+                if (open < 0 || !t[open].IsSymbol("(")) continue;
+                int prev = PrevSig(t, i);
+                if (prev >= 0 && t[prev].IsSymbol(".")) continue; // a column or table named like a function
+                switch (t[i].Upper)
+                {
+                    case "ISNULL":
+                        t[i] = Raw("IFNULL");
+                        break;
+                    case "COUNT_BIG":
+                        t[i] = Raw("COUNT");
+                        break;
+                    case "SCOPE_IDENTITY":
+                        t[i] = Raw("last_insert_rowid");
+                        break;
+                    case "GETUTCDATE": case "SYSUTCDATETIME": case "GETDATE": case "SYSDATETIME":
+                    {
+                        int close = MatchingParen(t, open);
+                        if (close < 0) break;
+                        bool utc = t[i].Upper.Contains("UTC");
+                        t.RemoveRange(i, close - i + 1);
+                        t.Insert(i, Raw(utc ? UtcNow : LocalNow));
+                        break;
+                    }
+                    case "CONVERT": case "TRY_CONVERT":
+                    {
+                        int close = MatchingParen(t, open);
+                        if (close < 0) break;
+                        var args = TSqlLexer.SplitOnCommas(t.GetRange(open + 1, close - open - 1));
+                        if (args.Count < 2) break;
+                        string type = TSqlLexer.Join(args[0]).Trim();
+                        var replacement = new List<Token> { Raw("CAST"), new Token(TokenKind.Symbol, "(") };
+                        replacement.AddRange(args[1]);
+                        replacement.Add(Raw(" AS " + CastTypeFor(type)));
+                        replacement.Add(new Token(TokenKind.Symbol, ")"));
+                        t.RemoveRange(i, close - i + 1);
+                        t.InsertRange(i, replacement);
+                        break;
+                    }
+                    case "CAST": case "TRY_CAST":
+                    {
+                        int close = MatchingParen(t, open);
+                        if (close < 0) break;
+                        int depth = 0, asAt = -1;
+                        for (int j = open + 1; j < close; j++)
+                        {
+                            if (t[j].IsSymbol("(")) depth++;
+                            else if (t[j].IsSymbol(")")) depth--;
+                            else if (depth == 0 && t[j].IsWord("AS")) asAt = j;
+                        }
+                        if (asAt < 0) break;
+                        string type = TSqlLexer.Join(t.GetRange(asAt + 1, close - asAt - 1)).Trim();
+                        t.RemoveRange(asAt + 1, close - asAt - 1);
+                        t.Insert(asAt + 1, Raw(" " + CastTypeFor(type)));
+                        t[i] = Raw("CAST");
+                        break;
+                    }
+                }
+            }
+        }
+
+        private static void RewriteSystemVariables(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Kind != TokenKind.Variable || !t[i].Text.StartsWith("@@")) continue;
+                switch (t[i].Upper)
+                {
+                    case "@@IDENTITY": t[i] = Raw("last_insert_rowid()"); break;
+                    case "@@ROWCOUNT": t[i] = Raw("changes()"); break;
+                    case "@@ERROR": case "@@TRANCOUNT": t[i] = Raw("0"); break;
+                    case "@@SPID": t[i] = Raw("51"); break;
+                    case "@@SERVERNAME": t[i] = Raw("'127.0.0.1'"); break;
+                }
+            }
+        }
+
+        private static void RewriteTop(List<Token> t)
+        {
+            while (true)
+            {
+                int top = -1;
+                for (int i = 0; i < t.Count && top < 0; i++)
+                {
+                    if (!t[i].IsWord("TOP")) continue;
+                    int prev = PrevSig(t, i);
+                    if (prev >= 0 && t[prev].IsWordIn("SELECT", "DISTINCT", "ALL")) top = i;
+                }
+                if (top < 0) return;
+
+                int valueStart = NextSig(t, top);
+                if (valueStart < 0) return;
+                int valueEnd = t[valueStart].IsSymbol("(") ? MatchingParen(t, valueStart) : valueStart;
+                if (valueEnd < 0) return;
+                string limit = TSqlLexer.Join(t.GetRange(valueStart, valueEnd - valueStart + 1));
+                int removeEnd = valueEnd;
+                int after = NextSig(t, valueEnd);
+                if (after >= 0 && t[after].IsWord("PERCENT")) removeEnd = after;
+                after = NextSig(t, removeEnd);
+                if (after >= 0 && t[after].IsWord("WITH") && NextSig(t, after) >= 0 && t[NextSig(t, after)].IsWord("TIES"))
+                    removeEnd = NextSig(t, after);
+                t.RemoveRange(top, removeEnd - top + 1);
+                t.Insert(top, new Token(TokenKind.Space, " "));
+
+                // LIMIT goes at the end of this SELECT: before the ')' that closes it, or at the end.
+                int depth = 0, end = t.Count;
+                for (int j = top; j < t.Count; j++)
+                {
+                    if (t[j].IsSymbol("(")) depth++;
+                    else if (t[j].IsSymbol(")")) { if (depth == 0) { end = j; break; } depth--; }
+                    else if (depth == 0 && t[j].IsSymbol(";")) { end = j; break; }
+                }
+                t.Insert(end, Raw(" LIMIT " + limit + " "));
+            }
+        }
+
+        private static void RewriteStringConcatenation(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].IsSymbol("+")) continue;
+                int prev = PrevSig(t, i), next = NextSig(t, i);
+                if ((prev >= 0 && t[prev].Kind == TokenKind.String) || (next >= 0 && t[next].Kind == TokenKind.String))
+                    t[i] = new Token(TokenKind.Symbol, "||");
+            }
+        }
+
+        private static void AddMissingFromOrInto(List<Token> t)
+        {
+            int first = NextSig(t, -1);
+            if (first < 0) return;
+            int next = NextSig(t, first);
+            if (next < 0 || (t[next].Kind != TokenKind.Word && t[next].Kind != TokenKind.QuotedName)) return;
+            if (t[first].IsWord("DELETE") && !t[next].IsWordIn("FROM", "TOP"))
+                t.Insert(next, Raw("FROM "));
+            else if (t[first].IsWord("INSERT") && !t[next].IsWordIn("INTO", "OR"))
+                t.Insert(next, Raw("INTO "));
+        }
+    }
+}
