@@ -13,6 +13,14 @@ namespace GALLANIX.WebServer.Services.Tests
         public static string Registry { get; }
         public static string LogFolder { get; }
         public static StandIns.WebStandIn Web { get; }
+        public static StandIns.SqlServerStandIn SqlServer { get; }
+        public static StandIns.MongoStandIn Mongo { get; }
+
+        /// <summary>
+        /// The SQL login of the registry, in the stand-in's encrypted form: a two-digit user name
+        /// length, the user name, the password.
+        /// </summary>
+        public static string EncryptedLogin => Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("02sa" + "secret"));
 
         static Harness()
         {
@@ -37,6 +45,13 @@ namespace GALLANIX.WebServer.Services.Tests
             SetValue(@"Galaxy\Instance001\GeoLocation", "sMaxMindURL", web + "/getmyip/");
             SetValue(@"Galaxy\Instance001\GeoLocation", "sFreeGeoURL", web + "/json/");
             SetValue(@"Galaxy\Instance001\GeoLocation", "sReverseGeoURL", web + "/wps2/reverse-geo");
+
+            SqlServer = StandIns.SqlServerStandIn.Start(Path.Combine(root, "stubs", "Servers", "Seed"));
+            foreach (var (name, value) in new[] { ("sINSTANCE", "127.0.0.1"), ("sCLOUDINSTANCE", "127.0.0.1"), ("nPort", SqlServer.Port.ToString()),
+                ("sDM2INSTANCE", $"127.0.0.1,{SqlServer.Port}"), ("sLGINSTANCE", $"127.0.0.1,{SqlServer.Port}"), ("nRETRYCOUNT", "1"),
+                ("pACCESS", EncryptedLogin), ("pEXECACCESS", EncryptedLogin), ("pCLOUDACCESS", EncryptedLogin), ("pDM2ACCESS", EncryptedLogin), ("pLGACCESS", EncryptedLogin) })
+                SetValue(@"Galaxy\Instance001\Database", name, value);
+            Mongo = StandIns.MongoStandIn.Start();
         }
 
         public static string WebData => Path.Combine(Root, "stubs", "Servers", "Web", "Data");
@@ -52,6 +67,20 @@ namespace GALLANIX.WebServer.Services.Tests
             var lines = File.Exists(file) ? File.ReadAllLines(file).Where(l => !l.StartsWith(name + " ", StringComparison.OrdinalIgnoreCase)).ToList() : new List<string>();
             lines.Add(name + " " + value);
             File.WriteAllLines(file, lines);
+        }
+
+        /// <summary>
+        /// Runs a test's own statement against a store of the SQL Server stand-in; returns the
+        /// rows affected.
+        /// </summary>
+        public static int Sql(string database, string statement, params (string name, object value)[] parameters)
+        {
+            using var connection = new System.Data.SqlClient.SqlConnection($"server=127.0.0.1,{SqlServer.Port};database={database};uid=sa;pwd=secret;");
+            connection.Open();
+            using var command = new System.Data.SqlClient.SqlCommand(statement, connection);
+            foreach (var (name, value) in parameters)
+                command.Parameters.AddWithValue(name, value ?? DBNull.Value);
+            return command.ExecuteNonQuery();
         }
 
         public static IHost BuildHost(params string[] args) => Program.CreateHostBuilder(args).Build();

@@ -38,7 +38,7 @@ namespace AppMgrCppSharp
             using var connection = new SqlConnection(CommServConnectionString());
             connection.Open();
             using var command = new SqlCommand(
-                "SELECT id, login, GUID FROM UMUsers WHERE (@id <> 0 AND id = @id) OR login = @login OR email = @email OR GUID = @guid",
+                "SELECT id, login, userGuid FROM UMUsers WHERE (@id <> 0 AND id = @id) OR login = @login OR email = @email OR userGuid = @guid",
                 connection);
             command.Parameters.AddWithValue("@id", int.TryParse(Attr("userId"), out int id) ? id : 0);
             command.Parameters.AddWithValue("@login", (object)Attr("userName") ?? DBNull.Value);

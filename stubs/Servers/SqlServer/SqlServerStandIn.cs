@@ -5,7 +5,7 @@
 //   var cs = $"server=127.0.0.1,{sql.Port};database=commserv;uid=sa;pwd=x;";
 //
 // Each store (commserv, cvcloud, CvLicGen, DM2, and any other <name>.sql in the seed folder) is one
-// SQLite database created from <seedFolder>/<name>.sql at start and shared by every connection for the
+// SQLite database created from <seedFolder>/<name>.sql and <name>.<part>.sql at start and shared by every connection for the
 // life of the stand-in. A seed file is T-SQL-ish text whose batches are separated by lines holding only
 // GO; CREATE TABLE/INSERT are SQLite SQL, CREATE PROCEDURE and CREATE TYPE … AS TABLE are run by the
 // stand-in (see SqlEngine).
@@ -45,14 +45,15 @@ namespace StandIns
                 if (Directory.Exists(seedFolder))
                     foreach (var file in Directory.GetFiles(seedFolder, "*.sql"))
                     {
-                        string name = Path.GetFileNameWithoutExtension(file);
+                        string name = Path.GetFileNameWithoutExtension(file).Split('.')[0];
                         if (!names.Contains(name, StringComparer.OrdinalIgnoreCase)) names.Add(name);
                     }
                 foreach (var name in names)
                 {
                     var store = new SqlStore(name);
                     stores[name] = store;
-                    Seed(store, FindSeedFile(seedFolder, name));
+                    foreach (var file in FindSeedFiles(seedFolder, name))
+                        Seed(store, file);
                 }
 
                 var listener = new TcpListener(IPAddress.Loopback, port);
@@ -69,11 +70,13 @@ namespace StandIns
             }
         }
 
-        private static string FindSeedFile(string folder, string name)
+        /// <summary>The seed files of a store: &lt;name&gt;.sql, then &lt;name&gt;.&lt;part&gt;.sql in name order.</summary>
+        private static IEnumerable<string> FindSeedFiles(string folder, string name)
         {
-            if (!Directory.Exists(folder)) return null;
+            if (!Directory.Exists(folder)) return Enumerable.Empty<string>();
             return Directory.GetFiles(folder, "*.sql")
-                .FirstOrDefault(f => Path.GetFileNameWithoutExtension(f).Equals(name, StringComparison.OrdinalIgnoreCase));
+                .Where(f => Path.GetFileNameWithoutExtension(f).Split('.')[0].Equals(name, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(f => Path.GetFileNameWithoutExtension(f).Length > name.Length ? 1 : 0).ThenBy(f => f, StringComparer.Ordinal);
         }
 
         /// <summary>Runs a seed file batch by batch (batches are separated by lines holding only GO).</summary>
