@@ -1,0 +1,37 @@
+using System.Data.SqlClient;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GALLANIX.WebServer.Services.Tests
+{
+    public class OrmDataTests
+    {
+        [Fact]
+        public void J45_Task_manager_data_hands_out_job_ids_through_the_ORM_connection()
+        {
+            using var host = Harness.BuildHost();
+            var tm = host.Resolve<ICVTMDataContext>();
+            var orm = host.Resolve<CommServDBORMContext>();
+
+            long first = tm.TM_GetNextJobId(orm);
+            long second = tm.TM_GetNextJobId(orm);
+
+            Assert.True(first > 14100);
+            Assert.Equal(first + 1, second);
+        }
+
+        [Fact]
+        public void J58_ORM_context_runs_commands_with_parameters_and_reads_entity_sets()
+        {
+            using var host = Harness.BuildHost();
+            var orm = host.Resolve<CommServDBORMContext>();
+
+            int rows = orm.ExecuteCommand("UPDATE SchedHoliday SET Description = @description WHERE ClientId = @clientId AND StartMonth = @month",
+                new SqlParameter("@description", "Christmas Day"), new SqlParameter("@clientId", 2), new SqlParameter("@month", 12));
+            var holidays = orm.SchedHoliday.Where(h => h.ClientId == 2).OrderBy(h => h.Id).ToList();
+
+            Assert.Equal(1, rows);
+            Assert.Equal(new[] { "Christmas Day", "New Year" }, holidays.Select(h => h.Description));
+            Assert.Throws<SqlException>(() => orm.ExecuteCommand("UPDATE NoSuchTable SET x = 1"));
+        }
+    }
+}
