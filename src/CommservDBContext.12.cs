@@ -374,7 +374,7 @@ namespace GALLANIX.WebServer.Services
         /// The value argument is passed through unchanged, and the same call serves both locking
         /// and unlocking. The entity type is always Client.
         /// </summary>
-        public AppMsg.GenericEntityResponse LockClient(int clientId, int userId, int localeId, int value)
+        public AppMsg.GenericEntityResponse LockClient(int userId, int clientId, int value, int localeId)
         {
             AppMsg.GenericEntityResponse response = new AppMsg.GenericEntityResponse();
             string query = "sec_LockClient";

@@ -648,7 +648,7 @@ namespace GALLANIX.WebServer.Services
 
         public uint GetTaskIdForSubtask(int subTaskId)
         {
-            return ExecuteScalar<uint>(
+            return (uint)ExecuteScalar<int>(
                 "SELECT taskId FROM TM_SubTask WITH(NOLOCK) WHERE subTaskId = @subTaskId",
                 ("@subTaskId", subTaskId));
         }

@@ -1,0 +1,184 @@
+using System.Data.SqlClient;
+using System.Xml.Linq;
+
+namespace GALLANIX.WebServer.Services.Tests
+{
+    /// <summary>
+    /// Data contexts of alerts, smart folders, browse, clients, cloud connector, REST API settings,
+    /// companies, e-mail templates, firewall, agent entities, SQL agent and index tags, over the
+    /// rows of stubs/Servers/Seed/commserv.clients.sql.
+    /// </summary>
+    public class ClientDataTests
+    {
+        [Fact]
+        public void J13_Alerts_read_which_hidden_clients_the_user_chose_to_show()
+        {
+            using var host = Harness.BuildHost();
+            var alerts = host.Resolve<ICVAlertDbContext>();
+            var settings = new Dictionary<string, bool>();
+
+            bool any = alerts.CheckUserPreferenceForHiddenClients(10001, settings);
+
+            Assert.True(any);
+            Assert.Equal(new[] { "showAddInClients", "showMiniSRMClients" }, settings.Where(s => s.Value).Select(s => s.Key));
+        }
+
+        [Fact]
+        public void J14_Smart_folders_of_an_entity()
+        {
+            using var host = Harness.BuildHost();
+            var folders = host.Resolve<IAppFolderConfigDbContext>();
+
+            var ids = folders.AppSFGetSmartFolderForEntity(10001, 3, 10001);
+
+            Assert.Equal(new[] { 10011, 10012 }, ids);
+        }
+
+        [Fact]
+        public void J16_Browse_lists_the_extensions_of_a_file_type_family()
+        {
+            using var host = Harness.BuildHost();
+            var browse = host.Resolve<IBrowseDBContext>();
+
+            var extensions = browse.GetFileExtensionList("Spreadsheet");
+
+            Assert.Equal(new[] { "*.xlsx", "*.ods" }, extensions);
+        }
+
+        [Fact]
+        public void J17_Clients_list_the_packages_installed_on_a_client()
+        {
+            using var host = Harness.BuildHost();
+            var clients = host.Resolve<ICVClientDbContext>();
+
+            var packages = clients.GetInstalledPackageList(10001);
+
+            Assert.Equal(new[] { 702, 1101 }, packages.OrderBy(p => p));
+        }
+
+        [Fact]
+        public void J18_Cloud_connector_reads_the_registration_information_of_a_commcell()
+        {
+            using var host = Harness.BuildHost();
+            var connector = host.Resolve<ICVCloudConnectorDbContext>();
+
+            bool found = connector.GetCommCellInfoForRegistration(10001, out string guid, out string name,
+                out int installTime, out int brandId, out int miniBrandId);
+
+            Assert.True(found);
+            Assert.Equal(("7E0F2C3D-0000-4000-8000-000000010001", "cell10001"), (guid, name));
+            Assert.Equal((1577836800, 119, 1), (installTime, brandId, miniBrandId));
+        }
+
+        [Fact]
+        public void J19_REST_API_settings_read_current_global_parameters_by_name()
+        {
+            using var host = Harness.BuildHost();
+            var settings = host.Resolve<ICommServeRESTApiDBContext>();
+
+            var values = settings.GetGlobalParams(new List<string> { "RestApiMaxPageSize", "RestApiDefaultPageSize", "RestApiNotSet" });
+
+            Assert.Equal(new[] { ("RestApiDefaultPageSize", "50"), ("RestApiMaxPageSize", "1000") }, values);
+        }
+
+        [Fact]
+        public void J20_Companies_find_the_company_of_a_host_name()
+        {
+            using var host = Harness.BuildHost();
+            var companies = host.Resolve<ICVCompanyDbContext>();
+
+            Assert.Equal(10002, companies.GetCompanyId("TENANT10002.example.test"));
+        }
+
+        [Fact]
+        public void J24_E_mail_templates_of_a_type_owned_by_a_company()
+        {
+            using var host = Harness.BuildHost();
+            var templates = host.Resolve<IEmailTemplateDbContext>();
+
+            string xml = templates.GetEmailTemplates(10001, 0, null, 1, 10001, default, null);
+
+            var names = XElement.Parse(xml).Elements("emailTemplates").Select(t => (string)t.Attribute("name"));
+            Assert.Equal(new[] { "Welcome tenant user", "Password reset" }, names);
+        }
+
+        [Fact]
+        public void J26_Firewall_enabled_entities_answer_for_the_calling_user()
+        {
+            using var host = Harness.BuildHost();
+            var firewall = host.Resolve<IFirewallDbContext>();
+
+            var response = firewall.GetFirewallEnabledEntitiesResp(10001);
+
+            // The message type has no fields of its own; its processing info names the caller.
+            var user = Assert.IsType<AppMsg.FirewallEnabledEntitiesResp>(response).processinginstructioninfo.user;
+            Assert.Equal((10001, @"tenant10001\jroe", "A1E0B8F4-0000-4000-8000-000000010001"), (user.userId, user.userName, user.userGUID));
+        }
+
+        [Fact]
+        public void J27_Agent_entities_list_the_members_of_a_client_group()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+
+            var members = entities.GetClientGroupMembers(10001).OrderBy(m => m.clientId).ToList();
+
+            Assert.Equal(new[] { ("fileserver10001", "fs10001.example.test"), ("sqlhost10002", "sql10002.example.test") },
+                members.Select(m => (m.clientName, m.hostName)));
+        }
+
+        [Fact]
+        public void J28_SQL_agent_finds_the_id_of_a_database_name()
+        {
+            using var host = Harness.BuildHost();
+            var sql = host.Resolve<ICViDASqlDBContext>();
+
+            Assert.Equal(10001, sql.GetSQLDatabaseNameId("payroll"));
+        }
+
+        [Fact]
+        public void J29_Index_tags_list_answers_for_the_calling_user()
+        {
+            using var host = Harness.BuildHost();
+            var tags = host.Resolve<IndexingDbContext>();
+
+            var response = tags.AppGetIndexTagList(10001, "");
+
+            // GetIndexingTagRes has no fields of its own; its processing info names the caller.
+            var user = response.processinginstructioninfo.user;
+            Assert.Equal((10001, @"tenant10001\jroe"), (user.userId, user.userName));
+        }
+
+        [Fact]
+        public void Error_a_procedure_raising_an_error_reaches_the_caller_as_SqlException()
+        {
+            using var host = Harness.BuildHost();
+            var tags = host.Resolve<IndexingDbContext>();
+
+            var error = Assert.Throws<SqlException>(() => tags.AppDeleteIndexTag(10001, "1D3A7C20-0000-4000-8000-000000010999"));
+
+            Assert.Equal(50000, error.Number);
+            Assert.Equal("Index tag [1D3A7C20-0000-4000-8000-000000010999] does not exist.", error.Message);
+        }
+
+        [Fact]
+        public void Error_a_procedure_the_database_lacks_fails_with_number_2812()
+        {
+            using var host = Harness.BuildHost();
+            var alerts = host.Resolve<ICVAlertDbContext>();
+
+            var error = Assert.Throws<SqlException>(() => alerts.GetAlertDetail(10001, 10001, 0));
+
+            Assert.Equal(2812, error.Number);
+        }
+
+        [Fact]
+        public void Error_a_company_host_name_with_no_row_gives_company_id_0()
+        {
+            using var host = Harness.BuildHost();
+            var companies = host.Resolve<ICVCompanyDbContext>();
+
+            Assert.Equal(0, companies.GetCompanyId("nobody.example.test"));
+        }
+    }
+}
