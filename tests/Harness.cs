@@ -47,7 +47,7 @@ namespace GALLANIX.WebServer.Services.Tests
             SetValue(@"Galaxy\Instance001\GeoLocation", "sReverseGeoURL", web + "/wps2/reverse-geo");
 
             SqlServer = StandIns.SqlServerStandIn.Start(Path.Combine(root, "stubs", "Servers", "Seed"));
-            foreach (var (name, value) in new[] { ("sINSTANCE", "127.0.0.1"), ("sCLOUDINSTANCE", "127.0.0.1"), ("nPort", SqlServer.Port.ToString()),
+            foreach (var (name, value) in new[] { ("sINSTANCE", "127.0.0.1"), ("sCLOUDINSTANCE", $"127.0.0.1,{SqlServer.Port}"), ("nPort", SqlServer.Port.ToString()),
                 ("sDM2INSTANCE", $"127.0.0.1,{SqlServer.Port}"), ("sLGINSTANCE", $"127.0.0.1,{SqlServer.Port}"), ("nRETRYCOUNT", "1"),
                 ("pACCESS", EncryptedLogin), ("pEXECACCESS", EncryptedLogin), ("pCLOUDACCESS", EncryptedLogin), ("pDM2ACCESS", EncryptedLogin), ("pLGACCESS", EncryptedLogin) })
                 SetValue(@"Galaxy\Instance001\Database", name, value);

@@ -607,10 +607,10 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         {   
             try
             {  //TTL index should be dropped and re-created to avoid index creation conflict
-                // The index is dropped by the name "timeStamp". The drop and create calls are not
+                // The index is dropped by its name "timeStamp_-1". The drop and create calls are not
                 // awaited, so exceptions from the server do not reach these catch blocks, and the
                 // new index can be requested before the drop has finished.
-                ApiInfo.Indexes.DropOneAsync("timeStamp");
+                ApiInfo.Indexes.DropOneAsync("timeStamp_-1");
                 Logger.Write(Severity.Info, "Successfully dropped the index named timeStamp", "ModifyDataRetentionPeriod");              
             }
             catch (Exception ex)
@@ -783,7 +783,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         {
             try
             {   //TTL index is dropped and re-created to avoid conflict
-                SummarizeInfo.Indexes.DropOneAsync("createdTime");
+                SummarizeInfo.Indexes.DropOneAsync("createdTime_-1");
             }
             catch (Exception e)
             {

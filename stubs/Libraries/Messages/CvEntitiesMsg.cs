@@ -75,7 +75,7 @@ namespace CvEntitiesMsg
     {
         public int commCellId;
         public string commCellName;
-        public bool iscommCellNameSet;
+        public bool iscommCellNameSet => commCellName != null;
     }
 
     public class EntityBaseInfo : ProcessingInfoBase
@@ -163,10 +163,13 @@ namespace CvEntitiesMsg
 
     public class StoragePoolEntity : ProcessingInfoBase
     {
-        public int storagePoolId;
+        int storagePoolIdValue;
+        bool storagePoolIdSet;
+
+        public int storagePoolId { get => storagePoolIdValue; set { storagePoolIdValue = value; storagePoolIdSet = true; } }
         public string storagePoolName;
-        public bool isstoragePoolIdSet;
-        public bool isstoragePoolNameSet;
+        public bool isstoragePoolIdSet => storagePoolIdSet;
+        public bool isstoragePoolNameSet => storagePoolName != null;
     }
 
     public class SubClientEntity : ProcessingInfoBase

@@ -205,7 +205,7 @@ namespace StandIns.SqlServer
                 case "CREATE": case "ALTER":
                     if (sig.Take(5).Any(t => t.IsWordIn("PROC", "PROCEDURE"))) { DefineProcedure(statement); return; }
                     if (sig.Count > 1 && sig[1].IsWord("TYPE")) { DefineTableType(statement); return; }
-                    if (sig.Count > 1 && sig[1].IsWordIn("FUNCTION")) throw SqlErrorException.NotSupported("CREATE FUNCTION");
+                    if (sig.Count > 1 && sig[1].IsWordIn("FUNCTION")) { DefineFunction(statement, sig); return; }
                     break;
                 case "DROP":
                     if (sig.Count > 1 && sig[1].IsWordIn("PROC", "PROCEDURE", "TYPE")) { Drop(sig); return; }
@@ -274,6 +274,22 @@ namespace StandIns.SqlServer
             if (_store.TableTypes.ContainsKey(type.Name))
                 throw new SqlErrorException(219, $"The type '{type.Name}' already exists, or you do not have permission to create it.");
             _store.TableTypes[type.Name] = type;
+        }
+
+        /// <summary>
+        /// A scalar function: CREATE FUNCTION name (@p type, …) RETURNS type AS RETURN (expression);
+        /// the expression (often a sub-select) is evaluated with the call's arguments bound.
+        /// </summary>
+        private void DefineFunction(List<Token> statement, List<Token> sig)
+        {
+            int open = sig.FindIndex(t => t.Text == "(");
+            int returns = sig.FindIndex(t => t.IsWord("RETURNS"));
+            int body = sig.FindIndex(returns, t => t.IsWord("RETURN"));
+            if (open == -1 || returns == -1 || body == -1)
+                throw SqlErrorException.NotSupported("CREATE FUNCTION other than name (@p type, …) RETURNS type AS RETURN (expression)");
+            string name = sig.Take(open).Last(t => t.Kind is TokenKind.Word or TokenKind.QuotedName).NameText;
+            var parameters = sig.Skip(open).Take(returns - open).Where(t => t.Kind == TokenKind.Variable).Select(t => t.Text.Substring(1)).ToArray();
+            _store.DefineFunction(name, parameters, TSqlRewriter.ToSqlite(statement.Skip(statement.IndexOf(sig[body]) + 1), isStatement: false));
         }
 
         private void Drop(List<Token> sig)

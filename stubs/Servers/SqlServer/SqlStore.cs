@@ -68,6 +68,15 @@ namespace StandIns.SqlServer
             _connection.CreateFunction<string, string, long>("charindex", (find, s) => s == null || find == null ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
         }
 
+        public void DefineFunction(string name, string[] parameters, string expression)
+        {
+            _connection.CreateFunction(name, (object[] args) => Evaluate(expression, variable =>
+            {
+                int index = Array.FindIndex(parameters, p => p.Equals(variable, StringComparison.OrdinalIgnoreCase));
+                return index == -1 || index >= args.Length ? (false, null) : (true, args[index]);
+            }), isDeterministic: false);
+        }
+
         private XPathNavigator Navigator(string xml)
         {
             if (!ReferenceEquals(xml, _cachedXml) && xml != _cachedXml)

@@ -162,7 +162,7 @@ namespace StandIns.SqlServer
         /// <summary>
         /// Splits a batch into statements: at top-level ';', and before a keyword that can only
         /// start a new statement (DECLARE, SET, EXEC, a SELECT not part of the current one …).
-        /// CREATE PROCEDURE takes the rest of the batch, as in T-SQL.
+        /// CREATE PROCEDURE and CREATE FUNCTION take the rest of the batch, as in T-SQL.
         /// </summary>
         public static List<List<Token>> SplitStatements(List<Token> tokens)
         {
@@ -272,7 +272,7 @@ namespace StandIns.SqlServer
                     string w = t.Upper;
                     _words++;
                     if (_prev == null) _kind = w;
-                    if ((_kind == "CREATE" || _kind == "ALTER") && _words <= 4 && (w == "PROC" || w == "PROCEDURE"))
+                    if ((_kind == "CREATE" || _kind == "ALTER") && _words <= 4 && (w == "PROC" || w == "PROCEDURE" || w == "FUNCTION"))
                         ProcedureMode = true;
                     if (Depth == 0)
                     {
