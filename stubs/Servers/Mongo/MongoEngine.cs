@@ -1,6 +1,6 @@
 // Part of the MongoDB stand-in: the in-memory store (databases, collections, indexes, cursors) and
-// the commands the driver sends — handshake and admin commands, CRUD, aggregate, cursors and indexes.
-using System.Net;
+// the commands the driver sends for the REST-API log — handshake, insert, find, aggregate, update,
+// delete, cursors, indexes — and the TTL monitor.
 using MongoDB.Bson;
 
 namespace StandIns
@@ -11,7 +11,6 @@ namespace StandIns
         public readonly List<BsonDocument> Documents = new List<BsonDocument>();
         public readonly Dictionary<string, BsonDocument> ById = new Dictionary<string, BsonDocument>(StringComparer.Ordinal);
         public readonly List<BsonDocument> Indexes = new List<BsonDocument>();
-        public readonly Guid Uuid = Guid.NewGuid();
 
         public MongoCollectionData(string name)
         {
@@ -51,47 +50,23 @@ namespace StandIns
                 switch (name)
                 {
                     case "hello":
-                    case "isMaster":
-                    case "ismaster": return Hello(command, connectionId, name == "hello");
+                    case "isMaster": return Hello(command, connectionId, name == "hello");
                     case "saslStart": return auth.SaslStart(db, command, connectionId);
                     case "saslContinue": return auth.SaslContinue(command, connectionId);
-                    case "logout": auth.Forget(connectionId); return Ok();
                     case "createUser": return auth.CreateUser(db, command);
-                    case "dropUser": return auth.DropUser(db, command);
-                    case "usersInfo": return auth.UsersInfo(db, command);
                     case "ping": return Ok();
-                    case "buildInfo":
-                    case "buildinfo": return BuildInfo();
-                    case "endSessions":
-                    case "killAllSessions":
-                    case "refreshSessions": return Ok();
-                    case "whatsmyuri": return Ok(new BsonDocument("you", "127.0.0.1"));
-                    case "connectionStatus":
-                        return Ok(new BsonDocument("authInfo", new BsonDocument { { "authenticatedUsers", new BsonArray() }, { "authenticatedUserRoles", new BsonArray() } }));
-                    case "getParameter": return GetParameter(command);
-                    case "setParameter": return SetParameter(command);
-                    case "hostInfo":
-                        return Ok(new BsonDocument { { "system", new BsonDocument { { "hostname", Dns.GetHostName() }, { "currentTime", DateTime.UtcNow } } }, { "os", new BsonDocument("type", Environment.OSVersion.Platform.ToString()) } });
+                    case "buildInfo": return BuildInfo();
+                    case "endSessions": return Ok();
                     case "insert": return Insert(db, command);
                     case "find": return Find(db, command);
                     case "getMore": return GetMore(db, command);
                     case "killCursors": return KillCursors(command);
-                    case "count": return Count(db, command);
-                    case "distinct": return Distinct(db, command);
                     case "aggregate": return Aggregate(db, command);
                     case "update": return Update(db, command);
                     case "delete": return Delete(db, command);
-                    case "findAndModify":
-                    case "findandmodify": return FindAndModify(db, command);
                     case "createIndexes": return CreateIndexes(db, command);
-                    case "dropIndexes":
-                    case "deleteIndexes": return DropIndexes(db, command);
+                    case "dropIndexes": return DropIndexes(db, command);
                     case "listIndexes": return ListIndexes(db, command);
-                    case "create": return Create(db, command);
-                    case "drop": return Drop(db, command);
-                    case "dropDatabase": return DropDatabase(db);
-                    case "listCollections": return ListCollections(db, command);
-                    case "listDatabases": return ListDatabases(command);
                     default:
                         throw new MongoCommandError(59, "CommandNotFound", "no such command: '" + name + "'");
                 }
@@ -170,8 +145,6 @@ namespace StandIns
             }
             if (!colls.TryGetValue(name, out var c))
             {
-                if (name.StartsWith("system.", StringComparison.Ordinal) || name.Contains('$'))
-                    throw new MongoCommandError(73, "InvalidNamespace", "Invalid collection name: " + name);
                 c = new MongoCollectionData(name);
                 colls[name] = c;
                 created = true;
@@ -182,9 +155,6 @@ namespace StandIns
         static IEnumerable<BsonDocument> Matching(MongoCollectionData coll, BsonDocument filter)
         {
             if (coll == null) return Enumerable.Empty<BsonDocument>();
-            // An equality on _id finds its document directly.
-            if (filter != null && filter.ElementCount == 1 && filter.GetElement(0).Name == "_id" && !MongoQuery.IsOperatorDocument(filter[0]) && !(filter[0] is BsonRegularExpression))
-                return coll.ById.TryGetValue(MongoValues.CanonicalKey(filter[0]), out var one) ? new[] { one } : Enumerable.Empty<BsonDocument>();
             return coll.Documents.Where(d => MongoQuery.Matches(d, filter)).ToList();
         }
 
@@ -196,31 +166,12 @@ namespace StandIns
             return d;
         }
 
-        static MongoCommandError DuplicateKey(string db, MongoCollectionData coll, BsonDocument index, BsonDocument doc)
+        /// <summary>Fails when a document would break the _id index.</summary>
+        static void CheckUnique(string db, MongoCollectionData coll, BsonDocument doc)
         {
-            var key = index["key"].AsBsonDocument;
-            var parts = key.Names.Select(n => n + ": " + (MongoValues.GetPath(doc, n) ?? BsonNull.Value).ToJson());
-            return new MongoCommandError(11000, "DuplicateKey",
-                $"E11000 duplicate key error collection: {db}.{coll.Name} index: {index["name"].AsString} dup key: {{ {string.Join(", ", parts)} }}");
-        }
-
-        /// <summary>Fails when a document would break the _id index or a unique index (ignoring the document it replaces).</summary>
-        static void CheckUnique(string db, MongoCollectionData coll, BsonDocument doc, BsonDocument replacing)
-        {
-            string idKey = MongoValues.CanonicalKey(doc["_id"]);
-            if (coll.ById.TryGetValue(idKey, out var existing) && !ReferenceEquals(existing, replacing))
-                throw DuplicateKey(db, coll, coll.Indexes[0], doc);
-            foreach (var index in coll.Indexes)
-            {
-                if (!index.GetValue("unique", false).ToBoolean() || index["name"] == "_id_") continue;
-                var keyNames = index["key"].AsBsonDocument.Names.ToList();
-                string KeyOf(BsonDocument d) => string.Join("|", keyNames.Select(n => MongoValues.CanonicalKey(MongoValues.GetPath(d, n) ?? BsonNull.Value)));
-                if (index.GetValue("sparse", false).ToBoolean() && keyNames.All(n => MongoValues.GetPath(doc, n) == null)) continue;
-                string k = KeyOf(doc);
-                foreach (var other in coll.Documents)
-                    if (!ReferenceEquals(other, replacing) && KeyOf(other) == k)
-                        throw DuplicateKey(db, coll, index, doc);
-            }
+            if (coll.ById.ContainsKey(MongoValues.CanonicalKey(doc["_id"])))
+                throw new MongoCommandError(11000, "DuplicateKey",
+                    $"E11000 duplicate key error collection: {db}.{coll.Name} index: _id_ dup key: {{ _id: {doc["_id"].ToJson()} }}");
         }
 
         static void Store(MongoCollectionData coll, BsonDocument doc)
@@ -251,7 +202,6 @@ namespace StandIns
             var copy = doc;
             if (!copy.Contains("_id")) copy.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
             else MongoValues.IdFirst(copy);
-            if (copy["_id"] is BsonArray) throw MongoCommandError.BadValue("can't use an array for _id");
             return copy;
         }
 
@@ -367,7 +317,7 @@ namespace StandIns
                 {
                     if (!(documents[i] is BsonDocument d)) throw MongoCommandError.TypeMismatch("insert documents must be objects");
                     var doc = WithId(d);
-                    CheckUnique(db, coll, doc, null);
+                    CheckUnique(db, coll, doc);
                     Store(coll, doc);
                     n++;
                 }
@@ -388,9 +338,7 @@ namespace StandIns
             var filter = OptionalDocument(command, "filter");
             var sort = OptionalDocument(command, "sort");
             var projectionSpec = OptionalDocument(command, "projection");
-            long skip = command.GetValue("skip", 0).ToInt64();
             long limit = command.GetValue("limit", 0).ToInt64();
-            if (skip < 0) throw MongoCommandError.BadValue("Skip value must be non-negative, but received: " + skip);
             bool singleBatch = command.GetValue("singleBatch", false).ToBoolean();
             if (limit < 0) { limit = -limit; singleBatch = true; }
             int? batchSize = BatchSize(command.GetValue("batchSize", BsonNull.Value), "find");
@@ -398,82 +346,26 @@ namespace StandIns
             var coll = GetCollection(db, name);
             IEnumerable<BsonDocument> results = Matching(coll, filter);
             if (sort != null && sort.ElementCount > 0) results = MongoQuery.Sort(results, sort);
-            if (skip > 0) results = results.Skip((int)Math.Min(skip, int.MaxValue));
             if (limit > 0) results = results.Take((int)Math.Min(limit, int.MaxValue));
-            var projection = projectionSpec != null && projectionSpec.ElementCount > 0 ? new MongoQuery.Projection(projectionSpec, aggregation: false) : null;
+            var projection = projectionSpec != null && projectionSpec.ElementCount > 0 ? new MongoQuery.Projection(projectionSpec) : null;
             var list = results.Select(d => projection != null ? projection.Apply(d) : (BsonDocument)d.DeepClone()).ToList();
             if (limit > 0 && batchSize != null && batchSize > limit) batchSize = (int)limit;
             return CursorReply(db + "." + name, list, batchSize, singleBatch);
         }
 
-        BsonDocument Count(string db, BsonDocument command)
-        {
-            string name = CollectionName(command);
-            var query = OptionalDocument(command, "query");
-            long skip = command.GetValue("skip", 0).ToInt64();
-            long limit = Math.Abs(command.GetValue("limit", 0).ToInt64());
-            if (skip < 0) throw MongoCommandError.BadValue("skip value is negative in count query");
-            var coll = GetCollection(db, name);
-            long n = coll == null ? 0 : query == null || query.ElementCount == 0 ? coll.Documents.Count : Matching(coll, query).Count();
-            n = Math.Max(0, n - skip);
-            if (limit > 0) n = Math.Min(n, limit);
-            return Ok(new BsonDocument("n", n <= int.MaxValue ? (BsonValue)(int)n : n));
-        }
-
-        BsonDocument Distinct(string db, BsonDocument command)
-        {
-            string name = CollectionName(command);
-            if (!command.TryGetValue("key", out var keyValue) || !keyValue.IsString)
-                throw new MongoCommandError(40414, "Location40414", "BSON field 'distinct.key' is missing but a required field");
-            var query = OptionalDocument(command, "query");
-            var values = new BsonArray();
-            var seen = new HashSet<string>(StringComparer.Ordinal);
-            foreach (var d in Matching(GetCollection(db, name), query))
-                foreach (var v in MongoValues.QueryValues(d, keyValue.AsString))
-                    foreach (var item in v is BsonArray a ? a.ToList() : new List<BsonValue> { v })
-                        if (seen.Add(MongoValues.CanonicalKey(item))) values.Add(item);
-            var sorted = values.OrderBy(x => x, Comparer<BsonValue>.Create(MongoValues.Compare));
-            return Ok(new BsonDocument("values", new BsonArray(sorted)));
-        }
-
         BsonDocument Aggregate(string db, BsonDocument command)
         {
-            var target = command[0];
+            string name = CollectionName(command);
             if (!(command.GetValue("pipeline", BsonNull.Value) is BsonArray pipeline))
                 throw new MongoCommandError(40414, "Location40414", "BSON field 'aggregate.pipeline' is missing but a required field");
-            if (!command.Contains("cursor") && !command.GetValue("explain", false).ToBoolean())
-                throw new MongoCommandError(9, "FailedToParse", "The 'cursor' option is required, except for aggregate with the explain argument");
             var cursorOptions = OptionalDocument(command, "cursor") ?? new BsonDocument();
             int? batchSize = BatchSize(cursorOptions.GetValue("batchSize", BsonNull.Value), "aggregate");
 
-            IEnumerable<BsonDocument> input;
-            string ns;
-            if (target.IsString)
-            {
-                ns = db + "." + target.AsString;
-                var coll = GetCollection(db, target.AsString);
-                input = coll == null ? Enumerable.Empty<BsonDocument>() : coll.Documents.ToList();
-            }
-            else if (MongoValues.IsNumber(target) && target.ToInt32() == 1)
-            {
-                ns = db + ".$cmd.aggregate";
-                input = new[] { new BsonDocument() };
-                if (pipeline.Count > 0 && pipeline[0] is BsonDocument first && first.ElementCount == 1 && first.GetElement(0).Name == "$documents")
-                {
-                    input = first[0].AsBsonArray.Select(x => x.AsBsonDocument).ToList();
-                    pipeline = new BsonArray(pipeline.Skip(1));
-                }
-                else throw MongoCommandError.BadValue("aggregate: 1 is supported only with $documents");
-            }
-            else throw MongoCommandError.TypeMismatch("Invalid aggregate target " + target.ToJson());
-
-            var results = MongoPipeline.Run(input, pipeline, other =>
-            {
-                var c = GetCollection(db, other);
-                return c == null ? Enumerable.Empty<BsonDocument>() : c.Documents.ToList();
-            });
+            var coll = GetCollection(db, name);
+            IEnumerable<BsonDocument> input = coll == null ? Enumerable.Empty<BsonDocument>() : coll.Documents.ToList();
+            var results = MongoPipeline.Run(input, pipeline);
             var list = results.Select(d => (BsonDocument)d.DeepClone()).ToList();
-            return CursorReply(ns, list, batchSize, singleBatch: false);
+            return CursorReply(db + "." + name, list, batchSize, singleBatch: false);
         }
 
         BsonDocument Update(string db, BsonDocument command)
@@ -491,13 +383,9 @@ namespace StandIns
                 {
                     var statement = updates[i].AsBsonDocument;
                     var q = statement.GetValue("q", new BsonDocument()).AsBsonDocument;
-                    var u = statement.GetValue("u", BsonNull.Value);
-                    if (u.IsBsonNull) throw new MongoCommandError(40414, "Location40414", "BSON field 'update.updates.u' is missing but a required field");
+                    var u = statement["u"].AsBsonDocument;
                     bool multi = statement.GetValue("multi", false).ToBoolean();
                     bool upsert = statement.GetValue("upsert", false).ToBoolean();
-                    if (statement.Contains("arrayFilters")) throw MongoCommandError.BadValue("arrayFilters are not supported by this server");
-                    if (multi && u is BsonDocument ud && ud.ElementCount > 0 && !ud.GetElement(0).Name.StartsWith("$"))
-                        throw new MongoCommandError(9, "FailedToParse", "multi update is not supported for replacement-style update");
 
                     var coll = GetCollection(db, name);
                     var matches = Matching(coll, q).ToList();
@@ -507,7 +395,7 @@ namespace StandIns
                         if (!upsert) continue;
                         coll = GetOrCreateCollection(db, name, out _);
                         var doc = WithId(MongoUpdate.Apply(MongoUpdate.UpsertSeed(q), u, isInsert: true));
-                        CheckUnique(db, coll, doc, null);
+                        CheckUnique(db, coll, doc);
                         Store(coll, doc);
                         upserted.Add(new BsonDocument { { "index", i }, { "_id", doc["_id"] } });
                         n++;
@@ -518,7 +406,6 @@ namespace StandIns
                         var updated = MongoUpdate.Apply(old, u, isInsert: false);
                         n++;
                         if (MongoValues.Equal(old, updated) && old.ElementCount == updated.ElementCount) continue;
-                        CheckUnique(db, coll, updated, old);
                         Replace(coll, old, updated);
                         nModified++;
                     }
@@ -549,12 +436,9 @@ namespace StandIns
                 {
                     var statement = deletes[i].AsBsonDocument;
                     var q = statement.GetValue("q", new BsonDocument()).AsBsonDocument;
-                    long limit = statement.GetValue("limit", 0).ToInt64();
-                    if (limit != 0 && limit != 1) throw MongoCommandError.BadValue("The limit field in delete objects must be 0 or 1. Got " + limit);
                     var coll = GetCollection(db, name);
                     if (coll == null) continue;
                     var matches = Matching(coll, q).ToList();
-                    if (limit == 1 && matches.Count > 1) matches = matches.Take(1).ToList();
                     RemoveDocuments(coll, matches);
                     n += matches.Count;
                 }
@@ -567,60 +451,6 @@ namespace StandIns
             var reply = new BsonDocument("n", n);
             if (writeErrors.Count > 0) reply["writeErrors"] = writeErrors;
             return Ok(reply);
-        }
-
-        BsonDocument FindAndModify(string db, BsonDocument command)
-        {
-            string name = CollectionName(command);
-            var query = OptionalDocument(command, "query") ?? new BsonDocument();
-            var sort = OptionalDocument(command, "sort");
-            var fields = OptionalDocument(command, "fields");
-            bool remove = command.GetValue("remove", false).ToBoolean();
-            bool returnNew = command.GetValue("new", false).ToBoolean();
-            bool upsert = command.GetValue("upsert", false).ToBoolean();
-            command.TryGetValue("update", out var update);
-            if (remove == (update != null && !update.IsBsonNull))
-                throw new MongoCommandError(9, "FailedToParse", "Either an update or remove=true must be specified");
-            var projection = fields != null && fields.ElementCount > 0 ? new MongoQuery.Projection(fields, aggregation: false) : null;
-            BsonValue Shape(BsonDocument d) => d == null ? BsonNull.Value : projection != null ? projection.Apply(d) : (BsonDocument)d.DeepClone();
-
-            var coll = GetCollection(db, name);
-            var matches = Matching(coll, query);
-            if (sort != null) matches = MongoQuery.Sort(matches, sort);
-            var target = matches.FirstOrDefault();
-            var lastError = new BsonDocument("n", 0);
-            BsonValue value = BsonNull.Value;
-            if (remove)
-            {
-                if (target != null)
-                {
-                    RemoveDocuments(coll, new[] { target });
-                    lastError["n"] = 1;
-                    value = Shape(target);
-                }
-            }
-            else if (target != null)
-            {
-                var updated = MongoUpdate.Apply(target, update, isInsert: false);
-                bool changed = !(MongoValues.Equal(target, updated) && target.ElementCount == updated.ElementCount);
-                if (changed)
-                {
-                    CheckUnique(db, coll, updated, target);
-                    Replace(coll, target, updated);
-                }
-                lastError = new BsonDocument { { "n", 1 }, { "updatedExisting", true } };
-                value = Shape(returnNew ? updated : target);
-            }
-            else if (upsert)
-            {
-                coll = GetOrCreateCollection(db, name, out _);
-                var doc = WithId(MongoUpdate.Apply(MongoUpdate.UpsertSeed(query), update, isInsert: true));
-                CheckUnique(db, coll, doc, null);
-                Store(coll, doc);
-                lastError = new BsonDocument { { "n", 1 }, { "updatedExisting", false }, { "upserted", doc["_id"] } };
-                value = returnNew ? Shape(doc) : BsonNull.Value;
-            }
-            return Ok(new BsonDocument { { "lastErrorObject", lastError }, { "value", value } });
         }
 
         // ---- indexes ---------------------------------------------------------------------------------
@@ -642,9 +472,6 @@ namespace StandIns
             var options = new BsonDocument();
             foreach (var e in spec)
                 if (!IgnoredTopLevelIndexOptions.Contains(e.Name)) options[e.Name] = e.Value;
-            // unique: false and sparse: false are the defaults
-            foreach (var flag in new[] { "unique", "sparse", "hidden" })
-                if (options.TryGetValue(flag, out var f) && !MongoValues.Truthy(f)) options.Remove(flag);
             return options;
         }
 
@@ -687,29 +514,10 @@ namespace StandIns
                 if (!(item is BsonDocument raw)) throw MongoCommandError.TypeMismatch("The elements of the 'indexes' array must be objects");
                 if (!(raw.GetValue("key", BsonNull.Value) is BsonDocument key) || key.ElementCount == 0)
                     throw new MongoCommandError(67, "CannotCreateIndex", "Index keys cannot be an empty field.");
-                foreach (var k in key)
-                {
-                    bool okValue = (MongoValues.IsNumber(k.Value) && k.Value.ToDouble() != 0)
-                        || (k.Value.IsString && new[] { "text", "2d", "2dsphere", "hashed", "geoHaystack", "wildcard" }.Contains(k.Value.AsString));
-                    if (!okValue)
-                        throw new MongoCommandError(67, "CannotCreateIndex",
-                            $"Error in specification {raw.ToJson()} :: caused by :: Values in the index key pattern can only be numbers or strings, or are not valid index types: {k.Name}: {k.Value.ToJson()}");
-                }
                 string indexName = raw.TryGetValue("name", out var n) && n.IsString ? n.AsString : IndexName(key);
                 var spec = new BsonDocument { { "v", 2 }, { "key", key }, { "name", indexName } };
                 foreach (var e in raw)
                     if (e.Name != "v" && e.Name != "key" && e.Name != "name" && e.Name != "ns") spec[e.Name] = e.Value;
-                if (spec.TryGetValue("expireAfterSeconds", out var ttl))
-                {
-                    if (!MongoValues.IsNumber(ttl) || ttl.ToDouble() < 0 || double.IsNaN(ttl.ToDouble()))
-                        throw new MongoCommandError(67, "CannotCreateIndex",
-                            $"Error in specification {raw.ToJson()} :: caused by :: TTL index 'expireAfterSeconds' option must be numeric and non-negative, but received: {ttl.ToJson()}");
-                    if (key.ElementCount > 1)
-                        throw new MongoCommandError(67, "CannotCreateIndex",
-                            $"Error in specification {raw.ToJson()} :: caused by :: TTL indexes are single-field indexes, compound indexes do not support TTL");
-                    if (key.GetElement(0).Name == "_id")
-                        throw new MongoCommandError(67, "CannotCreateIndex", "The field 'expireAfterSeconds' is not valid for an _id index specification.");
-                }
 
                 bool duplicate = false;
                 foreach (var other in current.Concat(toAdd))
@@ -731,12 +539,8 @@ namespace StandIns
                     {
                         if (SameOptions(other, spec))
                             throw new MongoCommandError(85, "IndexOptionsConflict", "Index already exists with a different name: " + otherName);
-                        // Two indexes on one key pattern may differ only by collation, partial filter or text options.
-                        bool mayCoexist = !MongoValues.Equal(other.GetValue("collation", BsonNull.Value), spec.GetValue("collation", BsonNull.Value))
-                            || !MongoValues.Equal(other.GetValue("partialFilterExpression", BsonNull.Value), spec.GetValue("partialFilterExpression", BsonNull.Value));
-                        if (!mayCoexist)
-                            throw new MongoCommandError(85, "IndexOptionsConflict",
-                                "An equivalent index already exists with a different name and options. Requested index: " + Describe(spec) + ", existing index: " + Describe(other));
+                        throw new MongoCommandError(85, "IndexOptionsConflict",
+                            "An equivalent index already exists with a different name and options. Requested index: " + Describe(spec) + ", existing index: " + Describe(other));
                     }
                 }
                 if (!duplicate) toAdd.Add(spec);
@@ -744,20 +548,6 @@ namespace StandIns
 
             bool created = false;
             var coll = existing ?? GetOrCreateCollection(db, name, out created);
-            foreach (var spec in toAdd)
-            {
-                if (spec.GetValue("unique", false).ToBoolean())
-                {
-                    var keyNames = spec["key"].AsBsonDocument.Names.ToList();
-                    var seen = new HashSet<string>(StringComparer.Ordinal);
-                    foreach (var d in coll.Documents)
-                    {
-                        if (spec.GetValue("sparse", false).ToBoolean() && keyNames.All(k => MongoValues.GetPath(d, k) == null)) continue;
-                        string k = string.Join("|", keyNames.Select(x => MongoValues.CanonicalKey(MongoValues.GetPath(d, x) ?? BsonNull.Value)));
-                        if (!seen.Add(k)) throw DuplicateKey(db, coll, spec, d);
-                    }
-                }
-            }
             coll.Indexes.AddRange(toAdd);
             var reply = new BsonDocument
             {
@@ -774,31 +564,12 @@ namespace StandIns
             string name = CollectionName(command);
             var coll = GetCollection(db, name);
             if (coll == null) throw new MongoCommandError(26, "NamespaceNotFound", $"ns not found {db}.{name}");
-            if (!command.TryGetValue("index", out var which))
-                throw new MongoCommandError(40414, "Location40414", "BSON field 'dropIndexes.index' is missing but a required field");
+            // The driver's DropOne sends the index by name.
+            string indexName = command.GetValue("index", BsonNull.Value).ToString();
             int before = coll.Indexes.Count;
-            if (which.IsString && which.AsString == "*")
-            {
-                coll.Indexes.RemoveAll(i => i["name"].AsString != "_id_");
-                return Ok(new BsonDocument { { "nIndexesWas", before }, { "msg", "non-_id indexes dropped for collection" } });
-            }
-            var names = new List<string>();
-            if (which.IsString) names.Add(which.AsString);
-            else if (which is BsonArray list) names.AddRange(list.Select(x => x.AsString));
-            else if (which is BsonDocument key)
-            {
-                var found = coll.Indexes.FirstOrDefault(i => SameKey(i, new BsonDocument("key", key)));
-                if (found == null) throw new MongoCommandError(27, "IndexNotFound", "can't find index with key: " + key.ToJson());
-                names.Add(found["name"].AsString);
-            }
-            else throw MongoCommandError.TypeMismatch("BSON field 'dropIndexes.index' is the wrong type");
-            foreach (var indexName in names)
-            {
-                if (indexName == "_id_") throw new MongoCommandError(72, "InvalidOptions", "cannot drop _id index");
-                if (!coll.Indexes.Any(i => i["name"].AsString == indexName))
-                    throw new MongoCommandError(27, "IndexNotFound", "index not found with name [" + indexName + "]");
-            }
-            coll.Indexes.RemoveAll(i => names.Contains(i["name"].AsString));
+            if (!coll.Indexes.Any(i => i["name"].AsString == indexName))
+                throw new MongoCommandError(27, "IndexNotFound", "index not found with name [" + indexName + "]");
+            coll.Indexes.RemoveAll(i => i["name"].AsString == indexName);
             return Ok(new BsonDocument("nIndexesWas", before));
         }
 
@@ -812,146 +583,22 @@ namespace StandIns
             return CursorReply(db + "." + name, list, BatchSize(cursorOptions.GetValue("batchSize", BsonNull.Value), "listIndexes"), singleBatch: false);
         }
 
-        // ---- collections and databases ------------------------------------------------------------
+        // ---- TTL -------------------------------------------------------------------------------------
 
-        BsonDocument Create(string db, BsonDocument command)
-        {
-            string name = CollectionName(command);
-            if (GetCollection(db, name) != null)
-                throw new MongoCommandError(48, "NamespaceExists", $"Collection {db}.{name} already exists.");
-            GetOrCreateCollection(db, name, out _);
-            return Ok();
-        }
-
-        BsonDocument Drop(string db, BsonDocument command)
-        {
-            string name = CollectionName(command);
-            var coll = GetCollection(db, name);
-            if (coll == null) return Ok();
-            databases[db].Remove(name);
-            foreach (var id in cursors.Where(c => c.Value.Namespace == db + "." + name).Select(c => c.Key).ToList()) cursors.Remove(id);
-            return Ok(new BsonDocument { { "nIndexesWas", coll.Indexes.Count }, { "ns", db + "." + name } });
-        }
-
-        BsonDocument DropDatabase(string db)
-        {
-            databases.Remove(db);
-            return Ok();
-        }
-
-        BsonDocument ListCollections(string db, BsonDocument command)
-        {
-            var filter = OptionalDocument(command, "filter");
-            bool nameOnly = command.GetValue("nameOnly", false).ToBoolean();
-            var cursorOptions = OptionalDocument(command, "cursor") ?? new BsonDocument();
-            var list = new List<BsonDocument>();
-            if (databases.TryGetValue(db, out var colls))
-            {
-                foreach (var c in colls.Values.OrderBy(c => c.Name, StringComparer.Ordinal))
-                {
-                    var info = new BsonDocument
-                    {
-                        { "name", c.Name },
-                        { "type", "collection" },
-                        { "options", new BsonDocument() },
-                        { "info", new BsonDocument { { "readOnly", false }, { "uuid", new BsonBinaryData(c.Uuid, GuidRepresentation.Standard) } } },
-                        { "idIndex", new BsonDocument { { "v", 2 }, { "key", new BsonDocument("_id", 1) }, { "name", "_id_" } } },
-                    };
-                    if (filter != null && !MongoQuery.Matches(info, filter)) continue;
-                    list.Add(nameOnly ? new BsonDocument { { "name", c.Name }, { "type", "collection" } } : info);
-                }
-            }
-            return CursorReply(db + ".$cmd.listCollections", list, BatchSize(cursorOptions.GetValue("batchSize", BsonNull.Value), "listCollections"), singleBatch: false);
-        }
-
-        BsonDocument ListDatabases(BsonDocument command)
-        {
-            var filter = OptionalDocument(command, "filter");
-            bool nameOnly = command.GetValue("nameOnly", false).ToBoolean();
-            var list = new BsonArray();
-            long total = 0;
-            foreach (var db in databases.Keys.OrderBy(x => x, StringComparer.Ordinal))
-            {
-                long size = databases[db].Values.Sum(c => c.Documents.Sum(d => (long)d.ToBson().Length));
-                total += size;
-                var entry = nameOnly ? new BsonDocument("name", db)
-                    : new BsonDocument { { "name", db }, { "sizeOnDisk", size }, { "empty", databases[db].Values.All(c => c.Documents.Count == 0) } };
-                if (filter != null && !MongoQuery.Matches(entry, filter)) continue;
-                list.Add(entry);
-            }
-            var reply = new BsonDocument("databases", list);
-            if (!nameOnly) { reply["totalSize"] = total; reply["totalSizeMb"] = total / (1024 * 1024); }
-            return Ok(reply);
-        }
-
-        // ---- server parameters (the TTL monitor's) ---------------------------------------------------
-
-        bool ttlMonitorEnabled = true;
-        int ttlMonitorSleepSecs = 60;
+        // MongoDB's TTL monitor removes expired documents every ttlMonitorSleepSecs (60) seconds.
+        const int TtlMonitorSleepSecs = 60;
         DateTime lastTtlPass = DateTime.UtcNow;
 
-        BsonDocument ParameterValues() => new BsonDocument
-        {
-            { "featureCompatibilityVersion", new BsonDocument("version", "7.0") },
-            { "ttlMonitorEnabled", ttlMonitorEnabled },
-            { "ttlMonitorSleepSecs", ttlMonitorSleepSecs },
-        };
-
-        BsonDocument GetParameter(BsonDocument command)
-        {
-            var all = ParameterValues();
-            var arg = command[0];
-            bool everything = arg.IsString && arg.AsString == "*" || arg is BsonDocument d && d.GetValue("allParameters", false).ToBoolean();
-            var reply = new BsonDocument();
-            foreach (var e in command.Skip(1))
-            {
-                if (e.Name.StartsWith("$", StringComparison.Ordinal) || e.Name == "lsid" || e.Name == "comment") continue;
-                if (!all.TryGetValue(e.Name, out var v)) throw new MongoCommandError(72, "InvalidOptions", "no option found to get");
-                reply[e.Name] = v;
-            }
-            if (everything) reply = all;
-            if (reply.ElementCount == 0) throw new MongoCommandError(72, "InvalidOptions", "no option found to get");
-            return Ok(reply);
-        }
-
-        BsonDocument SetParameter(BsonDocument command)
-        {
-            var reply = new BsonDocument();
-            foreach (var e in command.Skip(1))
-            {
-                if (e.Name.StartsWith("$", StringComparison.Ordinal) || e.Name == "lsid" || e.Name == "comment") continue;
-                switch (e.Name)
-                {
-                    case "ttlMonitorEnabled":
-                        reply["was"] = ttlMonitorEnabled;
-                        ttlMonitorEnabled = e.Value.ToBoolean();
-                        break;
-                    case "ttlMonitorSleepSecs":
-                        if (!MongoValues.IsNumber(e.Value) || e.Value.ToInt64() < 1)
-                            throw MongoCommandError.BadValue("Invalid value for parameter ttlMonitorSleepSecs: " + e.Value);
-                        reply["was"] = ttlMonitorSleepSecs;
-                        ttlMonitorSleepSecs = (int)Math.Min(e.Value.ToInt64(), int.MaxValue);
-                        break;
-                    default:
-                        throw new MongoCommandError(72, "InvalidOptions", "Attempted to set unknown parameter '" + e.Name + "' by setParameter or the parameter is not supported by this server");
-                }
-            }
-            if (reply.ElementCount == 0) throw new MongoCommandError(72, "InvalidOptions", "no option found to set, use help:true to see options ");
-            return Ok(reply);
-        }
-
-        /// <summary>Called every second: runs a TTL pass when the monitor is on and its sleep has passed.</summary>
+        /// <summary>Called every second: runs a TTL pass when the monitor's sleep has passed.</summary>
         public void TtlMonitorTick()
         {
             lock (sync)
             {
-                if (!ttlMonitorEnabled || (DateTime.UtcNow - lastTtlPass).TotalSeconds < ttlMonitorSleepSecs) return;
+                if ((DateTime.UtcNow - lastTtlPass).TotalSeconds < TtlMonitorSleepSecs) return;
                 lastTtlPass = DateTime.UtcNow;
                 RemoveExpiredDocuments();
             }
         }
-
-        // ---- TTL -------------------------------------------------------------------------------------
 
         /// <summary>Removes documents whose TTL-indexed date is older than the index's expireAfterSeconds.</summary>
         public void RemoveExpiredDocuments()
@@ -971,9 +618,7 @@ namespace StandIns
                             var expired = coll.Documents.Where(d =>
                             {
                                 var v = MongoValues.GetPath(d, field);
-                                IEnumerable<BsonValue> dates = v is BsonArray a ? a : v != null ? new[] { v } : Enumerable.Empty<BsonValue>();
-                                var earliest = dates.Where(x => x.BsonType == BsonType.DateTime).Select(x => x.ToUniversalTime()).DefaultIfEmpty(DateTime.MaxValue).Min();
-                                return earliest != DateTime.MaxValue && (now - earliest).TotalSeconds >= seconds;
+                                return v != null && v.BsonType == BsonType.DateTime && (now - v.ToUniversalTime()).TotalSeconds >= seconds;
                             }).ToList();
                             RemoveDocuments(coll, expired);
                         }

@@ -41,8 +41,7 @@ namespace StandIns
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             _ = AcceptLoopAsync();
-            // MongoDB's TTL monitor removes expired documents every ttlMonitorSleepSecs (60) seconds;
-            // setParameter { ttlMonitorEnabled: false } turns it off, as on MongoDB.
+            // MongoDB's TTL monitor removes expired documents every ttlMonitorSleepSecs (60) seconds.
             ttlMonitor = new Timer(_ => { try { engine.TtlMonitorTick(); } catch (Exception) { } }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
         }
 
@@ -130,10 +129,8 @@ namespace StandIns
         // of documents that joins the body as an array field (insert's "documents" and the like).
         byte[] HandleMsg(byte[] body, int requestId, int connectionId)
         {
-            uint flags = BinaryPrimitives.ReadUInt32LittleEndian(body.AsSpan(0));
-            bool checksumPresent = (flags & 1) != 0;
-            bool moreToCome = (flags & 2) != 0;
-            int end = body.Length - (checksumPresent ? 4 : 0);
+            // flagBits: the driver sets neither checksumPresent nor moreToCome for these commands
+            int end = body.Length;
             int pos = 4;
             BsonDocument command = null;
             var sequences = new List<KeyValuePair<string, BsonArray>>();
@@ -174,7 +171,6 @@ namespace StandIns
             catch (MongoCommandError e) { reply = e.ToDocument(); }
             catch (Exception e) { reply = new MongoCommandError(1, "InternalError", e.Message).ToDocument(); }
 
-            if (moreToCome) return null;
             byte[] doc = reply.ToBson();
             var message = new byte[16 + 4 + 1 + doc.Length];
             WriteHeader(message, requestId, OpMsg);

@@ -1,6 +1,6 @@
 // Part of the MongoDB stand-in: BSON value helpers — MongoDB's cross-type ordering and equality,
-// dotted field paths, numeric arithmetic that keeps MongoDB's result types, and the error type that
-// becomes an { ok: 0 } reply.
+// dotted field paths, addition that keeps MongoDB's result types, and the error type that becomes
+// an { ok: 0 } reply.
 using System.Globalization;
 using System.Text;
 using MongoDB.Bson;
@@ -20,7 +20,6 @@ namespace StandIns
         }
 
         public static MongoCommandError BadValue(string message) => new MongoCommandError(2, "BadValue", message);
-        public static MongoCommandError FailedToParse(string message) => new MongoCommandError(9, "FailedToParse", message);
         public static MongoCommandError TypeMismatch(string message) => new MongoCommandError(14, "TypeMismatch", message);
 
         public BsonDocument ToDocument() => new BsonDocument
@@ -47,8 +46,7 @@ namespace StandIns
                 case BsonType.Int64:
                 case BsonType.Double:
                 case BsonType.Decimal128: return 3;
-                case BsonType.String:
-                case BsonType.Symbol: return 4;
+                case BsonType.String: return 4;
                 case BsonType.Document: return 5;
                 case BsonType.Array: return 6;
                 case BsonType.Binary: return 7;
@@ -69,8 +67,6 @@ namespace StandIns
 
         public static bool IsNullish(BsonValue v) => v == null || v.BsonType == BsonType.Null || v.BsonType == BsonType.Undefined;
 
-        static string StringOf(BsonValue v) => v.BsonType == BsonType.Symbol ? v.AsBsonSymbol.Name : v.AsString;
-
         /// <summary>Compares two values in MongoDB's order (types first, then values).</summary>
         public static int Compare(BsonValue a, BsonValue b)
         {
@@ -82,7 +78,7 @@ namespace StandIns
                 case 2:
                 case 14: return 0;
                 case 3: return CompareNumbers(a, b);
-                case 4: return Math.Sign(string.CompareOrdinal(StringOf(a), StringOf(b)));
+                case 4: return Math.Sign(string.CompareOrdinal(a.AsString, b.AsString));
                 case 5:
                 {
                     var da = a.AsBsonDocument; var db = b.AsBsonDocument;
@@ -99,36 +95,9 @@ namespace StandIns
                     }
                     return da.ElementCount.CompareTo(db.ElementCount);
                 }
-                case 6:
-                {
-                    var aa = a.AsBsonArray; var ab = b.AsBsonArray;
-                    int n = Math.Min(aa.Count, ab.Count);
-                    for (int i = 0; i < n; i++)
-                    {
-                        int c = Compare(aa[i], ab[i]);
-                        if (c != 0) return c;
-                    }
-                    return aa.Count.CompareTo(ab.Count);
-                }
-                case 7:
-                {
-                    var ba = a.AsBsonBinaryData; var bb = b.AsBsonBinaryData;
-                    int c = ba.Bytes.Length.CompareTo(bb.Bytes.Length);
-                    if (c != 0) return c;
-                    c = ((int)ba.SubType).CompareTo((int)bb.SubType);
-                    if (c != 0) return c;
-                    return Math.Sign(ba.Bytes.AsSpan().SequenceCompareTo(bb.Bytes));
-                }
                 case 8: return a.AsObjectId.CompareTo(b.AsObjectId);
                 case 9: return a.AsBoolean.CompareTo(b.AsBoolean);
                 case 10: return a.AsBsonDateTime.MillisecondsSinceEpoch.CompareTo(b.AsBsonDateTime.MillisecondsSinceEpoch);
-                case 11: return ((ulong)a.AsBsonTimestamp.Value).CompareTo((ulong)b.AsBsonTimestamp.Value);
-                case 12:
-                {
-                    var xa = a.AsBsonRegularExpression; var xb = b.AsBsonRegularExpression;
-                    int c = string.CompareOrdinal(xa.Pattern, xb.Pattern);
-                    return c != 0 ? Math.Sign(c) : Math.Sign(string.CompareOrdinal(xa.Options, xb.Options));
-                }
                 default: return Math.Sign(string.CompareOrdinal(a.ToString(), b.ToString()));
             }
         }
@@ -136,25 +105,10 @@ namespace StandIns
         static int CompareNumbers(BsonValue a, BsonValue b)
         {
             if (IsIntegral(a) && IsIntegral(b)) return a.ToInt64().CompareTo(b.ToInt64());
-            if (a.BsonType == BsonType.Decimal128 || b.BsonType == BsonType.Decimal128)
-            {
-                try { return ToDecimal(a).CompareTo(ToDecimal(b)); } catch (OverflowException) { }
-            }
-            double x = a.ToDouble(), y = b.ToDouble();
-            if (double.IsNaN(x)) return double.IsNaN(y) ? 0 : -1; // NaN sorts below every number
-            if (double.IsNaN(y)) return 1;
-            return x.CompareTo(y);
+            return a.ToDouble().CompareTo(b.ToDouble()); // NaN sorts below every number
         }
 
         public static bool IsIntegral(BsonValue v) => v.BsonType == BsonType.Int32 || v.BsonType == BsonType.Int64;
-
-        public static decimal ToDecimal(BsonValue v) => v.BsonType switch
-        {
-            BsonType.Decimal128 => (decimal)v.AsDecimal128,
-            BsonType.Int32 => v.AsInt32,
-            BsonType.Int64 => v.AsInt64,
-            _ => (decimal)v.AsDouble,
-        };
 
         public static bool Equal(BsonValue a, BsonValue b) => Compare(a, b) == 0;
 
@@ -175,21 +129,14 @@ namespace StandIns
                 case 1: case 2: case 14: break;
                 case 3:
                     if (IsIntegral(v)) sb.Append(v.ToInt64().ToString(CultureInfo.InvariantCulture));
-                    else if (v.BsonType == BsonType.Decimal128)
-                    {
-                        decimal m;
-                        try { m = ToDecimal(v); } catch (OverflowException) { sb.Append(v.ToString()); break; }
-                        if (m == decimal.Truncate(m) && m >= long.MinValue && m <= long.MaxValue) sb.Append(((long)m).ToString(CultureInfo.InvariantCulture));
-                        else sb.Append(((double)m).ToString("R", CultureInfo.InvariantCulture));
-                    }
                     else
                     {
-                        double d = v.AsDouble;
+                        double d = v.ToDouble();
                         if (d == Math.Floor(d) && Math.Abs(d) < 9e18) sb.Append(((long)d).ToString(CultureInfo.InvariantCulture));
                         else sb.Append(d.ToString("R", CultureInfo.InvariantCulture));
                     }
                     break;
-                case 4: sb.Append(StringOf(v).Replace("\\", "\\\\").Replace("\"", "\\\"")); break;
+                case 4: sb.Append(v.AsString.Replace("\\", "\\\\").Replace("\"", "\\\"")); break;
                 case 5:
                     sb.Append('{');
                     foreach (var e in v.AsBsonDocument)
@@ -199,11 +146,6 @@ namespace StandIns
                         sb.Append(',');
                     }
                     sb.Append('}');
-                    break;
-                case 6:
-                    sb.Append('[');
-                    foreach (var e in v.AsBsonArray) { AppendKey(sb, e); sb.Append(','); }
-                    sb.Append(']');
                     break;
                 case 8: sb.Append(v.AsObjectId.ToString()); break;
                 case 9: sb.Append(v.AsBoolean ? '1' : '0'); break;
@@ -215,8 +157,7 @@ namespace StandIns
         // ---- dotted paths -------------------------------------------------------------------
 
         /// <summary>
-        /// The values a query path reaches in a document, walking into arrays of sub-documents as
-        /// MongoDB queries do. An empty list means the path is missing.
+        /// The values a query path reaches in a document. An empty list means the path is missing.
         /// </summary>
         public static List<BsonValue> QueryValues(BsonDocument doc, string path)
         {
@@ -232,16 +173,9 @@ namespace StandIns
             {
                 if (d.TryGetValue(parts[i], out var child)) Walk(child, parts, i + 1, result);
             }
-            else if (current is BsonArray a)
-            {
-                if (int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out int index) && index < a.Count)
-                    Walk(a[index], parts, i + 1, result);
-                foreach (var item in a)
-                    if (item is BsonDocument) Walk(item, parts, i, result);
-            }
         }
 
-        /// <summary>The value at a dotted path the way aggregation reads "$a.b": arrays map to arrays. Null when missing.</summary>
+        /// <summary>The value at a dotted path the way aggregation reads "$a.b". Null when missing.</summary>
         public static BsonValue ExpressionValue(BsonValue root, string path)
         {
             BsonValue current = root;
@@ -256,33 +190,22 @@ namespace StandIns
         static BsonValue Step(BsonValue current, string part)
         {
             if (current is BsonDocument d) return d.TryGetValue(part, out var v) ? v : null;
-            if (current is BsonArray a)
-            {
-                var mapped = new BsonArray();
-                foreach (var item in a)
-                {
-                    var v = Step(item, part);
-                    if (v != null && item is BsonDocument) mapped.Add(v);
-                }
-                return mapped;
-            }
             return null;
         }
 
-        /// <summary>The value at a dotted path without array mapping (numeric parts index arrays), null when missing.</summary>
+        /// <summary>The value at a dotted path, null when missing.</summary>
         public static BsonValue GetPath(BsonDocument doc, string path)
         {
             BsonValue current = doc;
             foreach (var part in path.Split('.'))
             {
                 if (current is BsonDocument d) { if (!d.TryGetValue(part, out current)) return null; }
-                else if (current is BsonArray a && int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out int i) && i < a.Count) current = a[i];
                 else return null;
             }
             return current;
         }
 
-        /// <summary>Sets a dotted path, creating sub-documents on the way (and padding arrays with nulls).</summary>
+        /// <summary>Sets a dotted path, creating sub-documents on the way.</summary>
         public static void SetPath(BsonDocument doc, string path, BsonValue value)
         {
             var parts = path.Split('.');
@@ -300,50 +223,12 @@ namespace StandIns
                         next = new BsonDocument();
                         d[part] = next;
                     }
-                    if (!(next is BsonDocument) && !(next is BsonArray))
+                    if (!(next is BsonDocument))
                         throw new MongoCommandError(28, "PathNotViable",
                             $"Cannot create field '{parts[i + 1]}' in element {{{part}: {next.ToJson()}}}");
                     current = next;
                 }
-                else if (current is BsonArray a)
-                {
-                    if (!int.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out int index))
-                        throw new MongoCommandError(28, "PathNotViable", $"Cannot create field '{part}' in element {{{parts[i - 1]}: {a.ToJson()}}}");
-                    while (a.Count <= index) a.Add(BsonNull.Value);
-                    if (last) { a[index] = value; return; }
-                    var next = a[index];
-                    if (IsNullish(next)) { next = new BsonDocument(); a[index] = next; }
-                    if (!(next is BsonDocument) && !(next is BsonArray))
-                        throw new MongoCommandError(28, "PathNotViable", $"Cannot create field '{parts[i + 1]}' in element {{{part}: {next.ToJson()}}}");
-                    current = next;
-                }
             }
-        }
-
-        /// <summary>Removes a dotted path; an array element becomes null, as $unset does. True when something was there.</summary>
-        public static bool UnsetPath(BsonDocument doc, string path)
-        {
-            var parts = path.Split('.');
-            BsonValue current = doc;
-            for (int i = 0; i < parts.Length - 1; i++)
-            {
-                if (current is BsonDocument d) { if (!d.TryGetValue(parts[i], out current)) return false; }
-                else if (current is BsonArray a && int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out int idx) && idx < a.Count) current = a[idx];
-                else return false;
-            }
-            string lastPart = parts[^1];
-            if (current is BsonDocument pd)
-            {
-                if (!pd.Contains(lastPart)) return false;
-                pd.Remove(lastPart);
-                return true;
-            }
-            if (current is BsonArray pa && int.TryParse(lastPart, NumberStyles.None, CultureInfo.InvariantCulture, out int li) && li < pa.Count)
-            {
-                pa[li] = BsonNull.Value;
-                return true;
-            }
-            return false;
         }
 
         // ---- numbers ------------------------------------------------------------------------
@@ -351,8 +236,6 @@ namespace StandIns
         /// <summary>Adds two numbers with MongoDB's widening: int + int stays int unless it overflows.</summary>
         public static BsonValue Add(BsonValue a, BsonValue b)
         {
-            if (a.BsonType == BsonType.Decimal128 || b.BsonType == BsonType.Decimal128)
-                return new BsonDecimal128(ToDecimal(a) + ToDecimal(b));
             if (a.BsonType == BsonType.Double || b.BsonType == BsonType.Double)
                 return new BsonDouble(a.ToDouble() + b.ToDouble());
             long x = a.ToInt64(), y = b.ToInt64();
@@ -364,22 +247,7 @@ namespace StandIns
             return new BsonInt64(sum);
         }
 
-        public static BsonValue Multiply(BsonValue a, BsonValue b)
-        {
-            if (a.BsonType == BsonType.Decimal128 || b.BsonType == BsonType.Decimal128)
-                return new BsonDecimal128(ToDecimal(a) * ToDecimal(b));
-            if (a.BsonType == BsonType.Double || b.BsonType == BsonType.Double)
-                return new BsonDouble(a.ToDouble() * b.ToDouble());
-            long x = a.ToInt64(), y = b.ToInt64();
-            long product;
-            try { product = checked(x * y); }
-            catch (OverflowException) { return new BsonDouble((double)x * y); }
-            if (a.BsonType == BsonType.Int32 && b.BsonType == BsonType.Int32 && product >= int.MinValue && product <= int.MaxValue)
-                return new BsonInt32((int)product);
-            return new BsonInt64(product);
-        }
-
-        /// <summary>Whether a value counts as true in aggregation ($and, $cond, $expr).</summary>
+        /// <summary>Whether a value counts as true (a projection's 1/true or 0/false).</summary>
         public static bool Truthy(BsonValue v)
         {
             if (IsNullish(v)) return false;
@@ -389,7 +257,6 @@ namespace StandIns
                 case BsonType.Int32: return v.AsInt32 != 0;
                 case BsonType.Int64: return v.AsInt64 != 0;
                 case BsonType.Double: return v.AsDouble != 0;
-                case BsonType.Decimal128: return ToDecimal(v) != 0;
                 default: return true;
             }
         }
