@@ -42,10 +42,14 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J06_Backend_messages_read_a_global_parameter_and_decode_the_reply_to_a_request()
+        public void J06_Backend_messages_read_a_global_parameter_decode_the_reply_to_a_request_and_check_connectivity()
         {
             using var host = Harness.BuildHost();
             var backend = host.Resolve<IBackendProcessorService>();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int closedPort = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
 
             int timeout = backend.GetGlobalParam("nBackendReplyTimeoutMinutes", 5);
             var (code, reply) = backend.HandleMessage(new AppMsg.UserLookupRequest { userName = "J06.Backend" }, typeof(AppMsg.UserLookupResponse));
@@ -54,6 +58,11 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.Equal(0, code);
             var user = Assert.Single(Assert.IsType<AppMsg.UserLookupResponse>(reply).users).userEntity;
             Assert.Equal((13002, "j06.backend", "A1E0B8F4-0000-4000-8000-000000013002"), (user.userId, user.userName, user.userGUID));
+            var unexpected = Assert.Throws<HandlerException>(() => backend.HandleMessage(new AppMsg.UserLookupRequest { userName = "nobody.13999" }, typeof(AppMsg.UserLookupResponse)));
+            Assert.Equal((int)HttpStatusCode.InternalServerError, unexpected.HttpStatusCode);
+            Assert.Equal((-1, null), backend.HandleMessage(new AppMsg.UserLookupRequest { userName = "nobody.13999" }, typeof(AppMsg.UserLookupResponse), throwOnError: false));
+            Assert.True(backend.CheckCVConnectivity("127.0.0.1", Harness.SqlServer.Port, "-UseIPv4"));
+            Assert.False(backend.CheckCVConnectivity("127.0.0.1", closedPort));
         }
 
         [Fact]
