@@ -16,6 +16,11 @@ namespace XmlManagedMsg
 {
     public abstract class CSMessageBase
     {
+        /// <summary>
+        /// The attributes and child elements of the decoded XML that no member of the type names;
+        /// the encoder writes them back.
+        /// </summary>
+        internal readonly List<XObject> Unnamed = new List<XObject>();
     }
 
     public class ProcessingInfoBase : CSMessageBase
@@ -97,6 +102,9 @@ namespace XmlManagedMsg
                 else
                     element.Add(ToElement(member.Name, item));
             }
+            if (value is CSMessageBase message)
+                foreach (var unnamed in message.Unnamed)
+                    element.Add(unnamed is XAttribute attribute ? new XAttribute(attribute) : new XElement((XElement)unnamed));
             return element;
         }
     }
@@ -106,10 +114,13 @@ namespace XmlManagedMsg
         /// <summary>
         /// Fills instance from the XML; with no instance, the root tag picks the message type.
         /// Returns the filled object, or null when no type fits the root tag. With namespaces,
-        /// the root tag's class is looked for in those namespaces as well.
+        /// the root tag's class is looked for in those namespaces as well. An empty text leaves the
+        /// instance as it was handed.
         /// </summary>
         public static object ReadXml(string xml, object instance = null, params string[] namespaces)
         {
+            if (string.IsNullOrEmpty(xml))
+                return instance;
             var root = XElement.Parse(xml);
             instance ??= CreateByTag(root.Name.LocalName, namespaces);
             if (instance != null)
@@ -146,7 +157,11 @@ namespace XmlManagedMsg
 
         static void Fill(XElement element, object target)
         {
-            foreach (var member in XmlMember.Of(target.GetType()))
+            var members = XmlMember.Of(target.GetType()).ToList();
+            if (target is CSMessageBase message)
+                message.Unnamed.AddRange(element.Attributes().Cast<XObject>().Concat(element.Elements())
+                    .Where(node => !members.Any(m => string.Equals(m.Name, node is XAttribute a ? a.Name.LocalName : ((XElement)node).Name.LocalName, StringComparison.OrdinalIgnoreCase))));
+            foreach (var member in members)
             {
                 var attribute = element.Attributes().FirstOrDefault(a => string.Equals(a.Name.LocalName, member.Name, StringComparison.OrdinalIgnoreCase));
                 var children = element.Elements().Where(e => string.Equals(e.Name.LocalName, member.Name, StringComparison.OrdinalIgnoreCase)).ToList();

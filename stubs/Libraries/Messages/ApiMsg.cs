@@ -38,10 +38,6 @@ namespace ApiMsg
     {
     }
 
-    public class CVDotNetStandardStub : ProcessingInfoBase
-    {
-    }
-
     public class ClientList : ProcessingInfoBase
     {
         public List<ClientOrder> clients;

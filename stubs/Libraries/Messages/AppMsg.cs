@@ -224,10 +224,6 @@ namespace AppMsg
         public string customAttributeString;
     }
 
-    public class DM2_ClientSDK : ProcessingInfoBase
-    {
-    }
-
     public class DataAccessNodes : ProcessingInfoBase
     {
     }
