@@ -11,14 +11,14 @@ namespace GALLANIX.WebServer.Services
     /// </summary>
     public class AuthenticationCacheServiceImpl : IAuthenticationCacheService
     {
-        IApplicationCacheService Cache { get; }
-        ICVAuthDbContext AuthDb { get; }
-        ICVManagedLoggerService Logger { get; }
+        private IApplicationCacheService Cache { get; }
+        private ICVAuthDbContext AuthDb { get; }
+        private ICVManagedLoggerService Logger { get; }
 
         /// <summary>
         /// The cached tokens of each user, so that a logoff of the user ends them all.
         /// </summary>
-        readonly ConcurrentDictionary<int, ConcurrentDictionary<string, bool>> tokensOfUser = new ConcurrentDictionary<int, ConcurrentDictionary<string, bool>>();
+        private readonly ConcurrentDictionary<int, ConcurrentDictionary<string, bool>> tokensOfUser = new ConcurrentDictionary<int, ConcurrentDictionary<string, bool>>();
 
         public AuthenticationCacheServiceImpl(IApplicationCacheService cache, ICVAuthDbContext authDb, ICVManagedLoggerService logger)
         {
@@ -83,21 +83,21 @@ namespace GALLANIX.WebServer.Services
             Forget(userId, tokens);
         }
 
-        SessionDetails Load(string token, string location)
+        private SessionDetails Load(string token, string location)
         {
             if (string.IsNullOrWhiteSpace(token) || Cache.TryGet(string.Format(Cache.CacheKey.APP_CACHEKEY_INVALID_TOKEN, token), out bool _))
                 return null;
             return GetSessionInfo(SessionGuidOf(token), token, true, location);
         }
 
-        bool Logoff(int userId, IList<string> tokens)
+        private bool Logoff(int userId, IList<string> tokens)
         {
             bool done = AuthDb.RemoveSessions(new ApiMsg.LogoffUsersRequest { userId = userId, sessionIds = tokens.Select(SessionGuidOf).ToList() });
             Forget(userId, tokens);
             return done;
         }
 
-        void Forget(int userId, IEnumerable<string> tokens)
+        private void Forget(int userId, IEnumerable<string> tokens)
         {
             foreach (var token in tokens)
             {
@@ -108,7 +108,7 @@ namespace GALLANIX.WebServer.Services
             }
         }
 
-        bool IsSingleSessionPerUser(int userId)
+        private bool IsSingleSessionPerUser(int userId)
         {
             string key = string.Format(Cache.CacheKey.APP_CACHEKEY_SINGLE_SESSION_PER_USER, userId);
             if (!Cache.TryGet(key, out bool single))
@@ -119,7 +119,7 @@ namespace GALLANIX.WebServer.Services
             return single;
         }
 
-        static string SessionGuidOf(string token)
+        private static string SessionGuidOf(string token)
         {
             if (string.IsNullOrWhiteSpace(token))
                 return null;

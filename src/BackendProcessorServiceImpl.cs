@@ -14,13 +14,13 @@ namespace GALLANIX.WebServer.Services
     /// </summary>
     public class BackendProcessorServiceImpl : IBackendProcessorService
     {
-        const string EVENT_MANAGER = "EvMgrS";
-        const string APP_MANAGER = "AppMgr";
-        const string DATABASE = "DB";
+        private const string EVENT_MANAGER = "EvMgrS";
+        private const string APP_MANAGER = "AppMgr";
+        private const string DATABASE = "DB";
 
-        IXMLMessageHelperService XmlHelper { get; }
-        ICVManagedLoggerService Logger { get; }
-        ICommServeRESTApiDBContext CommServDb { get; }
+        private IXMLMessageHelperService XmlHelper { get; }
+        private ICVManagedLoggerService Logger { get; }
+        private ICommServeRESTApiDBContext CommServDb { get; }
 
         public BackendProcessorServiceImpl(IXMLMessageHelperService xmlHelper, ICVManagedLoggerService logger, ICommServeRESTApiDBContext commServDb)
         {

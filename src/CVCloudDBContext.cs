@@ -809,9 +809,9 @@ namespace GALLANIX.WebServer.Services
                 cmd.Parameters.Add(new SqlParameter("@i_commUniId", SqlDbType.Int) { Value = commcellID });
                 cmd.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = userId });
 
-                XmlManagedMsg.XMLDecoder.ReadXml(
+                commcellinfo = XmlManagedMsg.XMLDecoder.ReadXml(
                             ExecuteScalar<String>(cmd)
-                   , commcellinfo);
+                   , commcellinfo) as WebReportMsg.CommCell;
 
                 return commcellinfo;
             }
@@ -969,7 +969,7 @@ namespace GALLANIX.WebServer.Services
     /// Server health counts returned by RptGetServerHealth. The JSON names are those used in
     /// serialized responses.
     /// </summary>
-    public class HealthStatusCounts : IDataRowInitializable
+    public partial class HealthStatusCounts
     {
         [JsonProperty("serverType")]
         public long ServerType { get; set; }
@@ -979,13 +979,5 @@ namespace GALLANIX.WebServer.Services
 
         [JsonProperty("healthCount")]
         public long HealthCount { get; set; }
-
-        public void Initialize(DataRow dr)
-        {
-            // A missing column leaves the default.
-            ServerType = dr.Table.Columns.Contains("serverType") ? Convert.ToInt64(dr["serverType"]) : 0;
-            ServerTypeName = dr.Table.Columns.Contains("serverTypeName") ? dr["serverTypeName"] as string : null;
-            HealthCount = dr.Table.Columns.Contains("healthCount") ? Convert.ToInt64(dr["healthCount"]) : 0;
-        }
     }
 }

@@ -330,14 +330,14 @@ namespace GALLANIX.WebServer.Services
         /// <returns></returns>
         public override bool TryGet(string key, out string value)
         {
-            // Starts as not found. Only a non-sentinel registry value or a cache hit sets it to
+            // Starts as not found. Only a non-sentinel registry value or cache entry sets it to
             // true.
             bool hasValue = false;
             value = string.Empty;
             key = BuildRegistryPath(key);
 
-            // A cache hit is reported as found. This includes entries stored for missing registry
-            // values, which hold an empty string.
+            // A cache hit is reported as found, except an entry stored for a missing registry
+            // value, which holds the sentinel.
             if (!Cache.TryGetValue(key, out value))
             {
                 // Splits at the last backslash into the registry key path and the value name. A
@@ -371,13 +371,13 @@ namespace GALLANIX.WebServer.Services
                     }
                 }
 
-                // Misses are cached too, so a missing key is not read from the registry again
-                // while its entry keeps being accessed within the sliding window.
-                Cache.Set(key, value, new MemoryCacheEntryOptions() { SlidingExpiration = DefaultExpirationTimeSpan });
+                // Misses are cached too, as the sentinel, so a missing key is not read from the
+                // registry again while its entry keeps being accessed within the sliding window.
+                Cache.Set(key, hasValue ? value : ABSENT_VALUE, new MemoryCacheEntryOptions() { SlidingExpiration = DefaultExpirationTimeSpan });
             }
-            else
+            else if ((hasValue = string.Compare(value, ABSENT_VALUE) != 0) == false)
             {
-                hasValue = true;
+                value = string.Empty;
             }
 
             return hasValue;

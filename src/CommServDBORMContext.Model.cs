@@ -12,9 +12,9 @@ namespace GALLANIX.WebServer.Services
     /// </summary>
     public partial class CommServDBORMContext
     {
-        IServiceProvider Provider { get; }
-        IConfiguration Configuration { get; }
-        ICVManagedLoggerService Logger { get; }
+        private IServiceProvider Provider { get; }
+        private IConfiguration Configuration { get; }
+        private ICVManagedLoggerService Logger { get; }
 
         public CommServDBORMContext(IServiceProvider provider)
         {

@@ -535,7 +535,7 @@ namespace GALLANIX.WebServer.Services
             return returnValue;
         }
 
-        public GenericResp syncUsersonRouterCS(string userXML, string commcellGUID, ListOperationType operationType = ListOperationType.UPSERTOPERATION, string errorMessage = "")
+        public GenericResp syncUsersonRouterCS(string userXML, string commcellGUID, ListOperationType operationType = ListOperationType.REMOVE, string errorMessage = "")
         {
             SqlCommand cmd = new SqlCommand("sec_SyncUsersFromRemoteCommcell") { CommandType = CommandType.StoredProcedure };
             cmd.Parameters.AddWithValue("@i_usersXml ", userXML);

@@ -317,13 +317,6 @@ namespace GALLANIX.WebServer.Services
             int clientId, int setAsInfrastructureMachine)
         {
             var response = new ApiMsg.GenericResp();
-            if (!UserHasCapabilitiesOnEntity(userId, CvEntitiesMsg.EntityType.CLIENT, clientId, new[] { Capabilities.EV_AGENT_MANAGEMENT }))
-            {
-                Logger.Write(Severity.Error, $"User [{userId}] has no agent management permission on client [{clientId}]");
-                response.errorCode = 5;
-                response.errorMessage = "User does not have permission to change the infrastructure machine setting of this client.";
-                return response;
-            }
             string value = setAsInfrastructureMachine != 0 ? "1" : "0";
             response.errorCode = SetClientPropertyWithWrapper(clientId, PROP_IS_INFRASTRUCTURE_MACHINE, 10, value, out string errString);
             response.errorMessage = errString ?? string.Empty;

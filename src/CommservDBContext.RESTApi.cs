@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Linq;
 using System.Threading.Tasks;
 
 namespace GALLANIX.WebServer.Services
@@ -97,9 +99,8 @@ namespace GALLANIX.WebServer.Services
         public AppMsg.GetComplianceSearchUrlsResp GetComplianceSearchUrls()
         {
             using var command = new SqlCommand("AppGetComplianceSearchUrls") { CommandType = CommandType.StoredProcedure };
-            var oParam = command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
-            ExecuteStoredProcedure(command);
-            return RestApiDecode(oParam.Value, new AppMsg.GetComplianceSearchUrlsResp());
+            command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
+            return ExecuteScalar<AppMsg.GetComplianceSearchUrlsResp>(command);
         }
 
         public AppMsg.OutlookAddinStoreDetailsResponse GetOutlookAddinStoreDetails(AppMsg.GetOutlookAddinStoreDetailsReq req)
@@ -131,9 +132,8 @@ namespace GALLANIX.WebServer.Services
             command.Parameters.Add(new SqlParameter("@i_entityType", SqlDbType.Int) { Value = entityType });
             command.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = userId });
             command.Parameters.Add(new SqlParameter("@i_whereClause", SqlDbType.NVarChar, -1) { Value = whereClause ?? string.Empty });
-            var oParam = command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
-            ExecuteStoredProcedure(command);
-            return RestApiDecode(oParam.Value, new AppMsg.EntityDetails());
+            command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
+            return ExecuteScalar<AppMsg.EntityDetails>(command);
         }
 
         #endregion
@@ -213,7 +213,7 @@ namespace GALLANIX.WebServer.Services
 
         public string GetGlobalParamValue(string inName)
         {
-            return getGlobalParamValueString(inName, null);
+            return GetGlobalParams(new List<string> { inName }).Select(p => p.paramValue).FirstOrDefault();
         }
 
         /// <summary>
@@ -301,9 +301,8 @@ namespace GALLANIX.WebServer.Services
         {
             using var command = new SqlCommand("cvEntitySearchGetMultiCommcellUserMapping") { CommandType = CommandType.StoredProcedure };
             command.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = loggedInUserId });
-            var oParam = command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
-            ExecuteStoredProcedure(command);
-            return RestApiDecode(oParam.Value, new AppMsg.GlobalEntitySearchGetMultiCommCellUserDetails());
+            command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
+            return ExecuteScalar<AppMsg.GlobalEntitySearchGetMultiCommCellUserDetails>(command);
         }
 
         public void updateStatusEntitySearch(int userId, int tstatus)
@@ -352,9 +351,8 @@ namespace GALLANIX.WebServer.Services
             command.Parameters.Add(new SqlParameter("@i_userId", SqlDbType.Int) { Value = uid });
             command.Parameters.Add(new SqlParameter("@i_entityType", SqlDbType.Int) { Value = entityType });
             command.Parameters.Add(new SqlParameter("@i_xmlText", SqlDbType.Xml) { Value = inpXML == null ? DBNull.Value : XmlManagedMsg.XMLEncoder.encode(inpXML) });
-            var oParam = command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
-            ExecuteStoredProcedure(command);
-            return RestApiDecode(oParam.Value, new AppMsg.GlobalEntitySearchInsertResp());
+            command.Parameters.Add(new SqlParameter("@o_xmlText", SqlDbType.Xml) { Value = string.Empty, Direction = ParameterDirection.Output });
+            return ExecuteScalar<AppMsg.GlobalEntitySearchInsertResp>(command);
         }
 
         public void EntitySearchInsertAsync(int uid, int entityType = 0, AppMsg.GlobalEntitySearchResp inpXML = null)
@@ -373,16 +371,5 @@ namespace GALLANIX.WebServer.Services
         }
 
         #endregion
-
-        /// <summary>
-        /// Decodes an XML output parameter into response; NULL or empty output leaves it empty.
-        /// </summary>
-        private T RestApiDecode<T>(object value, T response) where T : XmlManagedMsg.ProcessingInfoBase
-        {
-            string xml = value == null || value == DBNull.Value ? string.Empty : value.ToString();
-            if (string.IsNullOrWhiteSpace(xml))
-                return response;
-            return XmlManagedMsg.XMLDecoder.ReadXml(xml, response) as T;
-        }
     }
 }

@@ -10,15 +10,15 @@ namespace GALLANIX.WebServer.Services
     public partial class CommservDBContext : DatabaseContextBase, ICVAlertDbContext, IAppFolderConfigDbContext, ICVArchiverDbContext, IBrowseDBContext, ICVClientDbContext, ICVCloudConnectorDbContext, ICommServeRESTApiDBContext, ICVCompanyDbContext, IDiscussionDbContext, IDistributedStorageDbContext, IDistributedSystemDbContext, IDM2DbContext, IEmailTemplateDbContext, IExchangeDbContext, IFirewallDbContext, ICVIDAEntityDbContext, ICViDASqlDBContext, IndexingDbContext, IIntelliSnapDbContext, IJobManagerDbContext, ILaptopClientDbContext, ILogMonitoringDbContext, ICVMCCDbContext, ICVMediaManagementDbContext, ICVMongoDBContext, IOffice365DbContext, ICVEdgePlanDbContext, ICVRegionDbContext, ICVReplicationDbContext, ICVReportsDbContext, ICVAuthDbContext, IShareDBContext, IStorageProvRESTApiDBContext, ICVTMDataContext, ICVTaskMgrUtilDBContext, ICVThirdPartyAppsDbContext, ICVTMTaskDbContext, ICVUsersDbContext, IVirtualizationDbContext, IWorkflowDbContext
     {
         // SQL Server takes at most 2100 parameters, so entity id lists go in batches of 1000.
-        const int SQL_ENTITYID_BATCH_SIZE = 1000;
+        private const int SQL_ENTITYID_BATCH_SIZE = 1000;
 
-        enum MongoConnectionError { NoError = 0 }
+        private enum MongoConnectionError { NoError = 0 }
 
-        IServiceProvider provider;
-        string m_AccessKey;
-        bool? m_UseExecAccess;
+        private IServiceProvider provider;
+        private string m_AccessKey;
+        private bool? m_UseExecAccess;
 
-        void GetLocalClientIdHelper(ref uint clientId) => AppMgrCppSharp.CVClientCppSharp.GetLocalClientId(ref clientId);
+        private void GetLocalClientIdHelper(ref uint clientId) => AppMgrCppSharp.CVClientCppSharp.GetLocalClientId(ref clientId);
 
         public int CreateAppSmartFolder(string name, string description, int folderType, int flag, int status, string rawXml, string ruleQuery, int ownerId, int created, int modified)
         {

@@ -3,7 +3,7 @@ using System.Data;
 namespace GALLANIX.WebServer.Services
 {
 
-    public class HealthStatusCounts : IDataRowInitializable
+    public partial class HealthStatusCounts : IDataRowInitializable
     {
         public string Status { get; set; }
         public int Count { get; set; }

@@ -2,7 +2,8 @@ using System.Net;
 
 namespace GALLANIX.WebServer.Services
 {
-    // The copies built are those of GeoCoordinates.cs and GeoLocationMethod.cs.
+    // Other definitions of GeoCoordinates and GeoLocationMethod than the ones the services use (in
+    // GeoCoordinates.cs and GeoLocationMethod.cs); they cannot compile beside those.
 #if false
     /// <summary>
     /// Holds a latitude and longitude pair as single-precision floats.

@@ -33,7 +33,7 @@ namespace GALLANIX.WebServer.Services
             UserName = Read(row, "userName") as string;
         }
 
-        static object Read(DataRow row, string column) =>
+        private static object Read(DataRow row, string column) =>
             row.Table.Columns.Contains(column) && row[column] != DBNull.Value ? row[column] : null;
     }
 }

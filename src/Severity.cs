@@ -23,6 +23,8 @@ namespace GALLANIX.WebServer.Services
         Verbose = 10,   // More information - remote call parameters etc.
         Trace = 20,     // Debug Trace information - call flow details
         Diag = 99,      // Diagnostics severity - captures everything
-        None = Null, Warn = Warning, Debug = Trace,
+        None = Null,    // Same as Null
+        Warn = Warning, // Same as Warning
+        Debug = Trace,  // Same as Trace
     }
 }

@@ -25,7 +25,7 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J10_REST_API_log_collects_calls_summarizes_them_answers_queries_and_changes_retention()
+        public void J10_REST_API_log_collects_calls_summarizes_them_answers_queries_changes_retention_and_stops_when_switched_off()
         {
             new MongoClient($"mongodb://127.0.0.1:{Harness.Mongo.Port}").GetDatabase("admin")
                 .RunCommand<BsonDocument>(new BsonDocument { { "createUser", "apilog" }, { "pwd", "secret" }, { "roles", new BsonArray() } });
@@ -58,7 +58,7 @@ namespace GALLANIX.WebServer.Services.Tests
             string byUser = log.RetrieveApiInfo(start, end, "groupbyusername", "", "", "", "", "");
             string timeline = log.RetrieveApiInfo(start, end, "apitimeline", "", "", "", "", "tenant14500");
             string nothing = log.RetrieveApiInfo(start, end, "data", "nobody", "", "", "", "");
-            int changed = log.ModifyDataRetentionPeriodInDays(3);
+            int changed = log.ModifyDataRetentionPeriodInDays(30) + log.ModifyDataRetentionPeriodInDays(3);
 
             Assert.Equal(("bob", "commserve", "POST", 0), (stored["userName"].AsString, stored["clientName"].AsString, stored["httpMethod"].AsString, stored["consoleType"].AsInt32));
             var aliceRows = Newtonsoft.Json.Linq.JArray.Parse(data);
@@ -69,8 +69,12 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.DoesNotContain("/Job/7", timeline);
             Assert.Equal("", nothing);
             Assert.Equal(0, changed);
-            Assert.True(Within(TimeSpan.FromSeconds(10), () => Log.GetCollection<BsonDocument>("ApiLog").Indexes.List().ToList()
-                .Any(index => index["name"] == "timeStamp_-1" && index.GetValue("expireAfterSeconds", 0).ToDouble() == 3 * 86400)));
+            Assert.Contains(Log.GetCollection<BsonDocument>("ApiLog").Indexes.List().ToList(),
+                index => index["name"] == "timeStamp_-1" && index.GetValue("expireAfterSeconds", 0).ToDouble() == 3 * 86400);
+
+            log.InterruptRestApiLogCollection(0);
+            Assert.True(Within(TimeSpan.FromSeconds(10), () => !log.IsApiLogEnabled()));
+            Assert.Equal((int)CvXmlManagedMsg.CVXmlManagedMsgBaseStandard.EA_NOT_SUPPORTED, log.ModifyDataRetentionPeriodInDays(9));
         }
     }
 }

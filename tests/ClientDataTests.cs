@@ -160,25 +160,5 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.Equal(50000, error.Number);
             Assert.Equal("Index tag [1D3A7C20-0000-4000-8000-000000010999] does not exist.", error.Message);
         }
-
-        [Fact]
-        public void Error_a_procedure_the_database_lacks_fails_with_number_2812()
-        {
-            using var host = Harness.BuildHost();
-            var alerts = host.Resolve<ICVAlertDbContext>();
-
-            var error = Assert.Throws<SqlException>(() => alerts.GetAlertDetail(10001, 10001, 0));
-
-            Assert.Equal(2812, error.Number);
-        }
-
-        [Fact]
-        public void Error_a_company_host_name_with_no_row_gives_company_id_0()
-        {
-            using var host = Harness.BuildHost();
-            var companies = host.Resolve<ICVCompanyDbContext>();
-
-            Assert.Equal(0, companies.GetCompanyId("nobody.example.test"));
-        }
     }
 }

@@ -15,8 +15,7 @@ namespace GALLANIX.WebServer.Services.Tests
             long first = tm.TM_GetNextJobId(orm);
             long second = tm.TM_GetNextJobId(orm);
 
-            Assert.True(first > 14100);
-            Assert.Equal(first + 1, second);
+            Assert.Equal((14101, 14102), (first, second));
         }
 
         [Fact]

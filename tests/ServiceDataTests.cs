@@ -66,6 +66,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J06_Backend_global_parameter_reads_the_value_set_last()
+        {
+            using var host = Harness.BuildHost();
+            var settings = host.Resolve<ICommServeRESTApiDBContext>();
+            var backend = host.Resolve<IBackendProcessorService>();
+
+            settings.SetGlobalParamValue("nJ06ReplyLimit", "12");
+            settings.SetGlobalParamValue("nJ06ReplyLimit", "77");
+
+            Assert.Equal(77, backend.GetGlobalParam("nJ06ReplyLimit", 0));
+        }
+
+        [Fact]
         public void J07_User_lookup_finds_a_user_by_login_and_by_email_and_turns_an_unknown_one_into_a_bad_request()
         {
             using var host = Harness.BuildHost();
@@ -105,15 +118,14 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J53_Cloud_metrics_count_the_servers_needing_attention_by_type()
+        public void J53_Cloud_metrics_count_the_servers_of_each_health_status()
         {
             using var host = BuildCloudHost();
             var metrics = host.Resolve<ICVReportsCVCloudDbContext>();
 
             var counts = metrics.GetCommcellHealthStatusCount(13001, 13001, 0);
 
-            Assert.Equal(new[] { (1L, "CommServe", 0L), (2L, "MediaAgent", 2L) },
-                counts.Select(c => (c.ServerType, c.ServerTypeName, c.HealthCount)));
+            Assert.Equal(new[] { ("Good", 2), ("Warning", 1), ("Critical", 1) }, counts.Select(c => (c.Status, c.Count)));
         }
 
         [Fact]

@@ -144,6 +144,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J09_Geolocation_addresses_missing_from_the_registry_read_as_absent_every_time()
+        {
+            using var host = Harness.BuildHost("Instance009");
+            var config = host.Resolve<IConfiguration>();
+
+            Assert.Null(config[ConfigurationKey.GeoLocation.SkyhookUrl]);
+            Assert.Null(config[ConfigurationKey.GeoLocation.SkyhookUrl]);
+        }
+
+        [Fact]
         public void J11_Patch_status_comes_from_the_registry_and_the_peer_and_fails_without_the_peer()
         {
             Harness.SetValue(@"Galaxy\Instance001\InstalledPackages\726", "sInstallState", "Installed");

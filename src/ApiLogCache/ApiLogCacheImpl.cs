@@ -201,7 +201,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         private const int DEFAULT_LOG_SUMMARY_RETENTION_PERIOD = 30;
 
         /// <summary>
-        /// Collector thread body; it never returns and only stops by Abort from the event handler.
+        /// Collector thread body; it returns at its first pass after collection is switched off.
         /// Entries are built and dropped even when the database is unreachable.
         /// </summary>
         private void DequeueWebReqData()
@@ -239,7 +239,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
             {
                 Logger.Write(Severity.Error, "Exception occurred while dequeuing web requests or writing to file: " + e);
             }
-            while (true)
+            while (EnableApiLog)
             {
                 // Count is sampled once, so only entries present now are taken this pass; later
                 // arrivals wait for the next minute.
@@ -452,8 +452,8 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         }
 
         /// <summary>
-        /// Summarizer thread body; it never returns and re-reads its settings from global
-        /// parameters on every pass.
+        /// Summarizer thread body; it returns at its first pass after collection is switched off
+        /// and re-reads its settings from global parameters on every pass.
         /// </summary>
         private void RestApiLogSummarize()
         {
@@ -473,7 +473,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
             // that was applied successfully.
             GetCurrentsummaryRetionPeriod(ref currentRetentionPeriod);
             DbAccess.SetSummaryRetensionPeriod(currentRetentionPeriod);
-            while (true)
+            while (EnableApiLog)
             {
                 GetSummarizeCount(ref summarizeCount);
                 GetSummarizeThreadSleepTime(ref Summarizesleeptime);
@@ -573,10 +573,6 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
                         //stop Dqueue
                         if (dqThread != null)
                         {
-                            // Thread.Abort throws PlatformNotSupportedException on .NET Core, so
-                            // in that case the catch below logs it and the thread variables and
-                            // DbAccess are left as they were.
-                            dqThread.Abort();
                             dqThread = null;
                             DbAccess = null;
                             Logger.Write(Severity.Info, "Stopped the Rest API Log Collection thread");
@@ -584,7 +580,6 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
                         //stop logsummarize
                         if (summarizeThread != null)
                         {
-                            summarizeThread.Abort();
                             summarizeThread = null;
                             DbAccess = null;
                             Logger.Write(Severity.Info, "Stopped the Rest API Log Summarize thread");

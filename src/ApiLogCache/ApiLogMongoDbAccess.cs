@@ -607,10 +607,9 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         {   
             try
             {  //TTL index should be dropped and re-created to avoid index creation conflict
-                // The index is dropped by its name "timeStamp_-1". The drop and create calls are not
-                // awaited, so exceptions from the server do not reach these catch blocks, and the
-                // new index can be requested before the drop has finished.
-                ApiInfo.Indexes.DropOneAsync("timeStamp_-1");
+                // The index is dropped by its name "timeStamp_-1", and the drop finishes before the
+                // new index is requested.
+                ApiInfo.Indexes.DropOne("timeStamp_-1");
                 Logger.Write(Severity.Info, "Successfully dropped the index named timeStamp", "ModifyDataRetentionPeriod");              
             }
             catch (Exception ex)
@@ -620,7 +619,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
             }
             try
             {   //Create the new TTL index
-                ApiInfo.Indexes.CreateOneAsync(new CreateIndexModel<ApiMongoDbModel>(Builders<ApiMongoDbModel>.IndexKeys.Descending("timeStamp"), new CreateIndexOptions { Background = true, ExpireAfter = TimeSpan.FromHours(val * 24) }));
+                ApiInfo.Indexes.CreateOne(new CreateIndexModel<ApiMongoDbModel>(Builders<ApiMongoDbModel>.IndexKeys.Descending("timeStamp"), new CreateIndexOptions { Background = true, ExpireAfter = TimeSpan.FromHours(val * 24) }));
             }
             catch (Exception ex)
             {
@@ -783,7 +782,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
         {
             try
             {   //TTL index is dropped and re-created to avoid conflict
-                SummarizeInfo.Indexes.DropOneAsync("createdTime_-1");
+                SummarizeInfo.Indexes.DropOne("createdTime_-1");
             }
             catch (Exception e)
             {
@@ -792,7 +791,7 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
             }
             try
             {   //Create the new TTL index
-                SummarizeInfo.Indexes.CreateOneAsync(new CreateIndexModel<ApiLogSummarizeModel>(Builders<ApiLogSummarizeModel>.IndexKeys.Descending("createdTime"), new CreateIndexOptions { Background = true, ExpireAfter = TimeSpan.FromDays(retentionPeriod) }));
+                SummarizeInfo.Indexes.CreateOne(new CreateIndexModel<ApiLogSummarizeModel>(Builders<ApiLogSummarizeModel>.IndexKeys.Descending("createdTime"), new CreateIndexOptions { Background = true, ExpireAfter = TimeSpan.FromDays(retentionPeriod) }));
             }
             catch (Exception ex)
             {

@@ -47,7 +47,7 @@ AS
     WHERE @i_Option = 19 AND currencyCode = @i_ClientGroups;
 GO
 
--- Servers of a commcell by type: how many of each type need attention (health warning or critical).
+-- Servers of a commcell by health status (0 good, 1 warning, 2 critical): how many have each.
 CREATE PROCEDURE RptGetServerHealth
     @i_CommServUniqueId INT,
     @i_userId           INT,
@@ -55,9 +55,9 @@ CREATE PROCEDURE RptGetServerHealth
     @i_IsLocal          INT = 0,
     @i_aggregate        INT = 1
 AS
-    SELECT serverType, serverTypeName, SUM(CASE WHEN healthStatus > 0 THEN 1 ELSE 0 END) AS healthCount
+    SELECT CASE healthStatus WHEN 0 THEN 'Good' WHEN 1 THEN 'Warning' ELSE 'Critical' END AS Status, COUNT(*) AS Count
     FROM cf_CommServServerHealth
     WHERE CommCellID = @i_CommServUniqueId
-    GROUP BY serverType, serverTypeName
-    ORDER BY serverType;
+    GROUP BY healthStatus
+    ORDER BY healthStatus;
 GO
