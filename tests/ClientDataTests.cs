@@ -46,14 +46,17 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J17_Clients_list_the_packages_installed_on_a_client()
+        public void J17_Clients_list_the_packages_installed_on_a_client_and_the_clients_of_an_id_list()
         {
             using var host = Harness.BuildHost();
             var clients = host.Resolve<ICVClientDbContext>();
 
             var packages = clients.GetInstalledPackageList(10001);
+            var entities = clients.GetClientEntitiesForIds(new List<int> { 10002, 10999, 10001 });
 
             Assert.Equal(new[] { 702, 1101 }, packages.OrderBy(p => p));
+            Assert.Equal(new[] { (10001, "fileserver10001", "fs10001.example.test"), (10002, "sqlhost10002", "sql10002.example.test") },
+                entities.OrderBy(e => e.clientId).Select(e => (e.clientId, e.clientName, e.hostName)));
         }
 
         [Fact]

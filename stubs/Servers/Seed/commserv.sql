@@ -2,7 +2,9 @@
 -- Batches are separated by lines holding only GO. Tables and rows are SQLite SQL (declare columns with
 -- the T-SQL type the client expects: INT, BIGINT, BIT, FLOAT, DATETIME, NVARCHAR, XML, UNIQUEIDENTIFIER;
 -- add COLLATE NOCASE where SQL Server's case-insensitive comparison matters). Procedures are
--- CREATE PROCEDURE name @p type [= default] [OUTPUT], … AS <SQLite statements, SET @out = …, RETURN n>.
+-- CREATE PROCEDURE name @p type [= default] [OUTPUT], … AS <SQLite statements, SET @out = …, RETURN n>;
+-- functions are CREATE FUNCTION name (@p type, …) RETURNS type AS RETURN (<SQLite expression>), or
+-- RETURNS TABLE AS RETURN (<SQLite SELECT>) for one used as a table after FROM or JOIN.
 -- GUIDs are compared as text: write them upper-case, as the stand-in binds uniqueidentifier parameters.
 
 CREATE TABLE APP_Client (
@@ -77,4 +79,18 @@ AS
     SET @o_value = (SELECT value FROM GXGlobalParam
                     WHERE name = xml_value(@i_xml, '/GetGlobalParamReq/@name') AND modified = 0);
     RETURN 0;
+GO
+
+-- Seconds since 1970 of a datetime.
+CREATE FUNCTION GetUnixTime (@date DATETIME) RETURNS INT
+AS RETURN (CAST(strftime('%s', @date) AS INT))
+GO
+
+-- One _ID row per id of a comma separated list.
+CREATE FUNCTION SplitIDString (@ids NVARCHAR(MAX)) RETURNS TABLE
+AS RETURN (WITH RECURSIVE split (id, rest) AS (SELECT '', @ids || ','
+                                               UNION ALL
+                                               SELECT trim(substr(rest, 1, instr(rest, ',') - 1)), substr(rest, instr(rest, ',') + 1)
+                                               FROM split WHERE rest <> '')
+           SELECT CAST(id AS INT) AS _ID FROM split WHERE id <> '')
 GO

@@ -1,6 +1,8 @@
-// Part of the SQL Server stand-in (TDS over SQLite): stored procedures and table types as created by
+// Part of the SQL Server stand-in (TDS over SQLite): stored procedures, table types and inline
+// table-valued functions as created by
 //   CREATE [OR ALTER] PROCEDURE name @p1 int, @p2 nvarchar(max) = NULL OUTPUT, @t SomeTableType READONLY AS body
 //   CREATE TYPE name AS TABLE (col type, …)
+//   CREATE FUNCTION name (@p type, …) RETURNS TABLE AS RETURN (SELECT …)
 // A procedure body is SQLite SQL over the store's tables plus the few T-SQL statements the engine runs
 // itself (DECLARE, SET @x = …, SELECT @x = …, EXEC, RETURN); it is split into statements once, here.
 namespace StandIns.SqlServer
@@ -113,6 +115,9 @@ namespace StandIns.SqlServer
             return p;
         }
     }
+
+    /// <summary>An inline table-valued function: its parameters (without '@') and the tokens after RETURN.</summary>
+    internal sealed record TableFunction(string[] Parameters, List<Token> Body);
 
     internal sealed class TableTypeDefinition
     {

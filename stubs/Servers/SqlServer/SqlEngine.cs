@@ -249,13 +249,13 @@ namespace StandIns.SqlServer
                 t.Kind == TokenKind.Variable && !t.Text.StartsWith("@@") && scope.Vars.TryGetValue(t.Text.Substring(1), out var v) && v.Table != null
                     ? new Token(TokenKind.QuotedName, $"temp.\"{v.Name}\"")
                     : t);
-            string sql = TSqlRewriter.ToSqlite(tokens);
+            string sql = TSqlRewriter.ToSqlite(tokens, tableFunctions: _store.TableFunctions);
             bool inProc = scope.Depth > 0;
             _store.Execute(sql, scope.Lookup, rs => _sink.ResultSet(rs, inProc), (n, cmd) => _sink.RowsAffected(n, cmd, inProc));
         }
 
         private object Evaluate(IEnumerable<Token> expression, Scope scope) =>
-            _store.Evaluate(TSqlRewriter.ToSqlite(expression, isStatement: false), scope.Lookup);
+            _store.Evaluate(TSqlRewriter.ToSqlite(expression, false, _store.TableFunctions), scope.Lookup);
 
         private object Evaluate(string expression, Scope scope) =>
             Evaluate(TSqlLexer.Tokenize(expression), scope);
@@ -278,7 +278,9 @@ namespace StandIns.SqlServer
 
         /// <summary>
         /// A scalar function: CREATE FUNCTION name (@p type, …) RETURNS type AS RETURN (expression);
-        /// the expression (often a sub-select) is evaluated with the call's arguments bound.
+        /// the expression (often a sub-select) is evaluated with the call's arguments bound. An inline
+        /// table-valued one (… RETURNS TABLE AS RETURN (SELECT …)) is kept as tokens for the rewriter
+        /// to put in place of name(args) after FROM or JOIN.
         /// </summary>
         private void DefineFunction(List<Token> statement, List<Token> sig)
         {
@@ -289,7 +291,11 @@ namespace StandIns.SqlServer
                 throw SqlErrorException.NotSupported("CREATE FUNCTION other than name (@p type, …) RETURNS type AS RETURN (expression)");
             string name = sig.Take(open).Last(t => t.Kind is TokenKind.Word or TokenKind.QuotedName).NameText;
             var parameters = sig.Skip(open).Take(returns - open).Where(t => t.Kind == TokenKind.Variable).Select(t => t.Text.Substring(1)).ToArray();
-            _store.DefineFunction(name, parameters, TSqlRewriter.ToSqlite(statement.Skip(statement.IndexOf(sig[body]) + 1), isStatement: false));
+            var bodyTokens = statement.Skip(statement.IndexOf(sig[body]) + 1).ToList();
+            if (sig[returns + 1].IsWord("TABLE"))
+                _store.TableFunctions[name] = new TableFunction(parameters, bodyTokens);
+            else
+                _store.DefineFunction(name, parameters, TSqlRewriter.ToSqlite(bodyTokens, false, _store.TableFunctions));
         }
 
         private void Drop(List<Token> sig)
@@ -385,7 +391,7 @@ namespace StandIns.SqlServer
             rebuilt.Add(new Token(TokenKind.Space, " "));
             rebuilt.AddRange(SpacedTokens(sig.Skip(end)));
 
-            var rows = _store.QueryRaw(TSqlRewriter.ToSqlite(rebuilt), scope.Lookup);
+            var rows = _store.QueryRaw(TSqlRewriter.ToSqlite(rebuilt, tableFunctions: _store.TableFunctions), scope.Lookup);
             if (rows.Count == 0) return true;
             var last = rows[^1];
             for (int i = 0; i < targets.Count; i++) targets[i].Value = SqlValues.ToDeclared(last[i], targets[i].Type);

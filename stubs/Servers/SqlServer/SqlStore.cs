@@ -1,6 +1,6 @@
 // Part of the SQL Server stand-in (TDS over SQLite): one store = one database (commserv, cvcloud,
 // CvLicGen, DM2 …) = one in-memory SQLite database shared by every connection to that database for the
-// life of the stand-in, plus the procedures and table types created in it.
+// life of the stand-in, plus the procedures, table types and functions created in it.
 using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.XPath;
@@ -25,6 +25,7 @@ namespace StandIns.SqlServer
 
         public Dictionary<string, ProcedureDefinition> Procedures { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, TableTypeDefinition> TableTypes { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, TableFunction> TableFunctions { get; } = new(StringComparer.OrdinalIgnoreCase);
 
         public SqlStore(string name)
         {
@@ -61,10 +62,6 @@ namespace StandIns.SqlServer
             // A few T-SQL built-ins SQLite lacks.
             _connection.CreateFunction<string>("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), isDeterministic: false);
             _connection.CreateFunction<string, long?>("len", s => s?.TrimEnd(' ').Length, isDeterministic: true);
-            // dbo.GetUnixTime(GETUTCDATE()) in the data contexts' SQL: seconds since 1970 of a datetime.
-            _connection.CreateFunction<string, long?>("GetUnixTime", s => s == null ? null :
-                new DateTimeOffset(DateTime.SpecifyKind(DateTime.Parse(s, System.Globalization.CultureInfo.InvariantCulture), DateTimeKind.Utc)).ToUnixTimeSeconds(),
-                isDeterministic: true);
             _connection.CreateFunction<string, string, long>("charindex", (find, s) => s == null || find == null ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
         }
 

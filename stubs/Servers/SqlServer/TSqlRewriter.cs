@@ -1,5 +1,6 @@
 // Part of the SQL Server stand-in (TDS over SQLite): the small T-SQL → SQLite rewrite applied to one
 // statement before SQLite runs it. It covers what the data contexts send, nothing like full T-SQL:
+//   FROM / JOIN [dbo.]f(args) of a table function   → (f's SELECT with each @parameter as (arg))
 //   WITH (NOLOCK) / (NOLOCK) and other table hints   → removed
 //   TOP n / TOP (n)                                 → LIMIT n at the end of that SELECT
 //   ISNULL(…)                                       → IFNULL(…)
@@ -28,10 +29,12 @@ namespace StandIns.SqlServer
         private const string LocalNow = "strftime('%Y-%m-%d %H:%M:%f', 'now', 'localtime')";
 
         /// <summary>Rewrites a statement, or (with <paramref name="isStatement"/> false) an expression.</summary>
-        public static string ToSqlite(IEnumerable<Token> statement, bool isStatement = true)
+        public static string ToSqlite(IEnumerable<Token> statement, bool isStatement = true,
+                                      IReadOnlyDictionary<string, TableFunction> tableFunctions = null)
         {
             var t = statement.ToList();
             if (isStatement) StripStatementParentheses(t);
+            InlineTableFunctions(t, tableFunctions);
             RemoveTableHints(t);
             RemoveSchemaPrefixes(t);
             RemoveMaxLengths(t);
@@ -99,6 +102,39 @@ namespace StandIns.SqlServer
             if (close < 0 || NextSig(t, close) >= 0 || inner < 0 || !t[inner].IsWord("SELECT")) return;
             t.RemoveAt(close);
             t.RemoveAt(first);
+        }
+
+        private static void InlineTableFunctions(List<Token> t, IReadOnlyDictionary<string, TableFunction> functions)
+        {
+            if (functions == null || functions.Count == 0) return;
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Kind is not (TokenKind.Word or TokenKind.QuotedName) || !functions.TryGetValue(t[i].NameText, out var function)) continue;
+                int open = NextSig(t, i), start = i, prev = PrevSig(t, i);
+                if (prev >= 0 && t[prev].IsSymbol(".")) { start = PrevSig(t, prev); prev = PrevSig(t, start); } // schema
+                if (open < 0 || !t[open].IsSymbol("(") || prev < 0 || !t[prev].IsWordIn("FROM", "JOIN")) continue;
+                int close = MatchingParen(t, open);
+                if (close < 0) continue;
+                var args = TSqlLexer.SplitOnCommas(t.GetRange(open + 1, close - open - 1));
+                if (args.Count == 1 && args[0].All(x => x.IsTrivia)) args.Clear();
+                if (args.Count != function.Parameters.Length)
+                    throw args.Count < function.Parameters.Length
+                        ? new SqlErrorException(313, $"An insufficient number of arguments were supplied for the procedure or function {t[i].NameText}.")
+                        : new SqlErrorException(8144, $"Procedure or function {t[i].NameText} has too many arguments specified.");
+                var body = new List<Token> { new Token(TokenKind.Space, " ") };
+                foreach (var token in function.Body)
+                {
+                    int p = token.Kind == TokenKind.Variable
+                        ? Array.FindIndex(function.Parameters, x => x.Equals(token.Text.Substring(1), StringComparison.OrdinalIgnoreCase)) : -1;
+                    if (p < 0) { body.Add(token); continue; }
+                    body.Add(new Token(TokenKind.Symbol, "("));
+                    body.AddRange(args[p]);
+                    body.Add(new Token(TokenKind.Symbol, ")"));
+                }
+                body.Add(new Token(TokenKind.Space, " "));
+                t.RemoveRange(start, close - start + 1);
+                t.InsertRange(start, body);
+            }
         }
 
         private static void RemoveTableHints(List<Token> t)
