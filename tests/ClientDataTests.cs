@@ -106,16 +106,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J26_Firewall_enabled_entities_answer_for_the_calling_user()
+        public void J26_Firewall_enabled_entities_list_the_clients_with_firewall_configuration()
         {
             using var host = Harness.BuildHost();
             var firewall = host.Resolve<IFirewallDbContext>();
 
             var response = firewall.GetFirewallEnabledEntitiesResp(10001);
 
-            // The message type has no fields of its own; its processing info names the caller.
-            var user = Assert.IsType<AppMsg.FirewallEnabledEntitiesResp>(response).processinginstructioninfo.user;
-            Assert.Equal((10001, @"tenant10001\jroe", "A1E0B8F4-0000-4000-8000-000000010001"), (user.userId, user.userName, user.userGUID));
+            var clients = XElement.Parse(XMLEncoder.encode(Assert.IsType<AppMsg.FirewallEnabledEntitiesResp>(response))).Elements("clients");
+            Assert.Equal(new[] { (10001, "fileserver10001"), (10002, "sqlhost10002") },
+                clients.Select(c => ((int)c.Attribute("clientId"), (string)c.Attribute("clientName"))));
         }
 
         [Fact]
@@ -140,16 +140,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J29_Index_tags_list_answers_for_the_calling_user()
+        public void J29_Index_tags_list_the_tags_of_the_calling_user()
         {
             using var host = Harness.BuildHost();
             var tags = host.Resolve<IndexingDbContext>();
 
             var response = tags.AppGetIndexTagList(10001, "");
 
-            // GetIndexingTagRes has no fields of its own; its processing info names the caller.
-            var user = response.processinginstructioninfo.user;
-            Assert.Equal((10001, @"tenant10001\jroe"), (user.userId, user.userName));
+            var listed = XElement.Parse(XMLEncoder.encode(response)).Elements("tags");
+            Assert.Equal(new[] { ("1D3A7C20-0000-4000-8000-000000010001", "Legal hold"), ("1D3A7C20-0000-4000-8000-000000010002", "Finance") },
+                listed.Select(t => ((string)t.Attribute("tagId"), (string)t.Attribute("name"))));
         }
 
         [Fact]

@@ -28,9 +28,13 @@ namespace GALLANIX.WebServer.Services.Tests
             int rows = orm.ExecuteCommand("UPDATE SchedHoliday SET Description = @description WHERE ClientId = @clientId AND StartMonth = @month",
                 new SqlParameter("@description", "Christmas Day"), new SqlParameter("@clientId", 2), new SqlParameter("@month", 12));
             var holidays = orm.SchedHoliday.Where(h => h.ClientId == 2).OrderBy(h => h.Id).ToList();
+            var subclients = orm.AppApplication.Where(a => a.ClientId == 2).OrderBy(a => a.Id).ToList();
+            var options = orm.TmSubTaskOptions.Where(o => o.SubTaskId == 14211).OrderBy(o => o.Id).Select(o => new { o.TmStaticTaskOption.Xpath, o.Value }).ToList();
 
             Assert.Equal(1, rows);
             Assert.Equal(new[] { "Christmas Day", "New Year" }, holidays.Select(h => h.Description));
+            Assert.Equal(new[] { (1, "default", (short)14), (2, "job results", (short)14) }, subclients.Select(a => (a.AppNumber, a.SubclientName, a.DataArchGrpId)));
+            Assert.Equal(new[] { ("backupOpts/backupLevel", "INCREMENTAL"), ("backupOpts/runIncrementalBackup", "1") }, options.Select(o => (o.Xpath, o.Value)));
             Assert.Throws<SqlException>(() => orm.ExecuteCommand("UPDATE NoSuchTable SET x = 1"));
         }
     }

@@ -1,5 +1,6 @@
 using System.Data;
 using System.Net;
+using System.Xml.Linq;
 using GALLANIX.WebServer.Handlers;
 using GALLANIX.WebServer.Services.DRBackup.Models;
 
@@ -93,13 +94,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J52_Billing_gives_the_symbol_of_a_currency()
+        public void J52_Billing_lists_the_currencies_and_gives_the_symbol_of_one()
         {
             using var host = BuildCloudHost();
             var billing = host.Resolve<IBillingCVCloudDbContext>();
 
+            var currencies = billing.GetCurrencies();
             var symbol = billing.GetCurrencySymbol("GBP");
 
+            Assert.Equal(new[] { ("EUR", "Euro"), ("GBP", "Pound sterling"), ("INR", "Indian rupee") },
+                currencies.Rows.Cast<DataRow>().Select(r => ((string)r["currencyCode"], (string)r["currencyName"])));
             var row = Assert.Single(symbol.Rows.Cast<DataRow>());
             Assert.Equal(("GBP", "£"), ((string)row["currencyCode"], (string)row["symbol"]));
         }
@@ -161,24 +165,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J57_Licence_generator_reports_answer_for_the_requesting_user()
+        public void J57_Licence_generator_reports_list_the_SKU_quantities_of_the_commcells_asked_for()
         {
             using var host = Harness.BuildHost();
             var reports = host.Resolve<ICVReportsLGDbContext>();
-            var request = new WebReportMsg.GetCommCellSKUsReq
-            {
-                processinginstructioninfo = new CvEntitiesMsg.ProcessingInstructionInfo
-                {
-                    user = new CvEntitiesMsg.UserEntity { userId = 13002 },
-                    locale = new CvEntitiesMsg.LocaleEntity { localeId = 1036 }
-                }
-            };
+            var request = (WebReportMsg.GetCommCellSKUsReq)XMLDecoder.ReadXml("<WebReport_GetCommCellSKUsReq><processinginstructioninfo><user userId=\"13002\"/>"
+                + "<locale localeId=\"1036\"/></processinginstructioninfo><commCells commCellId=\"13001\"/></WebReport_GetCommCellSKUsReq>", new WebReportMsg.GetCommCellSKUsReq());
 
             var response = reports.GetSKUQuantityInfo(request);
 
             var info = response.processinginstructioninfo;
-            Assert.Equal((13002, "lg.viewer", "B2E0B8F4-0000-4000-8000-000000013002"), (info.user.userId, info.user.userName, info.user.userGUID));
-            Assert.Equal(1036, info.locale.localeId);
+            Assert.Equal((13002, "lg.viewer", 1036), (info.user.userId, info.user.userName, info.locale.localeId));
+            Assert.Equal(new[] { ("Server", 12), ("Virtual Machine", 250) }, XElement.Parse(XMLEncoder.encode(response)).Elements("skus")
+                .Select(s => ((string)s.Attribute("skuName"), (int)s.Attribute("quantity"))));
         }
     }
 }

@@ -1,3 +1,5 @@
+using System.Xml.Linq;
+
 namespace GALLANIX.WebServer.Services.Tests
 {
     /// <summary>
@@ -7,27 +9,41 @@ namespace GALLANIX.WebServer.Services.Tests
     public class StorageDataTests
     {
         [Fact]
-        public void J15_Archiver_lists_the_servers_for_the_user_asking()
+        public void J15_Archiver_lists_the_clients_with_analytics_jobs_for_the_user_asking()
         {
             using var host = Harness.BuildHost();
             var archiver = host.Resolve<ICVArchiverDbContext>();
 
             var response = archiver.GetServerList(11000);
 
-            Assert.Equal(11000, response.processinginstructioninfo.user.userId);
             Assert.Equal("storage.admin", response.processinginstructioninfo.user.userName);
+            Assert.Equal(new[] { (11000, "index01"), (11001, "index02") },
+                XElement.Parse(XMLEncoder.encode(response)).Elements("clients").Select(c => ((int)c.Attribute("clientId"), (string)c.Attribute("clientName"))));
         }
 
         [Fact]
-        public void J22_Distributed_systems_return_the_client_group_info_for_the_user()
+        public void J15_Archiver_answers_an_unknown_user_with_an_empty_response()
+        {
+            using var host = Harness.BuildHost();
+            var archiver = host.Resolve<ICVArchiverDbContext>();
+
+            var response = archiver.GetServerList(11999);
+
+            Assert.Equal("<App_GetArchivingClientsResponse />", XMLEncoder.encode(response));
+        }
+
+        [Fact]
+        public void J22_Distributed_systems_return_a_client_group_with_its_clients_for_the_user()
         {
             using var host = Harness.BuildHost();
             var distributed = host.Resolve<IDistributedSystemDbContext>();
 
             var response = distributed.AppGetDistributedSystemClientGroupInfo(11000, 11000);
 
+            var group = XElement.Parse(XMLEncoder.encode(response)).Element("clientGroup");
             Assert.Equal("storage.admin", response.processinginstructioninfo.user.userName);
-            Assert.Equal("A1E0B8F4-0000-4000-8000-000000011000", response.processinginstructioninfo.user.userGUID);
+            Assert.Equal("index-servers", (string)group.Attribute("clientGroupName"));
+            Assert.Equal(new[] { "index01", "index02" }, group.Elements("clients").Select(c => (string)c.Attribute("clientName")));
         }
 
         [Fact]

@@ -1,5 +1,5 @@
 -- Part of the SQL Server stand-in's seed (commserv): the users and company of the REST API log
--- and the organisation-name function its collector calls.
+-- and the organisation-name function and commcell procedure its collector calls.
 INSERT INTO UMDSProviders (id, hostName, domainName) VALUES
     (14500, 'tenant14500.example.test', 'tenant14500');
 
@@ -15,8 +15,9 @@ CREATE FUNCTION AppGetOrganizationNameForUser (@userId BIGINT) RETURNS NVARCHAR(
 AS RETURN (ISNULL((SELECT p.domainName FROM UMUsers u JOIN UMDSProviders p ON p.id = u.umDSproviderId WHERE u.id = @userId), ''))
 GO
 
+-- The local commcell: the one named after its own client, the CommServe.
 CREATE PROCEDURE AppGetCSVersionInfo
 AS
     SELECT '<Api_CommCellProperties><commcell commCellId="' || cc.id || '" commCellName="' || c.name || '"/></Api_CommCellProperties>'
-    FROM APP_CommCell cc JOIN APP_Client c ON c.id = cc.clientId WHERE cc.id = 2;
+    FROM APP_CommCell cc JOIN APP_Client c ON c.id = cc.clientId AND c.name = cc.aliasName;
 GO

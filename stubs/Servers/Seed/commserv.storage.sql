@@ -11,17 +11,7 @@ INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status) VALUE
     (11002, 'exch01', 'Exchange 01', 'exch01.example.test', '5A1B2C3D-0000-4000-8000-000000011002', 0),
     (11003, 'vm-web01', 'vm-web01', 'vm-web01.example.test', '5A1B2C3D-0000-4000-8000-000000011003', 0);
 
--- Subclients (also backup sets and instances by their ids).
-CREATE TABLE IF NOT EXISTS APP_Application (
-    id               INT PRIMARY KEY,
-    clientId         INT NOT NULL,
-    appTypeId        INT NOT NULL,
-    instance         INT NOT NULL DEFAULT 0,
-    backupSet        INT NOT NULL DEFAULT 0,
-    subclientName    NVARCHAR(255) COLLATE NOCASE,
-    subclientStatus  INT NOT NULL DEFAULT 0
-);
-
+-- Subclients (table of commserv.orm.sql).
 INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, subclientName) VALUES
     (11000, 11002, 137, 11000, 11000, 'default'),
     (11001, 11003, 106, 11001, 11001, 'vm-group-a'),
@@ -98,6 +88,30 @@ INSERT INTO JMBkpJobInfo (jobId, applicationId, targetClientId) VALUES
     (11010, 11000, 11002),
     (11011, 11000, 11002),
     (11012, 11000, 11003);
+
+-- Analytics jobs and the clients they ran on.
+CREATE TABLE DM2AnalyticsJob (
+    jobId     INT PRIMARY KEY,
+    clientId  INT NOT NULL
+);
+
+INSERT INTO DM2AnalyticsJob (jobId, clientId) VALUES
+    (11020, 11001),
+    (11021, 11000),
+    (11022, 11001);
+
+-- A distributed system client group and its clients (APP_ClientGroupAssoc of commserv.clients.sql).
+CREATE TABLE APP_ClientGroup (
+    id    INT PRIMARY KEY,
+    name  NVARCHAR(255) COLLATE NOCASE NOT NULL
+);
+
+INSERT INTO APP_ClientGroup (id, name) VALUES
+    (11000, 'index-servers');
+
+INSERT INTO APP_ClientGroupAssoc (clientGroupId, clientId) VALUES
+    (11000, 11000),
+    (11000, 11001);
 
 -- Analytics (index) engines.
 CREATE TABLE DM2AnalyticsEngine (
@@ -231,25 +245,35 @@ INSERT INTO WF_Job (jobId, workflowId, clientId) VALUES
     (11001, 11001, 11001);
 GO
 
--- Clients with analytics jobs, for a user: the response names the user it was made for.
+-- Clients with analytics jobs, each once, for a user: the response names the user it was made for
+-- (no row for an unknown user).
 CREATE PROCEDURE SIMGetclientswithAnalyticsJobs
     @i_UserId INT
 AS
     SELECT '<App_GetArchivingClientsResponse><processinginstructioninfo><user userId="' || id ||
-           '" userName="' || login || '"/></processinginstructioninfo></App_GetArchivingClientsResponse>'
+           '" userName="' || login || '"/></processinginstructioninfo>' ||
+           IFNULL((SELECT group_concat('<clients clientId="' || C.id || '" clientName="' || C.name || '"/>', '')
+                   FROM (SELECT DISTINCT c.id, c.name FROM DM2AnalyticsJob j JOIN APP_Client c ON c.id = j.clientId ORDER BY c.id) C), '') ||
+           '</App_GetArchivingClientsResponse>'
     FROM UMUsers WHERE id = @i_UserId;
 GO
 
--- A distributed system client group as seen by a user.
+-- A distributed system client group (its name and clients) as seen by a user.
 CREATE PROCEDURE AppGetDistributedSystemClientGroupInfo
     @i_userId        INT,
     @i_clientGroupId INT,
     @o_xml           XML OUTPUT
 AS
-    SET @o_xml = (SELECT '<App_GetDistributedSystemClientGroupInfoResp><processinginstructioninfo><user userId="' || id ||
-                         '" userName="' || login || '" userGUID="' || userGuid ||
-                         '"/></processinginstructioninfo></App_GetDistributedSystemClientGroupInfoResp>'
-                  FROM UMUsers WHERE id = @i_userId);
+    SET @o_xml = (SELECT '<App_GetDistributedSystemClientGroupInfoResp><processinginstructioninfo><user userId="' || U.id ||
+                         '" userName="' || U.login || '" userGUID="' || U.userGuid || '"/></processinginstructioninfo>' ||
+                         IFNULL((SELECT '<clientGroup clientGroupId="' || G.id || '" clientGroupName="' || G.name || '">' ||
+                                        IFNULL((SELECT group_concat('<clients clientId="' || C.id || '" clientName="' || C.name || '"/>', '')
+                                                FROM (SELECT c.id, c.name FROM APP_ClientGroupAssoc a JOIN APP_Client c ON c.id = a.clientId
+                                                      WHERE a.clientGroupId = @i_clientGroupId ORDER BY c.id) C), '') ||
+                                        '</clientGroup>'
+                                 FROM APP_ClientGroup G WHERE G.id = @i_clientGroupId), '') ||
+                         '</App_GetDistributedSystemClientGroupInfoResp>'
+                  FROM UMUsers U WHERE U.id = @i_userId);
     RETURN 0;
 GO
 

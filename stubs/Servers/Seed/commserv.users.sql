@@ -43,7 +43,7 @@ INSERT INTO APP_MongoDBConnection (clientId, hostName, port, authcred) VALUES
     (12003, 'mongo.example.test', 27217, 'MDdjdmFkbWluczNjcmV0');
 
 -- J37 Office 365: applications of a client across two backup sets (table of
--- commserv.storage.sql).
+-- commserv.orm.sql).
 INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, subclientName) VALUES
     (12001, 12005, 134, 12001, 12001, 'mailboxes'),
     (12002, 12005, 134, 12001, 12001, 'archive'),
@@ -150,15 +150,7 @@ INSERT INTO App_ThirdPartyApp (id, appName, appKey, appType, flags, props) VALUE
     (12051, 'j47 Okta', 'J47-OKTA-KEY', 2, 2, '<props><nameValues name="IdpEntityId" value="https://idp.example.test/okta"/></props>'),
     (12052, 'j47 Azure', 'J47-AZURE-KEY', 2, 0, '<props><nameValues name="IdpEntityId" value="https://idp.example.test/azure"/></props>');
 
--- J48 task manager tasks: subtasks of tasks.
-CREATE TABLE IF NOT EXISTS TM_SubTask (
-    subTaskId       INT PRIMARY KEY,
-    taskId          INT NOT NULL,
-    subTaskName     NVARCHAR(255),
-    operationType   INT NOT NULL DEFAULT 0,
-    flags           INT NOT NULL DEFAULT 0
-);
-
+-- J48 task manager tasks: subtasks of tasks (table of commserv.orm.sql).
 INSERT INTO TM_SubTask (subTaskId, taskId, subTaskName, operationType) VALUES
     (12061, 12060, 'j48 full backup', 2),
     (12062, 12065, 'j48 incremental', 2);
@@ -189,11 +181,11 @@ AS
                      || ' is already ' || CASE WHEN @i_value = 1 THEN 'locked' ELSE 'unlocked' END END AS o_errorString;
 GO
 
--- J36: where the MongoDB of a client listens and its encrypted credentials.
+-- J36: where the MongoDB of a client listens and its encrypted credentials ('' when it has none).
 CREATE PROCEDURE APPGetMongoConnectionString
     @clientId   INT
 AS
-    SELECT 0 AS r_errorCode, '' AS r_errorMessage, hostName AS r_host, port AS r_port, authcred AS r_authcred
+    SELECT 0 AS r_errorCode, '' AS r_errorMessage, hostName AS r_host, port AS r_port, IFNULL(authcred, '') AS r_authcred
     FROM APP_MongoDBConnection WHERE clientId = @clientId;
 GO
 

@@ -35,8 +35,8 @@ INSERT INTO cf_CommServServerHealth (CommCellID, serverName, serverType, serverT
     (13002, 'ma13d', 2, 'MediaAgent', 0);
 GO
 
--- Contract management reports by option; option 19 gives the symbol of the currency whose code
--- comes in @i_ClientGroups.
+-- Contract management reports by option; option 11 lists the currencies, option 19 gives the
+-- symbol of the currency whose code comes in @i_ClientGroups.
 CREATE PROCEDURE CM_RptContractManagement
     @i_Option       INT,
     @i_RptId        INT = 0,
@@ -44,7 +44,8 @@ CREATE PROCEDURE CM_RptContractManagement
 AS
     SELECT currencyCode, currencyName, symbol
     FROM CM_Currency
-    WHERE @i_Option = 19 AND currencyCode = @i_ClientGroups;
+    WHERE @i_Option = 11 OR (@i_Option = 19 AND currencyCode = @i_ClientGroups)
+    ORDER BY id;
 GO
 
 -- Servers of a commcell by type: how many of each type need attention (health warning or critical).
