@@ -115,7 +115,7 @@ namespace StandIns
         sealed class NullPart : Exception { }
     }
 
-    /// <summary>One running $group accumulator ($sum, $avg, $push).</summary>
+    /// <summary>One running $group accumulator ($sum, $push).</summary>
     internal abstract class MongoAccumulator
     {
         public abstract void Add(BsonValue value);
@@ -126,7 +126,6 @@ namespace StandIns
             switch (op)
             {
                 case "$sum": return new Sum();
-                case "$avg": return new Avg();
                 case "$push": return new Push();
                 default:
                     throw new MongoCommandError(15952, "Location15952", "unknown group operator '" + op + "'");
@@ -141,18 +140,6 @@ namespace StandIns
                 if (MongoValues.IsNumber(value)) total = MongoValues.Add(total, value);
             }
             public override BsonValue Result() => total;
-        }
-
-        sealed class Avg : MongoAccumulator
-        {
-            double sum; long count;
-            public override void Add(BsonValue value)
-            {
-                if (!MongoValues.IsNumber(value)) return;
-                sum += value.ToDouble();
-                count++;
-            }
-            public override BsonValue Result() => count == 0 ? BsonNull.Value : new BsonDouble(sum / count);
         }
 
         sealed class Push : MongoAccumulator

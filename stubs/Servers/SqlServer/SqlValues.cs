@@ -18,10 +18,7 @@ namespace StandIns.SqlServer
             byte b => (long)b,
             bool b => b ? 1L : 0L,
             float f => (double)f,
-            decimal m => (double)m,
             DateTime dt => dt.ToString(DateTimeFormat, CultureInfo.InvariantCulture),
-            DateTimeOffset dto => dto.ToString("yyyy-MM-dd HH:mm:ss.fffffff zzz", CultureInfo.InvariantCulture),
-            TimeSpan ts => ts.ToString("c", CultureInfo.InvariantCulture),
             Guid g => g.ToString("D").ToUpperInvariant(),
             _ => Convert.ToString(v, CultureInfo.InvariantCulture),
         };
@@ -39,7 +36,7 @@ namespace StandIns.SqlServer
 
         /// <summary>
         /// Converts a SQLite-style value to the storage a declared T-SQL type implies (a parameter's or
-        /// variable's type): integers for int types, reals for float/decimal, text for char types.
+        /// variable's type): integers for int types, reals for float, text for char types.
         /// </summary>
         public static object ToDeclared(object v, string declaredType)
         {
@@ -54,14 +51,12 @@ namespace StandIns.SqlServer
                     var coerced = type.Coerce(v);
                     return coerced is bool b ? (b ? 1L : 0L) : Convert.ToInt64(coerced, CultureInfo.InvariantCulture);
                 }
-                case TdsType.FltN: case TdsType.DecimalN:
+                case TdsType.FltN:
                     return Convert.ToDouble(type.Coerce(v), CultureInfo.InvariantCulture);
                 case TdsType.NVarChar:
                     return ToText(v);
-                case TdsType.DateTimeN: case TdsType.DateTime2N:
+                case TdsType.DateTimeN:
                     return ((DateTime)type.Coerce(v)).ToString(DateTimeFormat, CultureInfo.InvariantCulture);
-                case TdsType.DateN:
-                    return ((DateTime)type.Coerce(v)).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                 case TdsType.Guid:
                     return ((Guid)type.Coerce(v)).ToString("D").ToUpperInvariant();
                 default:
@@ -96,23 +91,8 @@ namespace StandIns.SqlServer
                     return TdsTypeInfo.Float();
                 case "DATETIME": case "SMALLDATETIME":
                     return TdsTypeInfo.DateTimeType();
-                case "DATETIME2":
-                    return TdsTypeInfo.DateTime2Type();
-                case "DATE":
-                    return TdsTypeInfo.DateType();
                 case "UNIQUEIDENTIFIER": case "GUID":
                     return TdsTypeInfo.GuidType();
-                case "DECIMAL": case "NUMERIC": case "MONEY": case "SMALLMONEY":
-                {
-                    byte precision = 18, scale = baseName.EndsWith("MONEY") ? (byte)4 : (byte)0;
-                    if (paren >= 0)
-                    {
-                        var parts = upper.Substring(paren + 1).TrimEnd(')', ' ').Split(',');
-                        if (byte.TryParse(parts[0].Trim(), out var p)) precision = Math.Clamp(p, (byte)1, (byte)38);
-                        if (parts.Length > 1 && byte.TryParse(parts[1].Trim(), out var s)) scale = Math.Min(s, precision);
-                    }
-                    return TdsTypeInfo.DecimalType(precision, scale);
-                }
                 case "BLOB": case "VARBINARY": case "BINARY": case "IMAGE": case "ROWVERSION":
                     return TdsTypeInfo.VarBinaryType(false);
                 case "NVARCHAR": case "VARCHAR": case "NCHAR": case "CHAR": case "TEXT": case "NTEXT": case "XML":
@@ -155,8 +135,6 @@ namespace StandIns.SqlServer
                     type = TdsTypeInfo.NVarCharType(true);
                 if (type.Type == TdsType.BigVarBinary && values.Any(v => v is byte[] b && b.Length > 8000))
                     type = TdsTypeInfo.VarBinaryType(true);
-                if (type.Type == TdsType.DecimalN && declaredTypes[c]?.Contains('(') != true)
-                    type = TdsTypeInfo.DecimalType(38, (byte)Math.Min(18, values.Select(DecimalScale).DefaultIfEmpty(0).Max()));
                 rs.Columns.Add(new ResultColumn { Name = names[c], Type = type });
             }
             foreach (var raw in rawRows)
@@ -174,13 +152,6 @@ namespace StandIns.SqlServer
             if (values.Any(v => v is byte[])) return TdsTypeInfo.VarBinaryType(false);
             if (values.Any(v => v is double)) return TdsTypeInfo.Float();
             return TdsTypeInfo.Int(4);
-        }
-
-        private static int DecimalScale(object v)
-        {
-            if (v is double d) return new decimal(d).Scale;
-            if (v is string s && decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var m)) return m.Scale;
-            return 0;
         }
     }
 }

@@ -1,7 +1,7 @@
 // Part of the SQL Server stand-in (TDS over SQLite): one client connection. PRELOGIN is answered with
 // ENCRYPT_NOT_SUP (no TLS at all), LOGIN7 with any user and password (the login's database picks the
-// store), then SQL batches, RPC requests (sp_executesql and stored procedures), attention and the
-// transaction-manager requests ([MS-TDS] 2.2.6).
+// store), then SQL batches, RPC requests (sp_executesql and stored procedures) and attention
+// ([MS-TDS] 2.2.6).
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Text;
@@ -33,7 +33,6 @@ namespace StandIns.SqlServer
         private readonly Func<string, SqlStore> _findStore;
         private int _packetSize = DefaultPacketSize;
         private SqlStore _store;
-        private long _transactionId;
 
         public TdsSession(TcpClient client, Func<string, SqlStore> findStore)
         {
@@ -69,7 +68,6 @@ namespace StandIns.SqlServer
                         reply = r.ToArray();
                         break;
                     }
-                    case TdsPacketType.TransactionManager: reply = TransactionManager(message.Payload); break;
                     default:
                     {
                         var r = new TdsResponse();
@@ -276,32 +274,6 @@ namespace StandIns.SqlServer
                 calls.Add(call);
             }
             return calls;
-        }
-
-        /// <summary>
-        /// BEGIN/COMMIT/ROLLBACK from SqlTransaction get the answers the client waits for, but are not
-        /// modelled: every statement commits at once.
-        /// </summary>
-        private byte[] TransactionManager(byte[] payload)
-        {
-            var r = new TdsReader(payload, SkipAllHeaders(payload));
-            ushort request = r.ReadUInt16();
-            var response = new TdsResponse();
-            var descriptor = new byte[8];
-            switch (request)
-            {
-                case 5: // TM_BEGIN_XACT
-                    BinaryPrimitives.WriteInt64LittleEndian(descriptor, ++_transactionId);
-                    response.EnvChangeBinary(8, descriptor, Array.Empty<byte>());
-                    break;
-                case 7: // TM_COMMIT_XACT
-                case 8: // TM_ROLLBACK_XACT
-                    BinaryPrimitives.WriteInt64LittleEndian(descriptor, _transactionId);
-                    response.EnvChangeBinary(request == 7 ? (byte)9 : (byte)10, Array.Empty<byte>(), descriptor);
-                    break;
-            }
-            response.Done(TdsResponse.DoneFinal);
-            return response.ToArray();
         }
     }
 }

@@ -2,7 +2,6 @@
 // sends it for RPC parameters and as the stand-in sends it for result columns and output parameters,
 // with the value encodings and the conversions between .NET values and those types.
 using System.Globalization;
-using System.Numerics;
 using System.Text;
 
 namespace StandIns.SqlServer
@@ -10,12 +9,10 @@ namespace StandIns.SqlServer
     internal static class TdsType
     {
         public const byte Null = 0x1F, Int1 = 0x30, Bit = 0x32, Int2 = 0x34, Int4 = 0x38, DateTim4 = 0x3A,
-            Flt4 = 0x3B, Money = 0x3C, DateTime = 0x3D, Flt8 = 0x3E, Money4 = 0x7A, Int8 = 0x7F,
-            Guid = 0x24, IntN = 0x26, Decimal = 0x37, Numeric = 0x3F, BitN = 0x68, DecimalN = 0x6A,
-            NumericN = 0x6C, FltN = 0x6D, MoneyN = 0x6E, DateTimeN = 0x6F, DateN = 0x28, TimeN = 0x29,
-            DateTime2N = 0x2A, DateTimeOffsetN = 0x2B, BigVarBinary = 0xA5, BigVarChar = 0xA7,
+            Flt4 = 0x3B, DateTime = 0x3D, Flt8 = 0x3E, Int8 = 0x7F, Guid = 0x24, IntN = 0x26, BitN = 0x68,
+            FltN = 0x6D, DateTimeN = 0x6F, BigVarBinary = 0xA5, BigVarChar = 0xA7,
             BigBinary = 0xAD, BigChar = 0xAF, NVarChar = 0xE7, NChar = 0xEF, Xml = 0xF1, Udt = 0xF0,
-            Text = 0x23, Image = 0x22, NText = 0x63, Variant = 0x62, Tvp = 0xF3;
+            Text = 0x23, Variant = 0x62, Tvp = 0xF3;
     }
 
     /// <summary>A table-valued parameter as received: its type name, column types and rows.</summary>
@@ -40,8 +37,6 @@ namespace StandIns.SqlServer
 
         public byte Type;
         public int Length;          // max length (bytes) for variable types, data size for nullable fixed ones
-        public byte Precision;
-        public byte Scale;
         public byte[] Collation;
         public TvpTable TvpMeta;    // only for TVP parameters
 
@@ -49,9 +44,9 @@ namespace StandIns.SqlServer
             Type == TdsType.Xml ||
             ((Type == TdsType.NVarChar || Type == TdsType.BigVarChar || Type == TdsType.BigVarBinary) && Length == 0xFFFF);
 
-        private bool IsUnicode => Type is TdsType.NVarChar or TdsType.NChar or TdsType.NText;
+        private bool IsUnicode => Type is TdsType.NVarChar or TdsType.NChar;
         private bool IsAnsi => Type is TdsType.BigVarChar or TdsType.BigChar or TdsType.Text;
-        private bool IsBinary => Type is TdsType.BigVarBinary or TdsType.BigBinary or TdsType.Image;
+        private bool IsBinary => Type is TdsType.BigVarBinary or TdsType.BigBinary;
 
         // ---- the types the stand-in sends ------------------------------------------------------
 
@@ -59,12 +54,9 @@ namespace StandIns.SqlServer
         public static TdsTypeInfo BitType() => new TdsTypeInfo { Type = TdsType.BitN, Length = 1 };
         public static TdsTypeInfo Float() => new TdsTypeInfo { Type = TdsType.FltN, Length = 8 };
         public static TdsTypeInfo DateTimeType() => new TdsTypeInfo { Type = TdsType.DateTimeN, Length = 8 };
-        public static TdsTypeInfo DateType() => new TdsTypeInfo { Type = TdsType.DateN };
-        public static TdsTypeInfo DateTime2Type() => new TdsTypeInfo { Type = TdsType.DateTime2N, Scale = 7 };
         public static TdsTypeInfo GuidType() => new TdsTypeInfo { Type = TdsType.Guid, Length = 16 };
         public static TdsTypeInfo NVarCharType(bool max) => new TdsTypeInfo { Type = TdsType.NVarChar, Length = max ? 0xFFFF : 8000, Collation = DefaultCollation };
         public static TdsTypeInfo VarBinaryType(bool max) => new TdsTypeInfo { Type = TdsType.BigVarBinary, Length = max ? 0xFFFF : 8000 };
-        public static TdsTypeInfo DecimalType(byte precision, byte scale) => new TdsTypeInfo { Type = TdsType.DecimalN, Length = 17, Precision = precision, Scale = scale };
 
         /// <summary>SQL type name, used for temporary-table columns and messages.</summary>
         public string SqlTypeName
@@ -82,24 +74,16 @@ namespace StandIns.SqlServer
                     case TdsType.Flt4: return "real";
                     case TdsType.Flt8: return "float";
                     case TdsType.FltN: return Length == 4 ? "real" : "float";
-                    case TdsType.Money: case TdsType.Money4: case TdsType.MoneyN: return "money";
                     case TdsType.DateTime: case TdsType.DateTim4: case TdsType.DateTimeN: return "datetime";
-                    case TdsType.DateN: return "date";
-                    case TdsType.TimeN: return "time";
-                    case TdsType.DateTime2N: return "datetime2";
-                    case TdsType.DateTimeOffsetN: return "datetimeoffset";
                     case TdsType.Guid: return "uniqueidentifier";
-                    case TdsType.Decimal: case TdsType.DecimalN: case TdsType.Numeric: case TdsType.NumericN: return "decimal";
                     case TdsType.NVarChar: return "nvarchar";
                     case TdsType.NChar: return "nchar";
                     case TdsType.BigVarChar: return "varchar";
                     case TdsType.BigChar: return "char";
                     case TdsType.Text: return "text";
-                    case TdsType.NText: return "ntext";
                     case TdsType.Xml: return "xml";
                     case TdsType.BigVarBinary: return "varbinary";
                     case TdsType.BigBinary: return "binary";
-                    case TdsType.Image: return "image";
                     case TdsType.Tvp: return "table type";
                     default: return $"type 0x{Type:X2}";
                 }
@@ -114,23 +98,13 @@ namespace StandIns.SqlServer
             switch (info.Type)
             {
                 case TdsType.Null: case TdsType.Int1: case TdsType.Bit: case TdsType.Int2: case TdsType.Int4:
-                case TdsType.DateTim4: case TdsType.Flt4: case TdsType.Money: case TdsType.DateTime:
-                case TdsType.Flt8: case TdsType.Money4: case TdsType.Int8:
+                case TdsType.DateTim4: case TdsType.Flt4: case TdsType.DateTime:
+                case TdsType.Flt8: case TdsType.Int8:
                     info.Length = FixedSize(info.Type);
                     break;
                 case TdsType.Guid: case TdsType.IntN: case TdsType.BitN: case TdsType.FltN:
-                case TdsType.MoneyN: case TdsType.DateTimeN:
+                case TdsType.DateTimeN:
                     info.Length = r.ReadByte();
-                    break;
-                case TdsType.Decimal: case TdsType.Numeric: case TdsType.DecimalN: case TdsType.NumericN:
-                    info.Length = r.ReadByte();
-                    info.Precision = r.ReadByte();
-                    info.Scale = r.ReadByte();
-                    break;
-                case TdsType.DateN:
-                    break;
-                case TdsType.TimeN: case TdsType.DateTime2N: case TdsType.DateTimeOffsetN:
-                    info.Scale = r.ReadByte();
                     break;
                 case TdsType.BigVarBinary: case TdsType.BigBinary:
                     info.Length = r.ReadUInt16();
@@ -139,12 +113,9 @@ namespace StandIns.SqlServer
                     info.Length = r.ReadUInt16();
                     info.Collation = r.ReadBytes(5);
                     break;
-                case TdsType.Text: case TdsType.NText:
+                case TdsType.Text:
                     info.Length = r.ReadInt32();
                     info.Collation = r.ReadBytes(5);
-                    break;
-                case TdsType.Image:
-                    info.Length = r.ReadInt32();
                     break;
                 case TdsType.Xml:
                     if (r.ReadByte() != 0)
@@ -168,7 +139,7 @@ namespace StandIns.SqlServer
             TdsType.Null => 0,
             TdsType.Int1 or TdsType.Bit => 1,
             TdsType.Int2 => 2,
-            TdsType.Int4 or TdsType.DateTim4 or TdsType.Flt4 or TdsType.Money4 => 4,
+            TdsType.Int4 or TdsType.DateTim4 or TdsType.Flt4 => 4,
             _ => 8,
         };
 
@@ -218,10 +189,10 @@ namespace StandIns.SqlServer
             {
                 case TdsType.Null: return null;
                 case TdsType.Int1: case TdsType.Bit: case TdsType.Int2: case TdsType.Int4:
-                case TdsType.DateTim4: case TdsType.Flt4: case TdsType.Money: case TdsType.DateTime:
-                case TdsType.Flt8: case TdsType.Money4: case TdsType.Int8:
+                case TdsType.DateTim4: case TdsType.Flt4: case TdsType.DateTime:
+                case TdsType.Flt8: case TdsType.Int8:
                     return DecodeFixed(Type, r, Length);
-                case TdsType.IntN: case TdsType.BitN: case TdsType.FltN: case TdsType.MoneyN: case TdsType.DateTimeN:
+                case TdsType.IntN: case TdsType.BitN: case TdsType.FltN: case TdsType.DateTimeN:
                 {
                     int len = r.ReadByte();
                     if (len == 0) return null;
@@ -230,7 +201,6 @@ namespace StandIns.SqlServer
                         TdsType.IntN => len switch { 1 => TdsType.Int1, 2 => TdsType.Int2, 4 => TdsType.Int4, _ => TdsType.Int8 },
                         TdsType.BitN => TdsType.Bit,
                         TdsType.FltN => len == 4 ? TdsType.Flt4 : TdsType.Flt8,
-                        TdsType.MoneyN => len == 4 ? TdsType.Money4 : TdsType.Money,
                         _ => len == 4 ? TdsType.DateTim4 : TdsType.DateTime,
                     };
                     return DecodeFixed(fixedType, r, len);
@@ -240,41 +210,6 @@ namespace StandIns.SqlServer
                     int len = r.ReadByte();
                     return len == 0 ? null : new Guid(r.ReadBytes(16));
                 }
-                case TdsType.Decimal: case TdsType.Numeric: case TdsType.DecimalN: case TdsType.NumericN:
-                {
-                    int len = r.ReadByte();
-                    if (len == 0) return null;
-                    bool positive = r.ReadByte() == 1;
-                    var magnitude = new BigInteger(r.ReadBytes(len - 1), isUnsigned: true);
-                    decimal value = (decimal)magnitude / Pow10(Scale);
-                    return positive ? value : -value;
-                }
-                case TdsType.DateN:
-                {
-                    int len = r.ReadByte();
-                    return len == 0 ? null : ReadDate(r);
-                }
-                case TdsType.TimeN:
-                {
-                    int len = r.ReadByte();
-                    return len == 0 ? null : new TimeSpan(ReadTimeTicks(r, len));
-                }
-                case TdsType.DateTime2N:
-                {
-                    int len = r.ReadByte();
-                    if (len == 0) return null;
-                    long ticks = ReadTimeTicks(r, len - 3);
-                    return ReadDate(r).AddTicks(ticks);
-                }
-                case TdsType.DateTimeOffsetN:
-                {
-                    int len = r.ReadByte();
-                    if (len == 0) return null;
-                    long ticks = ReadTimeTicks(r, len - 5);
-                    var utc = ReadDate(r).AddTicks(ticks);
-                    short offset = r.ReadInt16();
-                    return new DateTimeOffset(utc, TimeSpan.Zero).ToOffset(TimeSpan.FromMinutes(offset));
-                }
                 case TdsType.BigVarBinary: case TdsType.BigBinary:
                     return IsPlp ? r.ReadPlp() : ReadShortLenBytes(r);
                 case TdsType.BigVarChar: case TdsType.BigChar: case TdsType.NVarChar: case TdsType.NChar:
@@ -282,12 +217,10 @@ namespace StandIns.SqlServer
                     var bytes = IsPlp ? r.ReadPlp() : ReadShortLenBytes(r);
                     return bytes == null ? null : DecodeText(bytes);
                 }
-                case TdsType.Text: case TdsType.NText: case TdsType.Image:
+                case TdsType.Text:
                 {
                     int len = r.ReadInt32();
-                    if (len == -1) return null;
-                    var bytes = r.ReadBytes(len);
-                    return Type == TdsType.Image ? bytes : DecodeText(bytes);
+                    return len == -1 ? null : DecodeText(r.ReadBytes(len));
                 }
                 case TdsType.Xml:
                 {
@@ -334,13 +267,6 @@ namespace StandIns.SqlServer
                 case TdsType.Int8: return r.ReadInt64();
                 case TdsType.Flt4: return r.ReadSingle();
                 case TdsType.Flt8: return r.ReadDouble();
-                case TdsType.Money4: return r.ReadInt32() / 10000m;
-                case TdsType.Money:
-                {
-                    long hi = r.ReadInt32();
-                    long lo = r.ReadUInt32();
-                    return ((hi << 32) | lo) / 10000m;
-                }
                 case TdsType.DateTim4:
                 {
                     ushort days = r.ReadUInt16();
@@ -357,27 +283,6 @@ namespace StandIns.SqlServer
             }
         }
 
-        private static DateTime ReadDate(TdsReader r)
-        {
-            int days = r.ReadByte() | (r.ReadByte() << 8) | (r.ReadByte() << 16);
-            return DateTime.MinValue.AddDays(days);
-        }
-
-        private long ReadTimeTicks(TdsReader r, int len)
-        {
-            long units = 0;
-            for (int i = 0; i < len; i++) units |= (long)r.ReadByte() << (8 * i);
-            for (int s = Scale; s < 7; s++) units *= 10;
-            return units;
-        }
-
-        private static decimal Pow10(int n)
-        {
-            decimal p = 1;
-            for (int i = 0; i < n; i++) p *= 10;
-            return p;
-        }
-
         // ---- writing what the stand-in sends ---------------------------------------------------
 
         /// <summary>The nullable (N) form of a fixed type, as needed for output parameters.</summary>
@@ -392,15 +297,9 @@ namespace StandIns.SqlServer
                 case TdsType.Bit: return BitType();
                 case TdsType.Flt4: return new TdsTypeInfo { Type = TdsType.FltN, Length = 4 };
                 case TdsType.Flt8: return Float();
-                case TdsType.Money: return new TdsTypeInfo { Type = TdsType.MoneyN, Length = 8 };
-                case TdsType.Money4: return new TdsTypeInfo { Type = TdsType.MoneyN, Length = 4 };
                 case TdsType.DateTime: return DateTimeType();
                 case TdsType.DateTim4: return new TdsTypeInfo { Type = TdsType.DateTimeN, Length = 4 };
-                case TdsType.Decimal: return new TdsTypeInfo { Type = TdsType.DecimalN, Length = Length, Precision = Precision, Scale = Scale };
-                case TdsType.Numeric: return new TdsTypeInfo { Type = TdsType.NumericN, Length = Length, Precision = Precision, Scale = Scale };
                 case TdsType.Text: return new TdsTypeInfo { Type = TdsType.BigVarChar, Length = 0xFFFF, Collation = Collation ?? DefaultCollation };
-                case TdsType.NText: return NVarCharType(true);
-                case TdsType.Image: return VarBinaryType(true);
                 default: return this;
             }
         }
@@ -411,18 +310,8 @@ namespace StandIns.SqlServer
             switch (Type)
             {
                 case TdsType.Guid: case TdsType.IntN: case TdsType.BitN: case TdsType.FltN:
-                case TdsType.MoneyN: case TdsType.DateTimeN:
+                case TdsType.DateTimeN:
                     w.WriteByte((byte)Length);
-                    break;
-                case TdsType.DecimalN: case TdsType.NumericN:
-                    w.WriteByte((byte)DecimalBytes(Precision));
-                    w.WriteByte(Precision);
-                    w.WriteByte(Scale);
-                    break;
-                case TdsType.DateN:
-                    break;
-                case TdsType.TimeN: case TdsType.DateTime2N: case TdsType.DateTimeOffsetN:
-                    w.WriteByte(Scale);
                     break;
                 case TdsType.BigVarBinary: case TdsType.BigBinary:
                     w.WriteUInt16((ushort)Length);
@@ -438,8 +327,6 @@ namespace StandIns.SqlServer
                     throw SqlErrorException.NotSupported($"sending TDS type 0x{Type:X2}");
             }
         }
-
-        private static int DecimalBytes(byte precision) => 1 + (precision <= 9 ? 4 : precision <= 19 ? 8 : precision <= 28 ? 12 : 16);
 
         /// <summary>Writes a value already converted by <see cref="Coerce"/> (or null).</summary>
         public void WriteValue(TdsWriter w, object v)
@@ -467,15 +354,6 @@ namespace StandIns.SqlServer
                     w.WriteByte((byte)Length);
                     if (Length == 4) w.WriteSingle((float)v); else w.WriteDouble((double)v);
                     return;
-                case TdsType.MoneyN:
-                {
-                    if (v == null) { w.WriteByte(0); return; }
-                    long units = (long)Math.Round((decimal)v * 10000m);
-                    w.WriteByte((byte)Length);
-                    if (Length == 4) w.WriteInt32((int)units);
-                    else { w.WriteInt32((int)(units >> 32)); w.WriteUInt32((uint)units); }
-                    return;
-                }
                 case TdsType.DateTimeN:
                 {
                     if (v == null) { w.WriteByte(0); return; }
@@ -496,60 +374,11 @@ namespace StandIns.SqlServer
                     w.WriteUInt32((uint)ticks300);
                     return;
                 }
-                case TdsType.DateN:
-                    if (v == null) { w.WriteByte(0); return; }
-                    w.WriteByte(3);
-                    WriteDate(w, (DateTime)v);
-                    return;
-                case TdsType.TimeN:
-                {
-                    if (v == null) { w.WriteByte(0); return; }
-                    int len = TimeBytes(Scale);
-                    w.WriteByte((byte)len);
-                    WriteTime(w, ((TimeSpan)v).Ticks, len);
-                    return;
-                }
-                case TdsType.DateTime2N:
-                {
-                    if (v == null) { w.WriteByte(0); return; }
-                    var dt = (DateTime)v;
-                    int len = TimeBytes(Scale);
-                    w.WriteByte((byte)(len + 3));
-                    WriteTime(w, dt.TimeOfDay.Ticks, len);
-                    WriteDate(w, dt);
-                    return;
-                }
-                case TdsType.DateTimeOffsetN:
-                {
-                    if (v == null) { w.WriteByte(0); return; }
-                    var dto = (DateTimeOffset)v;
-                    var utc = dto.UtcDateTime;
-                    int len = TimeBytes(Scale);
-                    w.WriteByte((byte)(len + 5));
-                    WriteTime(w, utc.TimeOfDay.Ticks, len);
-                    WriteDate(w, utc);
-                    w.WriteInt16((short)dto.Offset.TotalMinutes);
-                    return;
-                }
                 case TdsType.Guid:
                     if (v == null) { w.WriteByte(0); return; }
                     w.WriteByte(16);
                     w.WriteBytes(((Guid)v).ToByteArray());
                     return;
-                case TdsType.DecimalN: case TdsType.NumericN:
-                {
-                    if (v == null) { w.WriteByte(0); return; }
-                    var d = Math.Round((decimal)v, Scale, MidpointRounding.AwayFromZero);
-                    int size = DecimalBytes(Precision);
-                    var magnitude = new BigInteger(Math.Abs(d) * Pow10(Scale));
-                    var bytes = new byte[size - 1];
-                    var mag = magnitude.ToByteArray(isUnsigned: true);
-                    Array.Copy(mag, bytes, Math.Min(mag.Length, bytes.Length));
-                    w.WriteByte((byte)size);
-                    w.WriteByte(d < 0 ? (byte)0 : (byte)1);
-                    w.WriteBytes(bytes);
-                    return;
-                }
                 case TdsType.BigVarChar: case TdsType.BigChar: case TdsType.NVarChar: case TdsType.NChar: case TdsType.Xml:
                 {
                     byte[] bytes = null;
@@ -580,23 +409,6 @@ namespace StandIns.SqlServer
             if (bytes == null) { w.WriteUInt16(0xFFFF); return; }
             w.WriteUInt16((ushort)bytes.Length);
             w.WriteBytes(bytes);
-        }
-
-        private static int TimeBytes(byte scale) => scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-
-        private void WriteTime(TdsWriter w, long ticks, int len)
-        {
-            long units = ticks;
-            for (int s = Scale; s < 7; s++) units /= 10;
-            for (int i = 0; i < len; i++) w.WriteByte((byte)(units >> (8 * i)));
-        }
-
-        private static void WriteDate(TdsWriter w, DateTime dt)
-        {
-            int days = (dt.Date - DateTime.MinValue).Days;
-            w.WriteByte((byte)days);
-            w.WriteByte((byte)(days >> 8));
-            w.WriteByte((byte)(days >> 16));
         }
 
         // ---- conversions -----------------------------------------------------------------------
@@ -642,32 +454,8 @@ namespace StandIns.SqlServer
                         };
                         return Length == 4 || Type == TdsType.Flt4 ? (object)(float)d : d;
                     }
-                    case TdsType.Money: case TdsType.Money4: case TdsType.MoneyN:
-                    case TdsType.Decimal: case TdsType.Numeric: case TdsType.DecimalN: case TdsType.NumericN:
-                        return v switch
-                        {
-                            string s => decimal.Parse(s.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture),
-                            bool b => b ? 1m : 0m,
-                            _ => Convert.ToDecimal(v, CultureInfo.InvariantCulture),
-                        };
-                    case TdsType.DateTime: case TdsType.DateTim4: case TdsType.DateTimeN: case TdsType.DateTime2N:
+                    case TdsType.DateTime: case TdsType.DateTim4: case TdsType.DateTimeN:
                         return ToDateTime(v);
-                    case TdsType.DateN:
-                        return ToDateTime(v).Date;
-                    case TdsType.TimeN:
-                        return v switch
-                        {
-                            TimeSpan ts => ts,
-                            DateTime dt => dt.TimeOfDay,
-                            _ => TimeSpan.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture),
-                        };
-                    case TdsType.DateTimeOffsetN:
-                        return v switch
-                        {
-                            DateTimeOffset dto => dto,
-                            DateTime dt => new DateTimeOffset(DateTime.SpecifyKind(dt, DateTimeKind.Utc)),
-                            _ => DateTimeOffset.Parse(Convert.ToString(v, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal),
-                        };
                     case TdsType.Guid:
                         return v switch
                         {
@@ -676,9 +464,9 @@ namespace StandIns.SqlServer
                             _ => Guid.Parse(Convert.ToString(v, CultureInfo.InvariantCulture).Trim()),
                         };
                     case TdsType.BigVarChar: case TdsType.BigChar: case TdsType.NVarChar: case TdsType.NChar:
-                    case TdsType.Text: case TdsType.NText: case TdsType.Xml:
+                    case TdsType.Text: case TdsType.Xml:
                         return SqlValues.ToText(v);
-                    case TdsType.BigVarBinary: case TdsType.BigBinary: case TdsType.Image:
+                    case TdsType.BigVarBinary: case TdsType.BigBinary:
                         return v switch
                         {
                             byte[] b => b,
@@ -711,7 +499,6 @@ namespace StandIns.SqlServer
             bool b => b ? 1 : 0,
             double d => (long)Math.Truncate(d),
             float f => (long)Math.Truncate(f),
-            decimal m => (long)Math.Truncate(m),
             string s when string.IsNullOrWhiteSpace(s) => 0, // as CAST('' AS INT) in T-SQL
             string s => long.Parse(s.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture),
             _ => Convert.ToInt64(v, CultureInfo.InvariantCulture),
@@ -720,7 +507,6 @@ namespace StandIns.SqlServer
         private static DateTime ToDateTime(object v) => v switch
         {
             DateTime dt => dt,
-            DateTimeOffset dto => dto.DateTime,
             long unixSeconds => DateTimeOffset.FromUnixTimeSeconds(unixSeconds).UtcDateTime,
             string s => DateTime.Parse(s.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AllowWhiteSpaces | DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal),
             _ => throw new FormatException(),
