@@ -46,14 +46,17 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J17_Clients_list_the_packages_installed_on_a_client()
+        public void J17_Clients_list_the_packages_installed_on_a_client_and_the_clients_of_an_id_list()
         {
             using var host = Harness.BuildHost();
             var clients = host.Resolve<ICVClientDbContext>();
 
             var packages = clients.GetInstalledPackageList(10001);
+            var entities = clients.GetClientEntitiesForIds(new List<int> { 10002, 10999, 10001 });
 
             Assert.Equal(new[] { 702, 1101 }, packages.OrderBy(p => p));
+            Assert.Equal(new[] { (10001, "fileserver10001", "fs10001.example.test"), (10002, "sqlhost10002", "sql10002.example.test") },
+                entities.OrderBy(e => e.clientId).Select(e => (e.clientId, e.clientName, e.hostName)));
         }
 
         [Fact]
@@ -103,16 +106,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J26_Firewall_enabled_entities_answer_for_the_calling_user()
+        public void J26_Firewall_enabled_entities_list_the_clients_with_firewall_configuration()
         {
             using var host = Harness.BuildHost();
             var firewall = host.Resolve<IFirewallDbContext>();
 
             var response = firewall.GetFirewallEnabledEntitiesResp(10001);
 
-            // The message type has no fields of its own; its processing info names the caller.
-            var user = Assert.IsType<AppMsg.FirewallEnabledEntitiesResp>(response).processinginstructioninfo.user;
-            Assert.Equal((10001, @"tenant10001\jroe", "A1E0B8F4-0000-4000-8000-000000010001"), (user.userId, user.userName, user.userGUID));
+            var clients = XElement.Parse(XMLEncoder.encode(Assert.IsType<AppMsg.FirewallEnabledEntitiesResp>(response))).Elements("clients");
+            Assert.Equal(new[] { (10001, "fileserver10001"), (10002, "sqlhost10002") },
+                clients.Select(c => ((int)c.Attribute("clientId"), (string)c.Attribute("clientName"))));
         }
 
         [Fact]
@@ -137,16 +140,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J29_Index_tags_list_answers_for_the_calling_user()
+        public void J29_Index_tags_list_the_tags_of_the_calling_user()
         {
             using var host = Harness.BuildHost();
             var tags = host.Resolve<IndexingDbContext>();
 
             var response = tags.AppGetIndexTagList(10001, "");
 
-            // GetIndexingTagRes has no fields of its own; its processing info names the caller.
-            var user = response.processinginstructioninfo.user;
-            Assert.Equal((10001, @"tenant10001\jroe"), (user.userId, user.userName));
+            var listed = XElement.Parse(XMLEncoder.encode(response)).Elements("tags");
+            Assert.Equal(new[] { ("1D3A7C20-0000-4000-8000-000000010001", "Legal hold"), ("1D3A7C20-0000-4000-8000-000000010002", "Finance") },
+                listed.Select(t => ((string)t.Attribute("tagId"), (string)t.Attribute("name"))));
         }
 
         [Fact]
