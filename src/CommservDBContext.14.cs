@@ -518,8 +518,8 @@ namespace GALLANIX.WebServer.Services
             List<MongoConnectionDataRow> mongoConnectionDataRows;
             ExecuteStoredProcedure(command, out mongoConnectionDataRows);
 
-            string decryptedUsername = string.Empty;
-            string decryptedPassword = string.Empty;
+            string decryptedUsername = null;
+            string decryptedPassword = null;
 
             if (mongoConnectionDataRows != null && mongoConnectionDataRows.Count > 0)
             {
@@ -537,7 +537,7 @@ namespace GALLANIX.WebServer.Services
                         // The decrypted credential holds a two-digit username length, then the
                         // username, then the password; for "05admin" + "secret" the length is 5,
                         // username is "admin" and password is "secret". If the first two
-                        // characters do not parse, both stay empty and the URL is built without
+                        // characters do not parse, both stay unset and the URL is built without
                         // credentials.
                         if (Int32.TryParse(encodedUserCredentials.Substring(0, 2), out usernameLength))
                         {

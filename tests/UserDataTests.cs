@@ -54,6 +54,7 @@ namespace GALLANIX.WebServer.Services.Tests
             string url = mongo.GetMongoDBConnectionString(12003);
 
             Assert.Equal("mongodb://cvadmin:s3cret@mongo.example.test:27217", url);
+            Assert.Equal("mongodb://mongo2.example.test:27217", mongo.GetMongoDBConnectionString(12008));
         }
 
         [Fact]

@@ -40,7 +40,8 @@ CREATE TABLE IF NOT EXISTS APP_MongoDBConnection (
 );
 
 INSERT INTO APP_MongoDBConnection (clientId, hostName, port, authcred) VALUES
-    (12003, 'mongo.example.test', 27217, 'MDdjdmFkbWluczNjcmV0');
+    (12003, 'mongo.example.test', 27217, 'MDdjdmFkbWluczNjcmV0'),
+    (12008, 'mongo2.example.test', 27217, NULL);
 
 -- J37 Office 365: applications of a client across two backup sets (table of
 -- commserv.orm.sql).
