@@ -58,7 +58,7 @@ namespace GALLANIX.WebServer.Services.Tests
             string byUser = log.RetrieveApiInfo(start, end, "groupbyusername", "", "", "", "", "");
             string timeline = log.RetrieveApiInfo(start, end, "apitimeline", "", "", "", "", "tenant14500");
             string nothing = log.RetrieveApiInfo(start, end, "data", "nobody", "", "", "", "");
-            int changed = log.ModifyDataRetentionPeriodInDays(30) + log.ModifyDataRetentionPeriodInDays(3);
+            var changed = (log.ModifyDataRetentionPeriodInDays(30), log.ModifyDataRetentionPeriodInDays(3));
 
             Assert.Equal(("bob", "commserve", "POST", 0), (stored["userName"].AsString, stored["clientName"].AsString, stored["httpMethod"].AsString, stored["consoleType"].AsInt32));
             var aliceRows = Newtonsoft.Json.Linq.JArray.Parse(data);
@@ -68,7 +68,7 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.Contains("/Client/2", timeline);
             Assert.DoesNotContain("/Job/7", timeline);
             Assert.Equal("", nothing);
-            Assert.Equal(0, changed);
+            Assert.Equal((0, 0), changed);
             Assert.Contains(Log.GetCollection<BsonDocument>("ApiLog").Indexes.List().ToList(),
                 index => index["name"] == "timeStamp_-1" && index.GetValue("expireAfterSeconds", 0).ToDouble() == 3 * 86400);
 
