@@ -1,8 +1,8 @@
 // Part of the SQL Server stand-in (TDS over SQLite): runs T-SQL batches and stored procedures against a
 // store. SQLite runs the data statements (after TSqlRewriter); the engine itself runs what SQLite has no
 // notion of: CREATE/ALTER/DROP PROCEDURE, CREATE TYPE … AS TABLE, DECLARE, SET @x = …, SELECT @x = …,
-// EXEC (procedures, sp_executesql, dynamic SQL), RETURN, RAISERROR and THROW. IF/WHILE/BEGIN…END
-// blocks, MERGE, cursors and table variables are not supported and say so.
+// EXEC (procedures, sp_executesql, dynamic SQL), RETURN, RAISERROR, THROW, IF … ELSE, BEGIN … END
+// blocks and table variables. WHILE, MERGE and cursors are not supported and say so.
 using System.Text.RegularExpressions;
 
 namespace StandIns.SqlServer
@@ -64,8 +64,17 @@ namespace StandIns.SqlServer
         // ---- entry points ------------------------------------------------------------------------
 
         /// <summary>Runs a batch of T-SQL text; returns the RETURN status (0 without RETURN).</summary>
-        public int RunBatch(string sql, Scope scope) =>
-            RunStatements(TSqlLexer.SplitStatements(TSqlLexer.Tokenize(sql)), scope);
+        public int RunBatch(string sql, Scope scope)
+        {
+            try
+            {
+                return RunStatements(TSqlLexer.SplitStatements(TSqlLexer.Tokenize(sql)), scope);
+            }
+            finally
+            {
+                DropTempTables(scope);
+            }
+        }
 
         /// <summary>Calls a procedure (or sp_executesql) by name; output arguments get their values back.</summary>
         public int CallProcedure(string name, List<CallArgument> args, int depth)
@@ -185,13 +194,51 @@ namespace StandIns.SqlServer
         {
             try
             {
-                for (int i = 0; i < statements.Count; i++) RunStatement(statements[i], scope, i == 0);
+                for (int i = 0; i < statements.Count;) RunNext(statements, ref i, scope, true);
                 return 0;
             }
             catch (ReturnSignal r)
             {
                 return r.Status;
             }
+        }
+
+        /// <summary>
+        /// Runs (or, with <paramref name="run"/> false, passes over) the statement at <paramref name="i"/>:
+        /// IF condition with its statement and ELSE statement, a BEGIN … END block, or a plain statement.
+        /// </summary>
+        private void RunNext(List<List<Token>> statements, ref int i, Scope scope, bool run)
+        {
+            var sig = TSqlLexer.Significant(statements[i]);
+            int at = i++;
+            if (sig[0].IsWord("IF"))
+            {
+                if (i == statements.Count) throw new SqlErrorException(102, "Incorrect syntax near 'IF'.", 15);
+                bool condition = run && Evaluate(SpacedTokens(sig.Skip(1)), scope) is long value && value != 0;
+                RunNext(statements, ref i, scope, condition);
+                if (i < statements.Count && IsBlockWord(statements[i], "ELSE"))
+                {
+                    i++;
+                    if (i == statements.Count) throw new SqlErrorException(102, "Incorrect syntax near 'ELSE'.", 15);
+                    RunNext(statements, ref i, scope, run && !condition);
+                }
+            }
+            else if (IsBlockWord(statements[at], "BEGIN"))
+            {
+                while (i < statements.Count && !IsBlockWord(statements[i], "END")) RunNext(statements, ref i, scope, run);
+                if (i == statements.Count) throw new SqlErrorException(102, "Incorrect syntax near 'BEGIN'.", 15);
+                i++;
+            }
+            else if (IsBlockWord(statements[at], "ELSE") || IsBlockWord(statements[at], "END"))
+                throw new SqlErrorException(156, $"Incorrect syntax near the keyword '{sig[0].Upper}'.", 15);
+            else if (run)
+                RunStatement(statements[at], scope, at == 0);
+        }
+
+        private static bool IsBlockWord(List<Token> statement, string word)
+        {
+            var sig = TSqlLexer.Significant(statement);
+            return sig.Count == 1 && sig[0].IsWord(word);
         }
 
         private void RunStatement(List<Token> statement, Scope scope, bool first)
@@ -206,6 +253,7 @@ namespace StandIns.SqlServer
                     if (sig.Take(5).Any(t => t.IsWordIn("PROC", "PROCEDURE"))) { DefineProcedure(statement); return; }
                     if (sig.Count > 1 && sig[1].IsWord("TYPE")) { DefineTableType(statement); return; }
                     if (sig.Count > 1 && sig[1].IsWordIn("FUNCTION")) { DefineFunction(statement, sig); return; }
+                    if (sig.Count > 2 && sig[1].IsWord("TABLE") && sig[2].Text.StartsWith('#')) scope.TempTables.Add($"\"{sig[2].Text}\"");
                     break;
                 case "DROP":
                     if (sig.Count > 1 && sig[1].IsWordIn("PROC", "PROCEDURE", "TYPE")) { Drop(sig); return; }
@@ -227,9 +275,9 @@ namespace StandIns.SqlServer
                     return; // transactions are not modelled: every statement commits at once
                 case "BEGIN":
                     if (sig.Count > 1 && sig[1].IsWordIn("TRAN", "TRANSACTION", "DISTRIBUTED")) return;
-                    throw SqlErrorException.NotSupported("BEGIN … END blocks");
-                case "IF": case "ELSE": case "WHILE": case "MERGE": case "GOTO": case "WAITFOR": case "BREAK":
-                case "CONTINUE": case "END": case "OPEN": case "FETCH": case "CLOSE": case "DEALLOCATE":
+                    throw SqlErrorException.NotSupported("BEGIN TRY and the like");
+                case "WHILE": case "MERGE": case "GOTO": case "WAITFOR": case "BREAK":
+                case "CONTINUE": case "OPEN": case "FETCH": case "CLOSE": case "DEALLOCATE":
                     throw SqlErrorException.NotSupported($"{keyword} statements");
             }
 
@@ -242,20 +290,22 @@ namespace StandIns.SqlServer
             RunSqlite(statement, scope);
         }
 
-        private void RunSqlite(List<Token> statement, Scope scope)
-        {
-            // A table-valued parameter used as a table (FROM @list) reads its temporary table.
-            var tokens = statement.Select(t =>
+        /// <summary>A table-valued parameter or table variable used as a table (FROM @list) reads its temporary table.</summary>
+        private static IEnumerable<Token> WithTables(IEnumerable<Token> tokens, Scope scope) =>
+            tokens.Select(t =>
                 t.Kind == TokenKind.Variable && !t.Text.StartsWith("@@") && scope.Vars.TryGetValue(t.Text.Substring(1), out var v) && v.Table != null
                     ? new Token(TokenKind.QuotedName, $"temp.\"{v.Name}\"")
                     : t);
-            string sql = TSqlRewriter.ToSqlite(tokens, tableFunctions: _store.TableFunctions);
+
+        private void RunSqlite(List<Token> statement, Scope scope)
+        {
+            string sql = TSqlRewriter.ToSqlite(WithTables(statement, scope), tableFunctions: _store.TableFunctions);
             bool inProc = scope.Depth > 0;
             _store.Execute(sql, scope.Lookup, rs => _sink.ResultSet(rs, inProc), (n, cmd) => _sink.RowsAffected(n, cmd, inProc));
         }
 
         private object Evaluate(IEnumerable<Token> expression, Scope scope) =>
-            _store.Evaluate(TSqlRewriter.ToSqlite(expression, false, _store.TableFunctions), scope.Lookup);
+            _store.Evaluate(TSqlRewriter.ToSqlite(WithTables(expression, scope), false, _store.TableFunctions), scope.Lookup);
 
         private object Evaluate(string expression, Scope scope) =>
             Evaluate(TSqlLexer.Tokenize(expression), scope);
@@ -322,7 +372,16 @@ namespace StandIns.SqlServer
                 if (part[0].Kind != TokenKind.Variable) throw SqlErrorException.NotSupported("DECLARE of cursors");
                 int k = 1;
                 if (k < part.Count && part[k].IsWord("AS")) k++;
-                if (k < part.Count && part[k].IsWord("TABLE")) throw SqlErrorException.NotSupported("table variables");
+                if (k < part.Count && part[k].IsWord("TABLE"))
+                {
+                    // A table variable is a temporary table named after it, dropped when the scope ends.
+                    var table = new Variable { Name = part[0].Text.Substring(1), Type = "TABLE", Table = new TvpTable() };
+                    string quoted = "\"" + table.Name.Replace("\"", "\"\"") + "\"";
+                    RunPlain($"CREATE TEMP TABLE {quoted} {TSqlRewriter.ToSqlite(part.Skip(k + 1), false)}");
+                    scope.TempTables.Add(quoted);
+                    scope.Vars[table.Name] = table;
+                    continue;
+                }
                 int eq = part.FindIndex(k, t => t.IsSymbol("="));
                 string type = string.Concat(part.Skip(k).Take((eq < 0 ? part.Count : eq) - k).Select(t => t.Text));
                 var v = new Variable { Name = part[0].Text.Substring(1), Type = type };
@@ -391,7 +450,7 @@ namespace StandIns.SqlServer
             rebuilt.Add(new Token(TokenKind.Space, " "));
             rebuilt.AddRange(SpacedTokens(sig.Skip(end)));
 
-            var rows = _store.QueryRaw(TSqlRewriter.ToSqlite(rebuilt, tableFunctions: _store.TableFunctions), scope.Lookup);
+            var rows = _store.QueryRaw(TSqlRewriter.ToSqlite(WithTables(rebuilt, scope), tableFunctions: _store.TableFunctions), scope.Lookup);
             if (rows.Count == 0) return true;
             var last = rows[^1];
             for (int i = 0; i < targets.Count; i++) targets[i].Value = SqlValues.ToDeclared(last[i], targets[i].Type);

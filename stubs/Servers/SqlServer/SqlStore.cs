@@ -59,7 +59,15 @@ namespace StandIns.SqlServer
                 return result is XPathNodeIterator nodes ? nodes.Count : Convert.ToInt64(result, System.Globalization.CultureInfo.InvariantCulture);
             }, isDeterministic: true);
 
-            // A few T-SQL built-ins SQLite lacks.
+            // A few T-SQL built-ins SQLite lacks. OBJECT_ID knows tables and views (#name ones under tempdb).
+            _connection.CreateFunction<string, long?>("object_id", name =>
+            {
+                var parts = TSqlLexer.Significant(TSqlLexer.Tokenize(name ?? "")).Where(t => t.Kind is TokenKind.Word or TokenKind.QuotedName).ToList();
+                if (parts.Count == 0) return null;
+                var rows = QueryRaw("SELECT rowid FROM sqlite_temp_master WHERE name = @n AND type IN ('table', 'view') UNION ALL " +
+                                    "SELECT rowid FROM sqlite_master WHERE name = @n AND type IN ('table', 'view')", v => (true, parts[^1].NameText));
+                return rows.Count > 0 ? (long?)rows[0][0] : null;
+            }, isDeterministic: false);
             _connection.CreateFunction<string>("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), isDeterministic: false);
             _connection.CreateFunction<string, long?>("len", s => s?.TrimEnd(' ').Length, isDeterministic: true);
             _connection.CreateFunction<string, string, long>("charindex", (find, s) => s == null || find == null ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);

@@ -162,7 +162,8 @@ namespace StandIns.SqlServer
         /// <summary>
         /// Splits a batch into statements: at top-level ';', and before a keyword that can only
         /// start a new statement (DECLARE, SET, EXEC, a SELECT not part of the current one …).
-        /// CREATE PROCEDURE and CREATE FUNCTION take the rest of the batch, as in T-SQL.
+        /// CREATE PROCEDURE and CREATE FUNCTION take the rest of the batch, as in T-SQL. The BEGIN, ELSE
+        /// and END of a block (not those of a CASE or BEGIN TRAN) are statements of their own.
         /// </summary>
         public static List<List<Token>> SplitStatements(List<Token> tokens)
         {
@@ -176,6 +177,13 @@ namespace StandIns.SqlServer
 
                 if (splitter.Depth == 0 && splitter.BlockDepth == 0 && t.IsSymbol(";"))
                 {
+                    splitter.Flush(statements);
+                    continue;
+                }
+                if (t.Kind == TokenKind.Word && splitter.Depth == 0 && splitter.IsBlockWord(t, NextSignificant(tokens, i)))
+                {
+                    splitter.Flush(statements);
+                    splitter.Add(t);
                     splitter.Flush(statements);
                     continue;
                 }
@@ -200,6 +208,7 @@ namespace StandIns.SqlServer
             public List<Token> Current = new List<Token>();
             public int Depth;
             public int BlockDepth;          // BEGIN … END inside CREATE TRIGGER
+            public int CaseDepth;           // CASE … END inside the current statement
             public bool ProcedureMode;
             private string _kind = "";
             private int _words;
@@ -214,11 +223,19 @@ namespace StandIns.SqlServer
                 Current = new List<Token>();
                 Depth = 0;
                 BlockDepth = 0;
+                CaseDepth = 0;
                 ProcedureMode = false;
                 _kind = "";
                 _words = 0;
                 _prev = null;
                 _updateSetSeen = _insertSourceSeen = _withMainSeen = _trigger = false;
+            }
+
+            public bool IsBlockWord(Token t, Token next)
+            {
+                if (_trigger || CaseDepth > 0) return false;
+                if (t.IsWordIn("ELSE", "END")) return true;
+                return t.IsWord("BEGIN") && _kind != "CREATE" && !(next != null && next.IsWordIn("TRAN", "TRANSACTION", "DISTRIBUTED"));
             }
 
             public bool StartsNewStatement(Token t, Token next)
@@ -272,6 +289,8 @@ namespace StandIns.SqlServer
                     string w = t.Upper;
                     _words++;
                     if (_prev == null) _kind = w;
+                    if (w == "CASE") CaseDepth++;
+                    else if (w == "END" && CaseDepth > 0) CaseDepth--;
                     if ((_kind == "CREATE" || _kind == "ALTER") && _words <= 4 && (w == "PROC" || w == "PROCEDURE" || w == "FUNCTION"))
                         ProcedureMode = true;
                     if (Depth == 0)

@@ -35,6 +35,7 @@ namespace StandIns.SqlServer
             var t = statement.ToList();
             if (isStatement) StripStatementParentheses(t);
             InlineTableFunctions(t, tableFunctions);
+            RewriteTempTables(t);
             RemoveTableHints(t);
             RemoveSchemaPrefixes(t);
             RemoveMaxLengths(t);
@@ -134,6 +135,19 @@ namespace StandIns.SqlServer
                 body.Add(new Token(TokenKind.Space, " "));
                 t.RemoveRange(start, close - start + 1);
                 t.InsertRange(start, body);
+            }
+        }
+
+        /// <summary>#name is a temporary table: SQLite's temp schema, under the quoted name.</summary>
+        private static void RewriteTempTables(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (t[i].Kind != TokenKind.Word || !t[i].Text.StartsWith('#')) continue;
+                t[i] = new Token(TokenKind.QuotedName, "\"" + t[i].Text + "\"");
+                int table = PrevSig(t, i);
+                if (table > 0 && t[table].IsWord("TABLE") && PrevSig(t, table) >= 0 && t[PrevSig(t, table)].IsWord("CREATE"))
+                    t[table] = Raw("TEMP TABLE");
             }
         }
 
