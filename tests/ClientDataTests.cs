@@ -131,6 +131,22 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J27_Agent_entities_change_the_host_of_a_VMware_instance_only()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+
+            string vmware = entities.UpdateVMWareHostValue(19001, "vcenter02.example.test", 1, 0);
+            string hyperV = entities.UpdateVMWareHostValue(19002, "hyperv02.example.test", 1, 0);
+
+            Assert.Equal("<CVGui_GenericResp errorMessage=\"\" errorCode=\"0\" />", vmware);
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE APP_InstanceProp SET modified = 0 WHERE componentNameId = 19001 AND attrName = 'Virtual Server Host' AND attrVal = 'vcenter02.example.test'"));
+            Assert.Equal(2, Harness.Sql("commserv", "UPDATE UMGroupsProp SET modified = 0 WHERE componentNameId = 19001 AND attrVal LIKE 'https://vcenter02.example.test/api/session%'"));
+            Assert.Equal("<CVGui_GenericResp errorMessage=\"Host name can be changed for VMWare / vCloud virtual server only\" errorCode=\"1\" />", hyperV);
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE APP_InstanceProp SET modified = 0 WHERE componentNameId = 19002 AND attrName = 'Virtual Server Host' AND attrVal = 'hyperv01.example.test'"));
+        }
+
+        [Fact]
         public void J28_SQL_agent_finds_the_id_of_a_database_name()
         {
             using var host = Harness.BuildHost();

@@ -58,6 +58,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J36_MongoDB_connection_status_keeps_one_current_row_per_client()
+        {
+            using var host = Harness.BuildHost();
+            var mongo = host.Resolve<ICVMongoDBContext>();
+
+            Assert.True(mongo.SetMongoDBConnectionStatus(12003, 1));
+            Assert.True(mongo.SetMongoDBConnectionStatus(12003, 2));
+
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE App_ClientProp SET modified = 0 WHERE componentNameId = 12003 AND attrName = 'MongoDB Connection Status'"));
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE App_ClientProp SET modified = 0 WHERE componentNameId = 12003 AND attrName = 'MongoDB Connection Status' AND attrVal = '2'"));
+        }
+
+        [Fact]
         public void J37_Office_365_counts_the_distinct_backup_sets_of_a_client()
         {
             using var host = Harness.BuildHost();

@@ -43,8 +43,11 @@ INSERT INTO APP_IDAProp (componentNameId, attrName, attrVal, modified) VALUES
 CREATE TABLE IF NOT EXISTS APP_ClientProp (
     componentNameId  INT NOT NULL,
     attrName         NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    attrType         INT NOT NULL DEFAULT 0,
     attrVal          NVARCHAR(4000),
-    modified         INT NOT NULL DEFAULT 0
+    created          INT NOT NULL DEFAULT 0,
+    modified         INT NOT NULL DEFAULT 0,
+    ccpId            INT NOT NULL DEFAULT 0
 );
 
 INSERT INTO APP_ClientProp (componentNameId, attrName, attrVal) VALUES
@@ -57,6 +60,7 @@ CREATE TABLE IF NOT EXISTS JMBkpStats (
     appType      INT NOT NULL,
     status       INT NOT NULL,
     opType       INT NOT NULL DEFAULT 0,
+    servStartDate INT NOT NULL DEFAULT 0,
     servEndDate  INT NOT NULL DEFAULT 0
 );
 
