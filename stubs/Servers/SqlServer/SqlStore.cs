@@ -39,18 +39,23 @@ namespace StandIns.SqlServer
 
         private void RegisterFunctions()
         {
-            // XML inputs of procedures: xml_value(xml, xpath) → string value or NULL; xml_count(xml, xpath).
+            // XML inputs of procedures and the xml type's methods: xml_value(xml, xpath) → string value or
+            // NULL; xml_count(xml, xpath); xml_nodes(xml, xpath) → JSON array of the nodes' XML (rows of
+            // nodes()); xml_node_value(node, xpath) → xml_value with that node as the path's context.
             _connection.CreateFunction<string, string, string>("xml_value", (xml, xpath) =>
+                xml == null || xpath == null ? null : XPathValue(Navigator(xml), xpath), isDeterministic: true);
+            _connection.CreateFunction<string, string, string>("xml_node_value", (node, xpath) =>
+            {
+                if (node == null || xpath == null) return null;
+                var context = Navigator(node).Clone();
+                context.MoveToChild(XPathNodeType.Element);
+                return XPathValue(context, xpath);
+            }, isDeterministic: true);
+            _connection.CreateFunction<string, string, string>("xml_nodes", (xml, xpath) =>
             {
                 if (xml == null || xpath == null) return null;
-                var result = Navigator(xml).Evaluate(xpath);
-                if (result is XPathNodeIterator nodes) return nodes.MoveNext() ? nodes.Current.Value : null;
-                return result switch
-                {
-                    double d => d.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
-                    bool b => b ? "1" : "0",
-                    _ => Convert.ToString(result, System.Globalization.CultureInfo.InvariantCulture),
-                };
+                var nodes = Navigator(xml).Select(xpath).Cast<XPathNavigator>().Select(n => n.OuterXml);
+                return System.Text.Json.JsonSerializer.Serialize(nodes);
             }, isDeterministic: true);
             _connection.CreateFunction<string, string, long>("xml_count", (xml, xpath) =>
             {
@@ -72,6 +77,18 @@ namespace StandIns.SqlServer
                 int index = Array.FindIndex(parameters, p => p.Equals(variable, StringComparison.OrdinalIgnoreCase));
                 return index == -1 || index >= args.Length ? (false, null) : (true, args[index]);
             }), isDeterministic: false);
+        }
+
+        private static string XPathValue(XPathNavigator context, string xpath)
+        {
+            var result = context.Evaluate(xpath);
+            if (result is XPathNodeIterator nodes) return nodes.MoveNext() ? nodes.Current.Value : null;
+            return result switch
+            {
+                double d => d.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
+                bool b => b ? "1" : "0",
+                _ => Convert.ToString(result, System.Globalization.CultureInfo.InvariantCulture),
+            };
         }
 
         private XPathNavigator Navigator(string xml)

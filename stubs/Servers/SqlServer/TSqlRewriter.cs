@@ -1,6 +1,9 @@
 // Part of the SQL Server stand-in (TDS over SQLite): the small T-SQL → SQLite rewrite applied to one
 // statement before SQLite runs it. It covers what the data contexts send, nothing like full T-SQL:
 //   FROM / JOIN [dbo.]f(args) of a table function   → (f's SELECT with each @parameter as (arg))
+//   x.value('path', 'type') / x.exist('path')       → CAST(xml_value(x, 'path') AS type) / (xml_count(x, 'path') > 0)
+//   FROM / JOIN / CROSS|OUTER APPLY x.nodes('path') T(c) → [LEFT] JOIN json_each(xml_nodes(x, 'path')) AS T;
+//                                                     c.value(…) → CAST(xml_node_value(T.value, …) AS type)
 //   WITH (NOLOCK) / (NOLOCK) and other table hints   → removed
 //   TOP n / TOP (n)                                 → LIMIT n at the end of that SELECT
 //   ISNULL(…)                                       → IFNULL(…)
@@ -35,6 +38,7 @@ namespace StandIns.SqlServer
             var t = statement.ToList();
             if (isStatement) StripStatementParentheses(t);
             InlineTableFunctions(t, tableFunctions);
+            RewriteXmlMethods(t);
             RemoveTableHints(t);
             RemoveSchemaPrefixes(t);
             RemoveMaxLengths(t);
@@ -135,6 +139,100 @@ namespace StandIns.SqlServer
                 t.RemoveRange(start, close - start + 1);
                 t.InsertRange(start, body);
             }
+        }
+
+        /// <summary>
+        /// The xml type's methods. An ISNULL around x.value(…) keeps the value's type, as in T-SQL, so
+        /// that it still compares with a string parameter as a number. A nodes() row is the node's XML
+        /// (json_each's value column); c.value(…) reads it with the node as the path's context.
+        /// </summary>
+        private static void RewriteXmlMethods(List<Token> t)
+        {
+            var nodeColumns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); // c → T
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!IsXmlMethod(t, i, "nodes", out int start, out int open, out int close)) continue;
+                int alias = NextSig(t, close);
+                if (alias >= 0 && t[alias].IsWord("AS")) alias = NextSig(t, alias);
+                int columnOpen = alias < 0 ? -1 : NextSig(t, alias);
+                if (columnOpen < 0 || !t[columnOpen].IsSymbol("(")) continue;
+                int columnClose = MatchingParen(t, columnOpen);
+                string table = t[alias].Text;
+                nodeColumns[t[NextSig(t, columnOpen)].NameText] = table;
+                var replacement = new List<Token> { Raw("json_each(xml_nodes(") };
+                replacement.AddRange(t.GetRange(start, PrevSig(t, PrevSig(t, i)) - start + 1));
+                replacement.Add(Raw(", "));
+                replacement.AddRange(t.GetRange(open + 1, close - open - 1));
+                replacement.Add(Raw(")) AS " + table));
+                t.RemoveRange(start, columnClose - start + 1);
+                t.InsertRange(start, replacement);
+                int apply = PrevSig(t, start), kind = apply < 0 ? -1 : PrevSig(t, apply);
+                if (apply >= 0 && t[apply].IsWord("APPLY") && kind >= 0 && t[kind].IsWordIn("CROSS", "OUTER"))
+                {
+                    t[kind] = Raw(t[kind].IsWord("OUTER") ? "LEFT" : "");
+                    t[apply] = Raw("JOIN");
+                }
+            }
+            for (int i = 0; i < t.Count; i++)
+            {
+                bool exist = IsXmlMethod(t, i, "exist", out int start, out int open, out int close);
+                if (!exist && !IsXmlMethod(t, i, "value", out start, out open, out close)) continue;
+                var args = TSqlLexer.SplitOnCommas(t.GetRange(open + 1, close - open - 1));
+                var receiver = t.GetRange(start, PrevSig(t, PrevSig(t, i)) - start + 1);
+                var name = receiver.Where(x => !x.IsTrivia).LastOrDefault();
+                string function = exist ? "xml_count" : "xml_value";
+                if (!exist && name != null && nodeColumns.TryGetValue(name.NameText, out string table))
+                {
+                    function = "xml_node_value";
+                    receiver = new List<Token> { Raw(table + ".value") };
+                }
+                string type = exist ? null : CastTypeFor(args[1].First(x => x.Kind == TokenKind.String).StringValue);
+                var replacement = new List<Token> { Raw(exist ? "(xml_count(" : "CAST(" + function + "(") };
+                replacement.AddRange(receiver);
+                replacement.Add(Raw(", "));
+                replacement.AddRange(args[0]);
+                replacement.Add(Raw(exist ? ") > 0)" : ") AS " + type + ")"));
+                t.RemoveRange(start, close - start + 1);
+                t.InsertRange(start, replacement);
+
+                int isnullOpen = PrevSig(t, start), isnull = isnullOpen < 0 ? -1 : PrevSig(t, isnullOpen);
+                int comma = NextSig(t, start + replacement.Count - 1);
+                if (exist || isnull < 0 || !t[isnull].IsWord("ISNULL") || !t[isnullOpen].IsSymbol("(") || comma < 0 || !t[comma].IsSymbol(",")) continue;
+                t.Insert(MatchingParen(t, isnullOpen) + 1, Raw(" AS " + type + ")"));
+                t.Insert(isnull, Raw("CAST("));
+            }
+        }
+
+        /// <summary>
+        /// Whether t[i] is the name of the xml method <paramref name="method"/> (x.method(…)); gives where
+        /// its receiver x starts (a name, a.b, @var, or f(…) / (…)) and its parentheses.
+        /// </summary>
+        private static bool IsXmlMethod(List<Token> t, int i, string method, out int start, out int open, out int close)
+        {
+            start = open = close = -1;
+            if (!t[i].IsWord(method)) return false;
+            int dot = PrevSig(t, i), end = dot < 0 ? -1 : PrevSig(t, dot);
+            open = NextSig(t, i);
+            if (end < 0 || !t[dot].IsSymbol(".") || open < 0 || !t[open].IsSymbol("(")) return false;
+            close = MatchingParen(t, open);
+            if (t[end].IsSymbol(")"))
+            {
+                int depth = 0;
+                for (start = end; start >= 0; start--)
+                {
+                    if (t[start].IsSymbol(")")) depth++;
+                    else if (t[start].IsSymbol("(") && --depth == 0) break;
+                }
+                if (start > 0 && t[start - 1].Kind == TokenKind.Word) start--; // convert(xml, col).value(…)
+            }
+            else
+            {
+                start = end;
+                for (int p = PrevSig(t, start), q = p < 0 ? -1 : PrevSig(t, p);
+                     q >= 0 && t[p].IsSymbol(".") && t[q].Kind is TokenKind.Word or TokenKind.QuotedName; p = PrevSig(t, q), q = p < 0 ? -1 : PrevSig(t, p))
+                    start = q;
+            }
+            return start >= 0 && close >= 0;
         }
 
         private static void RemoveTableHints(List<Token> t)
