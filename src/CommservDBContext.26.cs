@@ -162,19 +162,19 @@ namespace GALLANIX.WebServer.Services
         {
             //Create a share information object
             ShareInfo share = new ShareInfo();
-            // Each output parameter is seeded with a value of its expected type through
-            // AddWithValue, and the casts below rely on those types. The o_directory value 1 maps
-            // to true, and any other value maps to false.
+            // Each int output is seeded with a value of its type through AddWithValue, and the
+            // casts below rely on it; the string outputs are NVarChar(max). The o_directory value 1
+            // maps to true, and any other value maps to false.
             SqlCommand sqlCmd = new SqlCommand("AppSharingGetSharedFolderInfo");
             sqlCmd.CommandType = System.Data.CommandType.StoredProcedure;
             sqlCmd.Parameters.AddWithValue("i_shareId", shareId);
-            SqlParameter sharePath = sqlCmd.Parameters.AddWithValue("io_sharePath", "");
+            SqlParameter sharePath = sqlCmd.Parameters.Add("io_sharePath", SqlDbType.NVarChar, -1);
             sharePath.Direction = System.Data.ParameterDirection.Output;
-            SqlParameter shareName = sqlCmd.Parameters.AddWithValue("o_shareName", "");
+            SqlParameter shareName = sqlCmd.Parameters.Add("o_shareName", SqlDbType.NVarChar, -1);
             shareName.Direction = System.Data.ParameterDirection.Output;
             SqlParameter clientId = sqlCmd.Parameters.AddWithValue("o_clientId", 0);
             clientId.Direction = System.Data.ParameterDirection.Output;
-            SqlParameter clientName = sqlCmd.Parameters.AddWithValue("o_clientName", "");
+            SqlParameter clientName = sqlCmd.Parameters.Add("o_clientName", SqlDbType.NVarChar, -1);
             clientName.Direction = System.Data.ParameterDirection.Output;
             SqlParameter appTypeId = sqlCmd.Parameters.AddWithValue("o_appTypeId", 0);
             appTypeId.Direction = System.Data.ParameterDirection.Output;
@@ -182,9 +182,9 @@ namespace GALLANIX.WebServer.Services
             subclientId.Direction = System.Data.ParameterDirection.Output;
             SqlParameter userId = sqlCmd.Parameters.AddWithValue("o_userId", 0);
             userId.Direction = System.Data.ParameterDirection.Output;
-            SqlParameter userName = sqlCmd.Parameters.AddWithValue("o_userName", "");
+            SqlParameter userName = sqlCmd.Parameters.Add("o_userName", SqlDbType.NVarChar, -1);
             userName.Direction = System.Data.ParameterDirection.Output;
-            SqlParameter userGUID = sqlCmd.Parameters.AddWithValue("o_userGuid", "");
+            SqlParameter userGUID = sqlCmd.Parameters.Add("o_userGuid", SqlDbType.NVarChar, -1);
             userGUID.Direction = System.Data.ParameterDirection.Output;
             SqlParameter status = sqlCmd.Parameters.AddWithValue("o_status", 0);
             status.Direction = System.Data.ParameterDirection.Output;
@@ -196,8 +196,9 @@ namespace GALLANIX.WebServer.Services
             directory.Direction = System.Data.ParameterDirection.Output;
             SqlParameter sharedBy = sqlCmd.Parameters.AddWithValue("o_sharedBy", 0);
             sharedBy.Direction = System.Data.ParameterDirection.Output;
-            SqlParameter xmlConfig = sqlCmd.Parameters.AddWithValue("o_xmlConfig", "");
-            sharedBy.Direction = System.Data.ParameterDirection.Output;
+            SqlParameter xmlConfig = sqlCmd.Parameters.Add("o_xmlConfig", SqlDbType.Xml);
+            xmlConfig.Direction = System.Data.ParameterDirection.Output;
+            ExecuteStoredProcedure(sqlCmd);
             //Assign the shareinfo attributes
             share.shareId = shareId;
             share.shareName = (string)shareName.Value;
@@ -213,7 +214,7 @@ namespace GALLANIX.WebServer.Services
             share.ciEnabled = (int)ciEnabled.Value;
             share.cloudId = (int)cloudId.Value;
             share.directory = ((int)directory.Value == 1) ? true : false;
-            share.xmlConfig = (XElement)xmlConfig.Value;
+            share.xmlConfig = XElement.Parse((string)xmlConfig.Value);
             share.sharedBy = (int)sharedBy.Value;
             return share;
         }

@@ -18,7 +18,7 @@ namespace GALLANIX.WebServer.Services
         public void AppValidatePlanTypeForSubclient(int userId, int localeId, Int32? subclientId, int PlanSubtype, ref Int32? planId, ref String planName,
       ref Int32? planOwnerId, ref Int32? MAServerPlanClientId, ref Int32? isMAHavePrerequisitePackage, ref Int32? associatedDCPlanId, ref Int32? errCode, ref String errMsg)
         {
-            SqlCommand cmd = new SqlCommand("AppPlanUpdateV2");
+            SqlCommand cmd = new SqlCommand("AppValidatePlanTypeForSubclient");
             cmd.Parameters.AddWithValue("@i_userId", userId);
             cmd.Parameters.AddWithValue("@i_localeId", localeId);
             cmd.Parameters.AddWithValue("@i_subclientId", subclientId);
@@ -29,7 +29,7 @@ namespace GALLANIX.WebServer.Services
             SqlParameter planIdPara = new SqlParameter() { ParameterName = "@o_planId", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.Int, Value = planId };
             cmd.Parameters.Add(planIdPara);
 
-            SqlParameter planNamePara = new SqlParameter() { ParameterName = "@o_planName", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.NVarChar };
+            SqlParameter planNamePara = new SqlParameter() { ParameterName = "@o_planName", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.NVarChar, Size = 1024 };
             cmd.Parameters.Add(planNamePara);
 
             SqlParameter planOwnerIdPara = new SqlParameter() { ParameterName = "@o_planOwnerId", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.Int };
@@ -48,7 +48,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(errCodePara);
 
 
-            SqlParameter errMsgPara = new SqlParameter() { ParameterName = "@o_errString ", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.NVarChar };
+            SqlParameter errMsgPara = new SqlParameter() { ParameterName = "@o_errString ", Direction = ParameterDirection.Output, SqlDbType = SqlDbType.NVarChar, Size = 1024 };
             // associatedDCPlanIdPara is added after errCodePara even though it is created first.
             // Parameter order only matters if the procedure binds by position.
             cmd.Parameters.Add(associatedDCPlanIdPara);
@@ -166,7 +166,7 @@ namespace GALLANIX.WebServer.Services
             var cmd = new SqlCommand("AppWebEditPendingFileSet");
             cmd.Parameters.Add(new SqlParameter { ParameterName = "@i_xmlText", SqlDbType = SqlDbType.Xml, Value = xmlString });
             SqlParameter errCodePara = new SqlParameter { ParameterName = "@o_errCode", SqlDbType = SqlDbType.Int, Direction = ParameterDirection.Output };
-            SqlParameter errMsgPara = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Direction = ParameterDirection.Output };
+            SqlParameter errMsgPara = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Direction = ParameterDirection.Output, Size = -1 };
             cmd.Parameters.Add(errCodePara);
             cmd.Parameters.Add(errMsgPara);
             ExecuteStoredProcedure(cmd);
@@ -186,7 +186,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter { ParameterName = "@i_userId", SqlDbType = SqlDbType.Int, Value = userId });
             SqlParameter xmlPara = new SqlParameter { ParameterName = "@xmlString", SqlDbType = SqlDbType.Xml, Direction = ParameterDirection.Output };
             SqlParameter errCodePara = new SqlParameter { ParameterName = "@o_errCode", SqlDbType = SqlDbType.Int, Direction = ParameterDirection.Output };
-            SqlParameter errMsgPara = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Direction = ParameterDirection.Output };
+            SqlParameter errMsgPara = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Direction = ParameterDirection.Output, Size = -1 };
             cmd.Parameters.Add(xmlPara);
             cmd.Parameters.Add(errCodePara);
             cmd.Parameters.Add(errMsgPara);

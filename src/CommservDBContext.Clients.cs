@@ -290,9 +290,9 @@ namespace GALLANIX.WebServer.Services
                 FROM dbo.SplitIDString(@clientIds) Clients
                 LEFT JOIN APP_Client CL ON CL.id = CAST(Clients._ID AS INT)
                 LEFT JOIN simOperatingSystem OS ON OS.id = CL.simOperatingSystemId
-                OUTER APPLY (SELECT TOP 1 1 AS isInstalled FROM simInstalledPackages
-                             WHERE ClientId = CL.id AND simPackageId IN (702, 1101)) FS";
-            DataTable table = ExecuteSelect(query, ("@clientIds", clientIds ?? string.Empty));
+                LEFT JOIN (SELECT DISTINCT ClientId, 1 AS isInstalled FROM simInstalledPackages
+                           WHERE simPackageId IN (@fsPackageId1, @fsPackageId2)) FS ON FS.ClientId = CL.id";
+            DataTable table = ExecuteSelect(query, ("@clientIds", clientIds ?? string.Empty), ("@fsPackageId1", 702), ("@fsPackageId2", 1101));
             Logger.Write(Severity.Verbose, $"Epic server validation for clients [{clientIds}] returned [{table.Rows.Count}] rows");
             return table;
         }

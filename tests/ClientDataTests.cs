@@ -6,7 +6,7 @@ namespace GALLANIX.WebServer.Services.Tests
     /// <summary>
     /// Data contexts of alerts, smart folders, browse, clients, cloud connector, REST API settings,
     /// companies, e-mail templates, firewall, agent entities, SQL agent and index tags, over the
-    /// rows of stubs/Servers/Seed/commserv.clients.sql.
+    /// rows of stubs/Servers/Seed/commserv.clients.sql (pending web edit files: commserv.share.sql).
     /// </summary>
     public class ClientDataTests
     {
@@ -128,6 +128,22 @@ namespace GALLANIX.WebServer.Services.Tests
 
             Assert.Equal(new[] { ("fileserver10001", "fs10001.example.test"), ("sqlhost10002", "sql10002.example.test") },
                 members.Select(m => (m.clientName, m.hostName)));
+        }
+
+        [Fact]
+        public void J27_AppWebEditPendingFileSet_then_Get_returns_what_was_set()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+            var file = (ApiMsg.EdgeWebEditFileInfo)XMLDecoder.ReadXml("<Api_EdgeWebEditFileInfo filePath=\"/Docs/plan.docx\">"
+                + "<processinginstructioninfo><user userId=\"16002\"/></processinginstructioninfo></Api_EdgeWebEditFileInfo>", new ApiMsg.EdgeWebEditFileInfo());
+
+            var set = entities.AppWebEditPendingFileSet(file);
+            var (got, errorCode, errString) = entities.AppWebEditPendingFileGet(16002);
+
+            Assert.Equal((0, ""), set);
+            Assert.Equal((0, ""), (errorCode, errString));
+            Assert.Equal(XMLEncoder.encode(file), XMLEncoder.encode(got));
         }
 
         [Fact]

@@ -2,7 +2,7 @@ namespace GALLANIX.WebServer.Services.Tests
 {
     /// <summary>
     /// Data jobs J21, J32, J34, J36-J39, J42, J43 and J46-J49 over the rows of
-    /// stubs/Servers/Seed/commserv.users.sql (ids 12000-12999).
+    /// stubs/Servers/Seed/commserv.users.sql (ids 12000-12999; shared folders: commserv.share.sql).
     /// </summary>
     public class UserDataTests
     {
@@ -126,6 +126,20 @@ namespace GALLANIX.WebServer.Services.Tests
             int workflowId = utilities.GetWorkflowIdForName("J46 Approve Laptop");
 
             Assert.Equal(12041, workflowId);
+        }
+
+        [Fact]
+        public void J46_AppSharingGetSharedFolderInfo_answers_a_seeded_share()
+        {
+            using var host = Harness.BuildHost();
+            var utilities = host.Resolve<ICVTaskMgrUtilDBContext>();
+
+            var share = utilities.AppSharingGetSharedFolderInfo(16001);
+
+            Assert.Equal(("Team Docs", @"\\fs16001\docs\team", 16001, "j46-fileserver", 33, 16001), (share.shareName, share.sharePath, share.clientId, share.clientName, share.apptypeId, share.subclientId));
+            Assert.Equal((16001, "j46.owner", "A1E0B8F4-0000-4000-8000-000000016001"), (share.userId, share.userName, share.userGUID));
+            Assert.Equal((1, 1, 16001, true, 16001), (share.status, share.ciEnabled, share.cloudId, share.directory, share.sharedBy));
+            Assert.Equal("1", (string)share.xmlConfig.Attribute("readOnly"));
         }
 
         [Fact]
