@@ -17,7 +17,8 @@ CREATE TABLE APP_Client (
     specialClientFlags  INT NOT NULL DEFAULT 0,
     jobResultDir        NVARCHAR(1024),
     cvdPort             INT NOT NULL DEFAULT 8400,
-    evmgrcPort          INT NOT NULL DEFAULT 8403
+    evmgrcPort          INT NOT NULL DEFAULT 8403,
+    simOperatingSystemId INT NOT NULL DEFAULT 0
 );
 
 INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status) VALUES

@@ -21,7 +21,8 @@ INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, subcl
 CREATE TABLE IF NOT EXISTS APP_IDAName (
     id         INT PRIMARY KEY,
     clientId   INT NOT NULL,
-    appTypeId  INT NOT NULL
+    appTypeId  INT NOT NULL,
+    status     INT NOT NULL DEFAULT 0
 );
 
 INSERT INTO APP_IDAName (id, clientId, appTypeId) VALUES

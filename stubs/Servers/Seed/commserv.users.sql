@@ -115,6 +115,7 @@ INSERT INTO UMUsers (id, login, name, email, userGuid, enabled, flags) VALUES
 CREATE TABLE IF NOT EXISTS UMUsersProp (
     componentNameId INT NOT NULL,
     attrName        NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    attrType        INT NOT NULL DEFAULT 0,
     attrVal         NVARCHAR(4000),
     created         INT NOT NULL DEFAULT 0,
     modified        INT NOT NULL DEFAULT 0

@@ -377,7 +377,7 @@ namespace StandIns.SqlServer
                     // A table variable is a temporary table named after it, dropped when the scope ends.
                     var table = new Variable { Name = part[0].Text.Substring(1), Type = "TABLE", Table = new TvpTable() };
                     string quoted = "\"" + table.Name.Replace("\"", "\"\"") + "\"";
-                    RunPlain($"CREATE TEMP TABLE {quoted} {TSqlRewriter.ToSqlite(part.Skip(k + 1), false)}");
+                    RunPlain($"CREATE TEMP TABLE {quoted} {TSqlRewriter.ToSqlite(SpacedTokens(part.Skip(k + 1)), false)}");
                     scope.TempTables.Add(quoted);
                     scope.Vars[table.Name] = table;
                     continue;

@@ -1,6 +1,7 @@
 // Part of the SQL Server stand-in (TDS over SQLite): the small T-SQL → SQLite rewrite applied to one
 // statement before SQLite runs it. It covers what the data contexts send, nothing like full T-SQL:
 //   FROM / JOIN [dbo.]f(args) of a table function   → (f's SELECT with each @parameter as (arg))
+//   OUTER APPLY (SELECT expr name, … FROM …) a      → each a.name as (SELECT expr FROM …): no lateral joins
 //   WITH (NOLOCK) / (NOLOCK) and other table hints   → removed
 //   TOP n / TOP (n)                                 → LIMIT n at the end of that SELECT
 //   ISNULL(…)                                       → IFNULL(…)
@@ -42,6 +43,7 @@ namespace StandIns.SqlServer
             RewriteFunctions(t);
             RewriteSystemVariables(t);
             RewriteTop(t);
+            RewriteOuterApply(t);
             RewriteStringConcatenation(t);
             AddMissingFromOrInto(t);
             return string.Concat(t.Select(x => x.Kind == TokenKind.String && (x.Text[0] == 'N' || x.Text[0] == 'n') ? x.Text.Substring(1) : x.Text));
@@ -318,6 +320,61 @@ namespace StandIns.SqlServer
                     else if (depth == 0 && t[j].IsSymbol(";")) { end = j; break; }
                 }
                 t.Insert(end, Raw(" LIMIT " + limit + " "));
+            }
+        }
+
+        /// <summary>
+        /// OUTER APPLY (SELECT expr [AS] name, … [FROM …]) alias: SQLite has no lateral join, so the apply
+        /// goes and each alias.name becomes the scalar subquery (SELECT expr FROM …), or (expr) without
+        /// FROM. That holds for applies of at most one row per outer row, which is what callers send.
+        /// </summary>
+        private static void RewriteOuterApply(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].IsWord("OUTER")) continue;
+                int apply = NextSig(t, i), open = apply < 0 ? -1 : NextSig(t, apply);
+                if (apply < 0 || !t[apply].IsWord("APPLY") || open < 0 || !t[open].IsSymbol("(")) continue;
+                int close = MatchingParen(t, open), select = NextSig(t, open), alias = close < 0 ? -1 : NextSig(t, close);
+                if (alias >= 0 && t[alias].IsWord("AS")) alias = NextSig(t, alias);
+                if (select < 0 || !t[select].IsWord("SELECT") || alias < 0 || t[alias].Kind is not (TokenKind.Word or TokenKind.QuotedName)) continue;
+
+                int list = NextSig(t, select), from = close, depth = 0;
+                if (t[list].IsWordIn("DISTINCT", "ALL")) list = NextSig(t, list);
+                for (int j = list; j < close && from == close; j++)
+                {
+                    if (t[j].IsSymbol("(")) depth++;
+                    else if (t[j].IsSymbol(")")) depth--;
+                    else if (depth == 0 && t[j].IsWord("FROM")) from = j;
+                }
+                var columns = new Dictionary<string, List<Token>>(StringComparer.OrdinalIgnoreCase);
+                foreach (var item in TSqlLexer.SplitOnCommas(t.GetRange(list, from - list)))
+                {
+                    var sig = TSqlLexer.Significant(item);
+                    if (sig.Count == 0 || sig[^1].Kind is not (TokenKind.Word or TokenKind.QuotedName)) continue;
+                    int end = sig.Count > 1 && sig[^2].IsWord("AS") ? sig.Count - 2
+                            : sig.Count > 1 && (sig[^2].Kind != TokenKind.Symbol || sig[^2].IsSymbol(")")) ? sig.Count - 1 : sig.Count;
+                    var expression = new List<Token> { new Token(TokenKind.Symbol, "(") };
+                    if (from < close) expression.AddRange(t.GetRange(select, list - select).Append(new Token(TokenKind.Space, " ")));
+                    expression.AddRange(sig.Take(end).SelectMany(x => new[] { x, new Token(TokenKind.Space, " ") }));
+                    if (from < close) expression.AddRange(t.GetRange(from, close - from));
+                    expression.Add(new Token(TokenKind.Symbol, ")"));
+                    columns[sig[^1].NameText] = expression;
+                }
+
+                string name = t[alias].NameText;
+                t.RemoveRange(i, alias - i + 1);
+                t.Insert(i, new Token(TokenKind.Space, " "));
+                for (int j = 0; j < t.Count; j++)
+                {
+                    if (t[j].Kind is not (TokenKind.Word or TokenKind.QuotedName) || !t[j].NameText.Equals(name, StringComparison.OrdinalIgnoreCase)) continue;
+                    int dot = NextSig(t, j), column = dot < 0 ? -1 : NextSig(t, dot);
+                    if (column < 0 || !t[dot].IsSymbol(".") || !columns.TryGetValue(t[column].NameText, out var expression)) continue;
+                    t.RemoveRange(j, column - j + 1);
+                    t.InsertRange(j, expression);
+                    j += expression.Count - 1;
+                }
+                i = -1; // the next apply, its references now in place
             }
         }
 
