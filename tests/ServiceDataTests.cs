@@ -9,7 +9,7 @@ namespace GALLANIX.WebServer.Services.Tests
     /// <summary>
     /// The services over the database (J05-J07) and the data jobs of reports, billing, cloud metrics,
     /// DR backup, favourites, the upload cache and the licence generator (J41, J52-J57), on the rows of
-    /// the "services" seed parts (ids 13000-13999).
+    /// the "services" seed parts (ids 13000-13999; a commcell read through FOR XML in cvcloud.forxml.sql).
     /// </summary>
     public class ServiceDataTests
     {
@@ -130,6 +130,19 @@ namespace GALLANIX.WebServer.Services.Tests
             var counts = metrics.GetCommcellHealthStatusCount(13001, 13001, 0);
 
             Assert.Equal(new[] { ("Good", 2), ("Warning", 1), ("Critical", 1) }, counts.Select(c => (c.Status, c.Count)));
+        }
+
+        [Fact]
+        public void J53_Cloud_metrics_give_the_details_of_a_commcell()
+        {
+            using var host = BuildCloudHost();
+            var metrics = host.Resolve<ICVReportsCVCloudDbContext>();
+
+            var commcell = XElement.Parse(XMLEncoder.encode(metrics.GetCommcellInfoByCommUniId(1, 14601)));
+
+            Assert.Equal(("14601", "R&D <lab>", "7E0F2C3D-0000-4000-8000-000000014601", "(UTC+01:00) Amsterdam, Berlin", "11.40"),
+                ((string)commcell.Attribute("commcellId"), (string)commcell.Attribute("commcellName"), (string)commcell.Attribute("commCellGUID"),
+                 (string)commcell.Attribute("timeZone"), (string)commcell.Attribute("version")));
         }
 
         [Fact]

@@ -18,27 +18,7 @@ INSERT INTO SchedHoliday (Id, StartYear, StartMonth, StartDay, EndYear, EndMonth
     (14001, 2026, 12, 25, 2026, 12, 25, 'Christmas', 2),
     (14002, 2027, 1, 1, 2027, 1, 1, 'New Year', 2);
 
--- Subclients (also backup sets and instances by their ids); more rows in commserv.storage.sql and
--- commserv.users.sql.
-CREATE TABLE APP_Application (
-    id               INT PRIMARY KEY,
-    clientId         INT NOT NULL,
-    appTypeId        INT NOT NULL,
-    instance         INT NOT NULL DEFAULT 0,
-    backupSet        INT NOT NULL DEFAULT 0,
-    appNumber        INT NOT NULL DEFAULT 0,
-    dataArchGrpId    SMALLINT NOT NULL DEFAULT 0,
-    logArchGrpId     SMALLINT NOT NULL DEFAULT 0,
-    refTime          INT NOT NULL DEFAULT 0,
-    modified         INT NOT NULL DEFAULT 0,
-    subclientName    NVARCHAR(255) COLLATE NOCASE,
-    subclientStatus  INT NOT NULL DEFAULT 0,
-    ccpId            INT NOT NULL DEFAULT 0,
-    ccpTime          INT NOT NULL DEFAULT 0,
-    GUID             UNIQUEIDENTIFIER,
-    origCCId         INT NOT NULL DEFAULT 0
-);
-
+-- Subclients (table of commserv.sql).
 INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, appNumber, dataArchGrpId, logArchGrpId, subclientName, GUID) VALUES
     (14101, 2, 33, 14101, 14101, 1, 14, 15, 'default', '0A9B1C2D-0000-4000-8000-000000014101'),
     (14102, 2, 33, 14101, 14101, 2, 14, 15, 'job results', '0A9B1C2D-0000-4000-8000-000000014102');

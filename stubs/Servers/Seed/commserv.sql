@@ -59,6 +59,26 @@ CREATE TABLE GXGlobalParam (
 
 INSERT INTO GXGlobalParam (name, value) VALUES
     ('AdvanceReportSearchClient', '');
+
+-- Subclients (also backup sets and instances by their ids); the rows are in the parts.
+CREATE TABLE APP_Application (
+    id               INT PRIMARY KEY,
+    clientId         INT NOT NULL,
+    appTypeId        INT NOT NULL,
+    instance         INT NOT NULL DEFAULT 0,
+    backupSet        INT NOT NULL DEFAULT 0,
+    appNumber        INT NOT NULL DEFAULT 0,
+    dataArchGrpId    SMALLINT NOT NULL DEFAULT 0,
+    logArchGrpId     SMALLINT NOT NULL DEFAULT 0,
+    refTime          INT NOT NULL DEFAULT 0,
+    modified         INT NOT NULL DEFAULT 0,
+    subclientName    NVARCHAR(255) COLLATE NOCASE,
+    subclientStatus  INT NOT NULL DEFAULT 0,
+    ccpId            INT NOT NULL DEFAULT 0,
+    ccpTime          INT NOT NULL DEFAULT 0,
+    GUID             UNIQUEIDENTIFIER,
+    origCCId         INT NOT NULL DEFAULT 0
+);
 GO
 
 -- The name of a client, as a result set and as an output parameter.

@@ -249,7 +249,7 @@ namespace StandIns.SqlServer
                 t.Kind == TokenKind.Variable && !t.Text.StartsWith("@@") && scope.Vars.TryGetValue(t.Text.Substring(1), out var v) && v.Table != null
                     ? new Token(TokenKind.QuotedName, $"temp.\"{v.Name}\"")
                     : t);
-            string sql = TSqlRewriter.ToSqlite(tokens, tableFunctions: _store.TableFunctions);
+            string sql = TSqlRewriter.ToSqlite(tokens, tableFunctions: _store.TableFunctions, xmlFunctions: _store.XmlFunctions);
             bool inProc = scope.Depth > 0;
             _store.Execute(sql, scope.Lookup, rs => _sink.ResultSet(rs, inProc), (n, cmd) => _sink.RowsAffected(n, cmd, inProc));
         }
@@ -296,6 +296,7 @@ namespace StandIns.SqlServer
                 _store.TableFunctions[name] = new TableFunction(parameters, bodyTokens);
             else
                 _store.DefineFunction(name, parameters, TSqlRewriter.ToSqlite(bodyTokens, false, _store.TableFunctions));
+            if (sig[returns + 1].IsWord("XML")) _store.XmlFunctions.Add(name);
         }
 
         private void Drop(List<Token> sig)

@@ -27,6 +27,9 @@ namespace StandIns.SqlServer
         public Dictionary<string, TableTypeDefinition> TableTypes { get; } = new(StringComparer.OrdinalIgnoreCase);
         public Dictionary<string, TableFunction> TableFunctions { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>Scalar functions declared RETURNS XML: FOR XML PATH puts their values in unescaped.</summary>
+        public HashSet<string> XmlFunctions { get; } = new(StringComparer.OrdinalIgnoreCase);
+
         public SqlStore(string name)
         {
             Name = name;
@@ -57,6 +60,13 @@ namespace StandIns.SqlServer
                 if (xml == null || xpath == null) return 0;
                 var result = Navigator(xml).Evaluate(xpath);
                 return result is XPathNodeIterator nodes ? nodes.Count : Convert.ToInt64(result, System.Globalization.CultureInfo.InvariantCulture);
+            }, isDeterministic: true);
+
+            // FOR XML PATH: xml_escape(value, 0) as element text, xml_escape(value, 1) as an attribute value.
+            _connection.CreateFunction<string, long, string>("xml_escape", (value, attribute) =>
+            {
+                var text = value?.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\r", "&#x0D;");
+                return attribute == 0 ? text : text?.Replace("\"", "&quot;").Replace("\n", "&#x0A;").Replace("\t", "&#x09;");
             }, isDeterministic: true);
 
             // A few T-SQL built-ins SQLite lacks.

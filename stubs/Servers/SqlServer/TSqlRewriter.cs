@@ -13,10 +13,11 @@
 //   'a' + x (a string literal beside +)             → 'a' || x
 //   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
 //   (SELECT …) as a whole statement                 → SELECT …
+//   SELECT … FOR XML PATH(…)                        → one string built by SQLite (TSqlRewriter.ForXml.cs)
 // Square brackets are left alone: SQLite accepts them.
 namespace StandIns.SqlServer
 {
-    internal static class TSqlRewriter
+    internal static partial class TSqlRewriter
     {
         private static readonly HashSet<string> TableHints = new(StringComparer.OrdinalIgnoreCase)
         {
@@ -30,13 +31,15 @@ namespace StandIns.SqlServer
 
         /// <summary>Rewrites a statement, or (with <paramref name="isStatement"/> false) an expression.</summary>
         public static string ToSqlite(IEnumerable<Token> statement, bool isStatement = true,
-                                      IReadOnlyDictionary<string, TableFunction> tableFunctions = null)
+                                      IReadOnlyDictionary<string, TableFunction> tableFunctions = null,
+                                      IReadOnlySet<string> xmlFunctions = null)
         {
             var t = statement.ToList();
             if (isStatement) StripStatementParentheses(t);
             InlineTableFunctions(t, tableFunctions);
             RemoveTableHints(t);
             RemoveSchemaPrefixes(t);
+            RewriteForXml(t, xmlFunctions);
             RemoveMaxLengths(t);
             RewriteFunctions(t);
             RewriteSystemVariables(t);
