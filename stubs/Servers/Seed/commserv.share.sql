@@ -4,11 +4,6 @@
 
 -- J17 clients with their operating system: 16001 has a file system package, 16002 is deleted
 -- (status 0x4) though it has one, 16003 (the media agent of plan 16001) has another package only.
-CREATE TABLE IF NOT EXISTS simOperatingSystem (
-    id      INT PRIMARY KEY,
-    Type    NVARCHAR(64)
-);
-
 INSERT INTO simOperatingSystem (id, Type) VALUES
     (16001, 'Windows'),
     (16002, 'Unix');
@@ -50,15 +45,6 @@ INSERT INTO App_SharedFolder (id, shareName, sharePath, subclientId, userId, sta
     (16001, 'Team Docs', '\\fs16001\docs\team', 16001, 16001, 1, 1, 16001, 1, 16001, '<ShareBrowseInfo readOnly="1"/>');
 
 -- J27 plans and the plan applied on a subclient.
-CREATE TABLE App_Plan (
-    id              INT PRIMARY KEY,
-    name            NVARCHAR(1024),
-    subtype         INT NOT NULL,
-    ownerId         INT NOT NULL DEFAULT 0,
-    mediaAgentId    INT NOT NULL DEFAULT 0,
-    dcPlanId        INT NOT NULL DEFAULT 0
-);
-
 INSERT INTO App_Plan (id, name, subtype, ownerId, mediaAgentId, dcPlanId) VALUES
     (16001, 'j27-server-plan', 16, 16001, 16003, 16002),
     (16002, 'j27-dc-plan', 17, 16001, 0, 0);

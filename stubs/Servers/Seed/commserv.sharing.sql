@@ -106,14 +106,6 @@ INSERT INTO UMSecurityAssociations (userId, entityType, entityId, permissionId) 
 -- file system; 'new'/'any' versions fit every version of that type), installed packages, agents
 -- (status bit 2: deleted), default subclients (subclientStatus and backup set status bit 8) and
 -- backup sets with archiving on.
-CREATE TABLE simOperatingSystem (
-    id            INT PRIMARY KEY,
-    Type          NVARCHAR(64) COLLATE NOCASE,
-    SubType       NVARCHAR(64) COLLATE NOCASE,
-    Version       NVARCHAR(64) COLLATE NOCASE,
-    PlatformType  NVARCHAR(64) COLLATE NOCASE
-);
-
 INSERT INTO simOperatingSystem (id, Type, SubType, Version, PlatformType) VALUES
     (17001, 'Windows', 'Server', '2019', 'x64'),
     (17002, 'Windows', 'Server', 'new', 'Any'),
@@ -150,22 +142,9 @@ INSERT INTO APP_IDAName (id, clientId, appTypeId, status) VALUES
     (17001, 17001, 33, 0),
     (17002, 17002, 29, 2);
 
-CREATE TABLE APP_BackupSetName (
-    id      INT PRIMARY KEY,
-    name    NVARCHAR(255) COLLATE NOCASE,
-    status  INT NOT NULL DEFAULT 0
-);
-
 INSERT INTO APP_BackupSetName (id, name, status) VALUES
     (17001, 'defaultBackupSet', 8),
     (17002, 'defaultBackupSet', 8);
-
-CREATE TABLE APP_BackupsetProp (
-    componentNameId  INT NOT NULL,
-    attrName         NVARCHAR(255) COLLATE NOCASE NOT NULL,
-    attrVal          NVARCHAR(4000),
-    modified         INT NOT NULL DEFAULT 0
-);
 
 INSERT INTO APP_BackupsetProp (componentNameId, attrName, attrVal, modified) VALUES
     (17001, 'Is archiving enabled', '1', 0);
@@ -175,12 +154,6 @@ INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, appNu
     (17002, 17002, 29, 17002, 17002, 1, 'default', 8, '0A9B1C2D-0000-4000-8000-000000017002');
 
 -- Plans and the plans derived from them (parentId 0: a base plan).
-CREATE TABLE App_Plan (
-    id        INT PRIMARY KEY,
-    name      NVARCHAR(255) COLLATE NOCASE NOT NULL,
-    parentId  INT NOT NULL DEFAULT 0
-);
-
 INSERT INTO App_Plan (id, name, parentId) VALUES
     (17001, 'Server plan', 0),
     (17002, 'Server plan gold', 17001),

@@ -60,6 +60,26 @@ CREATE TABLE GXGlobalParam (
 
 INSERT INTO GXGlobalParam (name, value) VALUES
     ('AdvanceReportSearchClient', '');
+
+-- Subclients (also backup sets and instances by their ids); the rows are in the parts.
+CREATE TABLE APP_Application (
+    id               INT PRIMARY KEY,
+    clientId         INT NOT NULL,
+    appTypeId        INT NOT NULL,
+    instance         INT NOT NULL DEFAULT 0,
+    backupSet        INT NOT NULL DEFAULT 0,
+    appNumber        INT NOT NULL DEFAULT 0,
+    dataArchGrpId    SMALLINT NOT NULL DEFAULT 0,
+    logArchGrpId     SMALLINT NOT NULL DEFAULT 0,
+    refTime          INT NOT NULL DEFAULT 0,
+    modified         INT NOT NULL DEFAULT 0,
+    subclientName    NVARCHAR(255) COLLATE NOCASE,
+    subclientStatus  INT NOT NULL DEFAULT 0,
+    ccpId            INT NOT NULL DEFAULT 0,
+    ccpTime          INT NOT NULL DEFAULT 0,
+    GUID             UNIQUEIDENTIFIER,
+    origCCId         INT NOT NULL DEFAULT 0
+);
 GO
 
 -- The name of a client, as a result set and as an output parameter.
@@ -95,3 +115,39 @@ AS RETURN (WITH RECURSIVE split (id, rest) AS (SELECT '', @ids || ','
                                                FROM split WHERE rest <> '')
            SELECT CAST(id AS INT) AS _ID FROM split WHERE id <> '')
 GO
+
+-- Tables that several seed parts fill.
+CREATE TABLE simOperatingSystem (
+    id            INT PRIMARY KEY,
+    Type          NVARCHAR(64) COLLATE NOCASE,
+    SubType       NVARCHAR(64) COLLATE NOCASE,
+    Version       NVARCHAR(64) COLLATE NOCASE,
+    PlatformType  NVARCHAR(64) COLLATE NOCASE
+);
+
+CREATE TABLE APP_BackupSetName (
+    id        INT PRIMARY KEY,
+    name      NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    instance  INT NOT NULL DEFAULT 0,
+    status    INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE APP_BackupSetProp (
+    componentNameId  INT NOT NULL,
+    attrName         NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    attrVal          NVARCHAR(4000),
+    modified         INT NOT NULL DEFAULT 0
+);
+
+-- Plans (flag 0x04: deleted; parentId 0: a base plan, else the plan it derives from).
+CREATE TABLE APP_Plan (
+    id            INT PRIMARY KEY,
+    name          NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    type          INT NOT NULL DEFAULT 0,
+    subtype       INT NOT NULL DEFAULT 0,
+    flag          INT NOT NULL DEFAULT 0,
+    parentId      INT NOT NULL DEFAULT 0,
+    ownerId       INT NOT NULL DEFAULT 0,
+    mediaAgentId  INT NOT NULL DEFAULT 0,
+    dcPlanId      INT NOT NULL DEFAULT 0
+);

@@ -299,7 +299,7 @@ namespace StandIns.SqlServer
 
         private void RunSqlite(List<Token> statement, Scope scope)
         {
-            string sql = TSqlRewriter.ToSqlite(WithTables(statement, scope), tableFunctions: _store.TableFunctions);
+            string sql = TSqlRewriter.ToSqlite(WithTables(statement, scope), tableFunctions: _store.TableFunctions, xmlFunctions: _store.XmlFunctions);
             bool inProc = scope.Depth > 0;
             _store.Execute(sql, scope.Lookup, rs => _sink.ResultSet(rs, inProc), (n, cmd) => _sink.RowsAffected(n, cmd, inProc));
         }
@@ -346,6 +346,7 @@ namespace StandIns.SqlServer
                 _store.TableFunctions[name] = new TableFunction(parameters, bodyTokens);
             else
                 _store.DefineFunction(name, parameters, TSqlRewriter.ToSqlite(bodyTokens, false, _store.TableFunctions));
+            if (sig[returns + 1].IsWord("XML")) _store.XmlFunctions.Add(name);
         }
 
         private void Drop(List<Token> sig)
