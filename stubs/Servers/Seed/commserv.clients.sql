@@ -73,12 +73,15 @@ INSERT INTO APP_CommCell (id, clientId, csGUID, aliasName, number) VALUES
 CREATE TABLE IF NOT EXISTS LicCSL (
     id          INT PRIMARY KEY,
     CommCellId  INT NOT NULL,
-    OEMId       INT NOT NULL
+    OEMId       INT NOT NULL,
+    MachineId   INT NOT NULL DEFAULT 0,
+    EncLicKey   NVARCHAR(4000)
 );
 
-INSERT INTO LicCSL (id, CommCellId, OEMId) VALUES
-    (10001, 10001, 1),
-    (10002, 10001, 119);
+-- MachineId is the licensed IPv4 address packed into an INT (192.0.2.10 on the newest row).
+INSERT INTO LicCSL (id, CommCellId, OEMId, MachineId, EncLicKey) VALUES
+    (10001, 10001, 1, 0, NULL),
+    (10002, 10001, 119, -1073741302, 'ENC-LIC-10002');
 
 INSERT INTO GXGlobalParam (name, value, created) VALUES
     ('CommServeInstallDate', '2020-01-01', 1577836800);
@@ -93,7 +96,10 @@ INSERT INTO GXGlobalParam (name, value, modified) VALUES
 CREATE TABLE IF NOT EXISTS UMDSProviders (
     id          INT PRIMARY KEY,
     hostName    NVARCHAR(255) COLLATE NOCASE,
-    domainName  NVARCHAR(255) COLLATE NOCASE
+    domainName  NVARCHAR(255) COLLATE NOCASE,
+    serviceType INT NOT NULL DEFAULT 0,
+    ownerCompany INT NOT NULL DEFAULT 0,
+    guid        UNIQUEIDENTIFIER
 );
 
 INSERT INTO UMDSProviders (id, hostName, domainName) VALUES

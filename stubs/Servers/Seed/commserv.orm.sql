@@ -157,7 +157,9 @@ CREATE TABLE TM_RunTime (
 );
 
 INSERT INTO TM_RunTime (RunTimeId, PatternId, Occurence, NextRunTime, NextTime) VALUES
-    (14241, 14221, 1, '2026-01-01 21:00:00', 1767301200);
+    (14241, 14221, 1, '2026-01-01 21:00:00', 1767301200),
+    (18001, 18000, 1, '2037-01-01 21:00:00', 2114456400),
+    (18002, 18000, 2, '2037-01-02 21:00:00', 2114542800);
 
 CREATE TABLE TM_RunTimeAssoc (
     RunTimeAssocId  INT PRIMARY KEY,
@@ -170,8 +172,10 @@ CREATE TABLE TM_RunTimeAssoc (
     JobStartTime    INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO TM_RunTimeAssoc (RunTimeAssocId, RunTimeId, TimeZoneNames, NextRunTime) VALUES
-    (14251, 14241, '(UTC) Coordinated Universal Time', '2026-01-01 21:00:00');
+INSERT INTO TM_RunTimeAssoc (RunTimeAssocId, RunTimeId, TimeZoneNames, NextRunTime, Processed) VALUES
+    (14251, 14241, '(UTC) Coordinated Universal Time', '2026-01-01 21:00:00', 0),
+    (18011, 18001, '(UTC) Coordinated Universal Time', '2037-01-01 21:00:00', 1),
+    (18012, 18002, '(UTC) Coordinated Universal Time', '2037-01-02 21:00:00', 0);
 
 -- Options a subtask may set (by XPath) and the values subtasks set.
 CREATE TABLE TM_StaticTaskOption (

@@ -17,23 +17,27 @@ CREATE TABLE APP_Client (
     specialClientFlags  INT NOT NULL DEFAULT 0,
     jobResultDir        NVARCHAR(1024),
     cvdPort             INT NOT NULL DEFAULT 8400,
-    evmgrcPort          INT NOT NULL DEFAULT 8403
+    evmgrcPort          INT NOT NULL DEFAULT 8403,
+    simOperatingSystemId INT NOT NULL DEFAULT 0,
+    csHostName          NVARCHAR(255) COLLATE NOCASE,
+    releaseId           INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status) VALUES
-    (2, 'commserve', 'CommServe', 'commserve.example.test', '5A1B2C3D-0000-4000-8000-000000000002', 4096),
-    (3, 'webserver', 'Web Server', 'webserver.example.test', '5A1B2C3D-0000-4000-8000-000000000003', 4096);
+INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status, csHostName, releaseId) VALUES
+    (2, 'commserve', 'CommServe', 'commserve.example.test', '5A1B2C3D-0000-4000-8000-000000000002', 4096, 'cs.example.test', 16),
+    (3, 'webserver', 'Web Server', 'webserver.example.test', '5A1B2C3D-0000-4000-8000-000000000003', 4096, NULL, 0);
 
 CREATE TABLE APP_CommCell (
     id          INT PRIMARY KEY,
     clientId    INT NOT NULL,
     csGUID      UNIQUEIDENTIFIER,
     aliasName   NVARCHAR(255) COLLATE NOCASE,
-    number      INT NOT NULL DEFAULT 0
+    number      INT NOT NULL DEFAULT 0,
+    ccOpMode    INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO APP_CommCell (id, clientId, csGUID, aliasName, number) VALUES
-    (2, 2, '7E0F2C3D-0000-4000-8000-000000000001', 'commserve', 1);
+INSERT INTO APP_CommCell (id, clientId, csGUID, aliasName, number, ccOpMode) VALUES
+    (2, 2, '7E0F2C3D-0000-4000-8000-000000000001', 'commserve', 1, 1);
 
 CREATE TABLE UMUsers (
     id              INT PRIMARY KEY,
@@ -44,7 +48,9 @@ CREATE TABLE UMUsers (
     enabled         INT NOT NULL DEFAULT 1,
     flags           INT NOT NULL DEFAULT 0,
     umDSproviderId  INT NOT NULL DEFAULT 0,
-    credSetTime     DATETIME
+    credSetTime     DATETIME,
+    password        NVARCHAR(255),
+    origUserGuid    NVARCHAR(64) COLLATE NOCASE
 );
 
 INSERT INTO UMUsers (id, login, name, email, userGuid, enabled, flags, credSetTime) VALUES

@@ -107,11 +107,14 @@ INSERT INTO DM2AnalyticsJob (jobId, clientId) VALUES
 -- A distributed system client group and its clients (APP_ClientGroupAssoc of commserv.clients.sql).
 CREATE TABLE APP_ClientGroup (
     id    INT PRIMARY KEY,
-    name  NVARCHAR(255) COLLATE NOCASE NOT NULL
+    name  NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    flag  INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO APP_ClientGroup (id, name) VALUES
-    (11000, 'index-servers');
+-- Flag bit 0x2000000 marks the Edge Clients group.
+INSERT INTO APP_ClientGroup (id, name, flag) VALUES
+    (11000, 'index-servers', 0),
+    (18001, 'Edge Clients', 33554432);
 
 INSERT INTO APP_ClientGroupAssoc (clientGroupId, clientId) VALUES
     (11000, 11000),

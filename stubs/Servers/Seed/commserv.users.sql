@@ -115,15 +115,18 @@ INSERT INTO UMUsers (id, login, name, email, userGuid, enabled, flags) VALUES
 CREATE TABLE IF NOT EXISTS UMUsersProp (
     componentNameId INT NOT NULL,
     attrName        NVARCHAR(255) COLLATE NOCASE NOT NULL,
+    attrType        INT NOT NULL DEFAULT 0,
     attrVal         NVARCHAR(4000),
     created         INT NOT NULL DEFAULT 0,
     modified        INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO UMUsersProp (componentNameId, attrName, attrVal, created) VALUES
-    (12011, 'Share Id', '12050', 1767225600),
-    (12012, 'Share Id', '12050', 1767312000),
-    (12013, 'Share Id', '12051', 1767398400);
+INSERT INTO UMUsersProp (componentNameId, attrName, attrType, attrVal, created) VALUES
+    (12011, 'Share Id', 1, '12050', 1767225600),
+    (12012, 'Share Id', 1, '12050', 1767312000),
+    (12013, 'Share Id', 1, '12051', 1767398400),
+    (18001, 'Object ID', 1, 'object-18001', 1767225600),
+    (18001, 'UploadUsageQuota', 7, '100', 1767225600);
 
 -- J46 task manager utilities: workflow definitions (flag bit 1: deleted).
 CREATE TABLE IF NOT EXISTS WF_Definition (

@@ -75,8 +75,18 @@ namespace StandIns.SqlServer
             }, isDeterministic: false);
             _connection.CreateFunction<string>("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), isDeterministic: false);
             _connection.CreateFunction<string, long?>("len", s => s?.TrimEnd(' ').Length, isDeterministic: true);
+            _connection.CreateFunction<string, string, string, long?>("datediff", (part, start, end) => start == null || end == null ? null
+                : Ticks(end) / DatePartTicks[part] - Ticks(start) / DatePartTicks[part], isDeterministic: true);
             _connection.CreateFunction<string, string, long>("charindex", (find, s) => s == null || find == null ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
         }
+
+        /// <summary>DATEDIFF's date parts of fixed length: it counts the boundaries of the part crossed.</summary>
+        private static readonly Dictionary<string, long> DatePartTicks = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ["day"] = TimeSpan.TicksPerDay, ["hour"] = TimeSpan.TicksPerHour, ["minute"] = TimeSpan.TicksPerMinute, ["second"] = TimeSpan.TicksPerSecond,
+        };
+
+        private static long Ticks(string date) => DateTime.Parse(date, System.Globalization.CultureInfo.InvariantCulture).Ticks;
 
         public void DefineFunction(string name, string[] parameters, string expression)
         {

@@ -8,6 +8,7 @@
 //   TOP n / TOP (n)                                 → LIMIT n at the end of that SELECT
 //   ISNULL(…)                                       → IFNULL(…)
 //   GETUTCDATE() / GETDATE() / SYSUTCDATETIME() …   → strftime('%Y-%m-%d %H:%M:%f', 'now'[, 'localtime'])
+//   DATEDIFF(hour, a, b)                            → datediff('hour', a, b) (SqlStore's function)
 //   dbo.x / [dbo].x                                 → x
 //   NVARCHAR(MAX) / VARCHAR(MAX) / VARBINARY(MAX)   → NVARCHAR / VARCHAR / VARBINARY
 //   N'…'                                            → '…'
@@ -15,6 +16,7 @@
 //   CONVERT(type, expr[, style]) / TRY_CONVERT      → CAST(expr AS type); CAST types mapped to SQLite's
 //   'a' + x (a string literal beside +)             → 'a' || x
 //   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
+//   UPDATE t SET … FROM t a … [WHERE w]             → … WHERE (w) AND t.rowid = a.rowid (a is the row updated)
 //   (SELECT …) as a whole statement                 → SELECT …
 // Square brackets are left alone: SQLite accepts them.
 namespace StandIns.SqlServer
@@ -48,6 +50,7 @@ namespace StandIns.SqlServer
             RewriteTop(t);
             RewriteStringConcatenation(t);
             AddMissingFromOrInto(t);
+            CorrelateUpdateFrom(t);
             return string.Concat(t.Select(x => x.Kind == TokenKind.String && (x.Text[0] == 'N' || x.Text[0] == 'n') ? x.Text.Substring(1) : x.Text));
         }
 
@@ -327,6 +330,12 @@ namespace StandIns.SqlServer
                         t.Insert(i, Raw(utc ? UtcNow : LocalNow));
                         break;
                     }
+                    case "DATEDIFF":
+                    {
+                        int part = NextSig(t, open);
+                        if (part >= 0 && t[part].Kind == TokenKind.Word) t[part] = new Token(TokenKind.String, "'" + t[part].Text + "'");
+                        break;
+                    }
                     case "CONVERT": case "TRY_CONVERT":
                     {
                         int close = MatchingParen(t, open);
@@ -428,6 +437,39 @@ namespace StandIns.SqlServer
                 if ((prev >= 0 && t[prev].Kind == TokenKind.String) || (next >= 0 && t[next].Kind == TokenKind.String))
                     t[i] = new Token(TokenKind.Symbol, "||");
             }
+        }
+
+        /// <summary>
+        /// SQL Server updates the rows its FROM names the target by; SQLite joins a FROM's copy of the
+        /// target as another table, so the two are tied by rowid.
+        /// </summary>
+        private static void CorrelateUpdateFrom(List<Token> t)
+        {
+            int first = NextSig(t, -1), target = first < 0 ? -1 : NextSig(t, first);
+            if (target < 0 || !t[first].IsWord("UPDATE") || t[target].Kind is not (TokenKind.Word or TokenKind.QuotedName)) return;
+            int depth = 0, from = -1, where = -1, end = t.Count;
+            for (int j = target + 1; j < t.Count; j++)
+            {
+                if (t[j].IsSymbol("(")) depth++;
+                else if (t[j].IsSymbol(")")) depth--;
+                else if (depth == 0 && t[j].IsSymbol(";")) { end = j; break; }
+                else if (depth == 0 && from < 0 && t[j].IsWord("FROM")) from = j;
+                else if (depth == 0 && from >= 0 && t[j].IsWord("WHERE")) where = j;
+            }
+            string alias = null;
+            for (int j = from + 1; from >= 0 && j < (where < 0 ? end : where) && alias == null; j++)
+            {
+                if (t[j].Kind is not (TokenKind.Word or TokenKind.QuotedName) || !t[j].NameText.Equals(t[target].NameText, StringComparison.OrdinalIgnoreCase)) continue;
+                int a = NextSig(t, j);
+                if (a >= 0 && t[a].IsWord("AS")) a = NextSig(t, a);
+                if (a >= 0 && t[a].Kind is (TokenKind.Word or TokenKind.QuotedName) && !t[a].IsWordIn("INNER", "LEFT", "RIGHT", "FULL", "CROSS", "OUTER", "JOIN", "ON", "WHERE"))
+                    alias = t[a].Text;
+            }
+            if (alias == null) return;
+            string link = $"{t[target].Text}.rowid = {alias}.rowid";
+            if (where < 0) { t.Insert(end, Raw(" WHERE " + link + " ")); return; }
+            t.Insert(end, Raw(") AND " + link + " "));
+            t.Insert(where + 1, Raw(" ("));
         }
 
         private static void AddMissingFromOrInto(List<Token> t)
