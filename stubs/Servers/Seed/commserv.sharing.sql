@@ -112,12 +112,6 @@ INSERT INTO simOperatingSystem (id, Type, SubType, Version, PlatformType) VALUES
     (17003, 'Unix', 'Linux', '8', 'x64'),
     (17004, 'Unix', 'Linux', 'any', 'x64');
 
-CREATE TABLE simPackageMap (
-    simPackageId  INT NOT NULL,
-    apptype       INT NOT NULL,
-    simOSid       INT NOT NULL
-);
-
 INSERT INTO simPackageMap (simPackageId, apptype, simOSid) VALUES
     (702, 33, 17002),
     (1101, 29, 17004);
