@@ -2,7 +2,7 @@
 // statement before SQLite runs it. It covers what the data contexts send, nothing like full T-SQL:
 //   FROM / JOIN [dbo.]f(args) of a table function   → (f's SELECT with each @parameter as (arg))
 //   x.value('path', 'type') / x.exist('path')       → CAST(xml_value(x, 'path') AS type) / (xml_count(x, 'path') > 0)
-//   FROM / JOIN / CROSS|OUTER APPLY x.nodes('path') T(c) → [LEFT] JOIN json_each(xml_nodes(x, 'path')) AS T;
+//   FROM / JOIN x.nodes('path') T(c)                → FROM / JOIN json_each(xml_nodes(x, 'path')) AS T;
 //                                                     c.value(…) → CAST(xml_node_value(T.value, …) AS type)
 //   OUTER APPLY (SELECT expr name, … FROM …) a      → each a.name as (SELECT expr FROM …): no lateral joins
 //   WITH (NOLOCK) / (NOLOCK) and other table hints   → removed
@@ -10,6 +10,7 @@
 //   ISNULL(…)                                       → IFNULL(…)
 //   GETUTCDATE() / GETDATE() / SYSUTCDATETIME() …   → strftime('%Y-%m-%d %H:%M:%f', 'now'[, 'localtime'])
 //   DATEDIFF(hour, a, b)                            → datediff('hour', a, b) (SqlStore's function)
+//   #t / CREATE TABLE #t                            → "#t" / CREATE TEMP TABLE "#t"
 //   dbo.x / [dbo].x                                 → x
 //   NVARCHAR(MAX) / VARCHAR(MAX) / VARBINARY(MAX)   → NVARCHAR / VARCHAR / VARBINARY
 //   N'…'                                            → '…'
@@ -188,12 +189,6 @@ namespace StandIns.SqlServer
                 replacement.Add(Raw(")) AS " + table));
                 t.RemoveRange(start, columnClose - start + 1);
                 t.InsertRange(start, replacement);
-                int apply = PrevSig(t, start), kind = apply < 0 ? -1 : PrevSig(t, apply);
-                if (apply >= 0 && t[apply].IsWord("APPLY") && kind >= 0 && t[kind].IsWordIn("CROSS", "OUTER"))
-                {
-                    t[kind] = Raw(t[kind].IsWord("OUTER") ? "LEFT" : "");
-                    t[apply] = Raw("JOIN");
-                }
             }
             for (int i = 0; i < t.Count; i++)
             {
