@@ -147,7 +147,7 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J27_AppWebEditPendingFileSet_then_Get_returns_what_was_set()
+        public void J27_Agent_entities_keep_the_pending_web_edit_file_of_a_user()
         {
             using var host = Harness.BuildHost();
             var entities = host.Resolve<ICVIDAEntityDbContext>();

@@ -142,7 +142,7 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
-        public void J46_AppSharingGetSharedFolderInfo_answers_a_seeded_share()
+        public void J46_Task_manager_utilities_give_the_folder_and_owner_of_a_share()
         {
             using var host = Harness.BuildHost();
             var utilities = host.Resolve<ICVTaskMgrUtilDBContext>();
