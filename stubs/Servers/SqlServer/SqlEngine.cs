@@ -253,7 +253,7 @@ namespace StandIns.SqlServer
                     if (sig.Take(5).Any(t => t.IsWordIn("PROC", "PROCEDURE"))) { DefineProcedure(statement); return; }
                     if (sig.Count > 1 && sig[1].IsWord("TYPE")) { DefineTableType(statement); return; }
                     if (sig.Count > 1 && sig[1].IsWordIn("FUNCTION")) { DefineFunction(statement, sig); return; }
-                    if (sig.Count > 2 && sig[1].IsWord("TABLE") && sig[2].Text.StartsWith('#')) scope.TempTables.Add($"\"{sig[2].Text}\"");
+                    if (sig.Count > 2 && sig[1].IsWord("TABLE") && sig[2].Text.StartsWith('#')) scope.TempTables.Add(Quoted(sig[2].Text));
                     break;
                 case "DROP":
                     if (sig.Count > 1 && sig[1].IsWordIn("PROC", "PROCEDURE", "TYPE")) { Drop(sig); return; }
@@ -297,15 +297,19 @@ namespace StandIns.SqlServer
                     ? new Token(TokenKind.QuotedName, $"temp.\"{v.Name}\"")
                     : t);
 
+        /// <summary>A statement (or expression) of the scope rewritten for SQLite with the store's functions.</summary>
+        private string ToSqlite(IEnumerable<Token> tokens, Scope scope, bool isStatement = true) =>
+            TSqlRewriter.ToSqlite(WithTables(tokens, scope), isStatement, _store.TableFunctions, _store.XmlFunctions);
+
         private void RunSqlite(List<Token> statement, Scope scope)
         {
-            string sql = TSqlRewriter.ToSqlite(WithTables(statement, scope), tableFunctions: _store.TableFunctions, xmlFunctions: _store.XmlFunctions);
+            string sql = ToSqlite(statement, scope);
             bool inProc = scope.Depth > 0;
             _store.Execute(sql, scope.Lookup, rs => _sink.ResultSet(rs, inProc), (n, cmd) => _sink.RowsAffected(n, cmd, inProc));
         }
 
         private object Evaluate(IEnumerable<Token> expression, Scope scope) =>
-            _store.Evaluate(TSqlRewriter.ToSqlite(WithTables(expression, scope), false, _store.TableFunctions), scope.Lookup);
+            _store.Evaluate(ToSqlite(expression, scope, false), scope.Lookup);
 
         private object Evaluate(string expression, Scope scope) =>
             Evaluate(TSqlLexer.Tokenize(expression), scope);
@@ -377,7 +381,7 @@ namespace StandIns.SqlServer
                 {
                     // A table variable is a temporary table named after it, dropped when the scope ends.
                     var table = new Variable { Name = part[0].Text.Substring(1), Type = "TABLE", Table = new TvpTable() };
-                    string quoted = "\"" + table.Name.Replace("\"", "\"\"") + "\"";
+                    string quoted = Quoted(table.Name);
                     RunPlain($"CREATE TEMP TABLE {quoted} {TSqlRewriter.ToSqlite(SpacedTokens(part.Skip(k + 1)), false)}");
                     scope.TempTables.Add(quoted);
                     scope.Vars[table.Name] = table;
@@ -451,7 +455,7 @@ namespace StandIns.SqlServer
             rebuilt.Add(new Token(TokenKind.Space, " "));
             rebuilt.AddRange(SpacedTokens(sig.Skip(end)));
 
-            var rows = _store.QueryRaw(TSqlRewriter.ToSqlite(WithTables(rebuilt, scope), tableFunctions: _store.TableFunctions), scope.Lookup);
+            var rows = _store.QueryRaw(ToSqlite(rebuilt, scope), scope.Lookup);
             if (rows.Count == 0) return true;
             var last = rows[^1];
             for (int i = 0; i < targets.Count; i++) targets[i].Value = SqlValues.ToDeclared(last[i], targets[i].Type);
@@ -571,7 +575,7 @@ namespace StandIns.SqlServer
                 columns = table.Columns.Select((c, i) => (string.IsNullOrEmpty(table.ColumnNames[i]) ? $"c{i + 1}" : table.ColumnNames[i], c.SqlTypeName)).ToList();
             }
 
-            string quoted = "\"" + name.Replace("\"", "\"\"") + "\"";
+            string quoted = Quoted(name);
             RunPlain($"DROP TABLE IF EXISTS temp.{quoted}");
             string columnList = string.Join(", ", columns.Select(c => $"\"{c.Name}\" {Regex.Replace(c.Type, @"\(\s*max\s*\)", "", RegexOptions.IgnoreCase)}"));
             RunPlain($"CREATE TEMP TABLE {quoted} ({columnList})");
@@ -586,6 +590,8 @@ namespace StandIns.SqlServer
             foreach (var quoted in scope.TempTables) RunPlain($"DROP TABLE IF EXISTS temp.{quoted}");
             scope.TempTables.Clear();
         }
+
+        private static string Quoted(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
         private void RunPlain(string sql) => _store.Execute(sql, _ => (false, null), _ => { }, (_, _) => { });
 
