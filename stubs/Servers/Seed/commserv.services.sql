@@ -38,12 +38,6 @@ INSERT INTO UMQSDKSessions (id, userId, GUID, userName, created, lastAccessedTim
     (13001, 13001, '0D5E1A13-0000-4000-8000-000000013001', 'j05.session', 1700000000, 1700000000, 'laptop13.example.test', 1800, 'Pune');
 
 -- Commcells registered with this CommServe: CommcellType is a bit mask (2 router, 8 IdP).
-CREATE TABLE IF NOT EXISTS APP_CommCellProp (
-    CommCellId      INT NOT NULL,
-    commcellType    INT NOT NULL DEFAULT 0,
-    WebEndpoints    NVARCHAR(4000)
-);
-
 CREATE TABLE IF NOT EXISTS APP_CommCellInfo (
     commcellId  INT NOT NULL,
     CCHostName  NVARCHAR(255) COLLATE NOCASE

@@ -92,13 +92,6 @@ INSERT INTO UMRoles (id, name, isPrivate) VALUES
     (17003, 'Private Role', 1);
 
 -- A private role the user 17002 holds a permission on (entity type 12: role).
-CREATE TABLE IF NOT EXISTS UMSecurityAssociations (
-    userId          INT NOT NULL,
-    entityType      INT NOT NULL,
-    entityId        INT NOT NULL,
-    permissionId    INT NOT NULL
-);
-
 INSERT INTO UMSecurityAssociations (userId, entityType, entityId, permissionId) VALUES
     (17002, 12, 17003, 1);
 
@@ -124,13 +117,6 @@ INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status, simOp
 INSERT INTO simInstalledPackages (ClientId, simPackageID) VALUES
     (17001, 702),
     (17002, 1101);
-
-CREATE TABLE IF NOT EXISTS APP_IDAName (
-    id         INT PRIMARY KEY,
-    clientId   INT NOT NULL,
-    appTypeId  INT NOT NULL,
-    status     INT NOT NULL DEFAULT 0
-);
 
 INSERT INTO APP_IDAName (id, clientId, appTypeId, status) VALUES
     (17001, 17001, 33, 0),

@@ -122,6 +122,26 @@ AS RETURN (WITH RECURSIVE split (id, rest) AS (SELECT '', @ids || ','
 GO
 
 -- Tables that several seed parts fill.
+CREATE TABLE APP_IDAName (
+    id         INT PRIMARY KEY,
+    clientId   INT NOT NULL,
+    appTypeId  INT NOT NULL,
+    status     INT NOT NULL DEFAULT 0
+);
+
+CREATE TABLE APP_CommCellProp (
+    CommCellId      INT NOT NULL,
+    commcellType    INT NOT NULL DEFAULT 0,
+    WebEndpoints    NVARCHAR(4000)
+);
+
+CREATE TABLE UMSecurityAssociations (
+    userId          INT NOT NULL,
+    entityType      INT NOT NULL,
+    entityId        INT NOT NULL,
+    permissionId    INT NOT NULL
+);
+
 CREATE TABLE simOperatingSystem (
     id            INT PRIMARY KEY,
     Type          NVARCHAR(64) COLLATE NOCASE,

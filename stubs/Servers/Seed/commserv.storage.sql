@@ -18,13 +18,6 @@ INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, subcl
     (11002, 11003, 106, 11001, 11001, 'vm-group-b');
 
 -- Agents (iDataAgents) of a client and their properties.
-CREATE TABLE IF NOT EXISTS APP_IDAName (
-    id         INT PRIMARY KEY,
-    clientId   INT NOT NULL,
-    appTypeId  INT NOT NULL,
-    status     INT NOT NULL DEFAULT 0
-);
-
 INSERT INTO APP_IDAName (id, clientId, appTypeId) VALUES
     (11000, 11002, 137);
 

@@ -20,12 +20,6 @@ INSERT INTO APP_CommCell (id, clientId, csGUID, aliasName, number) VALUES
     (12001, 12001, 'C0FFEE00-0000-4000-8000-000000012001', 'j34-service', 0),
     (12002, 12002, 'C0FFEE00-0000-4000-8000-000000012002', 'j34-other', 0);
 
-CREATE TABLE IF NOT EXISTS APP_CommCellProp (
-    CommCellId      INT NOT NULL,
-    commcellType    INT NOT NULL DEFAULT 0,
-    WebEndpoints    NVARCHAR(4000)
-);
-
 INSERT INTO APP_CommCellProp (CommCellId, commcellType, WebEndpoints) VALUES
     (12001, 2, 'https://service-a.example.test/webconsole'),
     (12002, 2, 'https://service-b.example.test/webconsole');
@@ -90,13 +84,6 @@ INSERT INTO App_EntityRegionAssoc (entityType, entityId, regionId) VALUES
     (3, 12010, 12003);
 
 -- J42 permissions: permissions of users on non-agent entities (entity type 9: client group).
-CREATE TABLE IF NOT EXISTS UMSecurityAssociations (
-    userId          INT NOT NULL,
-    entityType      INT NOT NULL,
-    entityId        INT NOT NULL,
-    permissionId    INT NOT NULL
-);
-
 INSERT INTO UMSecurityAssociations (userId, entityType, entityId, permissionId) VALUES
     (12021, 9, 12031, 31),
     (12021, 9, 12032, 31),
