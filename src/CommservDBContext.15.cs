@@ -327,9 +327,10 @@ and ISNUMERIC(attrVal) = 1 and attrVal = cast(@storagePolicyId as varchar(255)))
         {
             var result = new List<GenericEntity>();
             var query = @"SELECT * FROM TM_AssocEntity WITH(NOLOCK) WHERE taskId = @taskId";
-            // The direct casts expect each column to hold exactly the CLR type named; a NULL or a
-            // differently typed column throws InvalidCastException for the whole call.
-            foreach (DataRow row in ExecuteSelect(query, ("@taskId", taskId)).Rows)
+            // The direct casts expect each column to hold exactly the CLR type named (workflowId
+            // an int, logMonitoringPolicyId a bigint); a NULL throws InvalidCastException for the
+            // whole call.
+            foreach (DataRow row in ExecuteSelect(query, ("@taskId", (int)taskId)).Rows)
             {
                 result.Add(new GenericEntity
                 {
@@ -343,10 +344,10 @@ and ISNUMERIC(attrVal) = 1 and attrVal = cast(@storagePolicyId as varchar(255)))
                     srmReportSet = (int)row["srmReportSet"],
                     srmTemplateId = (int)row["srmReportType"],
                     subclientId = (int)row["subclientId"],
-                    workflowId = (uint)row["workflowId"],
+                    workflowId = (uint)(int)row["workflowId"],
                     sidbStoreId = (int)row["sidbStoreId"],
                     libraryId = (int)row["libraryId"],
-                    policyId = (ulong)row["logMonitoringPolicyId"],
+                    policyId = (ulong)(long)row["logMonitoringPolicyId"],
                 });
             }
             return result.AsReadOnly();

@@ -100,9 +100,8 @@ namespace GALLANIX.WebServer.Services
 
             // The instance lookup only accepts a virtualization client (appTypeId 106) with an
             // instance type attribute; if no instance matches, the SQL returns status 1 with a
-            // message and changes nothing. AND binds tighter than OR in the EXISTS filter, so the
-            // '103' comparison is not limited to the instance type attribute or to the outer
-            // instance.
+            // message and changes nothing. The instance type must be VMware ('101') or vCloud
+            // ('103').
             command.CommandText = @"DECLARE @errorCode INT = 0
                                                   DECLARE @errorString NVARCHAR(1024) = N''
 
@@ -114,7 +113,7 @@ namespace GALLANIX.WebServer.Services
                                                                                                   FROM    APP_InstanceProp (NOLOCK)
                                                                                                   WHERE   componentNameId = APP_Application.instance
                                                                                                           AND attrName = 'Virtual Server Instance Type' 
-                                                                                                          AND attrVal = '101' OR attrVal = '103'))
+                                                                                                          AND (attrVal = '101' OR attrVal = '103')))
 
                                                   IF @instanceID IS NOT NULL BEGIN
                                                       UPDATE  APP_InstanceProp SET attrVal = @newName WHERE attrName = 'Virtual Server Host' AND componentNameId = @instanceId

@@ -363,11 +363,15 @@ namespace GALLANIX.WebServer.Services
             {
                 if (set.Columns.Count > 1)
                     Logger.Write(Severity.Warning, $"scalar execution yielded multi-column result set, all columns except first one are ignored");
-                // Zero rows also take the combining path and yield an empty string, so T must be
-                // able to convert from "".
+                // Zero rows give default(T) for a value type such as int; a string or a message
+                // takes the combining path and gets "" (an empty message).
                 if (set.Rows.Count == 1)
                 {
                     value = set.Rows[0][0];
+                }
+                else if (set.Rows.Count == 0 && typeof(T).IsValueType)
+                {
+                    return result;
                 }
                 else
                 {
@@ -403,8 +407,10 @@ namespace GALLANIX.WebServer.Services
             {
                 Logger.Write(Severity.Info, $"converting [{value}] value to requested type [{typeof(T)}].");
                 // TypeDescriptor conversion parses strings, so an output parameter's text like
-                // "42" becomes int 42.
-                result = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFrom(value);
+                // "42" becomes int 42; a value of another type, such as an int column read as
+                // uint, is changed to T.
+                var converter = TypeDescriptor.GetConverter(typeof(T));
+                result = converter.CanConvertFrom(value.GetType()) ? (T)converter.ConvertFrom(value) : (T)Convert.ChangeType(value, typeof(T));
             }
             return result;
         }

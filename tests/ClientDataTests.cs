@@ -147,6 +147,17 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J27_Agent_entities_give_the_first_default_subclient_of_an_instance_with_two_backup_sets()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+
+            var subclient = entities.GetDefaultSubclientEntityForDistributedClient(14605, 14605, false);
+
+            Assert.Equal((14605, 33), (subclient.subclientId, subclient.applicationId));
+        }
+
+        [Fact]
         public void J27_Agent_entities_keep_the_pending_web_edit_file_of_a_user()
         {
             using var host = Harness.BuildHost();

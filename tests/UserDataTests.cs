@@ -94,6 +94,27 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J38_Plans_find_the_plan_of_a_storage_policy()
+        {
+            using var host = Harness.BuildHost();
+            var plans = host.Resolve<ICVEdgePlanDbContext>();
+
+            Assert.Equal(14601, plans.AppGetPlanForStoragePolicy(14621));
+        }
+
+        [Fact]
+        public void J38_Plans_give_the_task_of_a_subtask_and_the_associations_of_the_task()
+        {
+            using var host = Harness.BuildHost();
+            var plans = host.Resolve<ICVEdgePlanDbContext>();
+
+            var associations = plans.GetTaskAssociations(0, 14201);
+
+            Assert.Equal(14201u, plans.GetScheduleIdForSubtask(0, 14211));
+            Assert.Equal(new[] { (14601, 0u, 0ul), (0, 14231u, 5000000001ul) }, associations.OrderBy(a => a.workflowId).Select(a => (a.subclientId, a.workflowId, a.policyId)));
+        }
+
+        [Fact]
         public void J39_Regions_sort_destination_clients_by_the_distance_of_their_regions()
         {
             using var host = Harness.BuildHost();
@@ -139,6 +160,15 @@ namespace GALLANIX.WebServer.Services.Tests
             int workflowId = utilities.GetWorkflowIdForName("J46 Approve Laptop");
 
             Assert.Equal(12041, workflowId);
+        }
+
+        [Fact]
+        public void J46_Task_manager_utilities_answer_0_for_an_alarm_without_a_default_rule()
+        {
+            using var host = Harness.BuildHost();
+            var utilities = host.Resolve<ICVTaskMgrUtilDBContext>();
+
+            Assert.Equal(0, utilities.UpdateAlertRuleDetailsForMetricsAlerts("15012", 0));
         }
 
         [Fact]

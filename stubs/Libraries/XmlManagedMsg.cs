@@ -115,13 +115,15 @@ namespace XmlManagedMsg
         /// Fills instance from the XML; with no instance, the root tag picks the message type.
         /// Returns the filled object, or null when no type fits the root tag. With namespaces,
         /// the root tag's class is looked for in those namespaces as well. An empty text leaves the
-        /// instance as it was handed.
+        /// instance as it was handed. Of several elements (FOR XML PATH rows) the first is read.
         /// </summary>
         public static object ReadXml(string xml, object instance = null, params string[] namespaces)
         {
             if (string.IsNullOrEmpty(xml))
                 return instance;
-            var root = XElement.Parse(xml);
+            using var reader = XmlReader.Create(new System.IO.StringReader(xml), new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment });
+            reader.MoveToContent();
+            var root = (XElement)XNode.ReadFrom(reader);
             instance ??= CreateByTag(root.Name.LocalName, namespaces);
             if (instance != null)
                 Fill(root, instance);

@@ -76,6 +76,32 @@ INSERT INTO TM_SubTask (SubTaskId, SubTaskName, TaskId, SubTaskType, OperationTy
     (14211, 'nightly incremental', 14201, 2, 2),
     (14212, 'old nightly incremental', 14202, 2, 2);
 
+-- What a task is associated with: one row per entity, the columns it doesn't name left 0.
+CREATE TABLE TM_AssocEntity (
+    taskId                 INT NOT NULL,
+    apptypeId              INT NOT NULL DEFAULT 0,
+    clientId               INT NOT NULL DEFAULT 0,
+    clientGroupId          INT NOT NULL DEFAULT 0,
+    instanceId             INT NOT NULL DEFAULT 0,
+    backupsetId            INT NOT NULL DEFAULT 0,
+    subclientId            INT NOT NULL DEFAULT 0,
+    policyId               INT NOT NULL DEFAULT 0,
+    copyId                 INT NOT NULL DEFAULT 0,
+    MediaAgentId           INT NOT NULL DEFAULT 0,
+    libraryId              INT NOT NULL DEFAULT 0,
+    sidbStoreId            INT NOT NULL DEFAULT 0,
+    srmReportSet           INT NOT NULL DEFAULT 0,
+    srmReportType          INT NOT NULL DEFAULT 0,
+    workflowId             INT NOT NULL DEFAULT 0,
+    logMonitoringPolicyId  BIGINT NOT NULL DEFAULT 0,
+    exclude                INT NOT NULL DEFAULT 0
+);
+
+INSERT INTO TM_AssocEntity (taskId, apptypeId, clientId, instanceId, backupsetId, subclientId, workflowId, logMonitoringPolicyId) VALUES
+    (14201, 33, 14601, 14601, 14601, 14601, 0, 0),
+    (14201, 0, 0, 0, 0, 0, 14231, 5000000001),
+    (14202, 33, 14601, 14601, 14601, 14603, 0, 0);
+
 -- Schedule patterns, the subtasks they schedule and their run times.
 CREATE TABLE TM_Pattern (
     PatternId             INT PRIMARY KEY,

@@ -19,11 +19,14 @@ CREATE TABLE UMGroups (
     id              INT PRIMARY KEY,
     name            NVARCHAR(255) COLLATE NOCASE NOT NULL,
     email           NVARCHAR(255) COLLATE NOCASE,
-    umdsProviderId  INT NOT NULL DEFAULT 0
+    umdsProviderId  INT NOT NULL DEFAULT 0,
+    groupFlags      INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO UMGroups (id, name, email, umdsProviderId) VALUES
-    (17011, 'Engineering', 'eng@sharecorp.example.test', 17001);
+-- groupFlags 0x10000 marks the company's tenant admin group.
+INSERT INTO UMGroups (id, name, email, umdsProviderId, groupFlags) VALUES
+    (17011, 'Engineering', 'eng@sharecorp.example.test', 17001, 0),
+    (17012, 'Tenant Admin', 'admin@sharecorp.example.test', 17001, 65536);
 
 CREATE TABLE UMUserGroup (
     userId   INT NOT NULL,
@@ -34,28 +37,36 @@ INSERT INTO UMUserGroup (userId, groupId) VALUES
     (17003, 17011);
 
 -- Synced folders of an edge client and the shares (web folders) they are; flag 0x8 makes a share
--- publicly viewable, 0x80 open for public upload.
+-- publicly viewable, 0x80 open for public upload, 0x10 makes it its owner's edge drive. A config
+-- of syncType 1 holds the drive's subclient; syncType 3 with flag 0x20 blacklists its client.
 CREATE TABLE App_SyncCloudConfig (
     id               INT PRIMARY KEY,
     clientId         INT NOT NULL,
     syncWebFolderId  INT NOT NULL,
-    syncPath         NVARCHAR(1024) COLLATE NOCASE NOT NULL
-);
-
-INSERT INTO App_SyncCloudConfig (id, clientId, syncWebFolderId, syncPath) VALUES
-    (17001, 17001, 17001, '/sync/projects'),
-    (17002, 17001, 17002, '/sync/reports'),
-    (17003, 17001, 17003, '/sync/private');
-
-CREATE TABLE App_SyncCloudFolder (
-    syncWebFolderId  INT PRIMARY KEY,
+    syncPath         NVARCHAR(1024) COLLATE NOCASE NOT NULL,
+    subclientId      INT NOT NULL DEFAULT 0,
+    syncType         INT NOT NULL DEFAULT 0,
     flag             INT NOT NULL DEFAULT 0
 );
 
-INSERT INTO App_SyncCloudFolder (syncWebFolderId, flag) VALUES
-    (17001, 8),
-    (17002, 0),
-    (17003, 128);
+INSERT INTO App_SyncCloudConfig (id, clientId, syncWebFolderId, syncPath, subclientId, syncType, flag) VALUES
+    (17001, 17001, 17001, '/sync/projects', 0, 0, 0),
+    (17002, 17001, 17002, '/sync/reports', 0, 0, 0),
+    (17003, 17001, 17003, '/sync/private', 0, 0, 0),
+    (17004, 17001, 17004, '/edge/bob', 17021, 1, 0),
+    (17005, 17005, 17004, '/edge/bob-laptop', 0, 3, 32);
+
+CREATE TABLE App_SyncCloudFolder (
+    syncWebFolderId  INT PRIMARY KEY,
+    flag             INT NOT NULL DEFAULT 0,
+    ownerId          INT NOT NULL DEFAULT 0
+);
+
+INSERT INTO App_SyncCloudFolder (syncWebFolderId, flag, ownerId) VALUES
+    (17001, 8, 17001),
+    (17002, 0, 17001),
+    (17003, 128, 17001),
+    (17004, 16, 17002);
 
 -- Who a share is given to: sharedTo holds a user or group id (userType 1 user, 3 CommCell group,
 -- 4 external group) or an e-mail (userType 2); permission 1 view, 2 view and upload.

@@ -6,7 +6,8 @@ INSERT INTO APP_Client (id, name, displayName, net_hostname, GUID, status) VALUE
     (19001, 'vcenter-ps', 'vCenter pseudo client', 'vcenter-ps.example.test', '5A1B2C3D-0000-4000-8000-000000019001', 0),
     (19002, 'hyperv-ps', 'Hyper-V pseudo client', 'hyperv-ps.example.test', '5A1B2C3D-0000-4000-8000-000000019002', 0),
     (19003, 'ma19003', 'Media Agent 19003', 'ma19003.example.test', '5A1B2C3D-0000-4000-8000-000000019003', 0),
-    (19004, 'aws-ps', 'Amazon pseudo client', 'aws-ps.example.test', '5A1B2C3D-0000-4000-8000-000000019004', 0);
+    (19004, 'aws-ps', 'Amazon pseudo client', 'aws-ps.example.test', '5A1B2C3D-0000-4000-8000-000000019004', 0),
+    (19006, 'vcloud-ps', 'vCloud pseudo client', 'vcloud-ps.example.test', '5A1B2C3D-0000-4000-8000-000000019006', 0);
 
 -- Virtual server instances (appTypeId 106) and a file system subclient with index jobs.
 INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, appNumber, subclientName, GUID) VALUES
@@ -14,7 +15,8 @@ INSERT INTO APP_Application (id, clientId, appTypeId, instance, backupSet, appNu
     (19002, 19002, 106, 19002, 19002, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019002'),
     (19003, 19003, 33, 19003, 19003, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019003'),
     (19004, 19004, 106, 19004, 19004, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019004'),
-    (19005, 19004, 106, 19005, 19005, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019005');
+    (19005, 19004, 106, 19005, 19005, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019005'),
+    (19006, 19006, 106, 19006, 19006, 1, 'default', '0A9B1C2D-0000-4000-8000-000000019006');
 
 CREATE TABLE APP_InstanceName (
     id       INT PRIMARY KEY,
@@ -22,7 +24,7 @@ CREATE TABLE APP_InstanceName (
 );
 
 INSERT INTO APP_InstanceName (id, name) VALUES
-    (19001, 'vCenter'), (19002, 'Hyper-V'), (19004, 'Amazon'), (19005, 'Amazon admin');
+    (19001, 'vCenter'), (19002, 'Hyper-V'), (19004, 'Amazon'), (19005, 'Amazon admin'), (19006, 'vCloud');
 
 CREATE TABLE APP_InstanceProp (
     componentNameId  INT NOT NULL,
@@ -40,6 +42,8 @@ INSERT INTO APP_InstanceProp (componentNameId, attrName, attrVal) VALUES
     (19001, 'Vs Member Servers', '<App_MemberServers><memberServers><client clientId="19003" clientName="ma19003" /></memberServers></App_MemberServers>'),
     (19002, 'Virtual Server Instance Type', '2'),
     (19002, 'Virtual Server Host', 'hyperv01.example.test'),
+    (19006, 'Virtual Server Instance Type', '103'),
+    (19006, 'Virtual Server Host', 'vcloud01.example.test'),
     (19004, 'Amazon Enable Admin Account', '1'),
     (19004, 'Amazon Admin Instance Id', '19005'),
     (19004, 'Vs Member Servers', '<App_MemberServers><memberServers><client clientId="19003" clientName="ma19003" /></memberServers></App_MemberServers>'),

@@ -74,7 +74,8 @@ namespace StandIns.SqlServer
                 return attribute == 0 ? text : text?.Replace("\"", "&quot;").Replace("\n", "&#x0A;").Replace("\t", "&#x09;");
             }, isDeterministic: true);
 
-            // A few T-SQL built-ins SQLite lacks. OBJECT_ID knows tables and views (#name ones under tempdb).
+            // A few T-SQL built-ins SQLite lacks. OBJECT_ID knows tables and views (#name ones under tempdb);
+            // ISNUMERIC answers 1 for a number, signed, with a decimal point, thousands commas or an exponent.
             _connection.CreateFunction<string, long?>("object_id", name =>
             {
                 var parts = TSqlLexer.Significant(TSqlLexer.Tokenize(name ?? "")).Where(t => t.Kind is TokenKind.Word or TokenKind.QuotedName).ToList();
@@ -85,6 +86,8 @@ namespace StandIns.SqlServer
             }, isDeterministic: false);
             _connection.CreateFunction<string>("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), isDeterministic: false);
             _connection.CreateFunction<string, long?>("len", s => s?.TrimEnd(' ').Length, isDeterministic: true);
+            _connection.CreateFunction<string, long>("isnumeric", s => double.TryParse(s, System.Globalization.NumberStyles.Float | System.Globalization.NumberStyles.AllowThousands,
+                System.Globalization.CultureInfo.InvariantCulture, out _) ? 1 : 0, isDeterministic: true);
             _connection.CreateFunction<string, string, string, long?>("datediff", (part, start, end) => start == null || end == null ? null
                 : Ticks(end) / DatePartTicks[part] - Ticks(start) / DatePartTicks[part], isDeterministic: true);
             _connection.CreateFunction<string, string, long>("charindex", (find, s) => s == null || find == null ? 0 : s.IndexOf(find, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
