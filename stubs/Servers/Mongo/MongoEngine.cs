@@ -80,6 +80,16 @@ namespace StandIns
             return reply;
         }
 
+        /// <summary>The entry of writeErrors for the statement at index that failed.</summary>
+        static BsonDocument WriteError(int index, MongoCommandError e) => new BsonDocument { { "index", index }, { "code", e.Code }, { "errmsg", e.Message } };
+
+        /// <summary>A write command's reply: its counts, and the errors of the statements that failed.</summary>
+        static BsonDocument WriteReply(BsonDocument counts, BsonArray writeErrors)
+        {
+            if (writeErrors.Count > 0) counts["writeErrors"] = writeErrors;
+            return Ok(counts);
+        }
+
         // ---- handshake ------------------------------------------------------------------------
 
         /// <summary>Forgets a closed connection's authentication state.</summary>
@@ -323,13 +333,11 @@ namespace StandIns
                 }
                 catch (MongoCommandError e)
                 {
-                    writeErrors.Add(new BsonDocument { { "index", i }, { "code", e.Code }, { "errmsg", e.Message } });
+                    writeErrors.Add(WriteError(i, e));
                     if (ordered) break;
                 }
             }
-            var reply = new BsonDocument("n", n);
-            if (writeErrors.Count > 0) reply["writeErrors"] = writeErrors;
-            return Ok(reply);
+            return WriteReply(new BsonDocument("n", n), writeErrors);
         }
 
         BsonDocument Find(string db, BsonDocument command)
@@ -412,14 +420,13 @@ namespace StandIns
                 }
                 catch (MongoCommandError e)
                 {
-                    writeErrors.Add(new BsonDocument { { "index", i }, { "code", e.Code }, { "errmsg", e.Message } });
+                    writeErrors.Add(WriteError(i, e));
                     if (ordered) break;
                 }
             }
             var reply = new BsonDocument { { "n", n }, { "nModified", nModified } };
             if (upserted.Count > 0) reply["upserted"] = upserted;
-            if (writeErrors.Count > 0) reply["writeErrors"] = writeErrors;
-            return Ok(reply);
+            return WriteReply(reply, writeErrors);
         }
 
         BsonDocument Delete(string db, BsonDocument command)
@@ -444,13 +451,11 @@ namespace StandIns
                 }
                 catch (MongoCommandError e)
                 {
-                    writeErrors.Add(new BsonDocument { { "index", i }, { "code", e.Code }, { "errmsg", e.Message } });
+                    writeErrors.Add(WriteError(i, e));
                     if (ordered) break;
                 }
             }
-            var reply = new BsonDocument("n", n);
-            if (writeErrors.Count > 0) reply["writeErrors"] = writeErrors;
-            return Ok(reply);
+            return WriteReply(new BsonDocument("n", n), writeErrors);
         }
 
         // ---- indexes ---------------------------------------------------------------------------------
