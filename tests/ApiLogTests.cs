@@ -41,11 +41,11 @@ namespace GALLANIX.WebServer.Services.Tests
             // start, allowed to summarize, moves them into the summary.
             using var collecting = Harness.BuildHost();
             var log = collecting.Resolve<IApiLogCache>();
-            foreach (var (path, method, user, name) in new[] { ("/Client/2", "GET", 14501, "alice"), ("/Client/2", "GET", 14501, "alice"), ("/Job/7", "POST", 14502, "bob") })
+            foreach (var (path, method, user, name) in new[] { ("/Client/2", "GET", 14501, "alice"), ("/Client/2", "GET", 14501, "alice"), ("/Job/7", "POST", 14502, "bob"), ("/Service.svc", "GET", 14503, "carol") })
                 log.LogRestAPI(new ApiLogModel(DateTime.UtcNow, path, "", method, "10.0.0.1", "tests", "", "QSDK 1", false, 12,
                     new CvEntitiesMsg.UserEntity { userId = user, userName = name }, null, ApiMsg.DM2ClientType.DM2ClientType_UNKNOWN));
             collecting.Start();
-            Assert.True(Within(TimeSpan.FromSeconds(30), () => Log.GetCollection<BsonDocument>("ApiLog").CountDocuments(new BsonDocument()) == 3));
+            Assert.True(Within(TimeSpan.FromSeconds(30), () => Log.GetCollection<BsonDocument>("ApiLog").CountDocuments(new BsonDocument()) == 4));
             var stored = Log.GetCollection<BsonDocument>("ApiLog").Find(new BsonDocument("path", "/Job/7")).Single();
 
             globalParams.set("nRestApiLogSummaryCount", 0);

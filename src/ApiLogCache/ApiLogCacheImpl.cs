@@ -316,9 +316,8 @@ namespace GALLANIX.WebServer.Services.ApiLogCache
 
                         // Searches from index 1 to skip the leading slash; for "/Job/123" the
                         // subsystem is "/Job". With no second slash the whole path is used. A path
-                        // of length 0 makes IndexOf throw, which the outer catch turns into losing
-                        // the whole batch.
-                        int idxslash = path.IndexOf('/', 1);
+                        // of length 0 is used as it is.
+                        int idxslash = path.Length > 0 ? path.IndexOf('/', 1) : -1;
                         try
                         {
                             // A failure here skips only this entry, not the rest of the batch.
