@@ -188,7 +188,7 @@ namespace GALLANIX.WebServer.Services
 
                     while (reader.Read())
                     {
-                        if (reader.NodeType == System.Xml.XmlNodeType.Element || reader.LocalName == "File")
+                        if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.LocalName == "File")
                         {
                             File file = new File();
                             file.fileName = reader.GetAttribute("name");
