@@ -14,18 +14,22 @@ namespace CVPatchStatus.Services {
         const uint ERROR_SUCCESS = 0;
 
         private static int KEY_ALL_ACCESS = 0xF003F;
+        private static int KEY_READ = 0x20019;
 
         public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
 
         [DllImport("Advapi32.dll")]
-        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out int phkResult);
+        static extern uint RegOpenKeyEx(UIntPtr hKey, string lpSubKey, uint ulOptions, int samDesired, out UIntPtr phkResult);
 
         [DllImport("Advapi32.dll")]
-        static extern uint RegCloseKey(int hKey);
+        static extern uint RegCloseKey(UIntPtr hKey);
+
+        [DllImport("Advapi32.dll")]
+        static extern int RegQueryValueEx(UIntPtr hKey, string lpValueName, int lpReserved, ref uint lpType, byte[] lpData, ref uint lpcbData);
 
         [DllImport("Advapi32.dll")]
         public static extern int RegQueryValueEx(
-                   int hKey,
+                   UIntPtr hKey,
                    string lpValueName,
                    int lpReserved,
                    ref uint lpType,
@@ -44,16 +48,18 @@ namespace CVPatchStatus.Services {
         public bool GetRegValue(string registryBase, string keyName, string valueName, out string value) {
             UInt32 type = 0;
             UInt32 size = 1024;
-            int phkResult = 0;
+            UIntPtr phkResult = UIntPtr.Zero;
             value = null;
             try {
                 string regBase = registryBase + keyName;
-                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, regBase, 0, KEY_ALL_ACCESS, out phkResult) == ERROR_SUCCESS) {
+                if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, regBase, 0, KEY_READ, out phkResult) == ERROR_SUCCESS) {
                     var lpData = new StringBuilder(1024);
                     RegQueryValueEx(phkResult, valueName, 0, ref type, lpData, ref size);
                     switch (type) {
                         case 4: { // REG_DWORD
-                            byte[] result = System.Text.Encoding.ASCII.GetBytes(lpData.ToString());
+                            byte[] result = new byte[4];
+                            uint dataSize = 4;
+                            RegQueryValueEx(phkResult, valueName, 0, ref type, result, ref dataSize);
                             byte[] bytes_para_num = new byte[4];
                             for (int i = 0; i < result.Length; i++)
                                 bytes_para_num[i] = result[i];
@@ -61,7 +67,9 @@ namespace CVPatchStatus.Services {
                             return true;
                         }
                         case 11: { // REG_QWORD
-                            byte[] result = System.Text.Encoding.ASCII.GetBytes(lpData.ToString());
+                            byte[] result = new byte[8];
+                            uint dataSize = 8;
+                            RegQueryValueEx(phkResult, valueName, 0, ref type, result, ref dataSize);
                             byte[] bytes_para_num = new byte[8];
                             for (int i = 0; i < result.Length; i++)
                                 bytes_para_num[i] = result[i];
@@ -89,7 +97,7 @@ namespace CVPatchStatus.Services {
             finally {
                 // phkResult stays 0 when the open fails, so only a handle that was actually opened
                 // gets closed. The close result is not used.
-                if (phkResult != 0) {
+                if (phkResult != UIntPtr.Zero) {
                     var error = RegCloseKey(phkResult);
                 }
             }
@@ -103,7 +111,7 @@ namespace CVPatchStatus.Services {
             string regBase = registryBase + keyName;
             try {
                 RegistryKey rk = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                var subKeyNames = rk.OpenSubKey(regBase).GetSubKeyNames();
+                var subKeyNames = rk.OpenSubKey(regBase)?.GetSubKeyNames();
                 if (subKeyNames != null && subKeyNames.Length > 0) {
                     value = subKeyNames[0];
                     return true;
