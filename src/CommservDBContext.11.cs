@@ -729,7 +729,7 @@ namespace GALLANIX.WebServer.Services
             });
             cmd.Parameters.Add(new SqlParameter
             {
-                ParameterName = "@outputArrayTableArg, ",
+                ParameterName = "@outputArrayTableArg",
                 SqlDbType = SqlDbType.NVarChar,
                 Size = 1024,
                 Value = ""
