@@ -84,7 +84,7 @@ namespace GALLANIX.WebServer.Services
             command.Parameters.Add(pamameter);
             SqlParameter pamameterErrCode = new SqlParameter { ParameterName = "@o_errCode", SqlDbType = SqlDbType.Int, Direction = ParameterDirection.Output };
             command.Parameters.Add(pamameterErrCode);
-            SqlParameter paramErrStr = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Value = string.Empty, Direction = ParameterDirection.Output };
+            SqlParameter paramErrStr = new SqlParameter { ParameterName = "@o_errString", SqlDbType = SqlDbType.NVarChar, Size = -1, Value = string.Empty, Direction = ParameterDirection.Output };
             command.Parameters.Add(paramErrStr);
             ExecuteStoredProcedure(command);
 
