@@ -397,7 +397,7 @@ and ISNUMERIC(attrVal) = 1 and attrVal = cast(@storagePolicyId as varchar(255)))
             {
                 PlanEntities.CLIENTGROUP => $"UPDATE APP_ClientGroup         SET flag        {flag} WHERE id = @entityId",
                 PlanEntities.STORAGEPOLICY => $"UPDATE archGroup               SET flags       {flag} WHERE id = @entityId",
-                PlanEntities.COPY => $"UPDATE archGroup               SET flags       {flag} WHERE id = @entityId",
+                PlanEntities.COPY => $"UPDATE archGroupCopy           SET flags       {flag} WHERE id = @entityId",
                 PlanEntities.SCHEDULE => $"UPDATE TM_Task                 SET flags       {flag} WHERE taskId = @entityId",
                 PlanEntities.DATA_BACKUP => $"UPDATE TM_Task                 SET flags       {flag} WHERE taskId = @entityId",
                 PlanEntities.APP_MGMT_RULE => $"UPDATE APP_ConfigurationPolicy SET flags       {flag} WHERE policyId = @entityId",
