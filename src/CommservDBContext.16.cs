@@ -42,7 +42,7 @@ namespace GALLANIX.WebServer.Services
             sqlCmd1.Parameters.Add(parameter);
             ExecuteStoredProcedure(sqlCmd1);
 
-            return (Convert.ToInt32(parameter.Value), XMLDecoder.ReadXml(parameter1.Value.ToString(), new ApiMsg.GenericResp()) as AppMsg.GenericResp);
+            return (Convert.ToInt32(parameter.Value), XMLDecoder.ReadXml(parameter1.Value.ToString(), new AppMsg.GenericResp()) as AppMsg.GenericResp);
         }
 
         /// <summary>
