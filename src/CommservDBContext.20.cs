@@ -205,6 +205,7 @@ namespace GALLANIX.WebServer.Services
             errorString.Value = 0;
             errorString.Direction = ParameterDirection.Output;
             errorString.SqlDbType = SqlDbType.NVarChar;
+            errorString.Size = -1;
             command.Parameters.Add(errorString);
 
             ExecuteStoredProcedure(command, 0, 0);
