@@ -186,6 +186,7 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("@srcEntityId5", SqlDbType.Int) { Value = srcEntityId5, Direction = ParameterDirection.Input });
             cmd.Parameters.Add(new SqlParameter("@destEntityType5", SqlDbType.Int) { Value = destEntityType5, Direction = ParameterDirection.Input });
             cmd.Parameters.Add(new SqlParameter("@destEntityId5", SqlDbType.Int) { Value = destEntityId5, Direction = ParameterDirection.Input });
+            cmd.Parameters.Add(new SqlParameter("@ownerSecurityAssociation", SqlDbType.Int) { Value = ownerSecurityAssociation, Direction = ParameterDirection.Input });
             // The error outputs are preset to 0 and an empty string.
             var errorCodeParam = new SqlParameter("@errorCode", SqlDbType.Int, 1024) { Value = 0, Direction = ParameterDirection.Output };
             cmd.Parameters.Add(errorCodeParam);
