@@ -24,7 +24,7 @@ namespace GALLANIX.WebServer.Services
                 "Exec TM_SecurityCheckForTask @userId, @localeId_in, @operation,@xmlText OUTPUT",
                 new System.Data.SqlClient.SqlParameter { ParameterName = "userId", Value = userId },
                 new System.Data.SqlClient.SqlParameter { ParameterName = "localeId_in", Value = localeId_in },
-                new System.Data.SqlClient.SqlParameter { ParameterName = "operation", Value = operation },
+                new System.Data.SqlClient.SqlParameter { ParameterName = "operation", Value = (object)operation ?? DBNull.Value },
                 xmlTextO);
             // If the procedure returns SQL NULL this yields an empty string from
             // DBNull.ToString(); a null .Value would throw instead.
@@ -104,10 +104,9 @@ namespace GALLANIX.WebServer.Services
                 if (dt != null && dt.Rows != null && dt.Rows.Count > 0)
                 {
                     // The result column is read as "Column1", the name SQL Server gives an unnamed
-                    // select column; renaming it in the procedure breaks this cast. The direct
-                    // cast to XElement throws if the column holds a plain string, and the catch
-                    // then returns null.
-                    output = (XElement)dt.Rows[0]["Column1"];
+                    // select column; renaming it in the procedure breaks this read. The text is
+                    // parsed; a NULL or malformed XML throws, and the catch then returns null.
+                    output = XElement.Parse(dt.Rows[0]["Column1"].ToString());
                 }
             }
             catch (Exception exception)
@@ -201,7 +200,7 @@ namespace GALLANIX.WebServer.Services
              new System.Data.SqlClient.SqlParameter()
              {
                  ParameterName = "o_jobId",
-                 Value = o_jobId,
+                 Value = (object)o_jobId ?? DBNull.Value,
                  SqlDbType = System.Data.SqlDbType.BigInt
              }, errorCodel, errorString1);
 
@@ -241,9 +240,9 @@ namespace GALLANIX.WebServer.Services
                     new (string, object)[] { ("@i_xmlString", i_xmlString ?? "") });
                 if (dt != null && dt.Rows != null && dt.Rows.Count > 0)
                 {
-                    // Same cast rule as above: the column must come back as an XElement, otherwise
-                    // the catch logs it and the method returns null.
-                    output = (XElement)dt.Rows[0]["o_xmlString"];
+                    // Same rule as above: a NULL or malformed XML is logged by the catch and the
+                    // method returns null.
+                    output = XElement.Parse(dt.Rows[0]["o_xmlString"].ToString());
                 }
             }
             catch (Exception exception)
@@ -389,7 +388,7 @@ namespace GALLANIX.WebServer.Services
                 {
                     output = new AppJobDetailUpdateSubscriptionResp()
                     {
-                        o_responseXML = dt.Rows[0]["o_responseXML"] != null ? (string)dt.Rows[0]["o_responseXML"] : ""
+                        o_responseXML = dt.Rows[0]["o_responseXML"] != DBNull.Value ? (string)dt.Rows[0]["o_responseXML"] : ""
                     };
                 }
             }
@@ -423,9 +422,10 @@ namespace GALLANIX.WebServer.Services
                 Size = 2000
             };
             cmd.Parameters.Add(errorString);
-            // The output values are never copied back, so oErrorCode and oErrorString keep what
-            // the caller passed in.
+            // The output values are copied back; unset outputs become 0 and an empty string.
             ExecuteStoredProcedure(cmd);
+            oErrorCode = errorCode.Value is int code ? code : 0;
+            oErrorString = errorString.Value as string ?? "";
         }
         
         public void TM_GetJobCompletedPatterns(ref int oErrorCode, ref string oErrorString)
@@ -450,8 +450,10 @@ namespace GALLANIX.WebServer.Services
                 Size = 2000
             };
             cmd.Parameters.Add(errorString);
-            // As above, the ref arguments are not updated from the procedure's outputs.
+            // As above, the ref arguments are updated from the procedure's outputs.
             ExecuteStoredProcedure(cmd);
+            oErrorCode = errorCode.Value is int code ? code : 0;
+            oErrorString = errorString.Value as string ?? "";
         }
         
         public void TM_GetVSAJobCompletedPatterns(ref int oErrorCode, ref string oErrorString)
@@ -476,8 +478,10 @@ namespace GALLANIX.WebServer.Services
                 Size = 2000
             };
             cmd.Parameters.Add(errorString);
-            // As above, the ref arguments are not updated from the procedure's outputs.
+            // As above, the ref arguments are updated from the procedure's outputs.
             ExecuteStoredProcedure(cmd);
+            oErrorCode = errorCode.Value is int code ? code : 0;
+            oErrorString = errorString.Value as string ?? "";
         }
         
         public int sec_deleteSecurityAssociationsForEntity(int entityType1, int entityId1, int entityType2, int entityId2, int entityType3, int entityId3, int entityType4, int entityId4, int entityType5, int entityId5)
@@ -537,7 +541,7 @@ namespace GALLANIX.WebServer.Services
 
                 db.ExecuteCommand("Exec TM_doesReplicationTaskNeedToRun @iSubTaskId,@initFrom, @localeId ,@oRunIt OUTPUT, @oErrorCode OUTPUT , @oErrorString OUTPUT,@oXmlString OUTPUT"
                     , new System.Data.SqlClient.SqlParameter("@iSubTaskId", iSubTaskId)
-                    , new System.Data.SqlClient.SqlParameter("@initFrom", initFrom)
+                    , new System.Data.SqlClient.SqlParameter("@initFrom", (object)initFrom ?? DBNull.Value)
                     , new System.Data.SqlClient.SqlParameter("@localeId", localeId)
                     , oRunItVal, oErrorCodeVal, oErrorStringVal, oXmlStringVal);
 
@@ -698,12 +702,14 @@ namespace GALLANIX.WebServer.Services
                 var cmd = new System.Data.SqlClient.SqlCommand("AppSyncMaintenance");
                 cmd.CommandType = System.Data.CommandType.StoredProcedure;
 
-                // AddWithValue on a null errorString leaves the parameter with a null value; these
-                // are InputOutput so the procedure reads them as inputs too.
+                // A null errorString is sent as DBNull; these are InputOutput so the procedure
+                // reads them as inputs too.
                 var errorCodeVal = cmd.Parameters.AddWithValue("@errorCode", errorCode);
                 errorCodeVal.Direction = System.Data.ParameterDirection.InputOutput;
-                var errorStringVal = cmd.Parameters.AddWithValue("@errorString", errorString);
+                var errorStringVal = cmd.Parameters.AddWithValue("@errorString", (object)errorString ?? DBNull.Value);
                 errorStringVal.Direction = System.Data.ParameterDirection.InputOutput;
+                errorStringVal.SqlDbType = System.Data.SqlDbType.NVarChar;
+                errorStringVal.Size = -1;
                 var xmlTextVal = new System.Data.SqlClient.SqlParameter()
                 {
                     ParameterName = "xmlText",
