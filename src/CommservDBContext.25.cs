@@ -162,7 +162,7 @@ namespace GALLANIX.WebServer.Services
                 DataTable result = ExecuteSelect(string.Format("EXEC dbo.AppLiveSyncCheckReverseReplication '{0}'", i_xmlString?.Replace("'", "''")));
                 if (result != null && result.Rows != null && result.Rows.Count > 0)
                 {
-                    reply = (XElement)result.Rows[0]["o_xmlString"];
+                    reply = XElement.Parse(result.Rows[0]["o_xmlString"].ToString());
                 }
             }
             catch (Exception ex)
@@ -353,9 +353,9 @@ namespace GALLANIX.WebServer.Services
                 command.Parameters.AddWithValue("@nextRunTime", nextRunTime);
                 command.Parameters.AddWithValue("@calId", calId);
                 var returnparam = (SqlParameter)command.Parameters.Add("@month", SqlDbType.Int);
-                returnparam.Direction = ParameterDirection.ReturnValue;
+                returnparam.Direction = ParameterDirection.Output;
                 var returnparam1 = (SqlParameter)command.Parameters.Add("@year", SqlDbType.Int);
-                returnparam1.Direction = ParameterDirection.ReturnValue;
+                returnparam1.Direction = ParameterDirection.Output;
                 ExecuteStoredProcedure(command);
                 month = (int)returnparam.Value;
                 year = (int)returnparam1.Value;
