@@ -87,9 +87,9 @@ namespace GALLANIX.WebServer.Services
             // TM_PatternAssoc. A pattern still used by a live subtask is left untouched.
             string sQuery = string.Format(@"UPDATE P SET P.deleted = 1
 									FROM TM_Pattern P
-									LEFT JOIN TM_PatternAssoc PA ON P.patternId = PA.patternId
-									LEFT JOIN TM_SubTask ST ON ST.subtaskId = PA.subtaskId
-									WHERE ST.subtaskId IS NULL AND P.patternId = {0}", patternId);
+									WHERE P.patternId = {0} AND NOT EXISTS (SELECT 1 FROM TM_PatternAssoc PA
+									INNER JOIN TM_SubTask ST ON ST.subtaskId = PA.subtaskId
+									WHERE PA.patternId = P.patternId)", patternId);
             db.ExecuteCommand(sQuery);
         }
 
