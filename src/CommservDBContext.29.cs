@@ -536,9 +536,8 @@ namespace GALLANIX.WebServer.Services
             cmd.Parameters.Add(new SqlParameter("@xmltext", SqlDbType.Xml) { Value = XmlManagedMsg.XMLEncoder.encode(xmlReq), Direction = ParameterDirection.Input });
             // InputOutput with 0 means the code reads as 0 unless the procedure sets it.
             SqlParameter errorCode = new SqlParameter("@errorCode", SqlDbType.Int) { Value = 0, Direction = ParameterDirection.InputOutput };
-            // NVarChar with no size; the provider infers the size, so longer output strings depend
-            // on that inference.
-            SqlParameter m_errorString = new SqlParameter("@errorString", SqlDbType.NVarChar) { Value = string.Empty, Direction = ParameterDirection.Output };
+            // NVarChar sized as max, so the output string length is bounded only by the procedure.
+            SqlParameter m_errorString = new SqlParameter("@errorString", SqlDbType.NVarChar, -1) { Value = string.Empty, Direction = ParameterDirection.Output };
             cmd.Parameters.Add(errorCode);
             cmd.Parameters.Add(m_errorString);
             ExecuteStoredProcedure(cmd);
