@@ -41,8 +41,8 @@ namespace GALLANIX.WebServer.Services
         return (groupId, groupName);
       }
 
-      // The inner query is compared with '=', so it must yield at most one group per user.
-      var cmd = "SELECT id, name from UMDSGroups (NOLOCK) where id = (SELECT groupId from UMUserGroup (NOLOCK) where userId = @userId)";
+      // The user's groups are matched with IN; with several, the first row returned is used.
+      var cmd = "SELECT id, name from UMDSGroups (NOLOCK) where id IN (SELECT groupId from UMUserGroup (NOLOCK) where userId = @userId)";
       var dt = ExecuteSelect(cmd, ("@userId", userId));
       // With no matching row the defaults 0 and empty are returned.
       if (dt.Rows.Count > 0)
