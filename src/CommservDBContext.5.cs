@@ -184,10 +184,9 @@ namespace GALLANIX.WebServer.Services
                     Direction = System.Data.ParameterDirection.Output,
                 });
 
-                ExecuteStoredProcedure(command);
-                // The command runs a second time here, through a reader, to get the created row's
-                // columns. The output parameters are read after both runs.
-                System.Data.SqlClient.SqlDataReader dtr = command.ExecuteReader();
+                // The command runs once and returns the created row's columns. The output
+                // parameters are read after it has completed.
+                var dt = ExecuteSelect(command);
                     
                 // Output values are only taken when set and not DBNull; a non-numeric code leaves
                 // errorCode at 0.
@@ -211,18 +210,18 @@ namespace GALLANIX.WebServer.Services
                     return response;
                 }
                    
-                if(dtr.HasRows)
+                if(dt?.Rows?.Count > 0)
                 {
                     response.entity = new ApiMsg.CustomEntity();
 
                     // Every row overwrites the same entity, so with several rows the last one
                     // wins.
-                    while (dtr.Read())
+                    foreach (System.Data.DataRow row in dt.Rows)
                     {
-                        // The column is entityTypeName, not entityName; GetString throws on a NULL
-                        // name.
-                        response.entity.entityType = dtr.GetInt32(dtr.GetOrdinal("entityType"));
-                        response.entity.entityName = dtr.GetString(dtr.GetOrdinal("entityTypeName"));
+                        // The column is entityTypeName, not entityName; the string cast throws on a
+                        // NULL name.
+                        response.entity.entityType = (int)row["entityType"];
+                        response.entity.entityName = (string)row["entityTypeName"];
 
                         Logger.Write(Severity.Verbose, "Successfully created entity: [" + response.entity.entityName + "]", "CreateCustomEntity", 1740);
 
@@ -235,9 +234,10 @@ namespace GALLANIX.WebServer.Services
             }
             catch (Exception ex)
             {
-                // After an exception the response still carries whatever error fields were already
-                // set, and entity stays null.
+                // After an exception the response carries the exception message, and entity stays
+                // null.
                 Logger.Write(Severity.Error, ex, "CreateCustomEntity", 1748);
+                response.error.errorMessage = ex.Message;
                  
             }
                 
@@ -281,10 +281,9 @@ namespace GALLANIX.WebServer.Services
                     Direction = System.Data.ParameterDirection.Output,
                 });
 
-                ExecuteStoredProcedure(command);
-                // As in CreateCustomEntity, the procedure runs twice: once for the outputs and
-                // once through the reader for the updated row.
-                System.Data.SqlClient.SqlDataReader dtr = command.ExecuteReader();
+                // As in CreateCustomEntity, the procedure runs once, returning the updated row;
+                // the outputs are read after it has completed.
+                var dt = ExecuteSelect(command);
 
                 if (errCode != null && errCode.Value != null && errCode.Value != DBNull.Value)
                 {
@@ -306,15 +305,15 @@ namespace GALLANIX.WebServer.Services
                     return response;
                 }
 
-                if (dtr.HasRows)
+                if (dt?.Rows?.Count > 0)
                 {
                     response.entity = new ApiMsg.CustomEntity();
 
                     // With several rows, the last one read is what the response holds.
-                    while (dtr.Read())
+                    foreach (System.Data.DataRow row in dt.Rows)
                     {
-                        response.entity.entityType = dtr.GetInt32(dtr.GetOrdinal("entityType"));
-                        response.entity.entityName = dtr.GetString(dtr.GetOrdinal("entityTypeName"));
+                        response.entity.entityType = (int)row["entityType"];
+                        response.entity.entityName = (string)row["entityTypeName"];
 
                         Logger.Write(Severity.Verbose, "Successfully updated entity: [" + response.entity.entityName + "]", "UpdateCustomEntity", 1814);
 
@@ -327,6 +326,7 @@ namespace GALLANIX.WebServer.Services
             catch (Exception ex)
             {
                 Logger.Write(Severity.Error, string.Format("Exception occured : [{0}]", ex), "UpdateCustomEntity", 1822);
+                response.error.errorMessage = ex.Message;
                 return response;
             }
         }
@@ -735,9 +735,9 @@ namespace GALLANIX.WebServer.Services
                     // gives 86430.
                     e.timeSource = (long)((DateTime)row["eventTime"] - new DateTime(1970, 1, 1)).TotalSeconds;
                     e.type = (int)row["type"];
-                    // A DataRow cell is DBNull rather than null, so a DBNull clientId still
-                    // reaches the int cast below.
-                    if (row[@"clientId"] != null)
+                    // A DataRow cell is DBNull rather than null, so a DBNull clientId leaves
+                    // clientId unset.
+                    if (row[@"clientId"] != DBNull.Value)
                     {
                         e.clientEntity.clientId = (int)row["clientId"];
                     }

@@ -85,6 +85,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J19_REST_API_settings_create_a_custom_entity_once()
+        {
+            using var host = Harness.BuildHost();
+            var settings = host.Resolve<ICommServeRESTApiDBContext>();
+
+            var created = settings.CreateCustomEntity(new ApiMsg.CustomEntity { entityType = 10050, entityName = "j19-asset" });
+            var again = settings.CreateCustomEntity(new ApiMsg.CustomEntity { entityType = 10050, entityName = "j19-asset" });
+
+            Assert.Equal((0, 10050, "j19-asset"), (created.error.errorCode, created.entity?.entityType, created.entity?.entityName));
+            Assert.Equal((1, "Custom entity [j19-asset] exists already."), (again.error.errorCode, again.error.errorMessage));
+        }
+
+        [Fact]
         public void J20_Companies_find_the_company_of_a_host_name()
         {
             using var host = Harness.BuildHost();

@@ -249,3 +249,22 @@ AS
     SET @o_xmlText = '<App_IndexingTagRes><processinginstructioninfo><user userId="' || @i_userId || '"/></processinginstructioninfo></App_IndexingTagRes>';
     RETURN 0;
 GO
+
+-- Custom entity types; one whose type or name is taken already is refused with error 1.
+CREATE TABLE App_CustomEntityType (
+    entityType      INT PRIMARY KEY,
+    entityTypeName  NVARCHAR(128) COLLATE NOCASE NOT NULL
+);
+GO
+
+CREATE PROCEDURE AppCreateCustomEntity
+    @i_entityType   INT,
+    @i_entityName   NVARCHAR(128),
+    @o_errorCode    INT OUTPUT,
+    @o_errorString  NVARCHAR(1024) OUTPUT
+AS
+    SET @o_errorCode = (SELECT COUNT(*) > 0 FROM App_CustomEntityType WHERE entityType = @i_entityType OR entityTypeName = @i_entityName);
+    SET @o_errorString = CASE WHEN @o_errorCode = 1 THEN 'Custom entity [' || @i_entityName || '] exists already.' ELSE '' END;
+    INSERT INTO App_CustomEntityType (entityType, entityTypeName) SELECT @i_entityType, @i_entityName WHERE @o_errorCode = 0;
+    SELECT entityType, entityTypeName FROM App_CustomEntityType WHERE entityType = @i_entityType AND @o_errorCode = 0;
+GO
