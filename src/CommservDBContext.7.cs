@@ -335,9 +335,8 @@ namespace GALLANIX.WebServer.Services
             SqlParameter instanceId = new SqlParameter { ParameterName = "@o_instanceId", Direction = System.Data.ParameterDirection.InputOutput, SqlDbType = SqlDbType.Int, Value = 0 };
             cmd.Parameters.Add(instanceId);
 
-            // o_serverType is read through .Value, so a null argument throws
-            // InvalidOperationException before the procedure runs; callers must pass a value here.
-            SqlParameter servertype = new SqlParameter { ParameterName = "@o_serverType", Direction = System.Data.ParameterDirection.InputOutput, SqlDbType = SqlDbType.Int, Value = o_serverType.Value };
+            // A null o_serverType is sent to the procedure as a NULL input.
+            SqlParameter servertype = new SqlParameter { ParameterName = "@o_serverType", Direction = System.Data.ParameterDirection.InputOutput, SqlDbType = SqlDbType.Int, Value = (object)o_serverType ?? DBNull.Value };
             cmd.Parameters.Add(servertype);
 
             SqlParameter machineName = new SqlParameter { ParameterName = "@o_machineName", Direction = System.Data.ParameterDirection.InputOutput, SqlDbType = SqlDbType.NVarChar, Size = 512, Value = string.Empty };
