@@ -178,6 +178,7 @@ namespace GALLANIX.WebServer.Services
                             FROM    APP_SubClientProp
                             WHERE       componentNameId = @subclientId
                                     AND attrName = @attributeName
+                                    AND modified = 0
 
                             IF @ccpId IS NULL BEGIN
 
@@ -226,7 +227,7 @@ namespace GALLANIX.WebServer.Services
             command.Parameters.Add(new SqlParameter { ParameterName = "@i_subclientId", Value = subclientId, SqlDbType = SqlDbType.Int });
             // -1 is the output parameter's initial value. If the procedure leaves it DBNull, or it
             // does not parse as an int, the result stays 0 and access is denied.
-            SqlParameter canManageParameter = new SqlParameter { ParameterName = "@o_canManage", Value = -1, SqlDbType = SqlDbType.Int };
+            SqlParameter canManageParameter = new SqlParameter { ParameterName = "@o_canManage", Value = -1, SqlDbType = SqlDbType.Int, Direction = ParameterDirection.Output };
             command.Parameters.Add(canManageParameter);
 
             ExecuteStoredProcedure(command, 0, 0);
@@ -289,7 +290,7 @@ namespace GALLANIX.WebServer.Services
         public void PopulateVirtualServerProperties(int pseudoClientId, EVGuiMsg.GetVirtualMachineDestinationsReq request)
         {
             string query = @"SELECT TOP 1 CL.Id AS clientId, CL.name AS clientName,
-                                    (SELECT attrVal FROM APP_InstanceProp WHERE attrName = 'Virtual Server Host' AND componentNameId =  SC.instance) AS clientHost,
+                                    (SELECT attrVal FROM APP_InstanceProp WHERE attrName = 'Virtual Server Host' AND componentNameId =  SC.instance AND modified = 0) AS clientHost,
                                     SC.instance AS instanceId, AIN.name AS instanceName
                             FROM    APP_Application SC INNER JOIN APP_Client CL ON SC.clientId = CL.id
                                                        LEFT  JOIN APP_InstanceName AIN ON SC.instance = AIN.id
@@ -314,6 +315,7 @@ namespace GALLANIX.WebServer.Services
         public AppMsg.VSABackUpVMListResponse FetchVMListFromDB(int userId)
         {
             SqlCommand command = new SqlCommand("AppGetVSABackedUpVMList");
+            command.CommandType = CommandType.StoredProcedure;
             command.Parameters.Add(new SqlParameter { ParameterName = "userId", Value = userId });
 
             AppMsg.VSABackUpVMListResponse response = ExecuteScalar<AppMsg.VSABackUpVMListResponse>(command);

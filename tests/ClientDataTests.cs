@@ -160,6 +160,16 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J27_Agent_entities_let_only_a_user_with_rights_manage_a_subclient()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+
+            Assert.Equal(1, entities.CanUserManageSubclient(16001, 16001));
+            Assert.Equal(0, entities.CanUserManageSubclient(16001, 16002));
+        }
+
+        [Fact]
         public void J27_Agent_entities_give_the_first_default_subclient_of_an_instance_with_two_backup_sets()
         {
             using var host = Harness.BuildHost();

@@ -153,3 +153,16 @@ AS
     SET @o_errString = '';
     RETURN 0;
 GO
+
+-- J27 whether a user may manage a subclient: 1 with an association on the subclient, else 0.
+INSERT INTO UMSecurityAssociations (userId, entityType, entityId, permissionId) VALUES
+    (16001, 7, 16001, 31);
+GO
+
+CREATE PROCEDURE sec_canManageSubclient
+    @i_userId       INT,
+    @i_subclientId  INT,
+    @o_canManage    INT OUTPUT
+AS
+    SET @o_canManage = (SELECT COUNT(*) > 0 FROM UMSecurityAssociations WHERE userId = @i_userId AND entityType = 7 AND entityId = @i_subclientId);
+GO
