@@ -280,9 +280,9 @@ namespace GALLANIX.WebServer.Services
             sqlCommand.Parameters.AddWithValue("@componentId", clientId);
             sqlCommand.Parameters.AddWithValue("@isPIT", 1);
             sqlCommand.Parameters.AddWithValue("@createdTime", 0);
-            sqlCommand.Parameters.AddWithValue("@attrName", "Anomaly Flag");
-            sqlCommand.Parameters.AddWithValue("@attrType", 7);
-            sqlCommand.Parameters.AddWithValue("@newAttrVal", "0");
+            sqlCommand.Parameters.AddWithValue("@attrName", propName);
+            sqlCommand.Parameters.AddWithValue("@attrType", propType);
+            sqlCommand.Parameters.AddWithValue("@newAttrVal", propValue);
 
 
             var outErrorCode = new SqlParameter()
@@ -351,24 +351,16 @@ namespace GALLANIX.WebServer.Services
 
             var inputXmlParam = new SqlParameter("@xmlString", SqlDbType.Xml)
             {
-                Direction = ParameterDirection.Input,
+                Direction = ParameterDirection.InputOutput,
                 Value = XmlManagedMsg.XMLEncoder.encode(request)
             };
             sqlCommand.Parameters.Add(inputXmlParam);
-
-            var outputXmlParam = new SqlParameter()
-            {
-                ParameterName = "@xmlString",
-                Direction = ParameterDirection.Output,
-                SqlDbType = SqlDbType.Xml,
-            };
-            sqlCommand.Parameters.Add(outputXmlParam);
 
             ExecuteStoredProcedure(sqlCommand);
 
             // The procedure's output XML is decoded back into the caller's request object, which
             // holds any exceptions the procedure reported.
-            XmlManagedMsg.XMLDecoder.ReadXml(outputXmlParam.Value?.ToString(), request);
+            XmlManagedMsg.XMLDecoder.ReadXml(inputXmlParam.Value?.ToString(), request);
         }
 
         ///<summary>
@@ -549,7 +541,7 @@ namespace GALLANIX.WebServer.Services
 
             ExecuteStoredProcedure(sqlCommand);
 
-            XmlManagedMsg.XMLDecoder.ReadXml(outputXmlParam.Value?.ToString(), request);
+            XmlManagedMsg.XMLDecoder.ReadXml(inputXmlParam.Value?.ToString(), request);
         }
 
         /// <summary>
@@ -752,8 +744,9 @@ namespace GALLANIX.WebServer.Services
 
             // Outputs are read back as nullable ints, so a caller may see null for
             // isOperationApplicable and errCode.
-            isOperationApplicable = (int?)respParam?.Value;
-            errCode = (int?)outErrorCodeParam?.Value;
+            hypervisorClientId = outClientIdParam?.Value as int?;
+            isOperationApplicable = respParam?.Value as int?;
+            errCode = outErrorCodeParam?.Value as int?;
             errMsg = outErrorStringParam?.Value.ToString();
         }
     }
