@@ -275,9 +275,9 @@ namespace GALLANIX.WebServer.Services
         public string OnboardedUserIdForSubclient(int subclientId)
         {
             // Picks the value whose created time equals the latest created time for this
-            // subclient. The outer query does not filter by componentNameId, so any row with that
-            // attribute name and the same created time also matches; the first row returned wins.
-            string query = @"SELECT attrVal from APP_SubClientProp (NOLOCK) WHERE attrName = 'OnBoarded Company ID' 
+            // subclient. Both the outer query and the subquery filter by componentNameId; if
+            // several rows share that created time, the first row returned wins.
+            string query = @"SELECT attrVal from APP_SubClientProp (NOLOCK) WHERE attrName = 'OnBoarded Company ID' AND componentNameId = @subclientId
                           AND created = (SELECT MAX(created) from APP_SubClientProp where attrName = 'OnBoarded Company ID' 
                           AND componentNameId = @subclientId)";
             string userId = string.Empty;
