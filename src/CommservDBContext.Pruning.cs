@@ -295,7 +295,7 @@ namespace GALLANIX.WebServer.Services
 		                AND SC.syncWebFolderId = SF.SyncWebFolderId
 		                AND 
 		                (	
-			                SU.sharedTo = @userId
+			                (SU.sharedTo = @userId AND SU.deleted = 0)
 			                OR
 			                (
 				                @userId = -20 --SHARE_PUBLIC_USER_ID

@@ -152,6 +152,20 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J43_Shares_find_the_share_of_a_path_only_for_a_user_it_is_still_given_to()
+        {
+            using var host = Harness.BuildHost();
+            var shares = host.Resolve<IShareDBContext>();
+            int givenShareId = 0, givenStatus = -1, revokedShareId = 0, revokedStatus = -1;
+
+            shares.GetShareFolderInfoForUserAndPath(17003, "/sync/projects", ref givenShareId, ref givenStatus);
+            shares.GetShareFolderInfoForUserAndPath(17004, "/sync/projects", ref revokedShareId, ref revokedStatus);
+
+            Assert.Equal((17001, 0), (givenShareId, givenStatus));
+            Assert.Equal((0, -1), (revokedShareId, revokedStatus));
+        }
+
+        [Fact]
         public void J46_Task_manager_utilities_find_the_id_of_a_workflow_not_deleted_by_name()
         {
             using var host = Harness.BuildHost();

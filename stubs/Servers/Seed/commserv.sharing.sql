@@ -68,6 +68,9 @@ INSERT INTO App_SyncCloudFolder (syncWebFolderId, flag, ownerId) VALUES
     (17003, 128, 17001),
     (17004, 16, 17002);
 
+-- The same folders under the plural name that the share lookup of a user and path reads.
+CREATE VIEW App_SyncCloudFolders AS SELECT * FROM App_SyncCloudFolder;
+
 -- Who a share is given to: sharedTo holds a user or group id (userType 1 user, 3 CommCell group,
 -- 4 external group) or an e-mail (userType 2); permission 1 view, 2 view and upload.
 CREATE TABLE App_SharingUserInfo (
