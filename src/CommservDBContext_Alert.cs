@@ -488,11 +488,14 @@ namespace GALLANIX.WebServer.Services
             }
 
             // Removed blocks can leave a trailing comma before the closing brace. Trimming the
-            // whole tail and appending one '}' keeps the JSON closed; braces that were nested at
-            // the very end are trimmed too.
-            char[] charsToTrim = { '}', ',', ' ', '\n', '\r', '\t' };
+            // tail around the outer closing brace and appending one '}' keeps the JSON closed;
+            // braces that were nested at the very end are kept.
+            char[] charsToTrim = { ',', ' ', '\n', '\r', '\t' };
             if (isJson)
             {
+                formatMessage = formatMessage.TrimEnd(charsToTrim);
+                if (formatMessage.EndsWith('}'))
+                    formatMessage = formatMessage.Substring(0, formatMessage.Length - 1);
                 formatMessage = formatMessage.TrimEnd(charsToTrim) + "}";
             }
 
