@@ -416,7 +416,7 @@ namespace GALLANIX.WebServer.Services.Database {
                 //
                 // Delete timestamp index
                 //
-                ApiInfo.Indexes.DropOneAsync("timeStamp");
+                ApiInfo.Indexes.DropOne("timeStamp_-1");
                 Logger.DebugLvl("ModifyDataRetentionPeriod", 10, "Successfully dropped the index named timeStamp");
 
             }
@@ -429,7 +429,7 @@ namespace GALLANIX.WebServer.Services.Database {
             // the method return 1, so a failed drop alone still returns 0.
             try {
                 // Create the timetolive index with new value
-                ApiInfo.Indexes.CreateOneAsync(
+                ApiInfo.Indexes.CreateOne(
                     new CreateIndexModel<ApiMongoDbModel>(
                         Builders<ApiMongoDbModel>.IndexKeys.Descending("timeStamp"),
                         new CreateIndexOptions { Background = true, ExpireAfter = new TimeSpan(val*24, 0, 0) }
