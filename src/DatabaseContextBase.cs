@@ -75,7 +75,8 @@ namespace GALLANIX.WebServer.Services
                     }
                     catch (Exception ex)
                     {
-                        cmd.Connection = null;
+                        if (i == maxRetryCount - 1)
+                            cmd.Connection = null;
                         Logger.Write(Severity.Error, ex);
                         lastError = ex;
                     }
