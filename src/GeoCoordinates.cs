@@ -88,7 +88,7 @@ namespace GALLANIX.WebServer.Services
 
         public bool Equals(GeoCoordinates other)
         {
-            return Latitude == other.Latitude && Longitude == other.Longitude;
+            return Latitude.Equals(other.Latitude) && Longitude.Equals(other.Longitude);
         }
 
         public override int GetHashCode()
@@ -96,7 +96,6 @@ namespace GALLANIX.WebServer.Services
             unchecked
             {
                 int hash = -1416534245;
-                hash = hash * -1521134295 + base.GetHashCode();
                 hash = hash * -1521134295 + Latitude.GetHashCode();
                 hash = hash * -1521134295 + Longitude.GetHashCode();
                 return hash;
@@ -107,6 +106,14 @@ namespace GALLANIX.WebServer.Services
         {
             // Special case: if both lat/lon are NaN, we're equal even if they contain
             // different NaN values. Unfortunately same as ".Equals()".
+            if (ReferenceEquals(lhv, rhv))
+            {
+                return true;
+            }
+            if (ReferenceEquals(lhv, null) || ReferenceEquals(rhv, null))
+            {
+                return false;
+            }
             return (float.IsNaN(lhv.Latitude) && float.IsNaN(rhv.Latitude)
                 && float.IsNaN(lhv.Longitude) && float.IsNaN(rhv.Longitude))
                 || (lhv.Latitude == rhv.Latitude && lhv.Longitude == rhv.Longitude);
