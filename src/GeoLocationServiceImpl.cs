@@ -1,5 +1,6 @@
 using Newtonsoft.Json.Linq;
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Text;
@@ -275,9 +276,9 @@ namespace GALLANIX.WebServer.Services
                 StringBuilder addr = new StringBuilder(1024);
 
                 StringBuilder rqs = new StringBuilder(1024);
-                // The float coordinates are formatted into the XML with the current culture,
-                // because AppendFormat is called without a culture.
-                rqs.AppendFormat(@"<ReverseGeoRQ xmlns=""http://skyhookwireless.com/wps/2005"" version=""2.24"" street-address-lookup=""full"">
+                // The float coordinates are formatted into the XML with the invariant culture,
+                // so the decimal separator is always a period.
+                rqs.AppendFormat(CultureInfo.InvariantCulture, @"<ReverseGeoRQ xmlns=""http://skyhookwireless.com/wps/2005"" version=""2.24"" street-address-lookup=""full"">
                                       <authentication version=""2.2"">
                                         <key key=""YOUR_SKYHOOK_REVERSE_GEO_KEY"" username=""YOUR_SKYHOOK_USERNAME"" />
                                       </authentication>

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using GALLANIX.WebServer.Services.Tests;
 using Microsoft.AspNetCore.Http;
@@ -141,6 +142,30 @@ namespace GALLANIX.WebServer.Services.Tests
             Assert.True(float.IsNaN(unknown.Latitude));
             Assert.Equal("New York ,Manhattan ,NY 10007\r\nUnited States", geo.GetAddressFromCoordinates(skyhook));
             Assert.Equal(string.Empty, geo.GetAddressFromCoordinates(GeoCoordinates.Undefined));
+        }
+
+        [Fact]
+        public void J09_Geolocation_finds_the_postal_address_where_the_decimal_separator_is_a_comma()
+        {
+            using var host = Harness.BuildHost();
+            using var scope = host.Services.CreateScope();
+            var geo = scope.ServiceProvider.GetRequiredService<IGeoLocationService>();
+            var culture = CultureInfo.CurrentCulture;
+            var comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+            comma.NumberFormat.NumberDecimalSeparator = ",";
+
+            CultureInfo.CurrentCulture = comma;
+            string address;
+            try
+            {
+                address = geo.GetAddressFromCoordinates(new GeoCoordinates(51.5072f, -0.1276f));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+
+            Assert.Equal("London ,Westminster ,LND SW1A\r\nUnited Kingdom", address);
         }
 
         [Fact]
