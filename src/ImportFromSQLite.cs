@@ -85,7 +85,7 @@ namespace GALLANIX.WebServer.Services
               (System.Int32)dr["exclude"] : (int)0;
             // This string comes from the "syncJobFlags" column, not a "workflowOption" column. It
             // stays null when that column is absent.
-            workflowOption = dr.Table.Columns.Contains("syncJobFlags") && dr["syncJobFlags"] != null ? (System.String)dr["syncJobFlags"] : null;
+            workflowOption = dr.Table.Columns.Contains("syncJobFlags") && dr["syncJobFlags"] != DBNull.Value ? (System.String)dr["syncJobFlags"] : null;
         }
 
     }
@@ -110,7 +110,7 @@ namespace GALLANIX.WebServer.Services
                 (System.Int32)dr["OptionType"] : (int)0;
             // The value falls back to an empty string rather than null when the column is absent,
             // unlike the string fields in the other row types.
-            value = dr.Table.Columns.Contains("OptionValue") && dr["OptionValue"] != null ?
+            value = dr.Table.Columns.Contains("OptionValue") && dr["OptionValue"] != DBNull.Value ?
                 (String)dr["OptionValue"] : "";
         }
     }
@@ -192,19 +192,19 @@ namespace GALLANIX.WebServer.Services
             srcInstanceId = dr.Table.Columns.Contains("srcInstanceId") ? (System.Int32)dr["srcInstanceId"] : (int)0;
             srcBackupSetId = dr.Table.Columns.Contains("srcBackupSetId") ? (System.Int32)dr["srcBackupSetId"] : (int)0;
             srcSubClientId = dr.Table.Columns.Contains("srcSubClientId") ? (System.Int32)dr["srcSubClientId"] : (int)0;
-            srcItems = dr.Table.Columns.Contains("srcItems") && dr["srcItems"] != null ? (System.String)dr["srcItems"] : null;
+            srcItems = dr.Table.Columns.Contains("srcItems") && dr["srcItems"] != DBNull.Value ? (System.String)dr["srcItems"] : null;
             useMapFile = dr.Table.Columns.Contains("useMapFile") ? (System.Int32)dr["useMapFile"] : (int)0;
             ownerId = dr.Table.Columns.Contains("ownerId") ? (System.Int32)dr["ownerId"] : (int)0;
             toTime = dr.Table.Columns.Contains("toTime") ? (System.Int32)dr["toTime"] : (int)0;
             fromTime = dr.Table.Columns.Contains("fromTime") ? (System.Int32)dr["fromTime"] : (int)0;
             destClientId = dr.Table.Columns.Contains("destClientId") ? (System.Int32)dr["destClientId"] : (int)0;
-            destPath = dr.Table.Columns.Contains("destPath") && dr["destPath"] != null ? (System.String)dr["destPath"] : null;
+            destPath = dr.Table.Columns.Contains("destPath") && dr["destPath"] != DBNull.Value ? (System.String)dr["destPath"] : null;
             // Here "syncJobFlags" is read as an Int32. TM_AdminEntity reads the same column name
             // as a string, so a row with this column fits only one of the two types.
             syncJobFlags = dr.Table.Columns.Contains("syncJobFlags") ? (System.Int32)dr["syncJobFlags"] : (int)0;
-            syncWebfolders = dr.Table.Columns.Contains("syncWebfolders") && dr["syncWebfolders"] != null ? (System.String)dr["syncWebfolders"] : null;
-            sourceConfigOptions = dr.Table.Columns.Contains("sourceConfigOptions") && dr["sourceConfigOptions"] != null ? (System.String)dr["sourceConfigOptions"] : null;
-            destConfigOptions = dr.Table.Columns.Contains("destConfigOptions") && dr["destConfigOptions"] != null ? (System.String)dr["destConfigOptions"] : null;
+            syncWebfolders = dr.Table.Columns.Contains("syncWebfolders") && dr["syncWebfolders"] != DBNull.Value ? (System.String)dr["syncWebfolders"] : null;
+            sourceConfigOptions = dr.Table.Columns.Contains("sourceConfigOptions") && dr["sourceConfigOptions"] != DBNull.Value ? (System.String)dr["sourceConfigOptions"] : null;
+            destConfigOptions = dr.Table.Columns.Contains("destConfigOptions") && dr["destConfigOptions"] != DBNull.Value ? (System.String)dr["destConfigOptions"] : null;
         }
     }
 
