@@ -38,7 +38,8 @@ namespace GALLANIX.WebServer.Services
                 if (!cacheService.TryGet<string>(cacheService.CacheKey.APP_CACHEKEY_LGDB_CONN_STRING, out string connString))
                 {
                     connString = GetLGDBConnectionString();
-                    cacheService.Set(cacheService.CacheKey.APP_CACHEKEY_LGDB_CONN_STRING, connString, ApplicationCacheEvictionRule.Permanent);
+                    if (!string.IsNullOrEmpty(connString))
+                        cacheService.Set(cacheService.CacheKey.APP_CACHEKEY_LGDB_CONN_STRING, connString, ApplicationCacheEvictionRule.Permanent);
                 }
                 return connString;
             }
@@ -102,7 +103,7 @@ namespace GALLANIX.WebServer.Services
                 else
                 {
                     // Null here differs from the empty string returned for a missing key, and
-                    // either one is cached permanently by ConnectionString.
+                    // neither one is cached by ConnectionString.
                     return null;
                 }
                 connectionString = "server=" + lgInstance + ";"
