@@ -574,8 +574,9 @@ namespace GALLANIX.WebServer.Services
 
         public bool UpdateDMResultSetFileInfo(string documentId, string newFilePath)
         {
-            // Never set to true, so this method always returns false whatever the update did.
-            bool success = false;
+            // This is always returned as true. Nothing here reports whether any row matched
+            // documentId.
+            bool success = true;
             Logger.Write(Severity.Verbose, "db call to update documentId " + documentId + " with filePath " + newFilePath);
 
             // Setting bit 128 marks the stored path as current. GetFileInfoFromCache reports
