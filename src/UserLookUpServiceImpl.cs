@@ -1,4 +1,5 @@
 using GALLANIX.WebServer.Handlers;
+using System.Linq;
 using System.Net;
 using XmlManagedMsg;
 
@@ -97,7 +98,7 @@ namespace GALLANIX.WebServer.Services
             }
             else if (string.IsNullOrWhiteSpace(userGuid) && !string.IsNullOrWhiteSpace(login))
             {
-                AppCache.TryGet($"UserGUID_FOR_{login}", out userGuid);
+                AppCache.TryGet($"UserGUID_FOR_LOGIN_{login}", out userGuid);
             }
 
             if (!string.IsNullOrWhiteSpace(userGuid))
@@ -119,7 +120,7 @@ namespace GALLANIX.WebServer.Services
         {
             // Only the first user in the response is cached; a null or empty-valued list, or a
             // missing entity, skips caching.
-            if (response?.users?[0]?.userEntity == null)
+            if (response?.users?.FirstOrDefault()?.userEntity == null)
             {
                 return;
             }
@@ -129,9 +130,9 @@ namespace GALLANIX.WebServer.Services
             var login = response.users[0].userEntity.userName;
             AppCache.Set(string.Format(AppCache.CacheKey.USER_LOOKUP_RESPONSE_FOR_USERGUID_WITH_PROP_LEVEL, userGuid, level), response, ApplicationCacheEvictionRule.Temporary);
             AppCache.Set($"UserGUID_FOR_{userId}", userGuid, ApplicationCacheEvictionRule.Temporary);
-            // Logins and user ids share the key prefix, so a login that spells a number shares an
+            // Logins use their own key prefix, so a login that spells a number does not share an
             // entry with that user id.
-            AppCache.Set($"UserGUID_FOR_{login}", userGuid, ApplicationCacheEvictionRule.Temporary);
+            AppCache.Set($"UserGUID_FOR_LOGIN_{login}", userGuid, ApplicationCacheEvictionRule.Temporary);
         }
 
         /// <summary>

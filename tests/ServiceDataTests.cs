@@ -96,6 +96,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J07_User_lookup_keeps_a_login_that_spells_a_number_apart_from_that_user_id()
+        {
+            using var host = Harness.BuildHost();
+            var lookup = host.Resolve<IUserLookUpService>();
+
+            var byId = lookup.LookupUserInfo(userId: 13003, overrideCache: true);
+            var byLogin = lookup.LookupUserInfo(login: "13003");
+
+            Assert.Equal("j07.lookup", Assert.Single(byId.users).userEntity.userName);
+            Assert.Equal(13004, Assert.Single(byLogin.users).userEntity.userId);
+        }
+
+        [Fact]
         public void J41_Reports_recognize_the_host_name_of_a_registered_router_commcell()
         {
             using var host = Harness.BuildHost();

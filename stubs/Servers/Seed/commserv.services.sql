@@ -6,7 +6,8 @@
 INSERT INTO UMUsers (id, login, name, email, userGuid, enabled, flags) VALUES
     (13001, 'j05.session', 'Session Owner', 'j05.session@example.test', 'A1E0B8F4-0000-4000-8000-000000013001', 1, 0),
     (13002, 'j06.backend', 'Backend User', 'j06.backend@example.test', 'A1E0B8F4-0000-4000-8000-000000013002', 1, 0),
-    (13003, 'j07.lookup', 'Lookup User', 'j07.lookup@example.test', 'A1E0B8F4-0000-4000-8000-000000013003', 1, 0);
+    (13003, 'j07.lookup', 'Lookup User', 'j07.lookup@example.test', 'A1E0B8F4-0000-4000-8000-000000013003', 1, 0),
+    (13004, '13003', 'Numeric Login', 'numeric.login@example.test', 'A1E0B8F4-0000-4000-8000-000000013004', 1, 0);
 
 -- The current value (modified = 0) of a global parameter.
 INSERT INTO GXGlobalParam (name, value, modified) VALUES
