@@ -18,6 +18,7 @@ namespace GALLANIX.WebServer.Services
         /// whole message.
         /// </summary>
         static IDictionary<Type, Func<CSMessageBase, ICVManagedLoggerService, string>> ConditionalDataHandlers { get; }
+        static readonly object MessageTypeCacheLock = new object();
 
 
         #region .cctor
@@ -103,10 +104,10 @@ namespace GALLANIX.WebServer.Services
                             // The type map lives in the application cache as a permanent entry, so
                             // every instance shares it; the seeded names bind those message types
                             // up front instead of through the assembly scan.
+                            lock (MessageTypeCacheLock)
                             if (!Cache.TryGet("MessageTypeCache", out messageTypeCache))
                             {
                                 messageTypeCache = new Dictionary<string, Type>(1024);
-                                Cache.Set("MessageTypeCache", messageTypeCache, ApplicationCacheEvictionRule.Permanent);
                                 messageTypeCache.Add("AppMsg.GenericResp", new AppMsg.GenericResp().GetType());
                                 messageTypeCache.Add("CVInstallManagerMsg.ActiveDirectory", new CVInstallManagerMsg.ActiveDirectory().GetType());
                                 messageTypeCache.Add("EVGuiMsg.GenericResp", new EVGuiMsg.GenericResp().GetType());
@@ -114,14 +115,17 @@ namespace GALLANIX.WebServer.Services
                                 messageTypeCache.Add("WorkflowMsg.GenericResp", new WorkflowMsg.GenericResp().GetType());
                                 messageTypeCache.Add("WebReportMsg.CCClient", new WebReportMsg.CCClient().GetType());
                                 messageTypeCache.Add("QSDKLoginMsg.QHeaderMsg", new QSDKLoginMsg.QHeaderMsg().GetType());
+                                Cache.Set("MessageTypeCache", messageTypeCache, ApplicationCacheEvictionRule.Permanent);
                             };
 
-                            // This first lookup runs without the lock, and a reader can overlap a
-                            // writer adding under the lock, because Dictionary gives no such
-                            // guarantee; the second lookup under the lock keeps two threads from
-                            // both scanning and adding the same name, which would throw on the
-                            // duplicate key.
-                            if (!messageTypeCache.TryGetValue(typeName, out _type))
+                            // This first lookup also runs under the lock, because Dictionary gives
+                            // no guarantee for a reader overlapping a writer; the second lookup
+                            // under the lock keeps two threads from both scanning and adding the
+                            // same name, which would throw on the duplicate key.
+                            bool cachedType;
+                            lock (messageTypeCache)
+                                cachedType = messageTypeCache.TryGetValue(typeName, out _type);
+                            if (!cachedType)
                             {
                                 lock (messageTypeCache)
                                 {
