@@ -13,7 +13,6 @@ namespace CVPatchStatus.Services {
         readonly string instance;
         const uint ERROR_SUCCESS = 0;
 
-        private static int KEY_ALL_ACCESS = 0xF003F;
         private static int KEY_READ = 0x20019;
 
         public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
