@@ -408,7 +408,7 @@ and ISNUMERIC(attrVal) = 1 and attrVal = cast(@storagePolicyId as varchar(255)))
                 PlanEntities.USERS_AND_USERGROUPS => $"UPDATE APP_ConfigurationPolicy SET flags       {flag} WHERE policyId = @entityId",
                 PlanEntities.SECURITYASSOCIATION => $"UPDATE UMRoles                 SET flags       {flag} WHERE id = @entityId",
                 PlanEntities.USERGROUP => $"UPDATE UMGroups                SET groupFlags  {flag} WHERE id = @entityId",
-                PlanEntities.USER => $"UPDATE UMRoles                 SET flags       {flag} WHERE id = @entityId",
+                PlanEntities.USER => $"UPDATE UMUsers                 SET flags       {flag} WHERE id = @entityId",
                 _ => null,
             };
             // The assignment inside the condition is intended: result becomes false for any entity

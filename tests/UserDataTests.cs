@@ -103,6 +103,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J38_Plans_set_and_clear_the_plan_association_flag_of_a_user()
+        {
+            using var host = Harness.BuildHost();
+            var plans = host.Resolve<ICVEdgePlanDbContext>();
+            const string flagged = "UPDATE UMUsers SET flags = flags WHERE id = 2 AND (flags & 536870912) <> 0";
+
+            Assert.True(plans.SetPlanAssociationFlag(14601, ApiMsg.PlanEntities.USER, 2, true));
+            Assert.Equal(1, Harness.Sql("commserv", flagged));
+            Assert.True(plans.SetPlanAssociationFlag(14601, ApiMsg.PlanEntities.USER, 2, false));
+            Assert.Equal(0, Harness.Sql("commserv", flagged));
+        }
+
+        [Fact]
         public void J38_Plans_give_the_task_of_a_subtask_and_the_associations_of_the_task()
         {
             using var host = Harness.BuildHost();

@@ -122,7 +122,7 @@ namespace StandIns.SqlServer
                 else
                 {
                     string two = i + 1 < sql.Length ? sql.Substring(i, 2) : "";
-                    if (two is "<>" or "!=" or "<=" or ">=" or "||" or "==" or "<<" or ">>" or "!<" or "!>")
+                    if (two is "<>" or "!=" or "<=" or ">=" or "||" or "==" or "<<" or ">>" or "!<" or "!>" or "|=" or "&=")
                         i += 2;
                     else
                         i++;

@@ -19,6 +19,7 @@
 //   'a' + x (a string literal beside +)             → 'a' || x
 //   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
 //   UPDATE t SET … FROM t a … [WHERE w]             → … WHERE (w) AND t.rowid = a.rowid (a is the row updated)
+//   SET c |= x / SET c &= x                          → SET c = c | (x) / SET c = c & (x)
 //   (SELECT …) as a whole statement                 → SELECT …
 //   SELECT … FOR XML PATH(…)                        → one string built by SQLite (TSqlRewriter.ForXml.cs)
 // Square brackets are left alone: SQLite accepts them.
@@ -55,6 +56,7 @@ namespace StandIns.SqlServer
             RewriteTop(t);
             RewriteOuterApply(t);
             RewriteStringConcatenation(t);
+            RewriteCompoundAssignments(t);
             AddMissingFromOrInto(t);
             CorrelateUpdateFrom(t);
             return string.Concat(t.Select(x => x.Kind == TokenKind.String && (x.Text[0] == 'N' || x.Text[0] == 'n') ? x.Text.Substring(1) : x.Text));
@@ -491,6 +493,23 @@ namespace StandIns.SqlServer
                 int prev = PrevSig(t, i), next = NextSig(t, i);
                 if ((prev >= 0 && t[prev].Kind == TokenKind.String) || (next >= 0 && t[next].Kind == TokenKind.String))
                     t[i] = new Token(TokenKind.Symbol, "||");
+            }
+        }
+
+        private static void RewriteCompoundAssignments(List<Token> t)
+        {
+            for (int i = 0; i < t.Count; i++)
+            {
+                if (!t[i].IsSymbol("|=") && !t[i].IsSymbol("&=")) continue;
+                int column = PrevSig(t, i), depth = 0, end = i + 1;
+                for (; end < t.Count; end++)
+                {
+                    if (t[end].IsSymbol("(")) depth++;
+                    else if (t[end].IsSymbol(")") && --depth < 0) break;
+                    else if (depth == 0 && (t[end].IsSymbol(",") || t[end].IsSymbol(";") || t[end].IsWordIn("WHERE", "FROM"))) break;
+                }
+                t.Insert(end, Raw(")"));
+                t[i] = Raw($"= {t[column].Text} {t[i].Text[0]} (");
             }
         }
 
