@@ -206,7 +206,7 @@ namespace GALLANIX.WebServer.Services
             var cmd = new SqlCommand("APPGetFLAClientList");
             var xmlString = XmlManagedMsg.XMLEncoder.encode(req);
 
-            SqlParameter xmlPara = new SqlParameter { ParameterName = "@xmlString", SqlDbType = SqlDbType.Xml, Direction = ParameterDirection.Output, Value = xmlString };
+            SqlParameter xmlPara = new SqlParameter { ParameterName = "@xmlString", SqlDbType = SqlDbType.Xml, Direction = ParameterDirection.InputOutput, Value = xmlString };
             cmd.Parameters.Add(xmlPara);
             this.ExecuteStoredProcedure(cmd);
 

@@ -170,6 +170,17 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J27_Agent_entities_list_the_laptop_client_that_the_request_names()
+        {
+            using var host = Harness.BuildHost();
+            var entities = host.Resolve<ICVIDAEntityDbContext>();
+
+            var list = entities.GetFLAClientList(new AppMsg.LapTopClientListReq { client = new CvEntitiesMsg.ClientEntity { clientId = 3 } });
+
+            Assert.Contains("<clientList clientId=\"3\" clientName=\"webserver\" />", XMLEncoder.encode(list));
+        }
+
+        [Fact]
         public void J27_Agent_entities_give_the_first_default_subclient_of_an_instance_with_two_backup_sets()
         {
             using var host = Harness.BuildHost();

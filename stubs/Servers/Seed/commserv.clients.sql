@@ -268,3 +268,14 @@ AS
     INSERT INTO App_CustomEntityType (entityType, entityTypeName) SELECT @i_entityType, @i_entityName WHERE @o_errorCode = 0;
     SELECT entityType, entityTypeName FROM App_CustomEntityType WHERE entityType = @i_entityType AND @o_errorCode = 0;
 GO
+
+-- Laptop clients: the client that the request XML names, in the same XML parameter.
+CREATE PROCEDURE APPGetFLAClientList
+    @xmlString  XML OUTPUT
+AS
+    SET @xmlString = (SELECT '<App_LapTopClientLstResp>'
+                             || IFNULL(group_concat('<clientList clientId="' || id || '" clientName="' || name || '"/>', ''), '')
+                             || '</App_LapTopClientLstResp>'
+                      FROM APP_Client WHERE id = @xmlString.value('(/App_LapTopClientListReq/client/@clientId)[1]', 'INT'));
+    RETURN 0;
+GO
