@@ -163,7 +163,7 @@ namespace GALLANIX.WebServer.Services
         }
         
         public void TM_InsertJobOptions(int i_jobRequestId, int i_taskId,
-          int i_subTaskId, int i_userId, string i_association, long? o_jobId, ref int? errorCode,
+          int i_subTaskId, int i_userId, string i_association, ref long? o_jobId, ref int? errorCode,
           ref string errorString, CommServDBORMContext dbTbl)
         {
             
@@ -184,8 +184,16 @@ namespace GALLANIX.WebServer.Services
                 Size = 2000
             };
 
+            var jobIdParameter = new System.Data.SqlClient.SqlParameter()
+            {
+                ParameterName = "o_jobId",
+                Value = (object)o_jobId ?? DBNull.Value,
+                Direction = System.Data.ParameterDirection.InputOutput,
+                SqlDbType = System.Data.SqlDbType.BigInt
+            };
+
             dbTbl.ExecuteCommand(
-             "EXEC TM_InsertJobOptions @i_jobRequestId, @i_taskId, @i_subTaskId, @i_userId, @i_association, @o_jobId , @errorCode OUTPUT, @errorString OUTPUT  ",
+             "EXEC TM_InsertJobOptions @i_jobRequestId, @i_taskId, @i_subTaskId, @i_userId, @i_association, @o_jobId OUTPUT, @errorCode OUTPUT, @errorString OUTPUT  ",
              new System.Data.SqlClient.SqlParameter("@i_jobRequestId", i_jobRequestId),
              new System.Data.SqlClient.SqlParameter("@i_taskId", i_taskId),
              new System.Data.SqlClient.SqlParameter("@i_subTaskId", i_subTaskId),
@@ -196,13 +204,8 @@ namespace GALLANIX.WebServer.Services
                  Value = string.IsNullOrEmpty(i_association) ? "" : i_association,
                  Direction = System.Data.ParameterDirection.Input,
                  SqlDbType = System.Data.SqlDbType.Xml
-             },
-             new System.Data.SqlClient.SqlParameter()
-             {
-                 ParameterName = "o_jobId",
-                 Value = (object)o_jobId ?? DBNull.Value,
-                 SqlDbType = System.Data.SqlDbType.BigInt
-             }, errorCodel, errorString1);
+             }, jobIdParameter, errorCodel, errorString1);
+            o_jobId = jobIdParameter.Value as long?;
 
             // errorCode is int? but a missing value still becomes 0, not null.
             if (errorCodel != null && errorCodel.Value != null && errorCodel.Value is int)

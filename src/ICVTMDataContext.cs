@@ -27,9 +27,9 @@ namespace GALLANIX.WebServer.Services
         void TM_setAlert(int i_taskId, int alertId, CommServDBORMContext dbContext);
         void TM_removeAlert(int i_taskId, int alertId);
         /// <summary>
-        /// o_jobId is by value, so this call cannot hand a job id back.
+        /// o_jobId goes in, NULL when it is null, and comes back with the procedure's job id.
         /// </summary>
-        void TM_InsertJobOptions(int i_jobRequestId, int i_taskId, int i_subTaskId, int i_userId, string i_association, long? o_jobId, ref int? errorCode, ref string errorString, CommServDBORMContext dbTbl);
+        void TM_InsertJobOptions(int i_jobRequestId, int i_taskId, int i_subTaskId, int i_userId, string i_association, ref long? o_jobId, ref int? errorCode, ref string errorString, CommServDBORMContext dbTbl);
         XElement AppLiveSyncReplicationsGetInfo(String i_xmlString);
         int TM_AddMissingEnities(int i_taskId, int i_subTaskId, ref int? errorCode, ref string errorString, CommServDBORMContext db);
         int TM_AddBitOptions(int i_taskId, int i_subTaskId, int i_subTaskType, ref int? errorCode, ref string errorString, CommServDBORMContext db);

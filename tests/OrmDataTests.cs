@@ -19,6 +19,21 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J45_Task_manager_data_hands_back_the_job_id_of_new_job_options()
+        {
+            using var host = Harness.BuildHost();
+            var tm = host.Resolve<ICVTMDataContext>();
+            var orm = host.Resolve<CommServDBORMContext>();
+            long? jobId = null;
+            int? errorCode = null;
+            string errorString = null;
+
+            tm.TM_InsertJobOptions(14141, 14201, 14211, 1, "<associations clientId=\"2\"/>", ref jobId, ref errorCode, ref errorString, orm);
+
+            Assert.Equal((14151L, 0, ""), (jobId, errorCode, errorString));
+        }
+
+        [Fact]
         public void J58_ORM_context_runs_commands_with_parameters_and_reads_entity_sets()
         {
             using var host = Harness.BuildHost();

@@ -223,3 +223,34 @@ AS
 UPDATE TM_JobIdSequence SET lastJobId = lastJobId + 1;
 SELECT lastJobId AS newJobId FROM TM_JobIdSequence;
 GO
+
+-- Job options of a job request; a job without an id gets the next one after the highest.
+CREATE TABLE TM_JobOptions (
+    jobId           BIGINT PRIMARY KEY,
+    jobRequestId    INT NOT NULL,
+    taskId          INT NOT NULL,
+    subTaskId       INT NOT NULL,
+    userId          INT NOT NULL,
+    association     XML
+);
+
+INSERT INTO TM_JobOptions (jobId, jobRequestId, taskId, subTaskId, userId) VALUES (14150, 14140, 14201, 14211, 1);
+GO
+
+CREATE PROCEDURE TM_InsertJobOptions
+    @i_jobRequestId INT,
+    @i_taskId       INT,
+    @i_subTaskId    INT,
+    @i_userId       INT,
+    @i_association  XML,
+    @o_jobId        BIGINT OUTPUT,
+    @errorCode      INT OUTPUT,
+    @errorString    NVARCHAR(2000) OUTPUT
+AS
+    IF ISNULL(@o_jobId, 0) <= 0
+        SET @o_jobId = (SELECT MAX(jobId) + 1 FROM TM_JobOptions);
+    INSERT INTO TM_JobOptions (jobId, jobRequestId, taskId, subTaskId, userId, association)
+        VALUES (@o_jobId, @i_jobRequestId, @i_taskId, @i_subTaskId, @i_userId, @i_association);
+    SET @errorCode = 0;
+    SET @errorString = '';
+GO
