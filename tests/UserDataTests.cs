@@ -103,6 +103,19 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J38_Plans_associate_the_users_of_a_plan_with_its_edge_drive_once()
+        {
+            using var host = Harness.BuildHost();
+            var plans = host.Resolve<ICVEdgePlanDbContext>();
+
+            plans.UpdatePlanEdgeDriveAssociationForPlansUsers(14602);
+            plans.UpdatePlanEdgeDriveAssociationForPlansUsers(14602);
+
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE App_EdgeDriveAssociation SET assocType = 0 WHERE clientId = 14690"));
+            Assert.Equal(1, Harness.Sql("commserv", "UPDATE App_EdgeDriveAssociation SET assocType = 0 WHERE clientId = 14690 AND entityType = 13 AND entityId = 12011"));
+        }
+
+        [Fact]
         public void J38_Plans_set_and_clear_the_plan_association_flag_of_a_user()
         {
             using var host = Harness.BuildHost();

@@ -115,6 +115,21 @@ INSERT INTO UMUsersProp (componentNameId, attrName, attrType, attrVal, created) 
     (18001, 'Object ID', 1, 'object-18001', 1767225600),
     (18001, 'UploadUsageQuota', 7, '100', 1767225600);
 
+-- J38 the edge drive of plan 14602 (client 14690) and the plans of two users.
+INSERT INTO UMUsersProp (componentNameId, attrName, attrType, attrVal) VALUES
+    (12011, 'Associated plan', 7, '14602'),
+    (12012, 'Associated plan', 7, '14601');
+
+INSERT INTO APP_PlanProp (componentNameId, attrName, attrVal) VALUES
+    (14602, 'Assgined Edge Drive', '14690');
+
+CREATE TABLE App_EdgeDriveAssociation (
+    clientId    INT NOT NULL,
+    entityType  INT NOT NULL,
+    entityId    INT NOT NULL,
+    assocType   INT NOT NULL DEFAULT 0
+);
+
 -- J46 task manager utilities: workflow definitions (flag bit 1: deleted).
 CREATE TABLE IF NOT EXISTS WF_Definition (
     WorkflowId  INT PRIMARY KEY,

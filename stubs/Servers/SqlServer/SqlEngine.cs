@@ -2,7 +2,8 @@
 // store. SQLite runs the data statements (after TSqlRewriter); the engine itself runs what SQLite has no
 // notion of: CREATE/ALTER/DROP PROCEDURE, CREATE TYPE … AS TABLE, DECLARE, SET @x = …, SELECT @x = …,
 // EXEC (procedures, sp_executesql, dynamic SQL), RETURN, RAISERROR, THROW, IF … ELSE, BEGIN … END
-// blocks and table variables. WHILE, MERGE and cursors are not supported and say so.
+// blocks and table variables. WHILE and cursors are not supported and say so; of MERGE, only an insert of
+// the rows that have no match runs (TSqlRewriter).
 using System.Text.RegularExpressions;
 
 namespace StandIns.SqlServer
@@ -276,7 +277,8 @@ namespace StandIns.SqlServer
                 case "BEGIN":
                     if (sig.Count > 1 && sig[1].IsWordIn("TRAN", "TRANSACTION", "DISTRIBUTED")) return;
                     throw SqlErrorException.NotSupported("BEGIN TRY and the like");
-                case "WHILE": case "MERGE": case "GOTO": case "WAITFOR": case "BREAK":
+                case "MERGE": RunSqlite(statement, scope); return;
+                case "WHILE": case "GOTO": case "WAITFOR": case "BREAK":
                 case "CONTINUE": case "OPEN": case "FETCH": case "CLOSE": case "DEALLOCATE":
                     throw SqlErrorException.NotSupported($"{keyword} statements");
             }

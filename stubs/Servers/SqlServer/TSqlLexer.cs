@@ -270,6 +270,7 @@ namespace StandIns.SqlServer
                         return true;
                     case "INSERT": case "UPDATE": case "DELETE": case "REPLACE":
                         if (next != null && next.IsSymbol("(")) return false;
+                        if (_kind == "MERGE") return false;
                         if (prev is "OR" or "DO" or "INSTEAD" or "ON" or "OF" or "FOR" or "AFTER" or "BEFORE" or ",") return false;
                         if (_kind == "WITH" && !_withMainSeen) return false;
                         if (_trigger) return false; // CREATE TRIGGER … AFTER INSERT ON …

@@ -20,6 +20,8 @@
 //   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
 //   UPDATE t SET … FROM t a … [WHERE w]             → … WHERE (w) AND t.rowid = a.rowid (a is the row updated)
 //   SET c |= x / SET c &= x                          → SET c = c | (x) / SET c = c & (x)
+//   MERGE t AS a USING s AS b ON c                  → INSERT INTO t (cols) SELECT vals FROM s AS b
+//     WHEN NOT MATCHED THEN INSERT (cols) VALUES (vals)    WHERE NOT EXISTS (SELECT 1 FROM t AS a WHERE c)
 //   (SELECT …) as a whole statement                 → SELECT …
 //   SELECT … FOR XML PATH(…)                        → one string built by SQLite (TSqlRewriter.ForXml.cs)
 // Square brackets are left alone: SQLite accepts them.
@@ -44,6 +46,7 @@ namespace StandIns.SqlServer
         {
             var t = statement.ToList();
             if (isStatement) StripStatementParentheses(t);
+            if (isStatement) RewriteMerge(t);
             InlineTableFunctions(t, tableFunctions);
             RewriteTempTables(t);
             RewriteXmlMethods(t);
@@ -118,6 +121,45 @@ namespace StandIns.SqlServer
             if (close < 0 || NextSig(t, close) >= 0 || inner < 0 || !t[inner].IsWord("SELECT")) return;
             t.RemoveAt(close);
             t.RemoveAt(first);
+        }
+
+        /// <summary>Only the insert of rows that have no match: the one form of MERGE the data contexts send.</summary>
+        private static void RewriteMerge(List<Token> t)
+        {
+            int first = NextSig(t, -1);
+            if (first < 0 || !t[first].IsWord("MERGE")) return;
+            int Find(string word, int from)
+            {
+                for (int j = from, depth = 0; j < t.Count; j++)
+                {
+                    if (t[j].IsSymbol("(")) depth++;
+                    else if (t[j].IsSymbol(")")) depth--;
+                    else if (depth == 0 && t[j].IsWord(word)) return j;
+                }
+                return t.Count;
+            }
+            int target = NextSig(t, first);
+            if (t[target].IsWord("INTO")) target = NextSig(t, target);
+            int source = Find("USING", target), on = Find("ON", source), when = Find("WHEN", on), then = Find("THEN", when);
+            int insert = then < t.Count ? NextSig(t, then) : -1, values = Find("VALUES", when), open = NextSig(t, values), close = open < 0 ? -1 : MatchingParen(t, open);
+            string clause = string.Join(" ", t.Skip(when).Take(then - when).Where(x => !x.IsTrivia).Select(x => x.Upper));
+            if (insert < 0 || !t[insert].IsWord("INSERT") || close < 0 || clause is not ("WHEN NOT MATCHED" or "WHEN NOT MATCHED BY TARGET") || Find("WHEN", close) < t.Count)
+                throw SqlErrorException.NotSupported("MERGE other than WHEN NOT MATCHED THEN INSERT");
+            var merged = new List<Token> { Raw("INSERT INTO ") };
+            merged.AddRange(t.GetRange(target, Math.Min(Find("AS", target), source) - target));
+            merged.AddRange(t.GetRange(insert + 1, values - insert - 1));
+            merged.Add(Raw(" SELECT "));
+            merged.AddRange(t.GetRange(open + 1, close - open - 1));
+            merged.Add(Raw(" FROM "));
+            merged.AddRange(t.GetRange(source + 1, on - source - 1));
+            merged.Add(Raw(" WHERE NOT EXISTS (SELECT 1 FROM "));
+            merged.AddRange(t.GetRange(target, source - target));
+            merged.Add(Raw(" WHERE "));
+            merged.AddRange(t.GetRange(on + 1, when - on - 1));
+            merged.Add(Raw(")"));
+            merged.AddRange(t.Skip(close + 1));
+            t.Clear();
+            t.AddRange(merged);
         }
 
         private static void InlineTableFunctions(List<Token> t, IReadOnlyDictionary<string, TableFunction> functions)
