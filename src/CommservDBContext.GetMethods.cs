@@ -251,8 +251,9 @@ namespace GALLANIX.WebServer.Services
         public int GetOnboardedSubclientForVM(string vmName)
         {
             // Prefix match on the VM name, excluding subclients with status bits 2 or 4 set. With
-            // several matches only the first row's id is returned, and its choice is not ordered.
-            string query = @"SELECT distinct id from APP_Application (NOLOCK) where subclientName like @vmName + '%' and subclientstatus &(2|4) = 0";
+            // several matches the first row's id is returned, and the shortest name comes first, so
+            // the VM's own subclient goes before one of a VM whose name begins with this one.
+            string query = @"SELECT distinct id, LEN(subclientName) AS nameLength from APP_Application (NOLOCK) where subclientName like @vmName + '%' and subclientstatus &(2|4) = 0 ORDER BY nameLength";
             int onBoardedSubclientId = 0;
 
             DataTable dt = ExecuteSelect(query, ("@vmName", vmName));

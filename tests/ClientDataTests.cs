@@ -60,6 +60,15 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J17_Clients_find_the_subclient_of_a_VM_whose_name_begins_another_VM_s()
+        {
+            using var host = Harness.BuildHost();
+            var clients = host.Resolve<ICVClientDbContext>();
+
+            Assert.Equal((19012, 19011), (clients.GetOnboardedSubclientForVM("web1"), clients.GetOnboardedSubclientForVM("web10")));
+        }
+
+        [Fact]
         public void J18_Cloud_connector_reads_the_registration_information_of_a_commcell()
         {
             using var host = Harness.BuildHost();
