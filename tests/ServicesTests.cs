@@ -111,6 +111,25 @@ namespace GALLANIX.WebServer.Services.Tests
         }
 
         [Fact]
+        public void J08_Web_session_knows_the_user_of_a_cached_SAML_session_and_the_local_CommServe()
+        {
+            using var host = Harness.BuildHost();
+            using var scope = host.Services.CreateScope();
+            var context = new DefaultHttpContext { RequestServices = scope.ServiceProvider };
+            context.Request.Headers["Authtoken"] = "SAML 5be1d7";
+            scope.ServiceProvider.GetRequiredService<IHttpContextAccessor>().HttpContext = context;
+            scope.ServiceProvider.GetRequiredService<IApplicationCacheService>().Set("SAML 5be1d7", new SessionDetails(new AppMsg.SessionDetail {
+                guid = "S-1", user = new CvEntitiesMsg.UserEntity { userId = 2, userGUID = "G-2", userName = "operator" } }), ApplicationCacheEvictionRule.OneHour);
+            var session = scope.ServiceProvider.GetRequiredService<IWebSessionInfoService>();
+
+            Assert.True(session.GetLoggedInUserInfo(out string userGUID, out int userId, out string userName));
+            Assert.Equal(("G-2", 2, "operator"), (userGUID, userId, userName));
+            Assert.True(session.IsTokenforLocalCS("commserve", "elsewhere.example.test"));
+            Assert.True(session.IsTokenforLocalCS("othercell", "cs.example.test"));
+            Assert.False(session.IsTokenforLocalCS("othercell", "commserve"));
+        }
+
+        [Fact]
         public void J12_The_start_registers_every_service_and_each_resolves()
         {
             IServiceCollection registered = null;
