@@ -19,9 +19,9 @@
 //   'a' + x (a string literal beside +)             → 'a' || x
 //   DELETE t … / INSERT t …                         → DELETE FROM t … / INSERT INTO t …
 //   UPDATE t SET … FROM t a … [WHERE w]             → … WHERE (w) AND t.rowid = a.rowid (a is the row updated)
-//   SET c |= x / SET c &= x                          → SET c = c | (x) / SET c = c & (x)
-//   MERGE t AS a USING s AS b ON c                  → INSERT INTO t (cols) SELECT vals FROM s AS b
-//     WHEN NOT MATCHED THEN INSERT (cols) VALUES (vals)    WHERE NOT EXISTS (SELECT 1 FROM t AS a WHERE c)
+//   SET c |= x / SET c &= x                         → SET c = c | (x) / SET c = c & (x)
+//   MERGE t AS a USING s AS b ON c WHEN NOT MATCHED → INSERT INTO t (cols) SELECT vals FROM s AS b
+//     THEN INSERT (cols) VALUES (vals)                WHERE NOT EXISTS (SELECT 1 FROM t AS a WHERE c)
 //   (SELECT …) as a whole statement                 → SELECT …
 //   SELECT … FOR XML PATH(…)                        → one string built by SQLite (TSqlRewriter.ForXml.cs)
 // Square brackets are left alone: SQLite accepts them.
